@@ -1,0 +1,14 @@
+using FenbeVel.WPF;
+
+namespace FenbeVel;
+
+public partial class ChangeBubbleGridWindow : BaseAQWindow
+{
+    /// <summary>
+    /// All behaviour lives in the view model; the window only loads its markup.
+    /// </summary>
+    public ChangeBubbleGridWindow()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows;
+using FenbeVel.WPF;
+
+namespace FenbeVel;
+
+public partial class LegendSyncWindow : BaseAQWindow
+{
+    /// <summary>
+    /// Window shell only; behaviour and bindings come from its XAML and the base window.
+    /// </summary>
+    public LegendSyncWindow() => InitializeComponent();
+}

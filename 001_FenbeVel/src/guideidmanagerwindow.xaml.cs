@@ -1,0 +1,14 @@
+using FenbeVel.WPF;
+
+namespace FenbeVel
+{
+    public partial class GuideIdManagerWindow : BaseAQWindow
+    {
+        public GuideIdManagerWindow()
+        {
+            // InitializeComponent loads the XAML, so it must run before any named element is
+            // touched.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,5 @@
+using Autodesk.Revit.DB;
+
+namespace FenbeVel.WPF.BeldaTra
+{
+}
