@@ -46,7 +46,7 @@ namespace FenbeVel
                     var asm = Assembly.LoadFrom(file.FullName);
                     string asmName = GetAssemblyName(asm.FullName!);
                     _cache.TryAdd(asmName, asm);
-                    if (asmName == targetDllName) return asm;
+                    if (string.Equals(asmName, targetDllName, StringComparison.OrdinalIgnoreCase)) return asm;
 				}
                 catch (Exception) { }
             }

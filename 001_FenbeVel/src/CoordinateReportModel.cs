@@ -106,12 +106,12 @@ namespace FenbeVel
 						Id = el.Id.ToString(),
 						Name = el.Name,
 						Category = el.Category?.Name ?? "Unknown",
-						PX = Math.Round(VALTATIAUnitUtils.FeetToMm(pCoords.X), 2),
-						PY = Math.Round(VALTATIAUnitUtils.FeetToMm(pCoords.Y), 2),
-						PZ = Math.Round(VALTATIAUnitUtils.FeetToMm(pCoords.Z), 2),
-						SX = Math.Round(VALTATIAUnitUtils.FeetToMm(surveyPt.X), 2),
-						SY = Math.Round(VALTATIAUnitUtils.FeetToMm(surveyPt.Y), 2),
-						SZ = Math.Round(VALTATIAUnitUtils.FeetToMm(surveyPt.Z), 2),
+						PX = Math.Round(DCQUnitUtils.FeetToMm(pCoords.X), 2),
+						PY = Math.Round(DCQUnitUtils.FeetToMm(pCoords.Y), 2),
+						PZ = Math.Round(DCQUnitUtils.FeetToMm(pCoords.Z), 2),
+						SX = Math.Round(DCQUnitUtils.FeetToMm(surveyPt.X), 2),
+						SY = Math.Round(DCQUnitUtils.FeetToMm(surveyPt.Y), 2),
+						SZ = Math.Round(DCQUnitUtils.FeetToMm(surveyPt.Z), 2),
 						Element = el
 					});
 				}
@@ -167,10 +167,10 @@ namespace FenbeVel
 
 							// Elements lacking a parameter are still counted, so count means
 							// elements reached, not parameters written.
-							p1?.Set(VALTATIAUnitUtils.MmToFeet(row.PX));
-							p2?.Set(VALTATIAUnitUtils.MmToFeet(row.PY));
-							p3?.Set(VALTATIAUnitUtils.MmToFeet(row.SX));
-							p4?.Set(VALTATIAUnitUtils.MmToFeet(row.SY));
+							p1?.Set(DCQUnitUtils.MmToFeet(row.PX));
+							p2?.Set(DCQUnitUtils.MmToFeet(row.PY));
+							p3?.Set(DCQUnitUtils.MmToFeet(row.SX));
+							p4?.Set(DCQUnitUtils.MmToFeet(row.SY));
 							count++;
 						}
 						catch { }

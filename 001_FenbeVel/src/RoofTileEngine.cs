@@ -310,7 +310,7 @@ internal static class RoofTileEngine
 
         using var trans = new Transaction(doc, "FenbeVel: Roof Tile Sync");
         FailureHandlingOptions fo = trans.GetFailureHandlingOptions();
-        fo.SetFailuresPreprocessor(new VALTATIADeleteWarningSuppressor());
+        fo.SetFailuresPreprocessor(new DCQDeleteWarningSuppressor());
         trans.SetFailureHandlingOptions(fo);
         trans.Start();
         // The shared parameter is bound first and the document regenerated, so the newly made
@@ -1792,7 +1792,7 @@ internal static class RoofTileEngine
 
             using var trans = new Transaction(doc, "Place Corner Tile");
             FailureHandlingOptions fo = trans.GetFailureHandlingOptions();
-            fo.SetFailuresPreprocessor(new VALTATIADeleteWarningSuppressor());
+            fo.SetFailuresPreprocessor(new DCQDeleteWarningSuppressor());
             trans.SetFailureHandlingOptions(fo);
             trans.Start();
 
@@ -2230,7 +2230,7 @@ internal static class RoofTileEngine
         using (var trans = new Transaction(doc, "Update Corner Tile"))
         {
             FailureHandlingOptions fo = trans.GetFailureHandlingOptions();
-            fo.SetFailuresPreprocessor(new VALTATIADeleteWarningSuppressor());
+            fo.SetFailuresPreprocessor(new DCQDeleteWarningSuppressor());
             trans.SetFailureHandlingOptions(fo);
             trans.Start();
 

@@ -355,7 +355,7 @@ namespace FenbeVel
                 LoadedProfileSymbolId = SelectedLoadedProfile?.Id ?? ElementId.InvalidElementId,
                 RailingTypeId = SelectedRailingType?.Id ?? ElementId.InvalidElementId,
                 LevelId = SelectedLevel?.Id ?? ElementId.InvalidElementId,
-                LevelOffsetFeet = VALTATIAUnitUtils.MmToFeet(LevelOffsetMm),
+                LevelOffsetFeet = DCQUnitUtils.MmToFeet(LevelOffsetMm),
                 DetailProfileCurveIds = _detailProfileCurveIds.ToList(),
                 Mode = _selectedMode,
                 ProfileAnchor = _selectedProfileAnchor,
@@ -506,7 +506,7 @@ namespace FenbeVel
                 .OrderBy(l => l.Elevation)
                 .Select(l => new SlabEdgeTypeOption
                 {
-                    Name = $"{l.Name} ({VALTATIAUnitUtils.FeetToMm(l.Elevation):F0} mm)",
+                    Name = $"{l.Name} ({DCQUnitUtils.FeetToMm(l.Elevation):F0} mm)",
                     Id = l.Id,
                     UniqueId = l.UniqueId,
                 })

@@ -78,7 +78,7 @@ namespace FenbeVel
                 return;
             }
 
-            double tolFeet     = VALTATIAUnitUtils.MmToFeet(ToleranceMm);
+            double tolFeet     = DCQUnitUtils.MmToFeet(ToleranceMm);
             // The values are captured now because the Revit callback runs later and must not read
             // the bound properties.
             bool   keepOriginal = KeepOriginal;

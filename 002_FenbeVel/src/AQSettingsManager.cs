@@ -113,7 +113,7 @@ public static class AQSettingsManager
     {
         if (string.IsNullOrWhiteSpace(toolName) || settings is null) return;
 
-        var json = JsonSerializer.Serialize(settings, _options);
+        var json = JsonSerializer.Serialize(settings, settings.GetType(), _options);
 
         // Primary write path first.
         try

@@ -6,6 +6,11 @@ namespace FenbeVel
     /// Pure static helpers with no WPF binding dependency, so the logic can be unit-tested.</summary>
     public static class AQStatusHelper
     {
+        /// <summary>Bucket names shared by the rows and the glyph/colour maps.</summary>
+        public const string Ready = "Ready";
+        public const string Warning = "Warning";
+        public const string Error = "Error";
+
         /// <summary>Maps a bucket name to its indicator glyph.
         /// Ready is the same neutral check as Matched - a set but unmatched parameter counts as set.</summary>
         public static string GlyphFor(string bucket)

@@ -1,0 +1,94 @@
+// Stand-in for the Revit API (Autodesk.Revit.UI application and commands), written for FenbeVel from its call sites; not Autodesk's code.
+using System;
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    /// <summary>The running Revit session, with the document the user works in.</summary>
+    public class UIApplication
+    {
+        public UIApplication() : this(new Autodesk.Revit.ApplicationServices.Application()) { }
+        public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
+
+        public Autodesk.Revit.ApplicationServices.Application Application { get; }
+        public UIDocument ActiveUIDocument { get; set; }
+        /// <summary>Handle of Revit's main window; zero when there is none.</summary>
+        public IntPtr MainWindowHandle { get; set; }
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+    }
+
+    public class ExternalCommandData
+    {
+        public ExternalCommandData(UIApplication application) { Application = application; }
+        public UIApplication Application { get; }
+        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
+    }
+
+    public interface IExternalEventHandler
+    {
+        void Execute(UIApplication app);
+        string GetName();
+    }
+
+    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
+
+    /// <summary>
+    /// A request to run a handler in Revit's API context. Revit runs raised handlers when it is
+    /// idle; the stand-in runs them when <see cref="RunPending"/> is called.
+    /// </summary>
+    public class ExternalEvent : IDisposable
+    {
+        private static readonly List<ExternalEvent> _raised = new List<ExternalEvent>();
+        private readonly IExternalEventHandler _handler;
+        private bool _disposed;
+
+        private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
+
+        public static ExternalEvent Create(IExternalEventHandler handler) =>
+            new ExternalEvent(handler ?? throw new ArgumentNullException(nameof(handler)));
+
+        public bool IsPending { get; private set; }
+
+        public ExternalEventRequest Raise()
+        {
+            if (_disposed) return ExternalEventRequest.Denied;
+            if (IsPending) return ExternalEventRequest.Pending;
+            IsPending = true;
+            lock (_raised) _raised.Add(this);
+            return ExternalEventRequest.Accepted;
+        }
+
+        /// <summary>Runs every raised handler once, as Revit does when it next becomes idle.</summary>
+        public static void RunPending(UIApplication app)
+        {
+            List<ExternalEvent> due;
+            lock (_raised) { due = new List<ExternalEvent>(_raised); _raised.Clear(); }
+            foreach (ExternalEvent e in due)
+            {
+                e.IsPending = false;
+                if (!e._disposed) e._handler.Execute(app);
+            }
+        }
+
+        public void Dispose() { _disposed = true; }
+    }
+}
