@@ -277,7 +277,7 @@ namespace FenbeVel
                     // "Exterior".
                     switch (fn.AsInteger())
                     {
-                        case 0: return "Exterior"; case 1: return "Interior"; case 2: return "Foundation";
+                        case 0: return "Interior"; case 1: return "Exterior"; case 2: return "Foundation";
                         case 3: return "Retaining"; case 4: return "Soffit"; case 5: return "Core-shaft";
                         default: return "Exterior";
                     }
@@ -438,7 +438,7 @@ namespace FenbeVel
                 r.CategoryName.Equals(categoryName, StringComparison.OrdinalIgnoreCase));
         }
 
-        private static List<AQPropertiesRuleSnapshot> ResolveRules(List<AQPropertiesRuleSnapshot> requested)
+        internal static List<AQPropertiesRuleSnapshot> ResolveRules(List<AQPropertiesRuleSnapshot> requested)
         {
             // A non-empty request rule list is used as is; saved settings and defaults are
             // consulted only when the request carries no rules.

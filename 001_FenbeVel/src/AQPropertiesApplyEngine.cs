@@ -78,6 +78,10 @@ public static class AQPropertiesApplyEngine
             // write would silently win.
             if (request.TypeMarkChanges.Any(mark => mark != null && mark.AutoMode && elements.Any(element => element.Id.Value == mark.ElementIdValue && element.GetTypeId() == owners[0].Id)))
             { result.Error = "Conflicting manual Type Mark and auto allocation."; result.TransactionOutcome = "ReadOnly"; return result; }
+            // The validated mark is written with the scalar writes below.
+            var markRow = new AQPropertiesParameterTargetResult { ElementIdValue = elements.First(element => element.GetTypeId() == owners[0].Id).Id.Value, TargetIdValue = owners[0].Id.Value, ParameterName = change.ParameterName, IsTypeParameter = true, Before = before, BeforeRaw = before, Requested = change.Value ?? "", ReadBack = before, ReadBackRaw = before };
+            result.Parameters.Add(markRow);
+            writes.Add((parameter, markRow));
         }
         // A non-auto mark change means no number is allocated, so a rename template that depends
         // on "{TypeMark}" for the same element would resolve against a mark that is never
@@ -92,8 +96,7 @@ public static class AQPropertiesApplyEngine
             if (change.IsTypeParameter && change.ExpectedTypeIdValue != 0 && !selectedTypes.Contains(change.ExpectedTypeIdValue)) { result.Error = "Type scalar target outside selection."; result.TransactionOutcome = "ReadOnly"; return result; }
             foreach (var element in elements)
             {
-                // Type Mark was handled above, and its write path is the auto allocator, not this
-                // scalar loop.
+                // Type Mark was validated and queued above.
                 if (change.IsTypeParameter && string.Equals(change.ParameterName, "Type Mark", StringComparison.OrdinalIgnoreCase)) continue;
                 if (change.IsTypeParameter && change.ExpectedTypeIdValue != 0 && change.ExpectedTypeIdValue != element.GetTypeId().Value) continue;
                 var owner = change.IsTypeParameter ? doc.GetElement(element.GetTypeId()) : element;

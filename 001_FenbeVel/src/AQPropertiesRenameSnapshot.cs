@@ -53,6 +53,21 @@ namespace FenbeVel
         public int TypesUsingMaterial { get; set; }
     }
 
+    public sealed class AQPropertiesAnalyzeResult
+    {
+        public string TransactionOutcome { get; set; } = "";
+        public bool Success { get; set; }
+        public string Summary { get; set; } = "";
+        public int Requested { get; set; }
+        public int Skipped { get; set; }
+        public int Succeeded { get; set; }
+        public int Failed { get; set; }
+        public int UniqueTypes { get; set; }
+        public List<AQPropertiesTypeAnalyzeResult> Types { get; set; } = new List<AQPropertiesTypeAnalyzeResult>();
+        public List<string> Errors { get; set; } = new List<string>();
+        public List<string> Warnings { get; set; } = new List<string>();
+    }
+
     public sealed class AQPropertiesTypeAnalyzeResult
     {
         public long TypeIdValue { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Windows.Input;
 using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -42,6 +43,8 @@ namespace FenbeVel
                 if (SetProperty(ref _isToolLicensed, value))
                 {
                     OnPropertyChanged(nameof(IsToolLocked));
+                    // The licence changes outside WPF input, so the command is re-queried here.
+                    CommandManager.InvalidateRequerySuggested();
                 }
             }
         }
@@ -80,7 +83,11 @@ namespace FenbeVel
         public int SelectedFloorCount
         {
             get => _selectedFloorCount;
-            private set => SetProperty(ref _selectedFloorCount, value);
+            private set
+            {
+                // Revit's selection changes outside WPF input, so the command is re-queried here.
+                if (SetProperty(ref _selectedFloorCount, value)) CommandManager.InvalidateRequerySuggested();
+            }
         }
 
         public void HandleExternalSelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -106,8 +106,8 @@ namespace FenbeVel
         {
             switch (value)
             {
-                case 0: return "EXT";
-                case 1: return "INT";
+                case 0: return "INT";
+                case 1: return "EXT";
                 case 2: return "FND";
                 case 3: return "RET";
                 case 4: return "SOF";
@@ -138,10 +138,14 @@ namespace FenbeVel
             return (idx > -1 && idx < mark.Length - 1) ? mark.Substring(idx + 1) : mark;
         }
 
-        public static string CleanVntPrefix(string value)
+        public static string CleanVntPrefix(string value) => CleanPrefix(value, "VNT-");
+
+        public static string CleanObrinixPrefix(string value) => CleanPrefix(value, "OBRINIX-");
+
+        private static string CleanPrefix(string value, string prefix)
         {
             if (string.IsNullOrEmpty(value)) return "";
-            if (value.StartsWith("VNT-", System.StringComparison.OrdinalIgnoreCase))
+            if (value.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase))
             {
                 string[] parts = value.Split('-');
                 // "VNT-X-Y-Z" yields "Y-Z": the first segment after the prefix is dropped too;

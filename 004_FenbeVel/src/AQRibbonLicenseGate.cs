@@ -86,9 +86,8 @@ namespace FenbeVel
             // event handler.
             try
             {
-                // Chỉ kiểm tra quyền từng nút khi license hợp lệ (Valid / OfflineValid).
-                bool enforce = AObveTix.State == AObveTixState.Valid
-                            || AObveTix.State == AObveTixState.OfflineValid;
+                // Chỉ kiểm tra quyền từng nút khi license hợp lệ (Active).
+                bool enforce = AObveTix.State == AObveTixState.Active;
 
                 int matched = 0, greyed = 0, unmatched = 0;
 
@@ -137,8 +136,8 @@ namespace FenbeVel
                 if (tool == null) { unmatched++; continue; }
 
                 matched++;
-                // Outside Valid and OfflineValid every matched button is enabled, so per-tool
-                // rights are checked only under a usable license.
+                // Outside Active every matched button is enabled, so per-tool rights are checked
+                // only under a usable license.
                 bool allowed = !enforce || AObveTix.IsAllowed(tool.Id);
 
                 // Lưu tooltip gốc lần đầu để khôi phục khi được mở lại.

@@ -36,17 +36,37 @@ namespace Autodesk.Revit.DB
         /// <summary>The element's type id; InvalidElementId for types and untyped elements.</summary>
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public ElementId GetTypeId() => TypeId;
+        public Category Category { get; set; }
 
-        private readonly List<Parameter> _parameters = new List<Parameter>();
+        public void ChangeTypeId(ElementId typeId)
+        {
+            Document?.RequireTransaction();
+            TypeId = typeId;
+        }
+
+        private List<Parameter> _parameters = new List<Parameter>();
         public ParameterSet Parameters => new ParameterSet(_parameters);
         public Parameter LookupParameter(string name) => _parameters.FirstOrDefault(p => p.Definition?.Name == name);
+        public Parameter get_Parameter(BuiltInParameter parameterId) =>
+            _parameters.FirstOrDefault(p => (p.Definition as InternalDefinition)?.BuiltInParameter == parameterId);
 
         /// <summary>Gives the element a parameter (the stand-in's way of binding one).</summary>
-        public Parameter AddParameter(Definition definition, StorageType storageType)
+        public Parameter AddParameter(Definition definition, StorageType storageType, ForgeTypeId unitTypeId = null)
         {
-            var parameter = new Parameter(this, definition, storageType);
+            var parameter = new Parameter(this, definition, storageType, unitTypeId);
             _parameters.Add(parameter);
             return parameter;
+        }
+
+        /// <summary>A copy with no id, holding copies of the parameters.</summary>
+        internal virtual Element CloneElement()
+        {
+            var copy = (Element)MemberwiseClone();
+            copy.Id = ElementId.InvalidElementId;
+            copy.Document = null;
+            copy.UniqueId = Guid.NewGuid().ToString();
+            copy._parameters = _parameters.Select(p => p.CopyTo(copy)).ToList();
+            return copy;
         }
     }
 
@@ -81,6 +101,7 @@ namespace Autodesk.Revit.DB
         public string PathName { get; set; } = string.Empty;
         public bool IsFamilyDocument { get; set; }
         public bool IsReadOnly { get; set; }
+        public Guid CreationGUID { get; set; } = Guid.NewGuid();
 
         /// <summary>True while a transaction is open on this document.</summary>
         public bool IsModifiable => OpenTransaction != null;

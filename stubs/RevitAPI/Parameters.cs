@@ -32,6 +32,7 @@ namespace Autodesk.Revit.DB
     /// <summary>A definition held by the project or built in.</summary>
     public class InternalDefinition : Definition
     {
+        public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
     }
 
     /// <summary>A definition read from a shared parameter file.</summary>
@@ -57,15 +58,22 @@ namespace Autodesk.Revit.DB
     /// <summary>A value on an element, stored as one of the four storage types.</summary>
     public class Parameter
     {
+        private static long _nextId = 500000;
         private object _value;
+        private readonly ForgeTypeId _unitTypeId;
 
-        public Parameter(Element element, Definition definition, StorageType storageType)
+        public Parameter(Element element, Definition definition, StorageType storageType, ForgeTypeId unitTypeId = null)
         {
             Element = element;
             Definition = definition;
             StorageType = storageType;
+            _unitTypeId = unitTypeId;
+            BuiltInParameter bip = (definition as InternalDefinition)?.BuiltInParameter ?? BuiltInParameter.INVALID;
+            Id = new ElementId(bip != BuiltInParameter.INVALID ? (long)bip : System.Threading.Interlocked.Increment(ref _nextId));
         }
 
+        /// <summary>Built-in parameters carry their enum value as id; others a parameter element id.</summary>
+        public ElementId Id { get; private set; }
         public Element Element { get; }
         public Definition Definition { get; }
         public StorageType StorageType { get; }
@@ -89,6 +97,13 @@ namespace Autodesk.Revit.DB
                 default: return AsString();
             }
         }
+
+        /// <summary>The display unit of a measurable value; throws for a parameter that has none.</summary>
+        public ForgeTypeId GetUnitTypeId() =>
+            _unitTypeId ?? throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter has no unit.");
+
+        internal Parameter CopyTo(Element owner) =>
+            new Parameter(owner, Definition, StorageType, _unitTypeId) { Id = Id, IsReadOnly = IsReadOnly, _value = _value };
 
         public bool Set(string value) => SetValue(StorageType.String, value);
         public bool Set(int value) => SetValue(StorageType.Integer, value);

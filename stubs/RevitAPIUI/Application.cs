@@ -28,12 +28,32 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument { get; set; }
         /// <summary>Handle of Revit's main window; zero when there is none.</summary>
         public IntPtr MainWindowHandle { get; set; }
+
+        private static readonly Dictionary<DockablePaneId, DockablePane> _panes = new Dictionary<DockablePaneId, DockablePane>();
+
+        internal static void RegisterPane(DockablePane pane)
+        {
+            lock (_panes)
+            {
+                if (_panes.ContainsKey(pane.Id))
+                    throw new Autodesk.Revit.Exceptions.InvalidOperationException("The pane is already registered.");
+                _panes[pane.Id] = pane;
+            }
+        }
+
+        /// <summary>A pane registered in this session; throws when none has that id.</summary>
+        public DockablePane GetDockablePane(DockablePaneId id)
+        {
+            lock (_panes)
+                return _panes.TryGetValue(id, out DockablePane pane) ? pane : throw new Autodesk.Revit.Exceptions.InvalidOperationException("No dockable pane is registered with that id.");
+        }
     }
 
     public class UIDocument
     {
-        public UIDocument(Document document) { Document = document; }
+        public UIDocument(Document document) { Document = document; Selection = new Autodesk.Revit.UI.Selection.Selection(); }
         public Document Document { get; }
+        public Autodesk.Revit.UI.Selection.Selection Selection { get; }
     }
 
     public class ExternalCommandData
