@@ -2,13 +2,13 @@
 namespace Autodesk.Revit.ApplicationServices
 {
     /// <summary>The Revit session as seen by a command.</summary>
-    public class Application
+    public partial class Application
     {
         public string VersionNumber { get; set; } = "2027";
     }
 
     /// <summary>The Revit session as seen by an add-in at start-up.</summary>
-    public class ControlledApplication
+    public partial class ControlledApplication
     {
         public string VersionNumber { get; set; } = "2027";
     }

@@ -8,14 +8,14 @@ namespace Autodesk.Revit.Attributes
     public enum RegenerationOption { Manual = 1 }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class TransactionAttribute : Attribute
+    public sealed partial class TransactionAttribute : Attribute
     {
         public TransactionAttribute(TransactionMode mode) { Mode = mode; }
         public TransactionMode Mode { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class RegenerationAttribute : Attribute
+    public sealed partial class RegenerationAttribute : Attribute
     {
         public RegenerationAttribute(RegenerationOption option) { Option = option; }
         public RegenerationOption Option { get; }
@@ -25,23 +25,23 @@ namespace Autodesk.Revit.Attributes
 namespace Autodesk.Revit.Exceptions
 {
     /// <summary>Thrown when the user cancels an operation (Esc during a pick).</summary>
-    public class OperationCanceledException : ApplicationException
+    public partial class OperationCanceledException : ApplicationException
     {
         public OperationCanceledException() : base("The user aborted the pick operation.") { }
         public OperationCanceledException(string message) : base(message) { }
     }
 
-    public class ApplicationException : System.Exception
+    public partial class ApplicationException : System.Exception
     {
         public ApplicationException(string message) : base(message) { }
     }
 
-    public class InvalidOperationException : ApplicationException
+    public partial class InvalidOperationException : ApplicationException
     {
         public InvalidOperationException(string message) : base(message) { }
     }
 
-    public class ArgumentException : ApplicationException
+    public partial class ArgumentException : ApplicationException
     {
         public ArgumentException(string message) : base(message) { }
     }

@@ -7,7 +7,7 @@ using System.Linq;
 namespace Autodesk.Revit.DB
 {
     /// <summary>Filters the elements of a document, or of the ids given.</summary>
-    public class FilteredElementCollector : IEnumerable<Element>, IDisposable
+    public partial class FilteredElementCollector : IEnumerable<Element>, IDisposable
     {
         private IEnumerable<Element> _elements;
 

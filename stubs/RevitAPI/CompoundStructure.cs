@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class CompoundStructureLayer
+    public partial class CompoundStructureLayer
     {
         public CompoundStructureLayer() { }
         public CompoundStructureLayer(double width, MaterialFunctionAssignment function, ElementId materialId)
@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>The layers of a wall, floor, roof or ceiling type (widths in feet).</summary>
-    public class CompoundStructure
+    public partial class CompoundStructure
     {
         private List<CompoundStructureLayer> _layers = new List<CompoundStructureLayer>();
 

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    public partial class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     {
         public ElementId(long value) { Value = value; }
 
@@ -25,7 +25,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>An element of an in-memory document.</summary>
-    public class Element
+    public partial class Element
     {
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public Document Document { get; internal set; }
@@ -70,7 +70,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ParameterSet : IEnumerable<Parameter>
+    public partial class ParameterSet : IEnumerable<Parameter>
     {
         private readonly List<Parameter> _items;
         internal ParameterSet(IEnumerable<Parameter> items) { _items = new List<Parameter>(items); }
@@ -80,7 +80,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class ElementSet : IEnumerable<Element>
+    public partial class ElementSet : IEnumerable<Element>
     {
         private readonly List<Element> _items = new List<Element>();
         public int Size => _items.Count;
@@ -91,7 +91,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A model: a set of elements keyed by id, with the transaction that is open on it.</summary>
-    public class Document
+    public partial class Document
     {
         private readonly Dictionary<long, Element> _elements = new Dictionary<long, Element>();
         private long _nextId = 100000;
@@ -102,6 +102,8 @@ namespace Autodesk.Revit.DB
         public bool IsFamilyDocument { get; set; }
         public bool IsReadOnly { get; set; }
         public Guid CreationGUID { get; set; } = Guid.NewGuid();
+        /// <summary>The view the user works in (set by a test).</summary>
+        public View ActiveView { get; set; }
 
         /// <summary>True while a transaction is open on this document.</summary>
         public bool IsModifiable => OpenTransaction != null;

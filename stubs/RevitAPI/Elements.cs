@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
 {
     public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 4, AnalyticalModel = 5 }
 
-    public class Category
+    public partial class Category
     {
         private static readonly Dictionary<BuiltInCategory, Category> _builtIn = new Dictionary<BuiltInCategory, Category>();
 
@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A type: instances point at it through their type id.</summary>
-    public class ElementType : Element
+    public partial class ElementType : Element
     {
         public string FamilyName { get; set; } = string.Empty;
         public virtual bool CanBeDeleted => true;
@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class HostObjAttributes : ElementType
+    public partial class HostObjAttributes : ElementType
     {
         private CompoundStructure _structure;
         public CompoundStructure GetCompoundStructure() => _structure?.Copy();
@@ -71,7 +71,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class WallType : HostObjAttributes
+    public partial class WallType : HostObjAttributes
     {
         public double Width => GetCompoundStructure()?.GetWidth() ?? 0;
         public WallFunction Function
@@ -81,51 +81,51 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class FloorType : HostObjAttributes { }
-    public class RoofType : HostObjAttributes { }
-    public class CeilingType : HostObjAttributes { }
+    public partial class FloorType : HostObjAttributes { }
+    public partial class RoofType : HostObjAttributes { }
+    public partial class CeilingType : HostObjAttributes { }
 
-    public class Family : Element
+    public partial class Family : Element
     {
         public Category FamilyCategory { get; set; }
         public ISet<ElementId> GetFamilySymbolIds() =>
             new HashSet<ElementId>(Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id));
     }
 
-    public class FamilySymbol : ElementType
+    public partial class FamilySymbol : ElementType
     {
         public Family Family { get; set; }
         public bool IsActive { get; private set; }
         public void Activate() { Document?.RequireTransaction(); IsActive = true; }
     }
 
-    public class Instance : Element { }
+    public partial class Instance : Element { }
 
-    public class FamilyInstance : Instance
+    public partial class FamilyInstance : Instance
     {
         public FamilySymbol Symbol => Document?.GetElement(GetTypeId()) as FamilySymbol;
         public Element Host { get; set; }
     }
 
-    public class HostObject : Element { }
+    public partial class HostObject : Element { }
 
-    public class Wall : HostObject
+    public partial class Wall : HostObject
     {
         public WallType WallType => Document?.GetElement(GetTypeId()) as WallType;
         public double Width => WallType?.Width ?? 0;
     }
 
-    public class Floor : HostObject
+    public partial class Floor : HostObject
     {
         public FloorType FloorType => Document?.GetElement(GetTypeId()) as FloorType;
     }
 
-    public class Opening : Element
+    public partial class Opening : Element
     {
         public Element Host { get; set; }
     }
 
-    public class Material : Element
+    public partial class Material : Element
     {
         public string MaterialClass { get; set; } = string.Empty;
         public string MaterialCategory { get; set; } = string.Empty;

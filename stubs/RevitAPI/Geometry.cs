@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Autodesk.Revit.DB
 {
     /// <summary>A point or vector in feet.</summary>
-    public class XYZ
+    public partial class XYZ
     {
         public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
@@ -76,7 +76,7 @@ namespace Autodesk.Revit.DB
     /// <summary>What an overlap point marks: a crossing, or an end of a shared stretch.</summary>
     public enum CurveOverlapPointType { Intersection, OverlapStart, OverlapEnd }
 
-    public class CurveOverlapPoint
+    public partial class CurveOverlapPoint
     {
         public CurveOverlapPoint(XYZ point, CurveOverlapPointType type, double firstParameter, double secondParameter)
         {
@@ -92,7 +92,7 @@ namespace Autodesk.Revit.DB
         public double SecondParameter { get; }
     }
 
-    public class CurveIntersectResult : IDisposable
+    public partial class CurveIntersectResult : IDisposable
     {
         private readonly List<CurveOverlapPoint> _overlaps;
 
@@ -107,21 +107,54 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public abstract class GeometryObject
+    public abstract partial class GeometryObject
     {
+        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
     }
 
-    /// <summary>A bound curve; parameters run over [0, Length] for lines and over angles for arcs.</summary>
-    public abstract class Curve : GeometryObject
+    /// <summary>Result of projecting a point on a curve or a face.</summary>
+    public partial class IntersectionResult
+    {
+        public XYZ XYZPoint { get; set; }
+        public UV UVPoint { get; set; }
+        public double Parameter { get; set; }
+        public double Distance { get; set; }
+    }
+
+    /// <summary>A curve; raw parameters run over [0, Length] for lines and over angles for arcs.</summary>
+    public abstract partial class Curve : GeometryObject
     {
         public const double Tolerance = 1e-9;
 
         public abstract double Length { get; }
-        public bool IsBound => true;
+        public virtual bool IsBound => true;
+        public bool IsCyclic => false;
+        public double ApproximateLength => Length;
         public abstract XYZ GetEndPoint(int index);
+        public abstract double GetEndParameter(int index);
 
         /// <summary>Point at a normalized (0..1) or raw parameter.</summary>
         public abstract XYZ Evaluate(double parameter, bool normalized);
+
+        /// <summary>Origin = point, BasisX = first derivative, BasisY = second derivative (raw parameter).</summary>
+        public abstract Transform ComputeDerivatives(double parameter, bool normalized);
+
+        public double ComputeNormalizedParameter(double rawParameter) =>
+            (rawParameter - GetEndParameter(0)) / (GetEndParameter(1) - GetEndParameter(0));
+
+        public double ComputeRawParameter(double normalizedParameter) =>
+            GetEndParameter(0) + normalizedParameter * (GetEndParameter(1) - GetEndParameter(0));
+
+        public abstract Curve CreateReversed();
+        public abstract Curve CreateTransformed(Transform transform);
+
+        /// <summary>The closest point of the curve to a point.</summary>
+        public abstract IntersectionResult Project(XYZ point);
+
+        public double Distance(XYZ point) => Project(point).Distance;
+
+        /// <summary>Points along the curve, ends included.</summary>
+        public abstract IList<XYZ> Tessellate();
 
         public SetComparisonResult Intersect(Curve other) => Intersect(other, CurveIntersectResultOption.Simple).Result;
 
@@ -134,33 +167,69 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class Line : Curve
+    public partial class Line : Curve
     {
         private readonly XYZ _start;
         private readonly XYZ _end;
+        private readonly bool _bound;
 
-        private Line(XYZ start, XYZ end) { _start = start; _end = end; }
+        private Line(XYZ start, XYZ end, bool bound) { _start = start; _end = end; _bound = bound; }
 
         public static Line CreateBound(XYZ endpoint1, XYZ endpoint2)
         {
             if (endpoint1.DistanceTo(endpoint2) < 1e-6)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("Curve length is too small for Revit's tolerance.");
-            return new Line(endpoint1, endpoint2);
+            return new Line(endpoint1, endpoint2, true);
         }
 
+        /// <summary>An infinite line through origin along direction.</summary>
+        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, origin + direction.Normalize(), false);
+
+        public override bool IsBound => _bound;
         public XYZ Origin => _start;
         public XYZ Direction => (_end - _start).Normalize();
-        public override double Length => _start.DistanceTo(_end);
-        public override XYZ GetEndPoint(int index) => index == 0 ? _start : _end;
+        public override double Length => _bound ? _start.DistanceTo(_end) : double.PositiveInfinity;
+        public override XYZ GetEndPoint(int index)
+        {
+            if (!_bound) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The line is unbound.");
+            return index == 0 ? _start : _end;
+        }
+
+        public override double GetEndParameter(int index) => index == 0 ? 0 : Length;
 
         public override XYZ Evaluate(double parameter, bool normalized)
         {
-            double t = normalized ? parameter : parameter / Length;
-            return _start + (_end - _start) * t;
+            double distance = normalized ? parameter * Length : parameter;
+            return _start + Direction * distance;
         }
+
+        public override Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            var t = Transform.Identity;
+            t.Origin = Evaluate(parameter, normalized);
+            t.BasisX = normalized ? _end - _start : Direction;
+            t.BasisY = XYZ.Zero;
+            t.BasisZ = XYZ.Zero;
+            return t;
+        }
+
+        public void MakeBound(double startParameter, double endParameter) => throw new NotSupportedException("Line.MakeBound");
+
+        public override Curve CreateReversed() => new Line(_end, _start, _bound);
+        public override Curve CreateTransformed(Transform transform) => new Line(transform.OfPoint(_start), transform.OfPoint(_end), _bound);
+
+        public override IntersectionResult Project(XYZ point)
+        {
+            double t = (point - _start).DotProduct(Direction);
+            if (_bound) t = Math.Max(0, Math.Min(Length, t));
+            XYZ p = _start + Direction * t;
+            return new IntersectionResult { XYZPoint = p, Parameter = t, Distance = p.DistanceTo(point) };
+        }
+
+        public override IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
     }
 
-    public class Arc : Curve
+    public partial class Arc : Curve
     {
         private Arc(XYZ center, double radius, XYZ xAxis, XYZ yAxis, double endAngle)
         {
@@ -196,11 +265,47 @@ namespace Autodesk.Revit.DB
 
         public override double Length => Radius * EndAngle;
         public override XYZ GetEndPoint(int index) => Evaluate(index == 0 ? 0 : EndAngle, false);
+        public override double GetEndParameter(int index) => index == 0 ? 0 : EndAngle;
 
         public override XYZ Evaluate(double parameter, bool normalized)
         {
             double angle = normalized ? parameter * EndAngle : parameter;
             return Center + XDirection * (Radius * Math.Cos(angle)) + YDirection * (Radius * Math.Sin(angle));
+        }
+
+        public override Transform ComputeDerivatives(double parameter, bool normalized)
+        {
+            double angle = normalized ? parameter * EndAngle : parameter;
+            double scale = normalized ? EndAngle : 1;
+            var t = Transform.Identity;
+            t.Origin = Evaluate(angle, false);
+            t.BasisX = (XDirection * (-Radius * Math.Sin(angle)) + YDirection * (Radius * Math.Cos(angle))) * scale;
+            t.BasisY = (XDirection * (-Radius * Math.Cos(angle)) + YDirection * (-Radius * Math.Sin(angle))) * (scale * scale);
+            t.BasisZ = Normal;
+            return t;
+        }
+
+        public override Curve CreateReversed() => Create(GetEndPoint(1), GetEndPoint(0), Evaluate(0.5, true));
+        public override Curve CreateTransformed(Transform transform) =>
+            Create(transform.OfPoint(GetEndPoint(0)), transform.OfPoint(GetEndPoint(1)), transform.OfPoint(Evaluate(0.5, true)));
+
+        public override IntersectionResult Project(XYZ point)
+        {
+            XYZ d = point - Center;
+            XYZ inPlane = d - Normal * d.DotProduct(Normal);
+            double angle = inPlane.IsZeroLength() ? 0 : AngleOf(Center + inPlane);
+            if (angle > EndAngle)
+                angle = Evaluate(0, false).DistanceTo(point) <= Evaluate(EndAngle, false).DistanceTo(point) ? 0 : EndAngle;
+            XYZ p = Evaluate(angle, false);
+            return new IntersectionResult { XYZPoint = p, Parameter = angle, Distance = p.DistanceTo(point) };
+        }
+
+        public override IList<XYZ> Tessellate()
+        {
+            int segments = Math.Max(2, (int)Math.Ceiling(EndAngle / (Math.PI / 36)));
+            var points = new List<XYZ>();
+            for (int i = 0; i <= segments; i++) points.Add(Evaluate(EndAngle * i / segments, false));
+            return points;
         }
 
         /// <summary>Angle of a point in the arc's frame, in [0, 2π).</summary>
@@ -214,7 +319,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    internal static class CurveMath
+    internal static partial class CurveMath
     {
         private const double Tol = 1e-9;
 

@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
     public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
 
     /// <summary>An identifier of a unit, spec or parameter group, such as "autodesk.parameter.group:data-1.0.0".</summary>
-    public class ForgeTypeId : IEquatable<ForgeTypeId>
+    public partial class ForgeTypeId : IEquatable<ForgeTypeId>
     {
         public ForgeTypeId() : this(string.Empty) { }
         public ForgeTypeId(string typeId) { TypeId = typeId ?? string.Empty; }
@@ -21,7 +21,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => TypeId;
     }
 
-    public abstract class Definition
+    public abstract partial class Definition
     {
         public string Name { get; set; }
         private ForgeTypeId _group = new ForgeTypeId();
@@ -30,18 +30,18 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A definition held by the project or built in.</summary>
-    public class InternalDefinition : Definition
+    public partial class InternalDefinition : Definition
     {
         public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
     }
 
     /// <summary>A definition read from a shared parameter file.</summary>
-    public class ExternalDefinition : Definition
+    public partial class ExternalDefinition : Definition
     {
         public Guid GUID { get; set; }
     }
 
-    public static class LabelUtils
+    public static partial class LabelUtils
     {
         /// <summary>The user-visible name of a parameter group: the last segment of its id, title-cased.</summary>
         public static string GetLabelForGroup(ForgeTypeId groupTypeId)
@@ -56,7 +56,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A value on an element, stored as one of the four storage types.</summary>
-    public class Parameter
+    public partial class Parameter
     {
         private static long _nextId = 500000;
         private object _value;

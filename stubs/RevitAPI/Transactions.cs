@@ -15,7 +15,7 @@ namespace Autodesk.Revit.DB
         FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
     }
 
-    public class FailureMessageAccessor
+    public partial class FailureMessageAccessor
     {
         private readonly FailureSeverity _severity;
         private readonly string _description;
@@ -31,7 +31,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>The failures raised while a transaction commits.</summary>
-    public class FailuresAccessor
+    public partial class FailuresAccessor
     {
         private readonly List<FailureMessageAccessor> _messages;
 
@@ -55,7 +55,7 @@ namespace Autodesk.Revit.DB
         public void DeleteAllWarnings() => _messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
     }
 
-    public class FailureHandlingOptions
+    public partial class FailureHandlingOptions
     {
         internal IFailuresPreprocessor Preprocessor { get; private set; }
         internal bool ClearAfterRollback { get; private set; }
@@ -65,7 +65,7 @@ namespace Autodesk.Revit.DB
         internal FailureHandlingOptions Copy() => (FailureHandlingOptions)MemberwiseClone();
     }
 
-    public class Transaction : IDisposable
+    public partial class Transaction : IDisposable
     {
         private readonly Document _doc;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
@@ -129,7 +129,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class SubTransaction : IDisposable
+    public partial class SubTransaction : IDisposable
     {
         private readonly Document _doc;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
@@ -162,7 +162,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class TransactionGroup : IDisposable
+    public partial class TransactionGroup : IDisposable
     {
         private readonly Document _doc;
         private TransactionStatus _status = TransactionStatus.Uninitialized;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Autodesk.Revit.DB
 {
     /// <summary>Display units. Revit keeps lengths in feet, areas in square feet, volumes in cubic feet, angles in radians.</summary>
-    public static class UnitTypeId
+    public static partial class UnitTypeId
     {
         public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.1");
         public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1");
@@ -25,7 +25,7 @@ namespace Autodesk.Revit.DB
         };
     }
 
-    public static class UnitUtils
+    public static partial class UnitUtils
     {
         public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);

@@ -19,7 +19,7 @@ namespace Autodesk.Revit.UI
     }
 
     /// <summary>The running Revit session, with the document the user works in.</summary>
-    public class UIApplication
+    public partial class UIApplication
     {
         public UIApplication() : this(new Autodesk.Revit.ApplicationServices.Application()) { }
         public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
@@ -49,14 +49,23 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public class UIDocument
+    public partial class UIDocument
     {
         public UIDocument(Document document) { Document = document; Selection = new Autodesk.Revit.UI.Selection.Selection(); }
         public Document Document { get; }
         public Autodesk.Revit.UI.Selection.Selection Selection { get; }
+
+        public View ActiveView
+        {
+            get => Document.ActiveView;
+            set => Document.ActiveView = value;
+        }
+
+        public View ActiveGraphicalView => Document.ActiveView;
+        public void RefreshActiveView() { }
     }
 
-    public class ExternalCommandData
+    public partial class ExternalCommandData
     {
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
@@ -75,7 +84,7 @@ namespace Autodesk.Revit.UI
     /// A request to run a handler in Revit's API context. Revit runs raised handlers when it is
     /// idle; the stand-in runs them when <see cref="RunPending"/> is called.
     /// </summary>
-    public class ExternalEvent : IDisposable
+    public partial class ExternalEvent : IDisposable
     {
         private static readonly List<ExternalEvent> _raised = new List<ExternalEvent>();
         private readonly IExternalEventHandler _handler;

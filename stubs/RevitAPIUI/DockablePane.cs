@@ -4,7 +4,7 @@ using System.Windows;
 
 namespace Autodesk.Revit.UI
 {
-    public class DockablePaneId
+    public partial class DockablePaneId
     {
         public DockablePaneId(Guid guid) { Guid = guid; }
         public Guid Guid { get; }
@@ -14,13 +14,13 @@ namespace Autodesk.Revit.UI
 
     public enum DockPosition { Top = 56, Left = 57, Right = 58, Bottom = 59, Tabbed = 60, Floating = 61 }
 
-    public class DockablePaneState
+    public partial class DockablePaneState
     {
         public DockPosition DockPosition { get; set; } = DockPosition.Floating;
         public DockablePaneId TabBehind { get; set; }
     }
 
-    public class DockablePaneProviderData
+    public partial class DockablePaneProviderData
     {
         public FrameworkElement FrameworkElement { get; set; }
         public bool VisibleByDefault { get; set; } = true;
@@ -33,9 +33,9 @@ namespace Autodesk.Revit.UI
     }
 
     /// <summary>Revit's own panes.</summary>
-    public static class DockablePanes
+    public static partial class DockablePanes
     {
-        public static class BuiltInDockablePanes
+        public static partial class BuiltInDockablePanes
         {
             public static DockablePaneId PropertiesPalette { get; } = new DockablePaneId(new Guid("B0D6A9F2-6B3C-4C1F-9E54-2B8C9F1D3A10"));
             public static DockablePaneId ProjectBrowser { get; } = new DockablePaneId(new Guid("B0D6A9F2-6B3C-4C1F-9E54-2B8C9F1D3A11"));
@@ -43,7 +43,7 @@ namespace Autodesk.Revit.UI
     }
 
     /// <summary>A registered pane: its title and whether it is shown.</summary>
-    public class DockablePane
+    public partial class DockablePane
     {
         internal DockablePane(DockablePaneId id, string title, DockablePaneProviderData data)
         {

@@ -8,7 +8,7 @@ using Autodesk.Revit.UI.Events;
 namespace Autodesk.Revit.UI
 {
     /// <summary>The Revit session as an add-in sees it at start-up and shut-down.</summary>
-    public class UIControlledApplication
+    public partial class UIControlledApplication
     {
         private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
 
@@ -54,14 +54,14 @@ namespace Autodesk.Revit.UI
 
     public enum ContextualHelpType { Url = 1, ChmFile = 2, ContextId = 3 }
 
-    public class ContextualHelp
+    public partial class ContextualHelp
     {
         public ContextualHelp(ContextualHelpType type, string path) { HelpType = type; HelpPath = path; }
         public ContextualHelpType HelpType { get; }
         public string HelpPath { get; }
     }
 
-    public abstract class RibbonItemData
+    public abstract partial class RibbonItemData
     {
         protected RibbonItemData(string name, string text) { Name = name; Text = text; }
         public string Name { get; }
@@ -73,14 +73,14 @@ namespace Autodesk.Revit.UI
         public void SetContextualHelp(ContextualHelp help) { Help = help; }
     }
 
-    public abstract class ButtonData : RibbonItemData
+    public abstract partial class ButtonData : RibbonItemData
     {
         protected ButtonData(string name, string text) : base(name, text) { }
         public ImageSource Image { get; set; }
         public ImageSource LargeImage { get; set; }
     }
 
-    public class PushButtonData : ButtonData
+    public partial class PushButtonData : ButtonData
     {
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
         {
@@ -90,12 +90,12 @@ namespace Autodesk.Revit.UI
         public string ClassName { get; }
     }
 
-    public class PulldownButtonData : ButtonData
+    public partial class PulldownButtonData : ButtonData
     {
         public PulldownButtonData(string name, string text) : base(name, text) { }
     }
 
-    public class RibbonItem
+    public partial class RibbonItem
     {
         internal RibbonItem(RibbonItemData data)
         {
@@ -109,7 +109,7 @@ namespace Autodesk.Revit.UI
         public bool Visible { get; set; } = true;
     }
 
-    public class PushButton : RibbonItem
+    public partial class PushButton : RibbonItem
     {
         internal PushButton(PushButtonData data) : base(data)
         {
@@ -121,7 +121,7 @@ namespace Autodesk.Revit.UI
         public ImageSource LargeImage { get; set; }
     }
 
-    public class PulldownButton : RibbonItem
+    public partial class PulldownButton : RibbonItem
     {
         private readonly List<PushButton> _items = new List<PushButton>();
         internal PulldownButton(PulldownButtonData data) : base(data) { }
@@ -134,7 +134,7 @@ namespace Autodesk.Revit.UI
         public IList<PushButton> GetItems() => new List<PushButton>(_items);
     }
 
-    public class RibbonPanel
+    public partial class RibbonPanel
     {
         private readonly List<RibbonItem> _items = new List<RibbonItem>();
         internal RibbonPanel(string name) { Name = name; }

@@ -11,7 +11,7 @@ namespace Autodesk.Revit.UI
     public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconShield, TaskDialogIconInformation, TaskDialogIconError, TaskDialogIconWarning }
 
     /// <summary>Revit's message dialog. The stand-in writes the text to the console and answers with the default button.</summary>
-    public class TaskDialog
+    public partial class TaskDialog
     {
         public TaskDialog(string title) { Title = title; }
 
