@@ -15,6 +15,12 @@ public class RevitWindowBase : Window
     private static UIApplication _uiapp;
     private static readonly Dictionary<Type, Window> _openWindows = new Dictionary<Type, Window>();
 
+    public RevitWindowBase()
+    {
+        // Brushes, styles and converters that the window XAML names by key.
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/FenbeVel.WPF;component/src/Theme.xaml") });
+    }
+
     /// <summary>
     /// Called by each command before it opens a window. Revit has no WPF Application, and view
     /// models reach the UI thread through Application.Current.Dispatcher, so one is made here.
