@@ -1,11 +1,8 @@
 using FenbeVel.Lib;
 using FenbeVel.WPF;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.ExternalService;
-using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
 using System.Linq;
-using static FenbeVel.ShapeManagerViewModel;
 
 #pragma warning disable CA1416
 

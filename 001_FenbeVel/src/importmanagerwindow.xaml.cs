@@ -5,7 +5,7 @@ namespace FenbeVel
     public partial class ImportManagerWindow : BaseAQWindow
     {
         /// <summary>
-        /// Window for managing image imports; the content is set up by the generated
+        /// Window for managing CAD imports and links; the content is set up by the generated
         /// InitializeComponent.
         /// </summary>
         public ImportManagerWindow()

@@ -10,6 +10,8 @@ namespace Autodesk.Revit.DB
         ALL_MODEL_MARK = -1001203,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
         FUNCTION_PARAM = -1001007,
+        HOST_VOLUME_COMPUTED = -1012806,
+        SHEET_SCHEDULED = -1007326,
         ALL_MODEL_TYPE_FUNCTION = FUNCTION_PARAM,
     }
 
@@ -25,6 +27,9 @@ namespace Autodesk.Revit.DB
         OST_Materials = -2000700,
         OST_FloorOpening = -2000898,
         OST_ShaftOpening = -2000996,
+        OST_Sheets = -2003100,
+        OST_TitleBlocks = -2000280,
+        OST_Views = -2000279,
         OST_GenericModel = -2000151,
         OST_StructuralColumns = -2001330,
         OST_StructuralFraming = -2001320,
