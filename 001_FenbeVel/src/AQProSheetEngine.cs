@@ -104,7 +104,8 @@ public class AQProSheetEngine
 
     static bool IsTaken(string dir, string name, string extension, ISet<string> used) =>
         used.Contains(Path.Combine(dir, name + extension))
-        || (Directory.Exists(dir) && Directory.EnumerateFiles(dir, name + extension).Any());
+        || (Directory.Exists(dir) && Directory.EnumerateFiles(dir, name + extension,
+            new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }).Any());
 
     static string FolderFor(FormatSettingsModel fmt, string folder, string format)
     {

@@ -28,13 +28,40 @@ namespace FenbeVel
                 return Result.Cancelled;
             }
 
-            double totalVolumeFeet3 = 0;
             // Revit's internal length unit is feet. Volume is in cubic feet.
+            double totalVolumeFeet3 = SumVolume(doc, selectedIds, out int processed, out int skipped);
 
-            int processed = 0;
-            int skipped = 0;
+            // If no element gave a volume, a warning is shown instead of a zero total.
+            if (processed == 0)
+            {
+                AQMessageBox.ShowWarning(
+                    $"Không có đối tượng nào trong {selectedIds.Count} lựa chọn chứa giá trị thể tích hợp lệ.");
+                return Result.Cancelled;
+            }
 
-            foreach (ElementId id in selectedIds)
+            // For example, 100 cubic feet is about 2.8317 cubic metres.
+            double totalVolumeM3 = DCQUnitUtils.CubicFeetToCubicMeter(totalVolumeFeet3);
+
+            string message =
+                $"TỔNG THỂ TÍCH: {totalVolumeM3.ToString("0.####", CultureInfo.InvariantCulture)} m³\n\n" +
+                $"Đã tính: {processed} — Bỏ qua: {skipped}";
+
+            AQMessageBox.ShowInfo(message);
+
+            return Result.Succeeded;
+        }
+
+        /// <summary>
+        /// Sums HOST_VOLUME_COMPUTED in cubic feet over the ids; ids without a stored double volume
+        /// are counted as skipped.
+        /// </summary>
+        internal static double SumVolume(Document doc, IEnumerable<ElementId> ids, out int processed, out int skipped)
+        {
+            double totalVolumeFeet3 = 0;
+            processed = 0;
+            skipped = 0;
+
+            foreach (ElementId id in ids)
             {
                 Element elem = doc.GetElement(id);
                 // A selected id that no longer resolves to an element is counted as skipped rather
@@ -60,24 +87,7 @@ namespace FenbeVel
                 processed++;
             }
 
-            // If no element gave a volume, a warning is shown instead of a zero total.
-            if (processed == 0)
-            {
-                AQMessageBox.ShowWarning(
-                    $"Không có đối tượng nào trong {selectedIds.Count} lựa chọn chứa giá trị thể tích hợp lệ.");
-                return Result.Cancelled;
-            }
-
-            // For example, 100 cubic feet is about 2.8317 cubic metres.
-            double totalVolumeM3 = DCQUnitUtils.CubicFeetToCubicMeter(totalVolumeFeet3);
-
-            string message =
-                $"TỔNG THỂ TÍCH: {totalVolumeM3.ToString("0.####", CultureInfo.InvariantCulture)} m³\n\n" +
-                $"Đã tính: {processed} — Bỏ qua: {skipped}";
-
-            AQMessageBox.ShowInfo(message);
-
-            return Result.Succeeded;
+            return totalVolumeFeet3;
         }
     }
 }
