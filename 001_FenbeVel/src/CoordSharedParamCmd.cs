@@ -59,9 +59,8 @@ namespace FenbeVel
 							Autodesk.Revit.DB.GroupTypeId.IdentityData,
 							"AQ API Parameter",
 							targetCategories,
-							isInstance: true,
-							allowVaryBetweenGroups: true,
-							visibleInModels: false);
+							isInstanceParameter: true,
+							visible: false);
 					}
 
 					t.Commit();

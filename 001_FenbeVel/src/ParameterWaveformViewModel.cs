@@ -498,7 +498,7 @@ namespace FenbeVel
                         var options = t.GetFailureHandlingOptions();
                         // Failures are handled by the preprocessor without prompting, and a
                         // rollback clears them, so the batch does not stop on warnings.
-                        options.SetFailuresPreprocessor(new AQJoinFailurePreprocessor(promptOnly: false));
+                        options.SetFailuresPreprocessor(new AQJoinFailurePreprocessor(rollbackWarnings: false));
                         options.SetClearAfterRollback(true);
                         t.SetFailureHandlingOptions(options);
 

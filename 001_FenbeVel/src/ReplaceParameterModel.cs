@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using FenbeVel.Shared;
 
 namespace FenbeVel
 {
@@ -279,7 +278,7 @@ namespace FenbeVel
         {
             // Hiding a category removes those rows even when they match the search text.
             if (!(obj is ReplaceFamilyParameterModel p)) return false;
-            if (p.Category == ParameterCategory.SystemBuiltIn && !ShowSystemParams) return false;
+            if (p.Category == ParameterCategory.System && !ShowSystemParams) return false;
             if (p.Category == ParameterCategory.Shared && !ShowSharedParams) return false;
             if (p.Category == ParameterCategory.Family && !ShowFamilyParams) return false;
             if (!string.IsNullOrWhiteSpace(SearchText))

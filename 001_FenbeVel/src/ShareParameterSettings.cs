@@ -3,7 +3,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using FenbeVel.Lib;
-using Autodesk.Revit.DB.Structure;
 
 namespace FenbeVel
 {

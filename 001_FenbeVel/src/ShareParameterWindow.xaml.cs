@@ -5,8 +5,6 @@ using Autodesk.Revit.UI;
 using Microsoft.Win32;
 using System;
 using System.Windows;
-using static FenbeVel.Lib.SpSmartMatcher;
-using static FenbeVel.GlobalShareParam;
 
 
 namespace FenbeVel

@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
         OST_ShaftOpening = -2000996,
         OST_GenericModel = -2000151,
         OST_StructuralColumns = -2001330,
+        OST_StructuralFoundation = -2001300,
         OST_StructuralFraming = -2001320,
     }
 
