@@ -87,9 +87,6 @@ namespace FenbeVel
 				XYZ originPre = projectPoint.Position;
 				XYZ originPreSurvey = surveyPoint.Position;
 
-				Transform trans = doc.ActiveProjectLocation.GetTotalTransform();
-				Transform invTransOriginPos = Transform.CreateTranslation(originPre);
-
 				List<ElementId> elementIds = uidoc.Selection.GetElementIds().ToList();
 
 				if (!elementIds.Any())
@@ -110,29 +107,8 @@ namespace FenbeVel
 
 				XYZ endPoint = locationPoint.Point;
 
-				// Entered values are millimetres; these hold Revit internal feet despite the
-				// names.
-				double xInMm = UnitUtils.ConvertToInternalUnits(CoordinateX, UnitTypeId.Millimeters);
-				double yInMm = UnitUtils.ConvertToInternalUnits(CoordinateY, UnitTypeId.Millimeters);
-				double zInMm = UnitUtils.ConvertToInternalUnits(CoordinateZ, UnitTypeId.Millimeters);
-
-				XYZ userInputPoint = new XYZ(xInMm, yInMm, zInMm);
-
-				// Input is offset by the project base point position to give an internal point.
-				XYZ invPoint = invTransOriginPos.OfPoint(userInputPoint);
-				XYZ totalPoint = trans.OfPoint(userInputPoint);
-
-				// Translation vectors from the current location to the target; for example target
-				// (1000,0,0) mm from location (500,0,0) mm moves 500 mm along X.
-				XYZ projectBasePointCoordinate = new XYZ(
-					invPoint.X - endPoint.X,
-					invPoint.Y - endPoint.Y,
-					invPoint.Z - endPoint.Z);
-
-				XYZ surveyBasePointCoordinate = new XYZ(
-					totalPoint.X - endPoint.X,
-					totalPoint.Y - endPoint.Y,
-					totalPoint.Z - endPoint.Z);
+				var (projectBasePointCoordinate, surveyBasePointCoordinate) =
+					MoveVectors(doc, originPre, endPoint, CoordinateX, CoordinateY, CoordinateZ);
 
 				// Project takes priority when both options are set.
 				if (ProjectBasepoint)
@@ -163,6 +139,42 @@ namespace FenbeVel
 
 				AQMessageBox.ShowWarning("Please select coordinate system option (Project/Survey).");
 			});
+		}
+
+		/// <summary>
+		/// The vectors that take a point at endPoint to the typed millimetre coordinates, read in
+		/// the project base point system and in the survey (shared) system.
+		/// </summary>
+		internal static (XYZ ToProject, XYZ ToSurvey) MoveVectors(Document doc, XYZ originPre, XYZ endPoint, double x, double y, double z)
+		{
+			Transform trans = doc.ActiveProjectLocation.GetTotalTransform();
+			Transform invTransOriginPos = Transform.CreateTranslation(originPre);
+
+			// Entered values are millimetres; these hold Revit internal feet despite the
+			// names.
+			double xInMm = UnitUtils.ConvertToInternalUnits(x, UnitTypeId.Millimeters);
+			double yInMm = UnitUtils.ConvertToInternalUnits(y, UnitTypeId.Millimeters);
+			double zInMm = UnitUtils.ConvertToInternalUnits(z, UnitTypeId.Millimeters);
+
+			XYZ userInputPoint = new XYZ(xInMm, yInMm, zInMm);
+
+			// Input is offset by the project base point position to give an internal point.
+			XYZ invPoint = invTransOriginPos.OfPoint(userInputPoint);
+			XYZ totalPoint = trans.OfPoint(userInputPoint);
+
+			// Translation vectors from the current location to the target; for example target
+			// (1000,0,0) mm from location (500,0,0) mm moves 500 mm along X.
+			XYZ projectBasePointCoordinate = new XYZ(
+				invPoint.X - endPoint.X,
+				invPoint.Y - endPoint.Y,
+				invPoint.Z - endPoint.Z);
+
+			XYZ surveyBasePointCoordinate = new XYZ(
+				totalPoint.X - endPoint.X,
+				totalPoint.Y - endPoint.Y,
+				totalPoint.Z - endPoint.Z);
+
+			return (projectBasePointCoordinate, surveyBasePointCoordinate);
 		}
 
 		public void Dispose()

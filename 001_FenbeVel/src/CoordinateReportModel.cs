@@ -75,20 +75,41 @@ namespace FenbeVel
 			StatusText = "Scanning selection coordinates...";
 
 			var selectedIds = _uidoc.Selection.GetElementIds();
+			var rows = ReadCoordinates(_doc, selectedIds);
+
+			// The list is bound to WPF, so it is replaced on the UI thread.
+			Application.Current.Dispatcher.Invoke(() =>
+			{
+				CoordinateItems.Clear();
+				foreach (var r in rows) CoordinateItems.Add(r);
+				ItemCount = CoordinateItems.Count;
+				// SelectedCount counts listed rows, not raw selected ids.
+				SelectedCount = CoordinateItems.Count;
+				IsLoading = false;
+				StatusText = rows.Count > 0 ? $"Found {rows.Count} elements with point location." : "No elements with point location selected.";
+			});
+		}
+
+		/// <summary>
+		/// Project (internal minus project base point) and survey coordinates, in mm rounded to
+		/// 0.01, of the point-located elements among the ids.
+		/// </summary>
+		internal static List<CoordinateRow> ReadCoordinates(Document doc, ICollection<ElementId> selectedIds)
+		{
 			var rows = new List<CoordinateRow>();
 
 			// Get project (Internal) offset
-			var projOrigin = new FilteredElementCollector(_doc).OfClass(typeof(BasePoint)).Cast<BasePoint>()
+			var projOrigin = new FilteredElementCollector(doc).OfClass(typeof(BasePoint)).Cast<BasePoint>()
 				.ToList().FirstOrDefault(x => !x.IsShared)?.Position ?? XYZ.Zero;
 
 			// Get Survey transform
-			var surveyTransform = _doc.ActiveProjectLocation.GetTotalTransform().Inverse;
+			var surveyTransform = doc.ActiveProjectLocation.GetTotalTransform().Inverse;
 
 			// Elements without a LocationPoint, such as line-based walls, are skipped silently, so
 			// the row count can be below the selection count.
 			foreach (var id in selectedIds)
 			{
-				Element el = _doc.GetElement(id);
+				Element el = doc.GetElement(id);
 				if (el == null) continue;
 
 				Location loc = el.Location;
@@ -116,18 +137,7 @@ namespace FenbeVel
 					});
 				}
 			}
-
-			// The list is bound to WPF, so it is replaced on the UI thread.
-			Application.Current.Dispatcher.Invoke(() =>
-			{
-				CoordinateItems.Clear();
-				foreach (var r in rows) CoordinateItems.Add(r);
-				ItemCount = CoordinateItems.Count;
-				// SelectedCount counts listed rows, not raw selected ids.
-				SelectedCount = CoordinateItems.Count;
-				IsLoading = false;
-				StatusText = rows.Count > 0 ? $"Found {rows.Count} elements with point location." : "No elements with point location selected.";
-			});
+			return rows;
 		}
 
 		private void ExecuteApply()

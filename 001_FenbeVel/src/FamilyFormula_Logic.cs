@@ -180,12 +180,14 @@ namespace FenbeVel
         public string StatusText => Status ?? string.Empty;
 
         /// <summary>
-        /// Any status not listed falls into the Error bucket, including null and "Ready".
+        /// Any status not listed falls into the Error bucket, including null.
         /// </summary>
         [JsonIgnore]
         public string StatusBucket => Status switch
         {
+            "Ready" => "Ready",
             "Ready to Add" => "Ready",
+            "Waiting for SP File matching" => "Ready",
             "Success" => "Ready",
             "New" => "Ready",
             "Already in Family" => "Warning",

@@ -284,9 +284,10 @@ namespace FenbeVel
         }
 
         /// <summary>
-        /// Executes in Revit context. Collects elements matching typeId and maps to ElementRow.
+        /// Lists every instance of the type with the target parameter's value in its own unit, and
+        /// the writable double parameters of the first instance.
         /// </summary>
-        private void UpdateDataGridInternal(Document doc, ElementId typeId, string typeName)
+        internal static (List<string> ParamNames, List<ElementRow> Rows) CollectRows(Document doc, ElementId typeId, string target)
         {
             // Rows always cover every instance of the type in the document, regardless of scope;
             // scope is applied only when writing.
@@ -307,10 +308,7 @@ namespace FenbeVel
                     .ToList();
             }
 
-            // Capture UI state on UI thread before Revit thread processing if needed, 
-            // but SelectedParameter is a string so we can read it anytime.
             List<ElementRow> rows = new();
-            string target = this.SelectedParameter;
             foreach (var e in targets)
             {
                 double currentVal = 0;
@@ -318,7 +316,7 @@ namespace FenbeVel
                 {
                     Parameter p = e.LookupParameter(target);
                     if (p != null)
-                        currentVal = UnitUtils.ConvertFromInternalUnits(p.AsDouble(), UnitTypeId.Millimeters);
+                        currentVal = UnitUtils.ConvertFromInternalUnits(p.AsDouble(), p.GetUnitTypeId());
                 }
                 rows.Add(new ElementRow
                 {
@@ -328,6 +326,18 @@ namespace FenbeVel
                     CurrentValue = Math.Round(currentVal, 2)
                 });
             }
+
+            return (paramNames, rows);
+        }
+
+        /// <summary>
+        /// Executes in Revit context. Collects elements matching typeId and maps to ElementRow.
+        /// </summary>
+        private void UpdateDataGridInternal(Document doc, ElementId typeId, string typeName)
+        {
+            // Capture UI state on UI thread before Revit thread processing if needed, 
+            // but SelectedParameter is a string so we can read it anytime.
+            var (paramNames, rows) = CollectRows(doc, typeId, this.SelectedParameter);
 
             // Marshal back to UI thread
             _window.Dispatcher.Invoke(() =>
@@ -454,9 +464,6 @@ namespace FenbeVel
                         return;
                     }
 
-                    int count     = targetElements.Count;
-                    Random random = new Random();
-                    
                     // Settings are copied once so the whole batch uses consistent values even if
                     // the UI changes meanwhile.
                     var targetParam = SelectedParameter;
@@ -468,134 +475,11 @@ namespace FenbeVel
                     // falls back to 1.
                     if (double.IsNaN(factor) || double.IsInfinity(factor)) factor = 1.0;
                     
-                    ForgeTypeId unitTypeId = UnitTypeId.Millimeters;
-                    
-                    var firstMatched = targetElements.FirstOrDefault(e => e.LookupParameter(targetParam) != null);
-                    if (firstMatched != null)
-                    {
-                        var checkP = firstMatched.LookupParameter(targetParam);
-                        if (checkP != null)
-                        {
-                            // The unit of the first element having the parameter is used for all
-                            // elements; min and max are read in that unit, defaulting to
-                            // millimetres.
-                            ForgeTypeId pUnit = checkP.GetUnitTypeId();
-                            if (pUnit != null && !pUnit.Empty()) unitTypeId = pUnit;
-                        }
-                    }
-                    
-                    int successfulCount = 0;
-                    int skippedCount    = 0;
-
-                    var reporter = new AQProgressReporter(count, 50, pct =>
+                    var (successfulCount, skippedCount) = WriteWaveform(doc, targetElements, targetParam, waveform, min, max, factor, pct =>
                     {
                         _window.Dispatcher.BeginInvoke(DispatcherPriority.Render,
                             new Action(() => ProgressValue = pct));
                     });
-
-                    using (Transaction t = new Transaction(doc, "FenbeVel — Apply Waveform"))
-                    {
-                        var options = t.GetFailureHandlingOptions();
-                        // Failures are handled by the preprocessor without prompting, and a
-                        // rollback clears them, so the batch does not stop on warnings.
-                        options.SetFailuresPreprocessor(new AQJoinFailurePreprocessor(rollbackWarnings: false));
-                        options.SetClearAfterRollback(true);
-                        t.SetFailureHandlingOptions(options);
-
-                        t.Start();
-
-                        for (int i = 0; i < count; i++)
-                        {
-                            Element e = targetElements[i];
-                            Parameter p = e.LookupParameter(targetParam);
-
-                            if (p == null || p.IsReadOnly || p.StorageType != StorageType.Double)
-                            {
-                                skippedCount++;
-                                reporter.Step();
-                                continue;
-                            }
-
-                            // Calculate position in [0, 1]
-                            double t_norm = count == 1 ? 0 : (double)i / (count - 1);
-                            double val = 0;
-
-                            switch (waveform)
-                            {
-                                case "Sine Wave":
-                                    // Sine is shifted from [-1,1] into [0,1]; at t=0 it yields the
-                                    // midpoint, e.g. min 100, max 1000 gives 550.
-                                    val = min + ((Math.Sin(t_norm * 2 * Math.PI * factor) + 1) / 2.0) * (max - min);
-                                    break;
-
-                                case "Linear (Ramp)":
-                                    val = min + t_norm * (max - min);
-                                    break;
-
-                                case "Triangle (Răng cưa)":
-                                    // Triangle rises over one unit and falls over the next; with
-                                    // factor 1, t=0.5 gives the peak (max) and t=1 returns to min.
-                                    double tri = (factor * 2 * t_norm) % 2;
-                                    val = min + (tri > 1 ? 2 - tri : tri) * (max - min);
-                                    break;
-
-                                case "Square (Nhị phân)":
-                                    // First half of each cycle is max, second half min; with
-                                    // factor 1 the last element (t=1) wraps to 0 and gets max.
-                                    val = min + ((factor * t_norm) % 1 < 0.5 ? 1.0 : 0.0) * (max - min);
-                                    break;
-
-                                case "Staircase (Bậc Thang)":
-                                    int steps = Math.Max(1, (int)Math.Round(factor));
-                                    // With 5 steps, levels are 0, 0.25, ... 1; the clamp keeps
-                                    // t=1, which floors to 5/4, at max.
-                                    double stepPos = Math.Min(1.0, Math.Floor(t_norm * steps) / (steps > 1 ? (steps - 1) : 1));
-                                    val = min + stepPos * (max - min);
-                                    break;
-
-                                case "Bell Curve (Gaussian)":
-                                    // Mean at 0.5, factor controls the spread (larger = narrower peak)
-                                    double center = t_norm * 2 - 1; // [-1, 1]
-                                    // Spread is floored at 0.1 so the curve cannot go flat or
-                                    // inverted; with factor 2 the ends get e^-2 ≈ 0.135 of the
-                                    // range.
-                                    double curve = Math.Exp(-(center * center) * Math.Max(0.1, factor));
-                                    val = min + curve * (max - min);
-                                    break;
-
-                                case "Parabolic (Curve)":
-                                    // Ease-in-out: quadratic rise to 0.5 at the middle, then
-                                    // mirrored, so both ends are flat.
-                                    double parabola = t_norm < 0.5 ? 2 * t_norm * t_norm : 1 - Math.Pow(-2 * t_norm + 2, 2) / 2;
-                                    val = min + parabola * (max - min);
-                                    break;
-
-                                default: // Random
-                                    // Any unlisted waveform name lands here and gets uniformly
-                                    // random values between min and max.
-                                    val = min + (random.NextDouble() * (max - min));
-                                    break;
-                            }
-
-                            try
-                            {
-                                // One failing element is logged and counted as skipped instead of
-                                // aborting the whole transaction.
-                                p.Set(UnitUtils.ConvertToInternalUnits(val, unitTypeId));
-                                successfulCount++;
-                            }
-                            catch (Exception ex)
-                            {
-                                AQLogger.ErrorSilent("ParameterWaveform.Set failed", ex);
-                                skippedCount++;
-                            }
-                            reporter.Step();
-                        }
-
-                        t.Commit();
-                    }
-
-                    reporter.Complete();
 
                     _window.Dispatcher.Invoke(() =>
                     {
@@ -615,6 +499,144 @@ namespace FenbeVel
                     });
                 }
             });
+        }
+
+        /// <summary>
+        /// Writes the waveform into one double parameter of the targets, spread over their order,
+        /// in one transaction; returns how many were written and skipped. report gets the progress
+        /// in percent.
+        /// </summary>
+        internal static (int Written, int Skipped) WriteWaveform(Document doc, List<Element> targetElements, string targetParam,
+            string waveform, double min, double max, double factor, Action<double> report)
+        {
+            int count     = targetElements.Count;
+            Random random = new Random();
+            
+            ForgeTypeId unitTypeId = UnitTypeId.Millimeters;
+            
+            var firstMatched = targetElements.FirstOrDefault(e => e.LookupParameter(targetParam) != null);
+            if (firstMatched != null)
+            {
+                var checkP = firstMatched.LookupParameter(targetParam);
+                if (checkP != null)
+                {
+                    // The unit of the first element having the parameter is used for all
+                    // elements; min and max are read in that unit, defaulting to
+                    // millimetres.
+                    ForgeTypeId pUnit = checkP.GetUnitTypeId();
+                    if (pUnit != null && !pUnit.Empty()) unitTypeId = pUnit;
+                }
+            }
+            
+            int successfulCount = 0;
+            int skippedCount    = 0;
+
+            var reporter = new AQProgressReporter(count, 50, report);
+
+            using (Transaction t = new Transaction(doc, "FenbeVel — Apply Waveform"))
+            {
+                var options = t.GetFailureHandlingOptions();
+                // Failures are handled by the preprocessor without prompting, and a
+                // rollback clears them, so the batch does not stop on warnings.
+                options.SetFailuresPreprocessor(new AQJoinFailurePreprocessor(rollbackWarnings: false));
+                options.SetClearAfterRollback(true);
+                t.SetFailureHandlingOptions(options);
+
+                t.Start();
+
+                for (int i = 0; i < count; i++)
+                {
+                    Element e = targetElements[i];
+                    Parameter p = e.LookupParameter(targetParam);
+
+                    if (p == null || p.IsReadOnly || p.StorageType != StorageType.Double)
+                    {
+                        skippedCount++;
+                        reporter.Step();
+                        continue;
+                    }
+
+                    // Calculate position in [0, 1]
+                    double t_norm = count == 1 ? 0 : (double)i / (count - 1);
+                    double val = 0;
+
+                    switch (waveform)
+                    {
+                        case "Sine Wave":
+                            // Sine is shifted from [-1,1] into [0,1]; at t=0 it yields the
+                            // midpoint, e.g. min 100, max 1000 gives 550.
+                            val = min + ((Math.Sin(t_norm * 2 * Math.PI * factor) + 1) / 2.0) * (max - min);
+                            break;
+
+                        case "Linear (Ramp)":
+                            val = min + t_norm * (max - min);
+                            break;
+
+                        case "Triangle (Răng cưa)":
+                            // Triangle rises over one unit and falls over the next; with
+                            // factor 1, t=0.5 gives the peak (max) and t=1 returns to min.
+                            double tri = (factor * 2 * t_norm) % 2;
+                            val = min + (tri > 1 ? 2 - tri : tri) * (max - min);
+                            break;
+
+                        case "Square (Nhị phân)":
+                            // First half of each cycle is max, second half min; with
+                            // factor 1 the last element (t=1) wraps to 0 and gets max.
+                            val = min + ((factor * t_norm) % 1 < 0.5 ? 1.0 : 0.0) * (max - min);
+                            break;
+
+                        case "Staircase (Bậc Thang)":
+                            int steps = Math.Max(1, (int)Math.Round(factor));
+                            // With 5 steps, levels are 0, 0.25, ... 1; the clamp keeps
+                            // t=1, which floors to 5/4, at max.
+                            double stepPos = Math.Min(1.0, Math.Floor(t_norm * steps) / (steps > 1 ? (steps - 1) : 1));
+                            val = min + stepPos * (max - min);
+                            break;
+
+                        case "Bell Curve (Gaussian)":
+                            // Mean at 0.5, factor controls the spread (larger = narrower peak)
+                            double center = t_norm * 2 - 1; // [-1, 1]
+                            // Spread is floored at 0.1 so the curve cannot go flat or
+                            // inverted; with factor 2 the ends get e^-2 ≈ 0.135 of the
+                            // range.
+                            double curve = Math.Exp(-(center * center) * Math.Max(0.1, factor));
+                            val = min + curve * (max - min);
+                            break;
+
+                        case "Parabolic (Curve)":
+                            // Arch, as the preview draws it: min at both ends, max at the middle.
+                            double parabola = Math.Max(0, 1 - 4 * Math.Pow(t_norm - 0.5, 2));
+                            val = min + parabola * (max - min);
+                            break;
+
+                        default: // Random
+                            // Any unlisted waveform name lands here and gets uniformly
+                            // random values between min and max.
+                            val = min + (random.NextDouble() * (max - min));
+                            break;
+                    }
+
+                    try
+                    {
+                        // One failing element is logged and counted as skipped instead of
+                        // aborting the whole transaction.
+                        p.Set(UnitUtils.ConvertToInternalUnits(val, unitTypeId));
+                        successfulCount++;
+                    }
+                    catch (Exception ex)
+                    {
+                        AQLogger.ErrorSilent("ParameterWaveform.Set failed", ex);
+                        skippedCount++;
+                    }
+                    reporter.Step();
+                }
+
+                t.Commit();
+            }
+
+            reporter.Complete();
+
+            return (successfulCount, skippedCount);
         }
         #endregion
         #region IDisposable

@@ -396,12 +396,15 @@ namespace FenbeVel
                 return;
             }
 
-            Groups.Add(new SPCopyFileGroupModel
+            var group = new SPCopyFileGroupModel
             {
                 GroupName = groupName,
                 ParameterCount = 0,
                 Status = markNewIfMissing ? "New" : "Active"
-            });
+            };
+            // Hooked like the groups the Groups setter attaches, so unticking it refilters too.
+            group.OnCheckedChanged += OnGroupCheckedChanged;
+            Groups.Add(group);
             OnPropertyChanged(nameof(TargetGroups));
         }
 
