@@ -42,8 +42,6 @@ namespace Autodesk.Revit.DB
         private readonly Document _doc;
         internal Categories(Document doc) { _doc = doc; }
 
-        public int Size => this.Count();
-
         public IEnumerator<Category> GetEnumerator() =>
             Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Distinct()
                 .Where(b => b != BuiltInCategory.INVALID)
@@ -102,11 +100,6 @@ namespace Autodesk.Revit.DB
 
         internal BindingMap(Document doc) { _doc = doc; }
 
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Contains(Definition key) => IndexOf(key) >= 0;
-        public Binding get_Item(Definition key) { int i = IndexOf(key); return i >= 0 ? _items[i].Binding : null; }
-
         public bool Insert(Definition key, Binding item) => Insert(key, item, GroupTypeId.Data);
 
         /// <summary>False when the definition is already bound.</summary>
@@ -115,7 +108,7 @@ namespace Autodesk.Revit.DB
             _doc.RequireTransaction();
             if (key == null || !(item is ElementBinding binding))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("A definition and an element binding are needed.");
-            if (Contains(key)) return false;
+            if (IndexOf(key) >= 0) return false;
 
             Definition mapKey = key;
             if (key is ExternalDefinition external)

@@ -27,7 +27,6 @@ namespace Autodesk.Revit.DB
         public Guid GUID => (Definition as ExternalDefinition)?.GUID ?? Guid.Empty;
         public StorageType StorageType => SpecTypeId.StorageOf(Definition.GetDataType());
         public string Formula { get; internal set; }
-        public bool IsDeterminedByFormula => !string.IsNullOrEmpty(Formula);
 
         internal static long NewId() => System.Threading.Interlocked.Increment(ref _nextId);
     }
@@ -44,15 +43,12 @@ namespace Autodesk.Revit.DB
         public double? AsDouble(FamilyParameter familyParameter) => Values.TryGetValue(familyParameter, out object v) && v is double d ? d : (double?)null;
         public int? AsInteger(FamilyParameter familyParameter) => Values.TryGetValue(familyParameter, out object v) && v is int n ? n : (int?)null;
         public string AsString(FamilyParameter familyParameter) => Values.TryGetValue(familyParameter, out object v) ? v as string : null;
-        public ElementId AsElementId(FamilyParameter familyParameter) => Values.TryGetValue(familyParameter, out object v) ? v as ElementId : null;
     }
 
     public partial class FamilyParameterSet : IEnumerable<FamilyParameter>
     {
         private readonly List<FamilyParameter> _items;
         internal FamilyParameterSet(IEnumerable<FamilyParameter> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator<FamilyParameter> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -61,8 +57,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<FamilyType> _items;
         internal FamilyTypeSet(IEnumerable<FamilyType> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator<FamilyType> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -93,8 +87,6 @@ namespace Autodesk.Revit.DB
                 _currentType = value;
             }
         }
-
-        public FamilyParameter get_Parameter(string name) => _parameters.FirstOrDefault(p => p.Definition.Name == name);
 
         /// <summary>A new type, holding the current type's values, that becomes current.</summary>
         public FamilyType NewType(string typeName)
@@ -158,7 +150,6 @@ namespace Autodesk.Revit.DB
         public void Set(FamilyParameter familyParameter, double value) => SetValue(familyParameter, StorageType.Double, value);
         public void Set(FamilyParameter familyParameter, int value) => SetValue(familyParameter, StorageType.Integer, value);
         public void Set(FamilyParameter familyParameter, string value) => SetValue(familyParameter, StorageType.String, value);
-        public void Set(FamilyParameter familyParameter, ElementId value) => SetValue(familyParameter, StorageType.ElementId, value);
 
         private void SetValue(FamilyParameter familyParameter, StorageType type, object value)
         {

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         public LocationPoint(XYZ point) { Point = point; }
         /// <summary>In internal coordinates (feet).</summary>
         public XYZ Point { get; set; }
-        public double Rotation { get; set; }
     }
 
     public partial class Element

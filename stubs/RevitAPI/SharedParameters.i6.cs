@@ -32,7 +32,6 @@ namespace Autodesk.Revit.DB
         public string Description { get; set; } = string.Empty;
         public bool Visible { get; set; } = true;
         public bool UserModifiable { get; set; } = true;
-        public DefinitionGroup OwnerGroup { get; internal set; }
     }
 
     public partial class ExternalDefinitionCreationOptions
@@ -46,7 +45,6 @@ namespace Autodesk.Revit.DB
         public string Description { get; set; } = string.Empty;
         public bool Visible { get; set; } = true;
         public bool UserModifiable { get; set; } = true;
-        public bool HideWhenNoValue { get; set; }
     }
 
     /// <summary>
@@ -90,7 +88,6 @@ namespace Autodesk.Revit.DB
                     Visible = p.Length <= 6 || p[6] != "0",
                     Description = p.Length > 7 ? p[7] : string.Empty,
                     UserModifiable = p.Length <= 8 || p[8] != "0",
-                    OwnerGroup = group,
                 };
                 def.SetDataType(SpecTypeId.FromFileToken(p[3]));
                 group.Definitions.AddLoaded(def);
@@ -114,11 +111,11 @@ namespace Autodesk.Revit.DB
             Insert("GROUP\t", "*GROUP\t", "GROUP\t" + group.Id + "\t" + group.Name);
         }
 
-        internal void AppendParamLine(ExternalDefinition def, DefinitionGroup group, bool hideWhenNoValue)
+        internal void AppendParamLine(ExternalDefinition def, DefinitionGroup group)
         {
             EnsureHeader();
             Insert("PARAM\t", "*PARAM\t", string.Join("\t", "PARAM", def.GUID.ToString(), def.Name, SpecTypeId.ToFileToken(def.GetDataType()),
-                "", group.Id, def.Visible ? "1" : "0", def.Description ?? "", def.UserModifiable ? "1" : "0", hideWhenNoValue ? "1" : "0"));
+                "", group.Id, def.Visible ? "1" : "0", def.Description ?? "", def.UserModifiable ? "1" : "0", "0"));
         }
 
         private void Insert(string kind, string header, string line)
@@ -159,9 +156,6 @@ namespace Autodesk.Revit.DB
         private readonly List<DefinitionGroup> _groups = new List<DefinitionGroup>();
 
         internal DefinitionGroups(DefinitionFile file) { _file = file; }
-
-        public int Size => _groups.Count;
-        public bool IsEmpty => _groups.Count == 0;
 
         /// <summary>The group of that name; null when there is none.</summary>
         [System.Runtime.CompilerServices.IndexerName("ItemByName")]
@@ -209,9 +203,6 @@ namespace Autodesk.Revit.DB
 
         internal Definitions(DefinitionFile file, DefinitionGroup group) { _file = file; _group = group; }
 
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-
         /// <summary>The definition of that name in this group; null when there is none.</summary>
         [System.Runtime.CompilerServices.IndexerName("ItemByName")]
         public Definition this[string name] => get_Item(name);
@@ -235,11 +226,10 @@ namespace Autodesk.Revit.DB
                 Description = options.Description ?? string.Empty,
                 Visible = options.Visible,
                 UserModifiable = options.UserModifiable,
-                OwnerGroup = _group,
             };
             def.SetDataType(options.Type);
             _items.Add(def);
-            _file.AppendParamLine(def, _group, options.HideWhenNoValue);
+            _file.AppendParamLine(def, _group);
             return def;
         }
 
