@@ -32,6 +32,7 @@ namespace Autodesk.Revit.DB
         OST_Views = -2000279,
         OST_GenericModel = -2000151,
         OST_StructuralColumns = -2001330,
+        OST_StructuralFoundation = -2001300,
         OST_StructuralFraming = -2001320,
     }
 

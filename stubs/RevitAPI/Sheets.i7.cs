@@ -49,20 +49,9 @@ namespace Autodesk.Revit.DB
         public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
     }
 
-    public abstract partial class Location { }
-
-    public partial class LocationPoint : Location
-    {
-        public LocationPoint(XYZ point) { Point = point; }
-        public XYZ Point { get; set; }
-    }
-
     public partial class Element
     {
-        /// <summary>The view that owns a view-specific element; InvalidElementId for model elements.</summary>
-        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
-        public Location Location { get; set; }
 
         /// <summary>Elements of the stand-in carry no geometry, so they have no bounding box.</summary>
         public BoundingBoxXYZ get_BoundingBox(View view) => null;
@@ -72,43 +61,6 @@ namespace Autodesk.Revit.DB
     {
         public bool IsValidObject => true;
         public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().FirstOrDefault();
-        public BindingMap ParameterBindings { get; } = new BindingMap();
-    }
-
-    public partial class CategorySet : IEnumerable<Category>
-    {
-        private readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Category category) { if (_items.Contains(category)) return false; _items.Add(category); return true; }
-        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public abstract partial class Binding { }
-
-    public abstract partial class ElementBinding : Binding
-    {
-        public CategorySet Categories { get; set; } = new CategorySet();
-    }
-
-    /// <summary>The project's parameter bindings, in the order they were made.</summary>
-    public partial class BindingMap
-    {
-        private readonly List<KeyValuePair<Definition, Binding>> _items = new List<KeyValuePair<Definition, Binding>>();
-        public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_items.ToList());
-    }
-
-    public partial class DefinitionBindingMapIterator
-    {
-        private readonly List<KeyValuePair<Definition, Binding>> _items;
-        private int _index = -1;
-
-        internal DefinitionBindingMapIterator(List<KeyValuePair<Definition, Binding>> items) { _items = items; }
-
-        public bool MoveNext() => ++_index < _items.Count;
-        public void Reset() => _index = -1;
-        public Definition Key => _items[_index].Key;
-        public Binding Current => _items[_index].Value;
     }
 }
+
