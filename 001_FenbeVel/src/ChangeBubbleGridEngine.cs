@@ -12,7 +12,7 @@ public static class ChangeBubbleGridEngine
     {
         // A null element id list is reported as a null request.
         if (doc == null || request == null || request.ElementIds == null) throw new ArgumentNullException(doc == null ? nameof(doc) : nameof(request));
-        if (request.Operation != ChangeBubbleGridOperation.ToggleBubbles
+        if (request.Operation != ChangeBubbleGridOperation.SwapBubbles
             && request.Operation != ChangeBubbleGridOperation.ToggleGridExtents
             && request.Operation != ChangeBubbleGridOperation.SetBubbles
             && request.Operation != ChangeBubbleGridOperation.SetExtents)
@@ -48,7 +48,7 @@ public static class ChangeBubbleGridEngine
         tx.Start();
         foreach (var datum in datums)
         {
-            if (request.Operation == ChangeBubbleGridOperation.ToggleBubbles)
+            if (request.Operation == ChangeBubbleGridOperation.SwapBubbles)
             {
                 // A swap needs a bubble slot at both ends; datums missing either are skipped
                 // rather than half-changed.

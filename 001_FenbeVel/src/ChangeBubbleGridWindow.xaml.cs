@@ -1,3 +1,4 @@
+using System.Windows;
 using FenbeVel.WPF;
 
 namespace FenbeVel;
@@ -11,4 +12,6 @@ public partial class ChangeBubbleGridWindow : BaseAQWindow
     {
         InitializeComponent();
     }
+
+    private void Close_Click(object sender, RoutedEventArgs e) => Close();
 }

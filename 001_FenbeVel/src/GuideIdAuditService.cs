@@ -34,7 +34,7 @@ public static class GuideIdAuditService
                 {
                     Kind = GuideIdIssueKind.MissingGuideId,
                     AnnotationId = anno.Id,
-                    Message = "Annotation missing VALRAREN_GuideId."
+                    Message = "Annotation missing AQVNT_GuideId."
                 });
             }
         }

@@ -591,7 +591,9 @@ namespace FenbeVel
                     return;
                 }
 
-                ElementId? scopeViewId = CurrentViewScopeId;
+                // Centres are taken in this legend view, so legends and annotations of other views
+                // are left out even in All Project scope.
+                ElementId? scopeViewId = view.Id;
                 List<Element> legends = LegendFilterService.GetScopedLegendComponents(
                     doc,
                     uiDoc,

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using FenbeVel.WPF.Utils;
 using Microsoft.Win32;
 using WF = System.Windows.Forms;
 using Autodesk.Revit.DB;

@@ -155,14 +155,6 @@ namespace FenbeVel
         }
     }
 
-    public enum GuideIdIssueKind
-    {
-        Missing,
-        Duplicate,
-        Orphan,
-        Unlinked
-    }
-
     public sealed class GuideIdIssue
     {
         public GuideIdIssueKind Kind { get; set; }

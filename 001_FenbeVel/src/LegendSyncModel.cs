@@ -13,7 +13,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.DB;
 using FenbeVel.WPF;
-using AQLib2027;
 
 namespace FenbeVel
 {

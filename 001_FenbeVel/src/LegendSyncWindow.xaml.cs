@@ -9,4 +9,6 @@ public partial class LegendSyncWindow : BaseAQWindow
     /// Window shell only; behaviour and bindings come from its XAML and the base window.
     /// </summary>
     public LegendSyncWindow() => InitializeComponent();
+
+    private void Close_Click(object sender, RoutedEventArgs e) => Close();
 }

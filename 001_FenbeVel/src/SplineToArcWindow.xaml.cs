@@ -1,3 +1,4 @@
+using System.Windows;
 using FenbeVel.WPF;
 using Autodesk.Revit.UI;
 
@@ -12,5 +13,7 @@ namespace FenbeVel
         {
             InitializeComponent();
         }
+
+        private void Close_Click(object sender, RoutedEventArgs e) => Close();
     }
 }

@@ -1,3 +1,4 @@
+using System.Windows;
 using FenbeVel.WPF;
 
 namespace FenbeVel
@@ -10,5 +11,7 @@ namespace FenbeVel
             // touched.
             InitializeComponent();
         }
+
+        private void Close_Click(object sender, RoutedEventArgs e) => Close();
     }
 }

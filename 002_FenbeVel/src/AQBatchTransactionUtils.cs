@@ -18,8 +18,10 @@ namespace FenbeVel
     public static class AQBatchTransactionUtils
     {
         /// <param name="processItem">Trả về true nếu phần tử được xử lý thành công.</param>
+        /// <param name="progressCallback">Nhận (số đã xử lý, tổng số) sau mỗi phần tử.</param>
         public static AQBatchResult RunInBatches<T>(Document document, IList<T> items, string transactionGroupName,
-            string transactionName, int batchSize, Func<T, bool> processItem, IFailuresPreprocessor failuresPreprocessor = null)
+            string transactionName, int batchSize, Func<T, bool> processItem, IFailuresPreprocessor failuresPreprocessor = null,
+            Action<int, int> progressCallback = null)
         {
             var result = new AQBatchResult();
             if (items == null || items.Count == 0)
@@ -50,6 +52,7 @@ namespace FenbeVel
                         {
                             result.SuccessfulItems++;
                         }
+                        progressCallback?.Invoke(i + 1, items.Count);
                     }
                     trans.Commit();
                     result.BatchCount++;

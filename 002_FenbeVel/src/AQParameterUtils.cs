@@ -3,7 +3,6 @@ namespace FenbeVel
     using Autodesk.Revit.ApplicationServices;
     using Autodesk.Revit.Attributes;
     using Autodesk.Revit.DB;
-    using Autodesk.Revit.DB.Structure;
     using Autodesk.Revit.UI;
     using System;
     using System.Collections.Generic;

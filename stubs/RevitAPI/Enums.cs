@@ -7,10 +7,14 @@ namespace Autodesk.Revit.DB
         INVALID = -1,
         ALL_MODEL_TYPE_MARK = -1002002,
         WINDOW_TYPE_ID = ALL_MODEL_TYPE_MARK,
+        ALL_MODEL_TYPE_NAME = -1002052,
         ALL_MODEL_MARK = -1001203,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
+        FILL_REGION_BOUNDARY_LINE_WEIGHT = -1150010,
         FUNCTION_PARAM = -1001007,
         ALL_MODEL_TYPE_FUNCTION = FUNCTION_PARAM,
+        LEGEND_COMPONENT = -1150002,
+        SYMBOL_NAME_PARAM = -1002001,
     }
 
     public enum BuiltInCategory : long
@@ -18,6 +22,7 @@ namespace Autodesk.Revit.DB
         INVALID = -1,
         OST_Walls = -2000011,
         OST_Windows = -2000014,
+        OST_DetailComponents = -2002000,
         OST_Doors = -2000023,
         OST_Floors = -2000032,
         OST_Roofs = -2000035,
@@ -25,8 +30,11 @@ namespace Autodesk.Revit.DB
         OST_Materials = -2000700,
         OST_FloorOpening = -2000898,
         OST_ShaftOpening = -2000996,
+        OST_GenericAnnotation = -2000150,
         OST_GenericModel = -2000151,
+        OST_LegendComponents = -2000575,
         OST_StructuralColumns = -2001330,
+        OST_StructuralFoundation = -2001300,
         OST_StructuralFraming = -2001320,
     }
 
