@@ -129,23 +129,6 @@ namespace FenbeVel
                     return;
                 }
 
-                XYZ dir = line.Direction;
-                // Horizontal perpendicular to the grid direction. Sorting by each origin's dot
-                // product with it orders parallel grids across their spacing, so First and Last
-                // are the outermost pair.
-                XYZ normal = new XYZ(-dir.Y, dir.X, 0);
-
-                grids = grids
-                    .OrderBy(g => (g.Curve as Line).Origin.DotProduct(normal))
-                    .ToList();
-
-                // Tạo ReferenceArray chứa TẤT CẢ Grids cho Dim dài
-                ReferenceArray arrAll = new ReferenceArray();
-                foreach (var g in grids)
-                {
-                    arrAll.Append(new Reference(g));
-                }
-
                 // Pick điểm đặt Dim
                 XYZ pt;
                 try
@@ -164,43 +147,7 @@ namespace FenbeVel
                                   .FirstOrDefault(x => x.Name == DimSelection)
                               ?? _dimensionTypes.First();
 
-                double viewScale = doc.ActiveView.Scale; // 1:50 -> 50
-                // 10 mm of paper converted to feet, Revit's internal unit, times the scale: at
-                // 1:50 that is 10/304.8*50, about 1.64 ft.
-                double offsetDistance = 10.0 / 304.8 * viewScale;
-
-                using (Transaction t = new Transaction(doc, "Auto Dimension Grids"))
-                {
-                    t.Start();
-
-                    // 1. Dim Outside (Dài chứa tất cả)
-                    Line lineOutside = Line.CreateBound(pt, pt + normal);
-                    doc.Create.NewDimension(
-                        doc.ActiveView,
-                        lineOutside,
-                        arrAll,
-                        dimType
-                    );
-
-                    // 2. Dim Inside (Ngắn nối 2 đầu)
-                    ReferenceArray arrOuter = new ReferenceArray();
-                    arrOuter.Append(new Reference(grids.First()));
-                    arrOuter.Append(new Reference(grids.Last()));
-
-                    // Moved along the grid direction so the overall dimension sits parallel to the
-                    // chain and does not overlap it.
-                    XYZ ptInside = pt + dir * offsetDistance;
-                    Line lineInside = Line.CreateBound(ptInside, ptInside + normal);
-
-                    doc.Create.NewDimension(
-                        doc.ActiveView,
-                        lineInside,
-                        arrOuter,
-                        dimType
-                    );
-
-                    t.Commit();
-                }
+                CreateGridDimensions(doc, line, grids, pt, dimType);
 
                 // Thông báo trạng thái lên UI
                 Application.Current.Dispatcher.Invoke(() =>
@@ -211,6 +158,69 @@ namespace FenbeVel
             catch (Exception ex)
             {
                 AQMessageBox.ShowError(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Sorts the grids across their spacing and dimensions them in the active view in one
+        /// transaction: a chain through every grid on the line through pt, and an overall
+        /// dimension between the outer two grids, 10 mm on paper further along the grids.
+        /// </summary>
+        internal static void CreateGridDimensions(Document doc, Line line, List<Grid> grids, XYZ pt, DimensionType dimType)
+        {
+            XYZ dir = line.Direction;
+            // Horizontal perpendicular to the grid direction. Sorting by each origin's dot
+            // product with it orders parallel grids across their spacing, so First and Last
+            // are the outermost pair.
+            XYZ normal = new XYZ(-dir.Y, dir.X, 0);
+
+            grids = grids
+                .OrderBy(g => (g.Curve as Line).Origin.DotProduct(normal))
+                .ToList();
+
+            // Tạo ReferenceArray chứa TẤT CẢ Grids cho Dim dài
+            ReferenceArray arrAll = new ReferenceArray();
+            foreach (var g in grids)
+            {
+                arrAll.Append(new Reference(g));
+            }
+
+            double viewScale = doc.ActiveView.Scale; // 1:50 -> 50
+            // 10 mm of paper converted to feet, Revit's internal unit, times the scale: at
+            // 1:50 that is 10/304.8*50, about 1.64 ft.
+            double offsetDistance = 10.0 / 304.8 * viewScale;
+
+            using (Transaction t = new Transaction(doc, "Auto Dimension Grids"))
+            {
+                t.Start();
+
+                // 1. Dim Outside (Dài chứa tất cả)
+                Line lineOutside = Line.CreateBound(pt, pt + normal);
+                doc.Create.NewDimension(
+                    doc.ActiveView,
+                    lineOutside,
+                    arrAll,
+                    dimType
+                );
+
+                // 2. Dim Inside (Ngắn nối 2 đầu)
+                ReferenceArray arrOuter = new ReferenceArray();
+                arrOuter.Append(new Reference(grids.First()));
+                arrOuter.Append(new Reference(grids.Last()));
+
+                // Moved along the grid direction so the overall dimension sits parallel to the
+                // chain and does not overlap it.
+                XYZ ptInside = pt + dir * offsetDistance;
+                Line lineInside = Line.CreateBound(ptInside, ptInside + normal);
+
+                doc.Create.NewDimension(
+                    doc.ActiveView,
+                    lineInside,
+                    arrOuter,
+                    dimType
+                );
+
+                t.Commit();
             }
         }
 

@@ -366,10 +366,15 @@ namespace FenbeVel
 
         private void InitializeData()
         {
+            // Each tab keeps its own row and ticked-row counts.
+            TrackCounts(listFamilyAnnotationAll);
+            TrackCounts(listTypeMissingAll);
+            TrackCounts(listOrphanLegendsAll);
+
             // Family/Type collection
-            var collector = new FilteredElementCollector(_doc).OfClass(typeof(Family));
-            // Only Generic Annotation and Detail Component families are listed.
-            foreach (Family fam in collector.Cast<Family>().Where(x => x.FamilyCategory.Id.Value == (int)BuiltInCategory.OST_GenericAnnotation || x.FamilyCategory.Id.Value == (int)BuiltInCategory.OST_DetailComponents).ToList())
+            // Only Generic Annotation and Detail Component families are listed; a family with no
+            // category is left out.
+            foreach (Family fam in LegendFilterService.CollectAnnotationFamilies(_doc))
                 listFamilyAnnotationAll.Add(new FamilyExtension(fam));
 
             ApplyFamilyDisplayDisambiguation(listFamilyAnnotationAll);
@@ -404,6 +409,26 @@ namespace FenbeVel
             });
 
             _uiDoc.Application.SelectionChanged += OnSelectionChanged;
+        }
+
+        private void TrackCounts(System.Collections.Specialized.INotifyCollectionChanged rows)
+        {
+            rows.CollectionChanged += (_, e) =>
+            {
+                foreach (INotifyPropertyChanged item in e.NewItems ?? Array.Empty<object>())
+                    item.PropertyChanged += (_, p) => { if (p.PropertyName == "IsSelected") UpdateTabCounts(); };
+                UpdateTabCounts();
+            };
+        }
+
+        private void UpdateTabCounts()
+        {
+            AnnoItemCount = listFamilyAnnotationAll.Count;
+            AnnoSelectedCount = listFamilyAnnotationAll.Count(x => x.IsSelected);
+            TypeItemCount = listTypeMissingAll.Count;
+            TypeSelectedCount = listTypeMissingAll.Count(x => x.IsSelected);
+            OrphanItemCount = listOrphanLegendsAll.Count;
+            OrphanSelectedCount = listOrphanLegendsAll.Count(x => x.IsSelected);
         }
 
         /// <summary>
@@ -1052,8 +1077,8 @@ namespace FenbeVel
 
         private void ExecuteSyncLogicWithService(UIApplication app)
         {
-            // This list stays empty, so no annotation families are passed to the sync request.
-            var selectedAnnotations = new List<Autodesk.Revit.DB.Family>();
+            // The annotation families ticked in the window limit which annotations are synced.
+            var selectedAnnotations = listFamilyAnnotationSelected.Select(x => x.Family).ToList();
 
             var selectedLegendIds = app.ActiveUIDocument.Selection.GetElementIds().ToList();
             var result = LegendSyncService.Run(app, new LegendSyncRequest
