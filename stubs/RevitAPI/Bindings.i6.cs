@@ -213,6 +213,9 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public partial class Application
     {
+        /// <summary>Curves shorter than this (feet) cannot be created.</summary>
+        public double ShortCurveTolerance => 1.0 / 384;
+
         private Autodesk.Revit.Creation.Application _create;
         public Autodesk.Revit.Creation.Application Create => _create ??= new Autodesk.Revit.Creation.Application();
     }

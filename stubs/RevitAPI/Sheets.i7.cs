@@ -53,13 +53,10 @@ namespace Autodesk.Revit.DB
     {
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
 
-        /// <summary>Elements of the stand-in carry no geometry, so they have no bounding box.</summary>
-        public BoundingBoxXYZ get_BoundingBox(View view) => null;
     }
 
     public partial class Document
     {
-        public bool IsValidObject => true;
         public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().FirstOrDefault();
     }
 }
