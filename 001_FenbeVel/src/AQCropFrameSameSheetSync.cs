@@ -60,8 +60,8 @@ namespace FenbeVel
         }
 
         // Median overhang of the grid lines per crop side, measured in the
-        // crop box plane. Horizontal lines contribute top/bottom, the others
-        // left/right; each population is counted separately.
+        // crop box plane. Horizontal lines contribute left/right, the others
+        // top/bottom; each population is counted separately.
         public static SideFrameMm CaptureFrame(Autodesk.Revit.DB.View view)
         {
             var f = new SideFrameMm();
@@ -80,9 +80,9 @@ namespace FenbeVel
                     var s = invCrop.OfPoint(line.GetEndPoint(0));
                     var e = invCrop.OfPoint(line.GetEndPoint(1));
                     var l2 = new AQCropFrameMath.Line2 { X0 = s.X, Y0 = s.Y, X1 = e.X, Y1 = e.Y };
-                    if (!AQCropFrameMath.TryOverhangs(ccm, l2, ref oS, ref oE, ref v0, ref v1)) continue;
-                    if (AQCropFrameMath.Kind(l2) == AQCropFrameMath.LineKind.Horizontal) { vs.Add(v0); vb.Add(v1); }
-                    else { hs.Add(oS); ht.Add(oE); }
+                    if (!AQCropFrameMath.TryOverhangs(ccm, l2, out oS, out oE, out v0, out v1)) continue;
+                    if (AQCropFrameMath.Kind(l2) == AQCropFrameMath.LineKind.Horizontal) { hs.Add(oS); ht.Add(oE); }
+                    else { vs.Add(v0); vb.Add(v1); }
                 }
                 catch (Exception ex) { AQLogger.ErrorSilent("ViewportSync.GridFrame.Capture", ex); }
             }
@@ -90,12 +90,12 @@ namespace FenbeVel
             f.HorizontalCount = hs.Count;
             f.Top = AQCropFrameMath.ModelFeetToMm(AQCropFrameMath.Median(vs));
             f.Bottom = AQCropFrameMath.ModelFeetToMm(AQCropFrameMath.Median(vb));
-            // Left and Right come from the non-horizontal lines' start and end overhangs, so a
+            // Left and Right come from the horizontal lines' start and end overhangs, so a
             // crop side with no such grid gets whatever Median returns for an empty list.
             f.Left = AQCropFrameMath.ModelFeetToMm(AQCropFrameMath.Median(hs));
             f.Right = AQCropFrameMath.ModelFeetToMm(AQCropFrameMath.Median(ht));
             f.VerticalDisagree = DisagreeFeet(vs);
-            // Either end of the non-horizontal population disagreeing marks the whole horizontal
+            // Either end of the horizontal population disagreeing marks the whole horizontal
             // side pair as mixed; top uses only the start list.
             f.HorizontalDisagree = DisagreeFeet(hs) || DisagreeFeet(ht);
             return f;
@@ -127,7 +127,7 @@ namespace FenbeVel
                     var s = invCrop.OfPoint(line.GetEndPoint(0));
                     var e = invCrop.OfPoint(line.GetEndPoint(1));
                     var l2 = new AQCropFrameMath.Line2 { X0 = s.X, Y0 = s.Y, X1 = e.X, Y1 = e.Y };
-                    if (!AQCropFrameMath.TryApply(ccm, l2, tL, tR, tT, tB, ref r2)) { fail++; continue; }
+                    if (!AQCropFrameMath.TryApply(ccm, l2, tL, tR, tT, tB, out r2)) { fail++; continue; }
                     // Both ends are switched to view-specific before SetCurveInView, so the new
                     // line only affects this view and not the model extent shared by other views.
                     grid.SetDatumExtentType(DatumEnds.End0, view, DatumExtentType.ViewSpecific);

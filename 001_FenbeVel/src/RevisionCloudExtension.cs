@@ -103,6 +103,17 @@ namespace FenbeVel
         public string OriginalComments { get; private set; }
         public bool IsCommentsModified { get; private set; }
 
+        /// <summary>Takes the current Mark and Comments as the loaded values, once they are in the model.</summary>
+        internal void AcceptChanges()
+        {
+            OriginalMark = _mark;
+            OriginalComments = _comments;
+            IsMarkModified = false;
+            IsCommentsModified = false;
+            OnPropertyChanged(nameof(IsMarkModified));
+            OnPropertyChanged(nameof(IsCommentsModified));
+        }
+
         public RevisionCloudExtension(RevisionCloud revision, Document doc)
         {
             RevisionCloud = revision;

@@ -236,28 +236,7 @@ namespace FenbeVel
 
             RaiseRevit((app) =>
             {
-                using (Transaction t = new Transaction(Doc, "Sync Revision Clouds"))
-                {
-                    t.Start();
-                    foreach (var item in selectedItems)
-                    {
-                        var markParam = item.RevisionCloud.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
-                        if (markParam != null && !markParam.IsReadOnly)
-                        {
-                            // Null values are written as empty strings.
-                            markParam.Set(item.Mark ?? "");
-                        }
-                        
-                        var commentsParam = item.RevisionCloud.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
-                        if (commentsParam != null && !commentsParam.IsReadOnly)
-                        {
-                            commentsParam.Set(item.Comments ?? "");
-                        }
-                    }
-                    // OriginalMark and OriginalComments are not updated after commit, so the rows
-                    // still show as modified.
-                    t.Commit();
-                }
+                WriteClouds(Doc, selectedItems);
 
                 WinApp.Current.Dispatcher.Invoke(() =>
                 {
@@ -265,6 +244,33 @@ namespace FenbeVel
                     IsLoading = false;
                 });
             });
+        }
+
+        internal static void WriteClouds(Document doc, List<RevisionCloudExtension> selectedItems)
+        {
+            using (Transaction t = new Transaction(doc, "Sync Revision Clouds"))
+            {
+                t.Start();
+                foreach (var item in selectedItems)
+                {
+                    var markParam = item.RevisionCloud.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
+                    if (markParam != null && !markParam.IsReadOnly)
+                    {
+                        // Null values are written as empty strings.
+                        markParam.Set(item.Mark ?? "");
+                    }
+                    
+                    var commentsParam = item.RevisionCloud.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+                    if (commentsParam != null && !commentsParam.IsReadOnly)
+                    {
+                        commentsParam.Set(item.Comments ?? "");
+                    }
+                }
+                t.Commit();
+            }
+            // The written values become the rows' originals, so the rows no longer show as
+            // modified and Clear Changes does not bring back the replaced values.
+            foreach (var item in selectedItems) item.AcceptChanges();
         }
 
         /// <summary>

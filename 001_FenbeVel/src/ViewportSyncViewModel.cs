@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Data;
 using System.Windows.Threading;
-using AQLib;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
@@ -1127,7 +1126,7 @@ namespace FenbeVel
                 var c = vp.GetBoxCenter();
                 // px and py are overwritten for each viewport, giving the box center relative to
                 // the frame origin, shown in millimetres.
-                AQCropFrameMath.ToFrameOffset(c.X, c.Y, frameOrigin.X, frameOrigin.Y, ref px, ref py);
+                AQCropFrameMath.ToFrameOffset(c.X, c.Y, frameOrigin.X, frameOrigin.Y, out px, out py);
                 string detail = vp.get_Parameter(BuiltInParameter.VIEWPORT_DETAIL_NUMBER)?.AsString() ?? "-";
                 items.Add(new ViewportItem(detail, v?.Name ?? "?", sheet.Id, "")
                 {

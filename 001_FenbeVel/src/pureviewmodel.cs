@@ -1,6 +1,5 @@
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
-using AQBinM;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -70,10 +69,7 @@ namespace FenbeVel
             try
             {
                 // Basic Views
-                var views = AQCollectorUtils.AllViews(_doc)
-                    .Where(x => x.ViewType != ViewType.DraftingView && x.ViewType != ViewType.Legend && x.Id != _doc.ActiveView.Id)
-                    .OrderBy(x => x.Name)
-                    .ToList();
+                var views = BasicViews(_doc);
                 foreach (var v in views) ListViewBasic.Add(new ViewExtension(v));
                 FilteredViewBasic = System.Windows.Data.CollectionViewSource.GetDefaultView(ListViewBasic);
                 // Provisional search-only filter; it is replaced by FilterBasic once the type list
@@ -110,6 +106,13 @@ namespace FenbeVel
                 IsLoading = false;
             }
         }
+
+        /// <summary>Standard views offered for deletion: not drafting, not legend, not the active view.</summary>
+        internal static List<View> BasicViews(Document doc) =>
+            AQCollectorUtils.AllViews(doc)
+                .Where(x => x.ViewType != ViewType.DraftingView && x.ViewType != ViewType.Legend && x.Id != doc.ActiveView.Id)
+                .OrderBy(x => x.Name)
+                .ToList();
 
         private bool FilterBasic(object obj) {
             if (!(obj is ViewExtension view)) return false;
@@ -163,7 +166,7 @@ namespace FenbeVel
             // The deletion runs through RaiseRevit, because the Revit document can only be changed
             // from a Revit API context and not directly from this window.
             RaiseRevit((uiapp) => {
-                    DeleteElements(uiapp.ActiveUIDocument.Document, itemsToDelete, "Delete Standard Views");
+                    DeleteElements(_doc, itemsToDelete, "Delete Standard Views");
                     // UI lists are bound to WPF, so removal is marshalled back to the dispatcher
                     // thread.
                     System.Windows.Application.Current.Dispatcher.Invoke(() => 
@@ -192,7 +195,7 @@ namespace FenbeVel
                 return;
 
             RaiseRevit((uiapp) => {
-                    DeleteElements(uiapp.ActiveUIDocument.Document, itemsToDelete, "Delete View Templates");
+                    DeleteElements(_doc, itemsToDelete, "Delete View Templates");
                     System.Windows.Application.Current.Dispatcher.Invoke(() => 
                     {
                         var deleted = ListViewTemplate.Where(x => x.IsSelected).ToList();
@@ -216,7 +219,7 @@ namespace FenbeVel
                 return;
 
             RaiseRevit((uiapp) => {
-                    DeleteElements(uiapp.ActiveUIDocument.Document, itemsToDelete, "Delete Parameter Filters");
+                    DeleteElements(_doc, itemsToDelete, "Delete Parameter Filters");
                     System.Windows.Application.Current.Dispatcher.Invoke(() => 
                     {
                         var deleted = ListParaFiltersElement.Where(x => x.IsSelected).ToList();
@@ -227,7 +230,7 @@ namespace FenbeVel
                 });
         }
 
-        private void DeleteElements(Document doc, List<ElementId> idsToDelete, string transactionName) {
+        internal static void DeleteElements(Document doc, List<ElementId> idsToDelete, string transactionName) {
             // All selected ids go in one transaction, so a single Revit Undo restores the whole
             // batch.
             AQTransactionUtils.Run(doc, transactionName, () => doc.Delete(idsToDelete));

@@ -23,7 +23,7 @@ namespace FenbeVel
 			BuiltInCategory.OST_DuctAccessory, BuiltInCategory.OST_FlexDuctCurves, BuiltInCategory.OST_MechanicalEquipment,
 			BuiltInCategory.OST_ElectricalCircuit, BuiltInCategory.OST_ElectricalFixtures,
 			BuiltInCategory.OST_LightingFixtures, BuiltInCategory.OST_ElectricalEquipment, BuiltInCategory.OST_Conduit,
-			BuiltInCategory.OST_CableTray, BuiltInCategory.OST_DataDevice, BuiltInCategory.OST_FireAlarmDevices
+			BuiltInCategory.OST_CableTray, BuiltInCategory.OST_DataDevices, BuiltInCategory.OST_FireAlarmDevices
 		};
 
 		/// <summary>

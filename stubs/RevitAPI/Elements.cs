@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
             lock (_builtIn)
             {
                 if (!_builtIn.TryGetValue(category, out Category c))
-                    _builtIn[category] = c = new Category(new ElementId((long)category), category.ToString().Replace("OST_", ""));
+                    _builtIn[category] = c = new Category(new ElementId((long)category), category.ToString().Replace("OST_", ""), TypeOf(category));
                 return c;
             }
         }

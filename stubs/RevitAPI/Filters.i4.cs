@@ -1,0 +1,122 @@
+// Stand-in for the Revit API (Autodesk.Revit.DB parameter filters and rules), written for FenbeVel from its call sites; not Autodesk's code.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A test on elements.</summary>
+    public abstract partial class ElementFilter
+    {
+        public abstract bool PassesElement(Element element);
+    }
+
+    /// <summary>A test on one parameter of an element.</summary>
+    public abstract partial class FilterRule
+    {
+        internal abstract bool Passes(Element element);
+    }
+
+    /// <summary>Passes when the parameter's text contains the value, ignoring case.</summary>
+    public partial class FilterStringRule : FilterRule
+    {
+        private readonly ElementId _parameterId;
+
+        internal FilterStringRule(ElementId parameterId, string ruleString)
+        {
+            _parameterId = parameterId;
+            RuleString = ruleString;
+        }
+
+        public string RuleString { get; }
+        public ElementId GetRuleParameter() => _parameterId;
+
+        internal override bool Passes(Element element)
+        {
+            Parameter p = element.Parameters.FirstOrDefault(x => x.Id == _parameterId);
+            string text = p?.StorageType == StorageType.String ? p.AsString() : p?.AsValueString();
+            return text != null && text.IndexOf(RuleString, StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+    }
+
+    public static partial class ParameterFilterRuleFactory
+    {
+        public static FilterRule CreateContainsRule(ElementId parameter, string value) =>
+            new FilterStringRule(parameter, value ?? throw new ArgumentNullException(nameof(value)));
+    }
+
+    public partial class ElementParameterFilter : ElementFilter
+    {
+        private readonly List<FilterRule> _rules;
+
+        public ElementParameterFilter(FilterRule rule) : this(new List<FilterRule> { rule }) { }
+        public ElementParameterFilter(IList<FilterRule> rules) { _rules = rules.ToList(); }
+
+        public IList<FilterRule> GetRules() => _rules.ToList();
+        public override bool PassesElement(Element element) => _rules.All(r => r.Passes(element));
+    }
+
+    public partial class LogicalOrFilter : ElementFilter
+    {
+        private readonly List<ElementFilter> _filters;
+
+        public LogicalOrFilter(IList<ElementFilter> filters)
+        {
+            if (filters == null || filters.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The filter list is empty.");
+            _filters = filters.ToList();
+        }
+
+        public IList<ElementFilter> GetFilters() => _filters.ToList();
+        public override bool PassesElement(Element element) => _filters.Any(f => f.PassesElement(element));
+    }
+
+    public static partial class ParameterFilterUtilities
+    {
+        /// <summary>The categories a view filter may name: the model categories.</summary>
+        public static ICollection<ElementId> GetAllFilterableCategories() =>
+            Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Distinct()
+                .Where(c => c != BuiltInCategory.INVALID && Category.TypeOf(c) == CategoryType.Model)
+                .Select(c => new ElementId(c))
+                .ToList();
+    }
+
+    /// <summary>A view filter: categories, and an optional test on their elements.</summary>
+    public partial class ParameterFilterElement
+    {
+        private List<ElementId> _categories = new List<ElementId>();
+        private ElementFilter _elementFilter;
+
+        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories) =>
+            Create(document, name, categories, null);
+
+        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter elementFilter)
+        {
+            document.RequireTransaction();
+            if (string.IsNullOrEmpty(name) || document.Elements.OfType<ParameterFilterElement>().Any(f => f.Name == name))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The filter name is empty or already in use.");
+            var filter = new ParameterFilterElement { Name = name };
+            filter.SetCategories(categories);
+            filter._elementFilter = elementFilter;
+            return document.Add(filter);
+        }
+
+        public ICollection<ElementId> GetCategories() => _categories.ToList();
+
+        public void SetCategories(ICollection<ElementId> categories)
+        {
+            Document?.RequireTransaction();
+            if (categories == null || categories.Count == 0)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("A filter needs at least one category.");
+            _categories = categories.ToList();
+        }
+
+        public ElementFilter GetElementFilter() => _elementFilter;
+
+        public bool SetElementFilter(ElementFilter elementFilter)
+        {
+            Document?.RequireTransaction();
+            _elementFilter = elementFilter;
+            return true;
+        }
+    }
+}
