@@ -4,6 +4,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Data;
@@ -267,32 +268,37 @@ public class CopyViewFilterModel: RevitViewModelBase ,IDisposable
             // the view the lists were loaded from.
             var activeView = UiDoc.ActiveView;
 
-            AQTransactionUtils.Run(doc, "CopyFilterToView", () =>
-            {
-                foreach (var view in listViewSelected)
-                {
-                    foreach (var filter in listFilterSelected)
-                    {
-                        var filterId = filter.filterElement.Id;
-                        var data = activeView.GetFilterOverrides(filterId);
-
-                        // AddFilter is called only when the filter is missing; an existing filter
-                        // on the target view keeps its place and just has its overrides replaced.
-                        if (!view.View.GetFilters().Contains(filterId))
-                        {
-                            view.View.AddFilter(filterId);
-                        }
-
-                        view.View.SetFilterOverrides(filterId, data);
-                    }
-                }
-            });
+            CopyFilters(doc, activeView, listViewSelected, listFilterSelected);
 
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
                 StatusText = $"Done: Copied {listFilterSelected.Count} filters to {listViewSelected.Count} views.";
                 AQMessageBox.ShowSuccess($"Đã copy {listFilterSelected.Count} Filter cho {listViewSelected.Count} View", null);
             });
+        });
+    }
+
+    internal static void CopyFilters(Document doc, View activeView, List<ViewExtension> listViewSelected, List<ViewFilterExtension> listFilterSelected)
+    {
+        AQTransactionUtils.Run(doc, "CopyFilterToView", () =>
+        {
+            foreach (var view in listViewSelected)
+            {
+                foreach (var filter in listFilterSelected)
+                {
+                    var filterId = filter.filterElement.Id;
+                    var data = activeView.GetFilterOverrides(filterId);
+
+                    // AddFilter is called only when the filter is missing; an existing filter
+                    // on the target view keeps its place and just has its overrides replaced.
+                    if (!view.View.GetFilters().Contains(filterId))
+                    {
+                        view.View.AddFilter(filterId);
+                    }
+
+                    view.View.SetFilterOverrides(filterId, data);
+                }
+            }
         });
     }
 

@@ -387,7 +387,10 @@ namespace Autodesk.Revit.DB
             box.Min = new XYZ(local.Min(p => p.X), local.Min(p => p.Y), box.Min.Z);
             box.Max = new XYZ(local.Max(p => p.X), local.Max(p => p.Y), box.Max.Z);
             _view.CropBox = box;
-            _view.CropShape = CurveLoop.CreateViaCopy(boundary);
+            // A rectangle that fills the crop box is the plain rectangular crop, not a shape.
+            bool rectangle = boundary.NumberOfCurves() == 4 && local.All(p =>
+                (Math.Abs(p.X - box.Min.X) < 1e-9 || Math.Abs(p.X - box.Max.X) < 1e-9) && (Math.Abs(p.Y - box.Min.Y) < 1e-9 || Math.Abs(p.Y - box.Max.Y) < 1e-9));
+            _view.CropShape = rectangle ? null : CurveLoop.CreateViaCopy(boundary);
         }
 
         public void RemoveCropRegionShape()
