@@ -14,11 +14,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        private BoundingBoxXYZ _boundingBox;
         private bool _pinned;
-
-        /// <summary>The view that owns a view-specific element; InvalidElementId for model elements.</summary>
-        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
 
         public bool Pinned { get => _pinned; set { Document?.RequireTransaction(); _pinned = value; } }
 
@@ -29,17 +25,6 @@ namespace Autodesk.Revit.DB
         public bool CanBeHidden(View view) =>
             view != null && !(this is ElementType) && !(this is View)
             && (OwnerViewId == ElementId.InvalidElementId || OwnerViewId == view.Id);
-
-        /// <summary>Gives the element its extents (the stand-in has no geometry to measure).</summary>
-        public void SetBoundingBox(BoundingBoxXYZ box) => _boundingBox = box;
-
-        /// <summary>The element's extents: null when it has none, or when it belongs to another view than the one asked about.</summary>
-        public BoundingBoxXYZ get_BoundingBox(View view)
-        {
-            if (_boundingBox == null) return null;
-            if (view != null && OwnerViewId != ElementId.InvalidElementId && OwnerViewId != view.Id) return null;
-            return View.CopyBox(_boundingBox);
-        }
     }
 
     public partial class Document
@@ -134,7 +119,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Revision
     {
-        public int SequenceNumber { get; set; }
         public string RevisionNumber { get; set; } = string.Empty;
         public string Description { get; set; } = string.Empty;
         public string RevisionDate { get; set; } = string.Empty;

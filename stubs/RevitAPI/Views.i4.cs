@@ -5,26 +5,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewType
-    {
-        Undefined = 0,
-        FloorPlan = 1,
-        CeilingPlan = 2,
-        Elevation = 3,
-        ThreeD = 4,
-        Schedule = 5,
-        DrawingSheet = 6,
-        ProjectBrowser = 7,
-        DraftingView = 10,
-        Legend = 11,
-        SystemBrowser = 12,
-        EngineeringPlan = 115,
-        AreaPlan = 116,
-        Section = 117,
-        Detail = 118,
-        Internal = 214,
-    }
-
     public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
 
     public enum ViewDuplicateOption { Duplicate = 0, AsDependent = 1, WithDetailing = 2 }
@@ -57,9 +37,6 @@ namespace Autodesk.Revit.DB
         internal CurveLoop CropShape;
         internal bool CropSplit;
         internal double[] AnnotationCropOffsets = new double[4];
-
-        public ViewType ViewType { get; set; }
-        public bool IsTemplate { get; set; }
 
         /// <summary>View names are unique among the views of one kind (sheets excepted), as in Revit.</summary>
         public override string Name
@@ -431,9 +408,6 @@ namespace Autodesk.Revit.DB
 
     public partial class ViewSheet
     {
-        public string SheetNumber { get; set; } = string.Empty;
-        /// <summary>The sheet collection the sheet belongs to; InvalidElementId for none.</summary>
-        public ElementId SheetCollectionId { get; set; } = ElementId.InvalidElementId;
         /// <summary>The sheet's extents on paper, in feet.</summary>
         public BoundingBoxUV Outline { get; set; } = new BoundingBoxUV();
 
@@ -451,9 +425,6 @@ namespace Autodesk.Revit.DB
         private ViewportRotation _rotation;
         private XYZ _labelOffset = XYZ.Zero;
         private double _labelLineLength;
-
-        public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
 
         public ViewportRotation Rotation { get => _rotation; set { Document?.RequireTransaction(); _rotation = value; } }
         /// <summary>The title's offset from the box's lower left corner, in the viewport's own axes.</summary>

@@ -1,6 +1,5 @@
 // Stand-in for the Revit API (Autodesk.Revit.UI documents and selection events), written for FenbeVel from its call sites; not Autodesk's code.
 using System;
-using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Events;
 
@@ -32,8 +31,5 @@ namespace Autodesk.Revit.UI
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The view cannot be made active.");
             Document.ActiveView = view;
         }
-
-        /// <summary>Showing elements zooms a view window on the screen; the stand-in has none.</summary>
-        public void ShowElements(ICollection<ElementId> elementIds) => throw new NotSupportedException("UIDocument.ShowElements");
     }
 }
