@@ -98,7 +98,8 @@ namespace Autodesk.Revit.DB
 
     public partial class Grid
     {
-        public Curve Curve { get; set; }
+        public Grid() { }
+        public Curve Curve { get => _curve; set => _curve = value; }
     }
 
     public partial class FilledRegion
@@ -158,7 +159,7 @@ namespace Autodesk.Revit.DB
 
     public partial class FillPatternElement
     {
-        private readonly FillPattern _pattern;
+        private FillPattern _pattern;
 
         public FillPatternElement(FillPattern pattern) { _pattern = pattern; }
 

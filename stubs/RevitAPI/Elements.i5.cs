@@ -90,7 +90,6 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => true;
 
         public Autodesk.Revit.Creation.Document Create => _create ??= new Autodesk.Revit.Creation.Document(this);
-
     }
 
     public static partial class ElementTransformUtils

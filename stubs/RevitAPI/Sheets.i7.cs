@@ -8,8 +8,9 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType
     {
-        Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, DrawingSheet = 6,
-        Legend = 11, EngineeringPlan = 115, AreaPlan = 116, Section = 117, Detail = 118,
+        Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6,
+        ProjectBrowser = 7, DraftingView = 10, Legend = 11, SystemBrowser = 12, EngineeringPlan = 115, AreaPlan = 116,
+        Section = 117, Detail = 118, Internal = 214,
     }
 
     public partial class View
@@ -52,7 +53,6 @@ namespace Autodesk.Revit.DB
     public partial class Element
     {
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
-
     }
 
     public partial class Document

@@ -6,8 +6,8 @@ namespace Autodesk.Revit.DB
 {
     public partial class View
     {
-        private readonly List<ElementId> _filters = new List<ElementId>();
-        private readonly Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        private List<ElementId> _filters = new List<ElementId>();
+        private Dictionary<ElementId, OverrideGraphicSettings> _filterOverrides = new Dictionary<ElementId, OverrideGraphicSettings>();
 
         /// <summary>The view scale's denominator: 50 for 1:50.</summary>
         public int Scale { get; set; } = 100;
@@ -105,6 +105,13 @@ namespace Autodesk.Revit.DB
             CutLineColor = o.CutLineColor;
             ProjectionLineWeight = o.ProjectionLineWeight;
             CutLineWeight = o.CutLineWeight;
+            ProjectionLinePatternId = o.ProjectionLinePatternId;
+            CutLinePatternId = o.CutLinePatternId;
+            IsSurfaceForegroundPatternVisible = o.IsSurfaceForegroundPatternVisible;
+            IsCutForegroundPatternVisible = o.IsCutForegroundPatternVisible;
+            Halftone = o.Halftone;
+            Transparency = o.Transparency;
+            DetailLevel = o.DetailLevel;
         }
     }
 }
