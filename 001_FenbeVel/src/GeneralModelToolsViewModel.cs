@@ -189,7 +189,7 @@ public class GeneralModelToolsViewModel : RevitViewModelBase, IDisposable
             WidthMm = WidthMm, HeightMm = HeightMm,
             OffsetXMm = OffsetXMm, OffsetYMm = OffsetYMm,
             MaterialIdValue = SelectedMaterial?.Id.Value ?? ElementId.InvalidElementId.Value,
-            Mode = IsSketchMode ? SweepPathMode.SketchedPath : SweepPathMode.ProjectToLevelXY,
+            Mode = IsSketchMode ? SweepPathMode.SketchOnLevel : SweepPathMode.PickPath,
             FlattenElevationFeet = SelectedLevel?.Elevation ?? 0,
             ProfileType = SelectedProfileType,
             ThicknessMm = ThicknessMm,

@@ -109,6 +109,19 @@ namespace FenbeVel
         }
 
         /// <summary>
+        /// Walks up the visual tree from the element to the nearest ancestor of type T (the element
+        /// itself included); null when there is none.
+        /// </summary>
+        private static T FindAncestor<T>(System.Windows.DependencyObject current) where T : System.Windows.DependencyObject
+        {
+            while (current != null && current is not T)
+                current = current is System.Windows.Media.Visual || current is System.Windows.Media.Media3D.Visual3D
+                    ? System.Windows.Media.VisualTreeHelper.GetParent(current)
+                    : System.Windows.LogicalTreeHelper.GetParent(current);
+            return current as T;
+        }
+
+        /// <summary>
         /// Disables drop if the data being dragged is not CategoryPriorityItem.
         /// </summary>
         /// <param name="sender">The target container.</param>

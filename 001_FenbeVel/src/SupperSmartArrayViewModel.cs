@@ -8,7 +8,6 @@ using System.Windows.Input;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using AQLib2027;
 using FenbeVel.WPF;
 
 namespace FenbeVel

@@ -114,9 +114,8 @@ namespace FenbeVel
                         chains.SelectMany(c => c).Select(c => c.Curve).ToList(), req, matId);
                     if (solid == null || solid.Volume <= 1e-9) { res.Errors++; continue; }
                     ds.SetShape(new List<GeometryObject> { solid });
-                    // Stored refs are written back unchanged and only MAT differs. W, H, OX, OY, Z
-                    // and MODE round-trip; other profile fields are not in the data and fall to
-                    // SweepSolidRequest defaults.
+                    // Stored refs are written back unchanged and only MAT differs; every other field
+                    // round-trips.
                     ds.ApplicationDataId = Serialize(req, req.EdgeStableRefs);
                     res.Created++;
                 }
@@ -305,7 +304,7 @@ namespace FenbeVel
 
         // ── Regen serialization ───────────────────────────────────────────
 
-        private static string Serialize(SweepSolidRequest req, List<string> refs)
+        internal static string Serialize(SweepSolidRequest req, List<string> refs)
         {
             // The "R" format with invariant culture round-trips doubles exactly. For example, 12.5
             // is written as "12.5" and never as "12,5".
@@ -313,7 +312,7 @@ namespace FenbeVel
             string mode = req.Mode == SweepPathMode.SketchOnLevel ? "Flat" : "Pick";
             var parts = new List<string>
             {
-                "v1",
+                "v2",
                 "MODE=" + mode,
                 "W=" + Inv(req.WidthMm),
                 "H=" + Inv(req.HeightMm),
@@ -321,34 +320,44 @@ namespace FenbeVel
                 "OY=" + Inv(req.OffsetYMm),
                 "Z=" + Inv(req.FlattenElevationFeet),
                 "MAT=" + req.MaterialIdValue.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                "PT=" + req.ProfileType,
+                "T=" + Inv(req.ThicknessMm),
+                "TF=" + Inv(req.FlangeThicknessMm),
+                "TW=" + Inv(req.WebThicknessMm),
+                "R=" + Inv(req.FilletRadiusMm),
                 "REFS=" + string.Join("~", refs ?? new List<string>())
             };
             return string.Join("|", parts);
         }
 
-        private static bool TryDeserialize(string data, out SweepSolidRequest req)
+        internal static bool TryDeserialize(string data, out SweepSolidRequest req)
         {
             double Inv(string s) => double.Parse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture);
             req = new SweepSolidRequest();
-            // Only v1 data is accepted; any other prefix is rejected.
-            if (string.IsNullOrWhiteSpace(data) || !data.StartsWith("v1")) return false;
+            // v2 data carries the profile fields; v1 data, written before them, keeps their defaults.
+            if (string.IsNullOrWhiteSpace(data) || !(data.StartsWith("v1") || data.StartsWith("v2"))) return false;
             try
             {
                 foreach (var kv in data.Split('|'))
                 {
                     int eq = kv.IndexOf('=');
-                    // Parts without "=", such as the "v1" tag, are ignored, as are unknown keys.
+                    // Parts without "=", such as the "v2" tag, are ignored, as are unknown keys.
                     if (eq < 0) continue;
                     string k = kv.Substring(0, eq), val = kv.Substring(eq + 1);
                     switch (k)
                     {
-                        case "MODE": req.Mode = val == "Flat" ? SweepPathMode.SketchOnLevel : SweepPathMode.PickEdges; break;
+                        case "MODE": req.Mode = val == "Flat" ? SweepPathMode.SketchOnLevel : SweepPathMode.PickPath; break;
                         case "W": req.WidthMm = Inv(val); break;
                         case "H": req.HeightMm = Inv(val); break;
                         case "OX": req.OffsetXMm = Inv(val); break;
                         case "OY": req.OffsetYMm = Inv(val); break;
                         case "Z": req.FlattenElevationFeet = Inv(val); break;
                         case "MAT": req.MaterialIdValue = long.Parse(val, System.Globalization.CultureInfo.InvariantCulture); break;
+                        case "PT": req.ProfileType = val; break;
+                        case "T": req.ThicknessMm = Inv(val); break;
+                        case "TF": req.FlangeThicknessMm = Inv(val); break;
+                        case "TW": req.WebThicknessMm = Inv(val); break;
+                        case "R": req.FilletRadiusMm = Inv(val); break;
                         case "REFS": req.EdgeStableRefs = string.IsNullOrEmpty(val) ? new List<string>() : val.Split('~').Where(s => !string.IsNullOrEmpty(s)).ToList(); break;
                     }
                 }

@@ -56,15 +56,6 @@ namespace FenbeVel
         Base,
     }
 
-    public enum PeakFalloffProfile
-    {
-        Linear,
-        Cosine,
-        Exponential,
-        Plateau,
-        Bell,
-    }
-
     /// <summary>
     /// 1 đỉnh nhập từ WPF.
     /// </summary>

@@ -330,7 +330,7 @@ namespace FenbeVel
         /// percentage does not apply to them.
         /// </summary>
         public bool IsZoneSizeApplicable =>
-            _selectedZone != VoidToolsZone.WholeFace && _selectedZone != VoidToolsZone.ModelLines;
+            _selectedZone != VoidToolsZone.FullFace && _selectedZone != VoidToolsZone.ModelLines;
 
         public bool HasHostFace =>
             _hostId != ElementId.InvalidElementId && !string.IsNullOrWhiteSpace(_faceStableReference);
@@ -473,7 +473,7 @@ namespace FenbeVel
                         RaiseCommandStates();
                     });
                 }
-                catch (OperationCanceledException)
+                catch (Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     _window.Dispatcher.Invoke(() =>
                     {
@@ -526,7 +526,7 @@ namespace FenbeVel
                         NotifyStateChanged();
                     });
                 }
-                catch (OperationCanceledException)
+                catch (Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     _window.Dispatcher.Invoke(() =>
                     {
@@ -608,7 +608,7 @@ namespace FenbeVel
                         RaiseCommandStates();
                     });
                 }
-                catch (OperationCanceledException)
+                catch (Autodesk.Revit.Exceptions.OperationCanceledException)
                 {
                     _window.Dispatcher.Invoke(() =>
                     {

@@ -32,7 +32,7 @@ public sealed class WallPartToolsViewModel : RevitViewModelBase, IDisposable
     /// the cuts must be added here as well.
     /// </summary>
     private string RuleSignature() => string.Join("|",
-        Pattern, EnableU, EnableV, DistributionU, ReferenceDirection,
+        Pattern, EnableU, EnableV, DistributionU, DistributionV, ReferenceDirection,
         SpacingUmm, SpacingVmm, Columns, Rows, RotationDeg,
         OffsetUmm, OffsetVmm, TileLengthMm, TileHeightMm, BondOffsetMm, AngleDeg,
         _hasOrigin, _originX, _originY, _originZ, _faceReference,
@@ -167,7 +167,7 @@ public sealed class WallPartToolsViewModel : RevitViewModelBase, IDisposable
         EnableU = EnableU,
         EnableV = EnableV,
         DistributionU = DistributionU == "Equal Divisions" ? "EqualDivisions" : "FixedSpacing",
-        DistributionV = DistributionU == "Equal Divisions" ? "EqualDivisions" : "FixedSpacing",
+        DistributionV = DistributionV == "Equal Divisions" ? "EqualDivisions" : "FixedSpacing",
         ReferenceDirection = ReferenceDirection,
         SpacingUmm = SpacingUmm,
         SpacingVmm = SpacingVmm,

@@ -32,7 +32,6 @@ namespace FenbeVel
                 isInstance: true,
                 GroupTypeId.Data,
                 description: "FenbeVel: UniqueId cac element link da duc/cat vao profile tuong nay (tranh cat trung).",
-                allowBindingUpdate: true,
                 visible: false);
         }
 

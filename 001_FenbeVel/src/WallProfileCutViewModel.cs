@@ -28,9 +28,9 @@ namespace FenbeVel
             // Every Revit-bound command is disabled after Dispose and while a request is pending,
             // so a second request cannot start before the first one reports back.
             DetectCommand = new RelayCommand(Detect, () => !_isDisposed && !IsLoading);
-            // ApplyCommand runs Synchronize, not Apply, so the Apply button recomputes cuts from
-            // the current options instead of cutting only the ticked rows.
-            ApplyCommand = new RelayCommand(Synchronize, () => !_isDisposed && !IsLoading);
+            // ApplyCommand cuts only the ticked rows; SynchronizeCommand recomputes the cuts of every
+            // wall in scope from the current options.
+            ApplyCommand = new RelayCommand(Apply, () => !_isDisposed && !IsLoading);
             SynchronizeCommand = new RelayCommand(Synchronize, () => !_isDisposed && !IsLoading);
             ShowSelectedCommand = new RelayCommand(ShowSelected, () => !_isDisposed && !IsLoading);
             FocusRowCommand = new RelayCommand<WallClashRow>(FocusRow, row => row != null && !_isDisposed && !IsLoading);
@@ -154,8 +154,8 @@ namespace FenbeVel
         {
             return new WallCutOptions
             {
-                Scope = ScopeSelection ? WallCutScope.SelectionOnly
-                      : ScopeModel ? WallCutScope.WholeModel
+                Scope = ScopeSelection ? WallCutScope.Selection
+                      : ScopeModel ? WallCutScope.EntireModel
                       : WallCutScope.ActiveView,
                 LinkInstanceId = SelectedLink?.Id ?? ElementId.InvalidElementId,
                 IncludeBeams = CatBeams,

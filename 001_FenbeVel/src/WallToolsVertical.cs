@@ -343,7 +343,7 @@ namespace FenbeVel
                 LocationOffsetMm = LocationOffsetMm,
                 FlipOrientation = IsFlipped,
 
-                BaseMode = IsManualBase ? WallBaseMode.ManualLevel : WallBaseMode.Auto,
+                BaseMode = IsManualBase ? WallBaseMode.Manual : WallBaseMode.Auto,
                 ManualLevelIdValue = (ManualLevel?.Id ?? ElementId.InvalidElementId).Value,
                 ManualBaseOffsetMm = ManualBaseOffsetMm,
 

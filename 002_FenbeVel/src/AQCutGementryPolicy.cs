@@ -32,7 +32,7 @@ public static class AQCutGementryPolicy
     }
 
     /// <summary>
-    /// Maps a transaction outcome onto Created/RolledBack/Failed from
+    /// Maps a transaction outcome onto Applied/TransactionRolledBack/Failed from
     /// whether it committed and whether the cut exists afterwards.
     /// </summary>
     public static CutGementryStatus FinalizeCreation(bool committed, bool cutExistsAfterCommit)
@@ -41,7 +41,7 @@ public static class AQCutGementryPolicy
         // commit that check says nothing.
         if (!committed)
         {
-            return CutGementryStatus.RolledBack;
+            return CutGementryStatus.TransactionRolledBack;
         }
 
         if (!cutExistsAfterCommit)
@@ -49,13 +49,13 @@ public static class AQCutGementryPolicy
             return CutGementryStatus.Failed;
         }
 
-        return CutGementryStatus.Created;
+        return CutGementryStatus.Applied;
     }
 
     public static CutGementryStatus Classify(bool isHosted, bool hostCanBeCut, bool isVoidCutter, bool cutExists)
     {
         // The checks run in a fixed order and the first failing one decides the status, so
-        // AlreadyCut and Ready can only be reached once all three preconditions hold.
+        // Cut and Ready can only be reached once all three preconditions hold.
         if (!isHosted)
         {
             return CutGementryStatus.NotHosted;
@@ -63,7 +63,7 @@ public static class AQCutGementryPolicy
 
         if (!hostCanBeCut)
         {
-            return CutGementryStatus.HostCannotBeCut;
+            return CutGementryStatus.HostNotCuttable;
         }
 
         if (!isVoidCutter)
@@ -71,6 +71,6 @@ public static class AQCutGementryPolicy
             return CutGementryStatus.NotVoidCutter;
         }
 
-        return cutExists ? CutGementryStatus.AlreadyCut : CutGementryStatus.Ready;
+        return cutExists ? CutGementryStatus.Cut : CutGementryStatus.Ready;
     }
 }

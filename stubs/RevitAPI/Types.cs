@@ -77,7 +77,7 @@ namespace Autodesk.Revit.DB.Architecture
 namespace Autodesk.Revit.DB.Plumbing
 {
     public partial class Pipe : Autodesk.Revit.DB.MEPCurve { }
-    public partial class PipeType : Autodesk.Revit.DB.ElementType { }
+    public partial class PipeType : Autodesk.Revit.DB.MEPCurveType { }
 }
 
 namespace Autodesk.Revit.DB
