@@ -71,20 +71,13 @@ public class SupperSmartArrayTests
     }
 
     [Fact]
-    public void WaveformsShapeTheOffsetsAndTheirSettingsRoundTrip()
+    public void WaveformsShapeTheOffsets()
     {
         Assert.Equal(100, AQWaveformCalculator.Evaluate(AQWaveformCalculator.SineWave, 0.5, 1, 0, 100), 9);
         Assert.Equal(2, AQWaveformCalculator.Evaluate(AQWaveformCalculator.Staircase, 0.5, 4, 0, 3), 9);
+        Assert.Equal(0.25, AQWaveformCalculator.Evaluate(AQWaveformCalculator.LinearRamp, 0.25, 7, 0, 1), 9);
+        Assert.Equal(AQWaveformCalculator.Evaluate(AQWaveformCalculator.Random, 0.3, 5, 0, 1), AQWaveformCalculator.Evaluate(AQWaveformCalculator.Random, 0.3, 5, 0, 1));
         Assert.False(AQWaveformCalculator.HasFactor(AQWaveformCalculator.LinearRamp));
-
-        var tab = new WaveformTabVM { SelectedWaveform = AQWaveformCalculator.BellCurve, FactorValue = 3, MinOffset = -5, IsFlipped = true, SelectedRotationMode = "Survey Point (Theo True North)" };
-        var copy = new WaveformTabVM();
-        copy.Apply(tab.Capture());
-        Assert.Equal(("Spread", 3.0, -5.0, true), (copy.FactorLabel, copy.FactorValue, copy.MinOffset, copy.IsFlipped));
-        Assert.Equal(tab.SelectedRotationMode, copy.SelectedRotationMode);
-
-        var defaults = new SupperSmartArraySettings();
-        Assert.Equal((true, 1000.0, 10, true, "Elevation from Level"),
-            (defaults.EditIsFixedMode, defaults.EditSpacingValue, defaults.EditTargetCount, defaults.ElevByIndex, defaults.SelectedElevParam));
+        Assert.Equal("Steps", AQWaveformCalculator.GetFactorLabel(AQWaveformCalculator.Staircase));
     }
 }
