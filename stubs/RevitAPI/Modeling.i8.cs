@@ -55,7 +55,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A sweep or reveal on a wall.</summary>
-    public partial class WallSweep : Element { }
+    public partial class WallSweep : HostObject { }
 
     /// <summary>Which element cuts which in a geometry join; the first element cuts at first.</summary>
     public static partial class JoinGeometryUtils
@@ -108,7 +108,7 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public static partial class InstanceVoidCutUtils
     {
-        public static bool CanBeCutWithVoid(Element element) => element is HostObject && !(element is MEPCurve);
+        public static bool CanBeCutWithVoid(Element element) => element is HostObject && !(element is MEPCurve) && !(element is WallSweep);
 
         public static bool IsVoidInstanceCuttingElement(Element element) =>
             element is FamilyInstance fi && fi.Symbol?.Family?.HasUnattachedVoids == true;
