@@ -50,7 +50,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public BoundingBoxXYZ get_BoundingBox(View view)
         {
-            if (_boundingBox == null) return null;
+            if (_boundingBox == null) return ComputeBoundingBox();
             if (view != null && OwnerViewId != ElementId.InvalidElementId && OwnerViewId != view.Id) return null;
             return new BoundingBoxXYZ { Min = _boundingBox.Min, Max = _boundingBox.Max, Transform = _boundingBox.Transform, Enabled = _boundingBox.Enabled };
         }
@@ -58,15 +58,16 @@ namespace Autodesk.Revit.DB
         public GeometryElement get_Geometry(Options options) =>
             throw new NotSupportedException("Element.get_Geometry");
 
+        /// <summary>The face or edge a reference names, when the reference carries it.</summary>
         public GeometryObject GetGeometryObjectFromReference(Reference reference) =>
-            throw new NotSupportedException("Element.GetGeometryObjectFromReference");
+            reference != null && reference.ElementId == Id ? reference.GeometryObject : null;
 
         /// <summary>The elements deleted with this one (its instances, for a type), optionally filtered.</summary>
         public IList<ElementId> GetDependentElements(ElementFilter filter)
         {
             if (Document == null) return new List<ElementId>();
             return Document.Elements
-                .Where(e => e.TypeId == Id && (filter == null || filter.PassesElement(e)))
+                .Where(e => e.TypeId == Id && (filter == null || filter.PassesFilter(e)))
                 .Select(e => e.Id)
                 .ToList();
         }

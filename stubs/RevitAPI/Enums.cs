@@ -11,6 +11,9 @@ namespace Autodesk.Revit.DB
         ALL_MODEL_MARK = -1001203,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
         FILL_REGION_BOUNDARY_LINE_WEIGHT = -1150010,
+        FAMILY_BASE_LEVEL_PARAM = -1001360,
+        FAMILY_LEVEL_PARAM = -1001352,
+        FLOOR_PARAM_IS_STRUCTURAL = -1001218,
         FUNCTION_PARAM = -1001007,
         HOST_VOLUME_COMPUTED = -1012806,
         SHEET_SCHEDULED = -1007326,
@@ -21,6 +24,20 @@ namespace Autodesk.Revit.DB
         VIEWER_VOLUME_OF_INTEREST_CROP = -1153503,
         VIEWPORT_DETAIL_NUMBER = -1005500,
         VIEWPORT_SHEET_NUMBER = -1005501,
+        RBS_PIPE_DIAMETER_PARAM = -1140202,
+        RBS_PIPING_SYSTEM_TYPE_PARAM = -1140259,
+        SKETCH_PLAN_LEVEL_PARAM = -1000521,
+        SWEEP_LEVEL = -1013412,
+        SWEEP_OFFSET_VALUE = -1013413,
+        WALL_BASE_CONSTRAINT = -1001107,
+        WALL_BASE_OFFSET = -1001108,
+        WALL_BOTTOM_IS_ATTACHED = -1001114,
+        WALL_HEIGHT_TYPE = -1001103,
+        WALL_KEY_REF_PARAM = -1001110,
+        WALL_STRUCTURAL_SIGNIFICANT = -1001111,
+        WALL_TOP_IS_ATTACHED = -1001113,
+        WALL_TOP_OFFSET = -1001109,
+        WALL_USER_HEIGHT_PARAM = -1001105,
     }
 
     public enum BuiltInCategory : long
@@ -80,6 +97,9 @@ namespace Autodesk.Revit.DB
         OST_Tags = -2005000,
         OST_TextNotes = -2000300,
         OST_Topography = -2001340,
+        OST_Cornices = -2000181,
+        OST_Parts = -2002000,
+        OST_StructuralFoundation = -2001300,
         OST_Toposolid = -2001079,
         OST_Walls = -2000011,
         OST_WallTags = -2005011,
@@ -99,7 +119,6 @@ namespace Autodesk.Revit.DB
         OST_GenericModel = -2000151,
         OST_LegendComponents = -2000575,
         OST_StructuralColumns = -2001330,
-        OST_StructuralFoundation = -2001300,
         OST_StructuralFraming = -2001320,
     }
 

@@ -60,7 +60,7 @@ namespace Autodesk.Revit.DB
         }
 
         public IList<ElementFilter> GetFilters() => _filters.ToList();
-        public override bool PassesElement(Element element) => _filters.Any(f => f.PassesElement(element));
+        public override bool PassesFilter(Element element) => _filters.Any(f => f.PassesFilter(element));
     }
 
     public static partial class ParameterFilterUtilities

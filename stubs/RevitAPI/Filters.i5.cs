@@ -7,14 +7,14 @@ namespace Autodesk.Revit.DB
 {
     public abstract partial class ElementFilter
     {
-        public abstract bool PassesElement(Element element);
+        public abstract bool PassesFilter(Element element);
     }
 
     public partial class ElementCategoryFilter : ElementFilter
     {
         private readonly ElementId _categoryId;
         public ElementCategoryFilter(ElementId categoryId) { _categoryId = categoryId; }
-        public override bool PassesElement(Element element) => element?.Category?.Id == _categoryId;
+        public override bool PassesFilter(Element element) => element?.Category?.Id == _categoryId;
     }
 
     public partial class ElementMulticategoryFilter : ElementFilter
@@ -28,7 +28,7 @@ namespace Autodesk.Revit.DB
             _categories = new HashSet<long>(categories.Select(c => (long)c));
         }
 
-        public override bool PassesElement(Element element) =>
+        public override bool PassesFilter(Element element) =>
             element?.Category != null && _categories.Contains(element.Category.Id.Value);
     }
 
@@ -110,7 +110,7 @@ namespace Autodesk.Revit.DB
         public bool Inverted { get; }
         public IList<FilterRule> GetRules() => _rules.ToList();
 
-        public override bool PassesElement(Element element) => _rules.All(r => r.ElementPasses(element)) != Inverted;
+        public override bool PassesFilter(Element element) => _rules.All(r => r.ElementPasses(element)) != Inverted;
     }
 
     /// <summary>A view filter: the categories it targets and the rule elements must pass.</summary>
@@ -155,6 +155,6 @@ namespace Autodesk.Revit.DB
                 .ToList();
         }
 
-        public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesElement);
+        public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
     }
 }

@@ -118,38 +118,6 @@ namespace Autodesk.Revit.DB
     /// <summary>A NURBS curve; the stand-in makes none.</summary>
     public abstract partial class NurbSpline : Curve { }
 
-    public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
-
-    public partial class Options
-    {
-        public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
-        public ViewDetailLevel DetailLevel { get; set; }
-    }
-
-    public partial class GeometryElement : IEnumerable<GeometryObject>
-    {
-        private readonly List<GeometryObject> _objects = new List<GeometryObject>();
-        public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class FaceArray : IEnumerable<Face>
-    {
-        private readonly List<Face> _items = new List<Face>();
-        public int Size => _items.Count;
-        public IEnumerator<Face> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class EdgeArray : IEnumerable<Edge>
-    {
-        private readonly List<Edge> _items = new List<Edge>();
-        public int Size => _items.Count;
-        public IEnumerator<Edge> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
     public partial class EdgeArrayArray : IEnumerable<EdgeArray>
     {
         private readonly List<EdgeArray> _items = new List<EdgeArray>();
@@ -158,29 +126,8 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    // Faces, edges and solids come only from an element's geometry, which the stand-in does not
-    // compute (Element.get_Geometry throws), so none is ever made.
-    public partial class Solid
-    {
-        public FaceArray Faces { get; } = new FaceArray();
-    }
-
     public abstract partial class Face
     {
         public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
-        public Reference Reference { get; internal set; }
-    }
-
-    public partial class PlanarFace
-    {
-        public XYZ FaceNormal { get; internal set; }
-        public XYZ Origin { get; internal set; }
-    }
-
-    public partial class Edge
-    {
-        private Curve _curve = null;
-        public Curve AsCurve() => _curve;
-        public Reference Reference { get; internal set; }
     }
 }

@@ -48,8 +48,8 @@ public class HatchSyncTests
         Assert.Equal(new[] { WallsId }, filter.GetCategories());
         var rule = (FilterStringRule)Assert.Single(((ElementParameterFilter)filter.GetElementFilter()).GetRules());
         Assert.Equal("W1", rule.RuleString);
-        Assert.True(filter.GetElementFilter().PassesElement(wall));
-        Assert.False(filter.GetElementFilter().PassesElement(other));
+        Assert.True(filter.GetElementFilter().PassesFilter(wall));
+        Assert.False(filter.GetElementFilter().PassesFilter(other));
     }
 
     [Fact]
@@ -66,9 +66,9 @@ public class HatchSyncTests
 
         var inverted = (ElementParameterFilter)HatchSyncEngine.CollectFilters(doc).Single(f => f.Name == "NOT_Walls_W1").GetElementFilter();
         Assert.True(inverted.Inverted);
-        Assert.False(inverted.PassesElement(wall));
+        Assert.False(inverted.PassesFilter(wall));
         Assert.Equal("A_B", contains.Name);
-        Assert.True(contains.GetElementFilter().PassesElement(wall));
+        Assert.True(contains.GetElementFilter().PassesFilter(wall));
 
         Assert.Equal("AQ_Walls_Generic", HatchSyncEngine.BuildTypeFilterName("AQ_", "Walls", "", "Generic"));
         Assert.Equal("AQ_Walls_Generic", HatchSyncEngine.BuildTypeFilterName("AQ_", "Walls", "generic", "Generic"));
