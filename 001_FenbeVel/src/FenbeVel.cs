@@ -52,7 +52,7 @@ namespace FenbeVel
     {
         private readonly UIDocument _uidoc;
         private readonly DispatcherTimer _selectionRefreshTimer;
-        private AQScope _scope = AQScope.Selection;
+        private ScanScope _scope = ScanScope.Selection;
         private WallHostParameterOption? _selectedWallParameter;
         private WallHostParameterOption? _selectedDoorParameter;
         private WallHostParameterOption? _selectedWindowParameter;
@@ -131,7 +131,7 @@ namespace FenbeVel
 
         #region Bindable Properties
 
-        public AQScope Scope
+        public ScanScope Scope
         {
             get => _scope;
             set
@@ -149,22 +149,22 @@ namespace FenbeVel
 
         public bool IsSelectionScope
         {
-            get => Scope == AQScope.Selection;
+            get => Scope == ScanScope.Selection;
             // A false assignment is ignored: when a radio button clears, it must not change the
             // scope, because the newly checked button sets it.
-            set { if (value) Scope = AQScope.Selection; }
+            set { if (value) Scope = ScanScope.Selection; }
         }
 
         public bool IsCurrentViewScope
         {
-            get => Scope == AQScope.CurrentView;
-            set { if (value) Scope = AQScope.CurrentView; }
+            get => Scope == ScanScope.CurrentView;
+            set { if (value) Scope = ScanScope.CurrentView; }
         }
 
         public bool IsAllDocumentScope
         {
-            get => Scope == AQScope.AllDocument;
-            set { if (value) Scope = AQScope.AllDocument; }
+            get => Scope == ScanScope.AllDocument;
+            set { if (value) Scope = ScanScope.AllDocument; }
         }
 
         public WallHostParameterOption? SelectedWallParameter
@@ -557,8 +557,8 @@ namespace FenbeVel
 
             ScopeInfoText = Scope switch
             {
-                AQScope.Selection      => $"Selection: {_selectionWallCount} wall(s) selected.",
-                AQScope.CurrentView    => "Current View: preview all walls visible in active view.",
+                ScanScope.Selection      => $"Selection: {_selectionWallCount} wall(s) selected.",
+                ScanScope.CurrentView    => "Current View: preview all walls visible in active view.",
                 _                      => "Project: preview all walls in the project."
             };
         }
@@ -568,7 +568,7 @@ namespace FenbeVel
             // The backing field is set directly because the constructor runs this before
             // RefreshScopeInfo, so no property notifications or requery are needed yet. An unknown
             // or missing scope string leaves the default Selection.
-            if (Enum.TryParse<AQScope>(settings.Scope, out var scope))
+            if (Enum.TryParse<ScanScope>(settings.Scope, out var scope))
                 _scope = scope;
 
             _savedWallParameterName     = settings.WallParameterName;

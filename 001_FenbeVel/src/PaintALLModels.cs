@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
 using FenbeVel.WPF;
+using Color = System.Windows.Media.Color;
 
 namespace FenbeVel
 {
@@ -132,9 +133,9 @@ namespace FenbeVel
                 switch (_status)
                 {
                     case MaterialCreationStatus.Created: return "✓";
-                    case MaterialCreationStatus.Duplicated: return "↻";
-                    case MaterialCreationStatus.Reused: return "=";
-                    case MaterialCreationStatus.Failed: return "✗";
+                    case MaterialCreationStatus.Updated: return "↻";
+                    case MaterialCreationStatus.AlreadyExists: return "=";
+                    case MaterialCreationStatus.Error: return "✗";
                     // Pending and any status not listed show the empty-circle icon.
                     default: return "○";
                 }
@@ -142,10 +143,10 @@ namespace FenbeVel
         }
 
         /// <summary>
-        /// Counts created, duplicated and reused variants as success; Pending and Failed do not
+        /// Counts created, updated and already existing variants as success; Pending and Error do not
         /// count.
         /// </summary>
-        public bool IsSuccess => _status == MaterialCreationStatus.Created || _status == MaterialCreationStatus.Duplicated || _status == MaterialCreationStatus.Reused;
+        public bool IsSuccess => _status == MaterialCreationStatus.Created || _status == MaterialCreationStatus.Updated || _status == MaterialCreationStatus.AlreadyExists;
 
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged(string n) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));

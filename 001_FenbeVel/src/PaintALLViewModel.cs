@@ -1041,8 +1041,8 @@ public class PaintALLViewModel : RevitViewModelBase, IDisposable
         var overwrite = _overwriteExisting;
         var reporter = new AQProgressReporter(
             total:                 previews.Count,
-            updateIntervalPercent: 1,
-            progressCallback:      value => ProgressValue = value);
+            throttle:              1,
+            report:                value => ProgressValue = value);
 
         RaiseRevit(app =>
         {
@@ -1140,8 +1140,8 @@ public class PaintALLViewModel : RevitViewModelBase, IDisposable
 
             var reporter = new AQProgressReporter(
                 total:                 assignment.Count,
-                updateIntervalPercent: 25,
-                progressCallback:      value => ProgressValue = value);
+                throttle:              25,
+                report:                value => ProgressValue = value);
 
             // Writes are grouped in transactions of 100 items. An element that throws counts as a
             // failed item instead of aborting the batch.
@@ -1198,8 +1198,8 @@ public class PaintALLViewModel : RevitViewModelBase, IDisposable
 
         var reporter = new AQProgressReporter(
             total:                 elements.Count,
-            updateIntervalPercent: 25,
-            progressCallback:      value => ProgressValue = value);
+            throttle:              25,
+            report:                value => ProgressValue = value);
 
         RaiseRevit(app =>
         {

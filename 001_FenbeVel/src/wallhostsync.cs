@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using FenbeVel.Lib;
 using FenbeVel.WPF;
@@ -37,7 +36,7 @@ namespace FenbeVel
     // ==========================================
     public sealed class WallHostSyncRequest
     {
-        public AQScope Scope { get; init; }
+        public ScanScope Scope { get; init; }
         /// <summary>
         /// Defaults to an empty array, so readers need no null check, but the default is fixed-size
         /// and Add on it throws.

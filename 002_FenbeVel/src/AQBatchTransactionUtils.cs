@@ -18,8 +18,10 @@ namespace FenbeVel
     public static class AQBatchTransactionUtils
     {
         /// <param name="processItem">Trả về true nếu phần tử được xử lý thành công.</param>
+        /// <param name="progressCallback">Gọi sau mỗi lô với (số phần tử đã xử lý, tổng số).</param>
         public static AQBatchResult RunInBatches<T>(Document document, IList<T> items, string transactionGroupName,
-            string transactionName, int batchSize, Func<T, bool> processItem, IFailuresPreprocessor failuresPreprocessor = null)
+            string transactionName, int batchSize, Func<T, bool> processItem, IFailuresPreprocessor failuresPreprocessor = null,
+            Action<int, int> progressCallback = null)
         {
             var result = new AQBatchResult();
             if (items == null || items.Count == 0)
@@ -53,6 +55,7 @@ namespace FenbeVel
                     }
                     trans.Commit();
                     result.BatchCount++;
+                    progressCallback?.Invoke(end, items.Count);
                 }
                 group.Assimilate();
             }

@@ -86,11 +86,11 @@ namespace FenbeVel
 
         private static double[] ComputeFactors(IReadOnlyList<XYZ> centroids, PaintPatternOptions o) => o.Mode switch
         {
-            PaintPatternMode.SineWave      => ComputeSine(centroids, o),
+            PaintPatternMode.Wavelength    => ComputeSine(centroids, o),
             PaintPatternMode.Noise         => ComputeNoise(centroids, o),
             PaintPatternMode.Attractor     => ComputeAttractor(centroids, o),
             PaintPatternMode.SplineAttractor => ComputeSplineAttractor(centroids, o),
-            PaintPatternMode.GradientLinear => ComputeGradient(centroids, o),
+            PaintPatternMode.Gradient       => ComputeGradient(centroids, o),
             _                               => ComputeRandomFactors(centroids, o),
         };
 

@@ -9,8 +9,10 @@ namespace Autodesk.Revit.DB
         WINDOW_TYPE_ID = ALL_MODEL_TYPE_MARK,
         ALL_MODEL_MARK = -1001203,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
+        FAMILY_LEVEL_PARAM = -1002063,
         FUNCTION_PARAM = -1001007,
         ALL_MODEL_TYPE_FUNCTION = FUNCTION_PARAM,
+        INSTANCE_SILL_HEIGHT_PARAM = -1001364,
     }
 
     public enum BuiltInCategory : long
