@@ -9,10 +9,13 @@ namespace Autodesk.Revit.DB
         WINDOW_TYPE_ID = ALL_MODEL_TYPE_MARK,
         ALL_MODEL_MARK = -1001203,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
+        FAMILY_BASE_LEVEL_OFFSET_PARAM = -1001108,
         FAMILY_LEVEL_PARAM = -1002063,
         FUNCTION_PARAM = -1001007,
         ALL_MODEL_TYPE_FUNCTION = FUNCTION_PARAM,
         INSTANCE_SILL_HEIGHT_PARAM = -1001364,
+        STAIRS_RAILING_BASE_LEVEL_PARAM = -1013302,
+        STAIRS_RAILING_HEIGHT_OFFSET = -1013303,
     }
 
     public enum BuiltInCategory : long
@@ -28,6 +31,7 @@ namespace Autodesk.Revit.DB
         OST_FloorOpening = -2000898,
         OST_ShaftOpening = -2000996,
         OST_GenericModel = -2000151,
+        OST_ProfileFamilies = -2003000,
         OST_StructuralColumns = -2001330,
         OST_StructuralFraming = -2001320,
     }
