@@ -469,12 +469,12 @@ namespace FenbeVel
         }
 
         /// <summary>
-        /// Reads the displayed material text again after a write. Only source rows are refreshed;
-        /// an empty value shows "&lt;None&gt;".
+        /// Reads the displayed material text again after a write. Only target rows are refreshed,
+        /// since the write changes only targets; an empty value shows "&lt;None&gt;".
         /// </summary>
         private void RefreshUIValues()
         {
-            foreach (var param in _sourceParams)
+            foreach (var param in _targetParams)
             {
                 param.MaterialName = param.Parameter.AsValueString() ?? "<None>";
             }

@@ -699,120 +699,8 @@ namespace FenbeVel
                 var processedParameters = new HashSet<string>();
 
                 // Items are committed in transactions of 500 inside one named group.
-                var batchResult = AQBatchTransactionUtils.RunInBatches(currentDoc, itemsToUpdate, "Universal Material Replace Group", "Material Replace Batch", 500, item =>
-                {
-                    bool replacedAny = false;
-                    try
-                    {
-                        foreach (var p in item.MatchedParameters)
-                        {
-                            // Type parameters appear on every instance of the type, so the owning
-                            // element id and parameter id together form a key. Each parameter is
-                            // then set once per run. Later items still count as replaced, because
-                            // their value was already changed.
-                            string paramKey = $"{p.Element.Id.Value}_{p.Id.Value}";
-                            if (!processedParameters.Contains(paramKey))
-                            {
-                                p.Set(_selectedTargetMaterial.Id);
-                                processedParameters.Add(paramKey);
-                            }
-                            replacedAny = true;
-                        }
-
-                        if (item.MatchedInCompoundStructure)
-                        {
-                            ElementId typeId = item.Element.GetTypeId();
-                            // A compound structure is rewritten once per type. Later instances of
-                            // the same type count as replaced without touching it again.
-                            if (!processedTypes.Contains(typeId))
-                            {
-                                Element type = currentDoc.GetElement(typeId);
-                                if (type is HostObjAttributes hostType)
-                                {
-                                    CompoundStructure cs = hostType.GetCompoundStructure();
-                                    if (cs != null)
-                                    {
-                                        var layers = cs.GetLayers();
-                                        bool csModified = false;
-                                        for (int i = 0; i < layers.Count; i++)
-                                        {
-                                            // Layers are matched against the current source
-                                            // material, not against what was recorded at scan
-                                            // time.
-                                            if (layers[i].MaterialId == _selectedSourceMaterial.Id)
-                                            {
-                                                cs.SetMaterialId(i, _selectedTargetMaterial.Id);
-                                                csModified = true;
-                                            }
-                                        }
-                                        if (csModified)
-                                        {
-                                            // GetCompoundStructure returns a copy, so layer edits
-                                            // take effect only when they are written back here.
-                                            // Regenerate then updates the model before later items
-                                            // in the same batch read geometry.
-                                            hostType.SetCompoundStructure(cs);
-                                            replacedAny = true;
-                                            currentDoc.Regenerate();
-                                        }
-                                    }
-                                }
-                                processedTypes.Add(typeId);
-                            }
-                            else
-                            {
-                                replacedAny = true;
-                            }
-                        }
-
-                        if (item.MatchedInPaint)
-                        {
-                            Options opt = new Options();
-                            opt.ComputeReferences = true;
-                            GeometryElement geomElem = item.Element.get_Geometry(opt);
-                            if (geomElem != null)
-                            {
-                                Stack<GeometryObject> geomStack = new Stack<GeometryObject>();
-                                foreach (GeometryObject go in geomElem) geomStack.Push(go);
-
-                                while (geomStack.Count > 0)
-                                {
-                                    GeometryObject go = geomStack.Pop();
-                                    if (go is Solid solid && solid.Faces.Size > 0)
-                                    {
-                                        foreach (Face face in solid.Faces)
-                                        {
-                                            if (currentDoc.IsPainted(item.Element.Id, face) && currentDoc.GetPaintedMaterial(item.Element.Id, face) == _selectedSourceMaterial.Id)
-                                            {
-                                                // Painting with the "<By Category>" entry means
-                                                // removing the paint from the face.
-                                                if (_selectedTargetMaterial.Id == ElementId.InvalidElementId)
-                                                {
-                                                    currentDoc.RemovePaint(item.Element.Id, face);
-                                                }
-                                                else
-                                                {
-                                                    currentDoc.Paint(item.Element.Id, face, _selectedTargetMaterial.Id);
-                                                }
-                                                replacedAny = true;
-                                            }
-                                        }
-                                    }
-                                    else if (go is GeometryInstance inst)
-                                    {
-                                        GeometryElement instGeom = inst.GetInstanceGeometry();
-                                        if (instGeom != null) foreach (GeometryObject igo in instGeom) geomStack.Push(igo);
-                                    }
-                                }
-                            }
-                        }
-                    }
-                    catch (Exception)
-                    {
-                    }
-
-                    return replacedAny;
-                }, progressCallback: (done, total) =>
+                var batchResult = AQBatchTransactionUtils.RunInBatches(currentDoc, itemsToUpdate, "Universal Material Replace Group", "Material Replace Batch", 500,
+                    item => ReplaceInItem(currentDoc, item, processedTypes, processedParameters), progressCallback: (done, total) =>
                 {
                     // The progress update is posted without waiting, so reporting does not hold up
                     // the Revit callback.
@@ -832,6 +720,125 @@ namespace FenbeVel
             });
         }
 
+        /// <summary>
+        /// Replaces the source material by the target in one scanned item: its parameters, its
+        /// type's layers and its painted faces. Returns true when anything was replaced.
+        /// </summary>
+        private bool ReplaceInItem(Document currentDoc, MaterialElementItem item, HashSet<ElementId> processedTypes, HashSet<string> processedParameters)
+        {
+            bool replacedAny = false;
+            try
+            {
+                foreach (var p in item.MatchedParameters)
+                {
+                    // Type parameters appear on every instance of the type, so the owning
+                    // element id and parameter id together form a key. Each parameter is
+                    // then set once per run. Later items still count as replaced, because
+                    // their value was already changed.
+                    string paramKey = $"{p.Element.Id.Value}_{p.Id.Value}";
+                    if (!processedParameters.Contains(paramKey))
+                    {
+                        p.Set(_selectedTargetMaterial.Id);
+                        processedParameters.Add(paramKey);
+                    }
+                    replacedAny = true;
+                }
+
+                if (item.MatchedInCompoundStructure)
+                {
+                    ElementId typeId = item.Element.GetTypeId();
+                    // A compound structure is rewritten once per type. Later instances of
+                    // the same type count as replaced without touching it again.
+                    if (!processedTypes.Contains(typeId))
+                    {
+                        Element type = currentDoc.GetElement(typeId);
+                        if (type is HostObjAttributes hostType)
+                        {
+                            CompoundStructure cs = hostType.GetCompoundStructure();
+                            if (cs != null)
+                            {
+                                var layers = cs.GetLayers();
+                                bool csModified = false;
+                                for (int i = 0; i < layers.Count; i++)
+                                {
+                                    // Layers are matched against the current source
+                                    // material, not against what was recorded at scan
+                                    // time.
+                                    if (layers[i].MaterialId == _selectedSourceMaterial.Id)
+                                    {
+                                        cs.SetMaterialId(i, _selectedTargetMaterial.Id);
+                                        csModified = true;
+                                    }
+                                }
+                                if (csModified)
+                                {
+                                    // GetCompoundStructure returns a copy, so layer edits
+                                    // take effect only when they are written back here.
+                                    // Regenerate then updates the model before later items
+                                    // in the same batch read geometry.
+                                    hostType.SetCompoundStructure(cs);
+                                    replacedAny = true;
+                                    currentDoc.Regenerate();
+                                }
+                            }
+                        }
+                        processedTypes.Add(typeId);
+                    }
+                    else
+                    {
+                        replacedAny = true;
+                    }
+                }
+
+                if (item.MatchedInPaint)
+                {
+                    Options opt = new Options();
+                    opt.ComputeReferences = true;
+                    GeometryElement geomElem = item.Element.get_Geometry(opt);
+                    if (geomElem != null)
+                    {
+                        Stack<GeometryObject> geomStack = new Stack<GeometryObject>();
+                        foreach (GeometryObject go in geomElem) geomStack.Push(go);
+
+                        while (geomStack.Count > 0)
+                        {
+                            GeometryObject go = geomStack.Pop();
+                            if (go is Solid solid && solid.Faces.Size > 0)
+                            {
+                                foreach (Face face in solid.Faces)
+                                {
+                                    if (currentDoc.IsPainted(item.Element.Id, face) && currentDoc.GetPaintedMaterial(item.Element.Id, face) == _selectedSourceMaterial.Id)
+                                    {
+                                        // Painting with the "<By Category>" entry means
+                                        // removing the paint from the face.
+                                        if (_selectedTargetMaterial.Id == ElementId.InvalidElementId)
+                                        {
+                                            currentDoc.RemovePaint(item.Element.Id, face);
+                                        }
+                                        else
+                                        {
+                                            currentDoc.Paint(item.Element.Id, face, _selectedTargetMaterial.Id);
+                                        }
+                                        replacedAny = true;
+                                    }
+                                }
+                            }
+                            else if (go is GeometryInstance inst)
+                            {
+                                GeometryElement instGeom = inst.GetInstanceGeometry();
+                                if (instGeom != null) foreach (GeometryObject igo in instGeom) geomStack.Push(igo);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            return replacedAny;
+        }
+
         private void ExecutePickFace(object obj)
         {
             // The window is hidden so the user can pick in the model. It is shown again in
@@ -846,38 +853,7 @@ namespace FenbeVel
                     Reference r = uidoc.Selection.PickObject(Autodesk.Revit.UI.Selection.ObjectType.Face, "Select a face to get its material name");
                     if (r != null)
                     {
-                        Element elem = _doc.GetElement(r.ElementId);
-                        Face face = elem.GetGeometryObjectFromReference(r) as Face;
-                        ElementId matId = ElementId.InvalidElementId;
-
-                        if (face != null)
-                        {
-                            if (_doc.IsPainted(elem.Id, face))
-                            {
-                                matId = _doc.GetPaintedMaterial(elem.Id, face);
-                            }
-                            else
-                            {
-                                matId = face.MaterialElementId;
-                            }
-                        }
-
-                        // With no face material, the element's first non-paint material is used.
-                        // If there is none, the name shown is "<By Category>".
-                        if (matId == ElementId.InvalidElementId)
-                        {
-                            matId = elem.GetMaterialIds(false).FirstOrDefault();
-                        }
-
-                        if (matId == ElementId.InvalidElementId)
-                        {
-                            PickedMaterialName = "<By Category>";
-                        }
-                        else
-                        {
-                            Material mat = _doc.GetElement(matId) as Material;
-                            PickedMaterialName = mat?.Name;
-                        }
+                        ReadPickedMaterial(r);
                     }
                 }
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException)
@@ -892,6 +868,43 @@ namespace FenbeVel
                     _window.Dispatcher.Invoke(() => _window.Show());
                 }
             });
+        }
+
+        /// <summary>Shows the material of the picked face (paint first), or "&lt;By Category&gt;".</summary>
+        private void ReadPickedMaterial(Reference r)
+        {
+            Element elem = _doc.GetElement(r.ElementId);
+            Face face = elem.GetGeometryObjectFromReference(r) as Face;
+            ElementId matId = ElementId.InvalidElementId;
+
+            if (face != null)
+            {
+                if (_doc.IsPainted(elem.Id, face))
+                {
+                    matId = _doc.GetPaintedMaterial(elem.Id, face);
+                }
+                else
+                {
+                    matId = face.MaterialElementId;
+                }
+            }
+
+            // With no face material, the element's first non-paint material is used.
+            // If there is none, the name shown is "<By Category>".
+            if (matId == ElementId.InvalidElementId)
+            {
+                matId = elem.GetMaterialIds(false).FirstOrDefault() ?? ElementId.InvalidElementId;
+            }
+
+            if (matId == ElementId.InvalidElementId)
+            {
+                PickedMaterialName = "<By Category>";
+            }
+            else
+            {
+                Material mat = _doc.GetElement(matId) as Material;
+                PickedMaterialName = mat?.Name;
+            }
         }
 
         private void ExecuteCopyPickedName(object obj)

@@ -510,28 +510,7 @@ namespace FenbeVel
 
                         if (mode == FaceToolMode.Pick)
                         {
-                            ElementId id = ElementId.InvalidElementId;
-
-                            // Check if face is painted.
-                            // If it IS painted, return the overridden material ID.
-                            if (face.Reference != null && doc.IsPainted(hostId, face))
-                            {
-                                id = doc.GetPaintedMaterial(hostId, face);
-                            }
-
-                            // if not painted, use the face's own material.
-                            if (id == ElementId.InvalidElementId)
-                            {
-                                id = face.MaterialElementId;
-                            }
-
-                            // if FaceMaterial is not found, use the category default.
-                            if (id == ElementId.InvalidElementId)
-                            {
-                                // Category material is the last fallback. If that is also missing,
-                                // nothing is reported for this pick.
-                                id = elem.Category?.Material?.Id ?? ElementId.InvalidElementId;
-                            }
+                            ElementId id = FaceMaterialId(doc, hostId, face, elem);
 
                             if (id != ElementId.InvalidElementId)
                             {
@@ -606,6 +585,34 @@ namespace FenbeVel
                     }
                 }
             });
+        }
+
+        /// <summary>The material a picked face shows: paint, else the face's own, else the category's.</summary>
+        private static ElementId FaceMaterialId(Document doc, ElementId hostId, Face face, Element elem)
+        {
+            ElementId id = ElementId.InvalidElementId;
+
+            // Check if face is painted.
+            // If it IS painted, return the overridden material ID.
+            if (face.Reference != null && doc.IsPainted(hostId, face))
+            {
+                id = doc.GetPaintedMaterial(hostId, face);
+            }
+
+            // if not painted, use the face's own material.
+            if (id == ElementId.InvalidElementId)
+            {
+                id = face.MaterialElementId;
+            }
+
+            // if FaceMaterial is not found, use the category default.
+            if (id == ElementId.InvalidElementId)
+            {
+                // Category material is the last fallback. If that is also missing,
+                // nothing is reported for this pick.
+                id = elem.Category?.Material?.Id ?? ElementId.InvalidElementId;
+            }
+            return id;
         }
 
         /// <summary>
@@ -784,12 +791,12 @@ namespace FenbeVel
                         // "1". Parameters without a unit type throw, and the raw internal value is
                         // shown instead.
                         double val = UnitUtils.ConvertFromInternalUnits(p.AsDouble(), p.GetUnitTypeId());
-                        return val.ToString("0.##");
+                        return val.ToString("0.##", CultureInfo.InvariantCulture);
                     }
                     catch
                     {
                         double val = p.AsDouble();
-                        return val.ToString("0.##");
+                        return val.ToString("0.##", CultureInfo.InvariantCulture);
                     }
                 case StorageType.Integer:
                 {

@@ -14,15 +14,20 @@ public class MaterialParamItem : RevitViewModelBase
     }
 
     public string Name { get; set; }
-    public string MaterialName { get; set; }
+
+    private string _materialName;
+    public string MaterialName
+    {
+        get => _materialName;
+        set => SetProperty(ref _materialName, value);
+    }
     public Parameter Parameter { get; set; }
 
     public bool IsTypeParameter { get; set; }
     public string CategoryName { get; set; }
 
     /// <summary>
-    /// Values are read once here, so the displayed material name goes stale if the parameter
-    /// changes later.
+    /// Values are read once here; after a write the owner sets MaterialName again.
     /// </summary>
     public MaterialParamItem(Parameter p, bool isType)
     {

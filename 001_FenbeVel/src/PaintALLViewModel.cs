@@ -1073,12 +1073,7 @@ public class PaintALLViewModel : RevitViewModelBase, IDisposable
                 LoadMaterials();
 
                 // Auto-add successful materials to palette
-                Palette.Clear();
-                foreach (var preview in previews.Where(p => p.IsSuccess))
-                {
-                    var mat = _doc.GetElement(preview.MaterialId) as Material;
-                    if (mat != null) Palette.Add(new PaintMaterialEntry { Material = mat });
-                }
+                ReplacePalette(previews.Where(p => p.IsSuccess).Select(p => p.MaterialId).ToList());
 
                 reporter.Complete();
                 IsLoading  = false;
@@ -1095,6 +1090,21 @@ public class PaintALLViewModel : RevitViewModelBase, IDisposable
             StatusText = "Error: " + ex.Message;
             AQLogger.Error("PaintALL.GenerateMaterials failed", ex);
         });
+    }
+
+    /// <summary>
+    /// The palette becomes the given materials; with none (no variant created) it is kept as it
+    /// was.
+    /// </summary>
+    private void ReplacePalette(List<ElementId> materialIds)
+    {
+        if (materialIds.Count == 0) return;
+        Palette.Clear();
+        foreach (var id in materialIds)
+        {
+            var mat = _doc.GetElement(id) as Material;
+            if (mat != null) Palette.Add(new PaintMaterialEntry { Material = mat });
+        }
     }
 
     private void ExecutePaint()

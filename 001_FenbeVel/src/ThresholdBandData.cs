@@ -18,7 +18,7 @@ namespace FenbeVel
         public double Width { get; set; }
 
         /// <summary>
-        /// 不透明度 (0.0 - 100.0)
+        /// 不透明度 (0.0 - 1.0)
         /// </summary>
         public double Opacity { get; set; }
     }
