@@ -14,6 +14,7 @@ namespace Autodesk.Revit.DB
         FAMILY_BASE_LEVEL_PARAM = -1001360,
         FAMILY_LEVEL_PARAM = -1001352,
         FLOOR_PARAM_IS_STRUCTURAL = -1001218,
+        FAMILY_BASE_LEVEL_OFFSET_PARAM = -1001108,
         FUNCTION_PARAM = -1001007,
         HOST_VOLUME_COMPUTED = -1012806,
         SHEET_SCHEDULED = -1007326,
@@ -38,6 +39,9 @@ namespace Autodesk.Revit.DB
         WALL_TOP_IS_ATTACHED = -1001113,
         WALL_TOP_OFFSET = -1001109,
         WALL_USER_HEIGHT_PARAM = -1001105,
+        INSTANCE_SILL_HEIGHT_PARAM = -1001364,
+        STAIRS_RAILING_BASE_LEVEL_PARAM = -1013302,
+        STAIRS_RAILING_HEIGHT_OFFSET = -1013303,
     }
 
     public enum BuiltInCategory : long
@@ -118,6 +122,7 @@ namespace Autodesk.Revit.DB
         OST_GenericAnnotation = -2000150,
         OST_GenericModel = -2000151,
         OST_LegendComponents = -2000575,
+        OST_ProfileFamilies = -2003000,
         OST_StructuralColumns = -2001330,
         OST_StructuralFraming = -2001320,
     }

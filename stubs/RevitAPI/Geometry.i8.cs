@@ -99,7 +99,6 @@ namespace Autodesk.Revit.DB
     {
         public double Volume => throw new NotSupportedException("Solid.Volume (Revit's geometry kernel)");
         public double SurfaceArea => throw new NotSupportedException("Solid.SurfaceArea (Revit's geometry kernel)");
-        public FaceArray Faces => throw new NotSupportedException("Solid.Faces (Revit's geometry kernel)");
         public EdgeArray Edges => throw new NotSupportedException("Solid.Edges (Revit's geometry kernel)");
         public XYZ ComputeCentroid() => throw new NotSupportedException("Solid.ComputeCentroid (Revit's geometry kernel)");
         public BoundingBoxXYZ GetBoundingBox() => throw new NotSupportedException("Solid.GetBoundingBox (Revit's geometry kernel)");
@@ -131,7 +130,7 @@ namespace Autodesk.Revit.DB
 
     public partial class GeometryInstance : IDisposable
     {
-        public GeometryElement GetInstanceGeometry() => throw new NotSupportedException("GeometryInstance.GetInstanceGeometry (Revit's geometry kernel)");
+        public GeometryElement GetInstanceGeometry() => _geometry ?? throw new NotSupportedException("GeometryInstance.GetInstanceGeometry (Revit's geometry kernel)");
         public GeometryElement GetSymbolGeometry() => throw new NotSupportedException("GeometryInstance.GetSymbolGeometry (Revit's geometry kernel)");
         public Transform Transform => throw new NotSupportedException("GeometryInstance.Transform (Revit's geometry kernel)");
         public void Dispose() { }
