@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -222,8 +221,7 @@ public static class DoorCanopyEngine
                     return false;
                 }
             },
-            new DCQDeleteWarningSuppressor(),
-            null);
+            new DCQDeleteWarningSuppressor());
 
         // The fascia and gutter pass runs once over all the new roofs after every batch is done,
         // not per opening.

@@ -2,31 +2,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 
 namespace FenbeVel
 {
-   /// <summary>
-   /// Chooses where each added point takes its height from.
-   /// </summary>
-   public enum PointElevationMode
-   {
-       Original,
-       Interpolated,
-       TopographyZ
-   }
-
-   /// <summary>
-   /// Original keeps the existing boundary, while OffsetFromSlab derives it from the slab.
-   /// </summary>
-   public enum BoundaryMode
-   {
-       Original,
-       OffsetFromSlab
-   }
-
    public sealed class ToposolidProRequest
    {
        public ElementId SlabId { get; set; }

@@ -720,9 +720,10 @@ namespace FenbeVel
         }
 
         /// <summary>
-        /// A roof counts as a canopy only when its Mark is one of the two prefixes followed by a
-        /// whole-number element id that resolves to a FamilyInstance. Any other Mark, a blank Mark,
-        /// or a stale id returns null, and the generic classification is used.
+        /// A roof counts as a canopy only when its Comments (where DoorCanopyEngine writes the tag)
+        /// is one of the two prefixes followed by a whole-number element id that resolves to a
+        /// FamilyInstance. Any other value, a blank one, or a stale id returns null, and the generic
+        /// classification is used.
         /// </summary>
         private static FamilyInstance TryGetCanopyOpening(RoofBase roof)
         {
@@ -731,7 +732,7 @@ namespace FenbeVel
                 return null;
             }
 
-            var mark = roof.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString();
+            var mark = roof.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString();
             if (string.IsNullOrWhiteSpace(mark))
             {
                 return null;

@@ -270,7 +270,7 @@ internal static class RoofTileEngine
             SpParamName,
             [BuiltInCategory.OST_GenericModel],
             SpecTypeId.String.Text,
-            instanceBinding: true,
+            isInstance: true,
             GroupTypeId.Data,
             "FenbeVel: Roof tile source face reference. Used for project filtering and management.",
             visible: true,

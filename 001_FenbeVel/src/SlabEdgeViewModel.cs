@@ -532,8 +532,8 @@ namespace FenbeVel
             SelectedRailingType = RailingTypes.FirstOrDefault(t => t.UniqueId == settings.SelectedRailingTypeUniqueId)
                                   ?? RailingTypes.FirstOrDefault();
 
-            SelectedLevel = LevelOptions.FirstOrDefault(t => t.UniqueId == settings.SelectedLevelUniqueId)
-                            ?? LevelOptions.FirstOrDefault();
+            // No fallback level: with none chosen the engine keeps each floor's own height.
+            SelectedLevel = LevelOptions.FirstOrDefault(t => t.UniqueId == settings.SelectedLevelUniqueId);
 
             SelectedProfileAnchorName = AnchorToDisplay(ParseAnchor(settings.SelectedProfileAnchor));
 

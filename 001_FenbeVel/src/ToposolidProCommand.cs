@@ -3,7 +3,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using FenbeVel.WPF;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI.Selection;
 
 namespace FenbeVel

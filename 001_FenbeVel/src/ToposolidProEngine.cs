@@ -1,4 +1,3 @@
-using FenbeVel.Logs;
 using Autodesk.Revit.DB;
 using System;
 using System.Collections.Generic;

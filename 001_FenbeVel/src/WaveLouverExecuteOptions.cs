@@ -1,6 +1,5 @@
 using FenbeVel.Lib;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using System.Collections.Generic;
 

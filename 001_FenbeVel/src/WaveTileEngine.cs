@@ -817,7 +817,7 @@ public static class WaveTileEngine
             SpecTypeId.String.Text,
             isInstance: true,
             GroupTypeId.Data,
-            tooltip: "FenbeVel: Wave tile source face reference. Used for project filtering and management.");
+            description: "FenbeVel: Wave tile source face reference. Used for project filtering and management.");
     }
 
     /// <summary>

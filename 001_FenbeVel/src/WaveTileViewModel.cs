@@ -8,7 +8,6 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI.Selection;
-using AQLib2027;
 
 namespace FenbeVel
 {
@@ -762,7 +761,7 @@ namespace FenbeVel
             // backing fields directly. As a result, no change notifications or setter side effects
             // fire during construction, such as the shape and layout cross-resets or min/max
             // pushes.
-            ApplySettings(AQLib2027.AQSettingsManager.Load<WaveTileSettings>("WaveTile"));
+            ApplySettings(AQSettingsManager.Load<WaveTileSettings>("WaveTile"));
             PickFaceCommand = new RelayCommand(OnPickFace, () => !IsLoading);
             // Selecting existing tiles needs a stable face reference and a count above zero from
             // the last FindExistingTiles call.
@@ -921,7 +920,7 @@ namespace FenbeVel
         /// exception from saving is swallowed so closing the window is never blocked by a save
         /// failure.
         /// </summary>
-        public void Dispose() { if (_isDisposed) return; _isDisposed = true; try { AQLib2027.AQSettingsManager.Save("WaveTile", CaptureSettings()); } catch { } }
+        public void Dispose() { if (_isDisposed) return; _isDisposed = true; try { AQSettingsManager.Save("WaveTile", CaptureSettings()); } catch { } }
 
         private void OnPickFace()
         {

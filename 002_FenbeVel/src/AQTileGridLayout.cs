@@ -176,10 +176,10 @@ namespace FenbeVel
                 return hbCells.Select(c => new TileGridCell(
                     u:            (c.X + c.Width / 2.0 - c.Y - c.Height / 2.0) * cos45,
                     v:            (c.X + c.Width / 2.0 + c.Y + c.Height / 2.0) * cos45,
-                    layoutType:   c.Vertical ? "Rectangle_M45" : "Rectangle_45",
-                    w:            c.Vertical ? c.Height : c.Width,
-                    h:            c.Vertical ? c.Width  : c.Height,
-                    boundryBias:  0.0)).ToList();
+                    shapeKey:     c.Vertical ? "Rectangle_M45" : "Rectangle_45",
+                    tileWidth:    c.Vertical ? c.Height : c.Width,
+                    tileHeight:   c.Vertical ? c.Width  : c.Height,
+                    tileDepth:    0.0)).ToList();
             }
 
             // "Chevron" and "Herringbone" use the same generator. A non-rectangle shape in either
@@ -224,7 +224,7 @@ namespace FenbeVel
             // positive steps.
             for (double u = startU - stepU; u <= uMax + stepU; u += stepU)
                 for (double v = startV - stepV; v <= vMax + stepV; v += stepV)
-                    cells.Add(new TileGridCell(u, v, shapeKey, w, h, boundryBias: 0));
+                    cells.Add(new TileGridCell(u, v, shapeKey, w, h, tileDepth: 0));
             return cells;
         }
 
@@ -380,7 +380,7 @@ namespace FenbeVel
                     }
 
                     double cellU = (uStartClamped + uEndClamped) * 0.5;
-                    cells.Add(new TileGridCell(cellU, centerV, "Rectangle", clippedWidth, cellH, boundryBias: 0));
+                    cells.Add(new TileGridCell(cellU, centerV, "Rectangle", clippedWidth, cellH, tileDepth: 0));
                 }
 
                 // Move to next row
@@ -477,7 +477,7 @@ namespace FenbeVel
                     double cellU = (uStartClamped + uEndClamped) * 0.5;
                     // The depth is passed in the boundryBias slot; the other modes pass 0 there or
                     // use it the same way.
-                    cells.Add(new TileGridCell(cellU, centerV, "Rectangle", clippedWidth, cellH, boundryBias: cellD));
+                    cells.Add(new TileGridCell(cellU, centerV, "Rectangle", clippedWidth, cellH, tileDepth: cellD));
                 }
 
                 vCenter += cellH + jointV;
@@ -580,7 +580,7 @@ namespace FenbeVel
                 double cellU = (uLc + uRc) * 0.5;
                 double cellV = (vBc + vTc) * 0.5;
 
-                cells.Add(new TileGridCell(cellU, cellV, "Rectangle", udW, udH, boundryBias: cellD));
+                cells.Add(new TileGridCell(cellU, cellV, "Rectangle", udW, udH, tileDepth: cellD));
                 // The clamped box is stored, so later overlap checks test against what was
                 // actually placed.
                 placedBounds.Add((uLc, uRc, vBc, vTc));
@@ -732,7 +732,7 @@ namespace FenbeVel
             double cellD = depthMin + random.NextDouble() * (depthMax - depthMin);
             double cu = (left + right) * 0.5;
             double cv = (bottom + top) * 0.5;
-            cells.Add(new TileGridCell(cu, cv, "Rectangle", right - left, top - bottom, boundryBias: cellD));
+            cells.Add(new TileGridCell(cu, cv, "Rectangle", right - left, top - bottom, tileDepth: cellD));
         }
 
         /// <summary>
@@ -761,8 +761,8 @@ namespace FenbeVel
                 double vDown = v + 2.0 * rowPitch / 3.0;
                 for (double u = uMin - hEff; u <= uMax + hEff; u += hEff)
                 {
-                    cells.Add(new TileGridCell(u, vUp, "Triangle_Up", size, size, boundryBias: 0));
-                    cells.Add(new TileGridCell(u + hEff / 2.0, vDown, "Triangle_Down", size, size, boundryBias: 0));
+                    cells.Add(new TileGridCell(u, vUp, "Triangle_Up", size, size, tileDepth: 0));
+                    cells.Add(new TileGridCell(u + hEff / 2.0, vDown, "Triangle_Down", size, size, tileDepth: 0));
                 }
             }
             return cells;
@@ -795,7 +795,7 @@ namespace FenbeVel
                 double offsetV = (colIndex % 2 == 1) ? hpFace / 2.0 : 0.0;
                 for (double v = vMin - hpFace + offsetV; v <= vMax + hpFace; v += hpFace)
                 {
-                    cells.Add(new TileGridCell(u, v, "Hexagon", diameter, diameter, boundryBias: 0));
+                    cells.Add(new TileGridCell(u, v, "Hexagon", diameter, diameter, tileDepth: 0));
                 }
                 colIndex++;
             }

@@ -9,8 +9,18 @@ namespace Autodesk.Revit.DB
         WINDOW_TYPE_ID = ALL_MODEL_TYPE_MARK,
         ALL_MODEL_MARK = -1001203,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
+        DOOR_WIDTH = -1001305,
+        FAMILY_BASE_LEVEL_OFFSET_PARAM = -1001353,
+        FAMILY_LEVEL_PARAM = -1001352,
+        FLOOR_HEIGHTABOVELEVEL_PARAM = -1001006,
         FUNCTION_PARAM = -1001007,
         ALL_MODEL_TYPE_FUNCTION = FUNCTION_PARAM,
+        REFERENCE_POINT_DIMENSION_ROTATION = -1154606,
+        ROOF_BASE_LEVEL_PARAM = -1001707,
+        ROOF_LEVEL_OFFSET_PARAM = -1001708,
+        STAIRS_RAILING_BASE_LEVEL_PARAM = -1007201,
+        STAIRS_RAILING_HEIGHT_OFFSET = -1007202,
+        WALL_BASE_CONSTRAINT = -1001107,
     }
 
     public enum BuiltInCategory : long
@@ -19,6 +29,7 @@ namespace Autodesk.Revit.DB
         OST_Walls = -2000011,
         OST_Windows = -2000014,
         OST_Doors = -2000023,
+        OST_Fascia = -2001390,
         OST_Floors = -2000032,
         OST_Roofs = -2000035,
         OST_Ceilings = -2000038,
@@ -26,6 +37,8 @@ namespace Autodesk.Revit.DB
         OST_FloorOpening = -2000898,
         OST_ShaftOpening = -2000996,
         OST_GenericModel = -2000151,
+        OST_Gutter = -2001391,
+        OST_ProfileFamilies = -2003000,
         OST_StructuralColumns = -2001330,
         OST_StructuralFraming = -2001320,
     }

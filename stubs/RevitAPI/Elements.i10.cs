@@ -1,0 +1,403 @@
+// Stand-in for the Revit API (Autodesk.Revit.DB element classes), written for FenbeVel from its call sites; not Autodesk's code.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum FamilyPlacementType { Invalid = -1, Adaptive = 8 }
+    public enum PointOnCurveMeasurementType { NormalizedCurveParameter = 1 }
+    public enum PointOnCurveMeasureFrom { Beginning = 0, End = 1 }
+
+    public partial class ElementId
+    {
+        public ElementId(BuiltInCategory category) : this((long)category) { }
+        public ElementId(BuiltInParameter parameter) : this((long)parameter) { }
+    }
+
+    public partial class Element
+    {
+        private GeometryElement _geometry;
+
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+        public Location Location { get; set; }
+
+        /// <summary>Gives the element its geometry (the stand-in's way of what regeneration computes).</summary>
+        public void SetGeometry(GeometryElement geometry)
+        {
+            _geometry = geometry;
+            foreach (Solid s in geometry?.OfType<Solid>() ?? Enumerable.Empty<Solid>()) s.SetOwner(this);
+        }
+
+        /// <summary>The geometry given to the element; null when it has none.</summary>
+        public GeometryElement get_Geometry(Options options) => _geometry;
+
+        /// <summary>The box around the element's solids and meshes; null without geometry.</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            var points = new List<XYZ>();
+            if (_geometry != null) Collect(_geometry, points);
+            if (points.Count == 0) return null;
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
+                Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)),
+            };
+        }
+
+        public GeometryObject GetGeometryObjectFromReference(Reference reference) =>
+            reference?.ElementId == Id ? reference.Target : null;
+
+        private static void Collect(GeometryElement geometry, List<XYZ> points)
+        {
+            foreach (GeometryObject o in geometry)
+            {
+                if (o is Solid s) points.AddRange(s.Points());
+                else if (o is Mesh m) points.AddRange(m.Vertices);
+                else if (o is GeometryInstance gi) Collect(gi.GetInstanceGeometry(), points);
+            }
+        }
+
+        /// <summary>Adds the built-in parameters an element of a kind carries.</summary>
+        internal void GiveBuiltIn(BuiltInParameter parameter, StorageType storageType)
+        {
+            if (get_Parameter(parameter) == null)
+                AddParameter(new InternalDefinition { Name = parameter.ToString(), BuiltInParameter = parameter }, storageType);
+        }
+    }
+
+    public partial class Reference
+    {
+        internal GeometryObject Target { get; set; }
+
+        /// <summary>"uniqueId:index" of the face or edge among the element's solids.</summary>
+        public string ConvertToStableRepresentation(Document document)
+        {
+            Element e = document.GetElement(ElementId);
+            if (e == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The reference's element is not in the document.");
+            if (Target == null) return e.UniqueId;
+            int index = 0;
+            foreach (Solid s in e.get_Geometry(null)?.OfType<Solid>() ?? Enumerable.Empty<Solid>())
+                foreach (GeometryObject o in s.Faces.Cast<GeometryObject>().Concat(s.Edges))
+                {
+                    if (ReferenceEquals(o, Target)) return e.UniqueId + ":" + index;
+                    index++;
+                }
+            return e.UniqueId + ":" + index;
+        }
+    }
+
+    public partial class Document
+    {
+        public Element GetElement(Reference reference) => GetElement(reference?.ElementId);
+
+        /// <summary>The in-memory model is always current: nothing to recompute.</summary>
+        public void Regenerate() => RequireTransaction();
+
+        public Document EditFamily(Family family) =>
+            throw new NotSupportedException("Document.EditFamily opens the family's own document, which only Revit holds.");
+
+        public bool Close(bool saveModified) => true;
+    }
+
+    public partial class Level
+    {
+        public double Elevation { get; set; }
+    }
+
+    public partial class View
+    {
+        public Level GenLevel { get; set; }
+        public SketchPlane SketchPlane { get; set; }
+    }
+
+    public partial class SketchPlane
+    {
+        private Plane _plane;
+
+        public Plane GetPlane() => _plane;
+        public Reference GetPlaneReference() => new Reference(this);
+
+        /// <summary>A horizontal plane at the level's elevation.</summary>
+        public static SketchPlane Create(Document document, ElementId levelId)
+        {
+            if (!(document.GetElement(levelId) is Level level))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("levelId is not a level.");
+            return document.Add(new SketchPlane { Name = level.Name, _plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, level.Elevation)) });
+        }
+
+        public static SketchPlane Create(Document document, Plane plane) => document.Add(new SketchPlane { _plane = plane });
+    }
+
+    public partial class CurveElement
+    {
+        public Curve GeometryCurve { get; set; }
+    }
+
+    public partial class Family
+    {
+        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.Invalid;
+    }
+
+    public partial class Instance
+    {
+        public Transform Transform { get; set; } = Transform.Identity;
+        public Transform GetTransform() => Transform;
+    }
+
+    public partial class FamilyInstance
+    {
+        public XYZ HandOrientation { get; set; } = XYZ.BasisX;
+        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
+    }
+
+    public abstract partial class Location { }
+
+    public partial class LocationPoint : Location
+    {
+        public LocationPoint(XYZ point) { Point = point; }
+        public XYZ Point { get; set; }
+    }
+
+    public partial class Category
+    {
+        public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
+    }
+
+    /// <summary>A shape of generic geometry, tagged by the application that made it.</summary>
+    public partial class DirectShape
+    {
+        public string ApplicationId { get; set; } = string.Empty;
+        public string ApplicationDataId { get; set; } = string.Empty;
+
+        public static DirectShape CreateElement(Document document, ElementId categoryId)
+        {
+            var shape = new DirectShape { Category = Category.GetCategory(document, categoryId) };
+            shape.GiveBuiltIn(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String);
+            shape.GiveBuiltIn(BuiltInParameter.ALL_MODEL_MARK, StorageType.String);
+            document.Add(shape);
+            document.ApplyBindings(shape);
+            return shape;
+        }
+
+        public void SetShape(IList<GeometryObject> shape)
+        {
+            Document?.RequireTransaction();
+            SetGeometry(new GeometryElement(shape));
+        }
+    }
+
+    public partial class Floor
+    {
+        private SlabShapeEditor _editor;
+        public SlabShapeEditor GetSlabShapeEditor() => _editor ??= new SlabShapeEditor(this);
+    }
+
+    public partial class Toposolid : HostObject
+    {
+        private SlabShapeEditor _editor;
+        public SlabShapeEditor GetSlabShapeEditor() => _editor ??= new SlabShapeEditor(this);
+    }
+
+    /// <summary>
+    /// The shape points of a floor or toposolid. Enabling it takes the corners of the host's
+    /// upward faces; an offset given to a vertex is measured from the height it had then.
+    /// </summary>
+    public partial class SlabShapeEditor
+    {
+        private readonly Element _host;
+        private readonly List<SlabShapeVertex> _vertices = new List<SlabShapeVertex>();
+
+        internal SlabShapeEditor(Element host) { _host = host; }
+
+        public bool IsEnabled { get; private set; }
+        public IEnumerable SlabShapeVertices => _vertices;
+
+        public void Enable()
+        {
+            _host.Document?.RequireTransaction();
+            if (IsEnabled) return;
+            IsEnabled = true;
+            foreach (PlanarFace face in _host.get_Geometry(null)?.OfType<Solid>().SelectMany(s => s.Faces.OfType<PlanarFace>()) ?? Enumerable.Empty<PlanarFace>())
+            {
+                if (face.FaceNormal.Z <= 1e-9) continue;
+                foreach (CurveLoop loop in face.GetEdgesAsCurveLoops())
+                    foreach (Curve c in loop)
+                        Add(c.GetEndPoint(0));
+            }
+        }
+
+        public SlabShapeVertex AddPoint(XYZ location)
+        {
+            _host.Document?.RequireTransaction();
+            if (!IsEnabled) Enable();
+            return Add(location);
+        }
+
+        public void AddPoints(IList<XYZ> locations)
+        {
+            foreach (XYZ p in locations) AddPoint(p);
+        }
+
+        public void ModifySubElement(SlabShapeVertex vertex, double offset)
+        {
+            _host.Document?.RequireTransaction();
+            if (!_vertices.Contains(vertex))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The vertex does not belong to this slab.");
+            vertex.Position = new XYZ(vertex.Position.X, vertex.Position.Y, vertex.BaseZ + offset);
+        }
+
+        private SlabShapeVertex Add(XYZ p)
+        {
+            SlabShapeVertex v = _vertices.FirstOrDefault(x => x.Position.IsAlmostEqualTo(p, 1e-9));
+            if (v == null) _vertices.Add(v = new SlabShapeVertex { Position = p, BaseZ = p.Z });
+            return v;
+        }
+    }
+
+    public partial class SlabShapeVertex
+    {
+        public XYZ Position { get; internal set; }
+        internal double BaseZ { get; set; }
+    }
+
+    /// <summary>A point element; adaptive instances place theirs on edges and planes.</summary>
+    public partial class ReferencePoint : Element
+    {
+        private PointElementReference _hostReference;
+        public XYZ Position { get; set; } = XYZ.Zero;
+        public PointElementReference GetPointElementReference() => _hostReference;
+        public void SetPointElementReference(PointElementReference pointElementReference)
+        {
+            Document?.RequireTransaction();
+            _hostReference = pointElementReference;
+        }
+    }
+
+    public abstract partial class PointElementReference { }
+
+    public partial class PointOnEdge : PointElementReference
+    {
+        private readonly Reference _edge;
+        internal PointOnEdge(Reference edge, PointLocationOnCurve location) { _edge = edge; LocationOnCurve = location; }
+        public PointLocationOnCurve LocationOnCurve { get; }
+        public Reference GetEdgeReference() => _edge;
+    }
+
+    public partial class PointOnPlane : PointElementReference
+    {
+        private readonly Reference _plane;
+        internal PointOnPlane(Reference plane, UV position, UV xvec, double offset) { _plane = plane; Position = position; XVec = xvec; Offset = offset; }
+        public UV Position { get; }
+        public UV XVec { get; }
+        public double Offset { get; }
+        public Reference GetPlaneReference() => _plane;
+    }
+
+    public partial class PointLocationOnCurve
+    {
+        public PointLocationOnCurve(PointOnCurveMeasurementType measurementType, double measurementValue, PointOnCurveMeasureFrom measureFrom)
+        {
+            MeasurementType = measurementType; MeasurementValue = measurementValue; MeasureFrom = measureFrom;
+        }
+        public PointOnCurveMeasurementType MeasurementType { get; }
+        public double MeasurementValue { get; }
+        public PointOnCurveMeasureFrom MeasureFrom { get; }
+    }
+
+    public static partial class AdaptiveComponentInstanceUtils
+    {
+        public static bool IsAdaptiveComponentInstance(FamilyInstance famInst) =>
+            famInst?.Symbol?.Family?.FamilyPlacementType == FamilyPlacementType.Adaptive;
+
+        /// <summary>The placement points of an adaptive instance; none for other instances.</summary>
+        public static IList<ElementId> GetInstancePlacementPointElementRefIds(FamilyInstance famInst) =>
+            famInst.Document?.Elements.OfType<ReferencePoint>().Where(p => p.Owner == famInst).Select(p => p.Id).ToList() ?? new List<ElementId>();
+
+        public static FamilyInstance CreateAdaptiveComponentInstance(Document doc, FamilySymbol famSymb) =>
+            throw new NotSupportedException("AdaptiveComponentInstanceUtils.CreateAdaptiveComponentInstance places the points the family's own document defines, which only Revit holds.");
+    }
+
+    public partial class ReferencePoint
+    {
+        internal FamilyInstance Owner { get; set; }
+    }
+
+    public static partial class AdaptiveComponentFamilyUtils
+    {
+        public static int GetNumberOfAdaptivePoints(Family family) =>
+            throw new NotSupportedException("AdaptiveComponentFamilyUtils.GetNumberOfAdaptivePoints reads the family's own document, which only Revit holds.");
+    }
+
+    /// <summary>A roof drawn from a footprint; each sketch line may define a slope.</summary>
+    public partial class FootPrintRoof
+    {
+        internal readonly ModelCurveArrArray Profiles = new ModelCurveArrArray();
+        private readonly Dictionary<ElementId, bool> _definesSlope = new Dictionary<ElementId, bool>();
+        private readonly Dictionary<ElementId, double> _slopeAngle = new Dictionary<ElementId, double>();
+
+        public ModelCurveArrArray GetProfiles() => Profiles;
+        public bool get_DefinesSlope(ModelCurve profileCurve) => _definesSlope.TryGetValue(profileCurve.Id, out bool d) && d;
+        public void set_DefinesSlope(ModelCurve profileCurve, bool value) { Document?.RequireTransaction(); _definesSlope[profileCurve.Id] = value; }
+        /// <summary>The slope of a sketch line as rise over run.</summary>
+        public double get_SlopeAngle(ModelCurve profileCurve) => _slopeAngle.TryGetValue(profileCurve.Id, out double s) ? s : 0;
+        public void set_SlopeAngle(ModelCurve profileCurve, double value) { Document?.RequireTransaction(); _slopeAngle[profileCurve.Id] = value; }
+    }
+
+    public partial class SharedParameterElement : Element
+    {
+        public Guid GuidValue { get; internal set; }
+        internal InternalDefinition Definition { get; set; }
+        public InternalDefinition GetDefinition() => Definition;
+
+        public static SharedParameterElement Lookup(Document document, Guid guid) =>
+            document.Elements.OfType<SharedParameterElement>().FirstOrDefault(e => e.GuidValue == guid);
+    }
+}
+
+namespace Autodesk.Revit.DB.Architecture
+{
+    using Autodesk.Revit.DB;
+
+    /// <summary>A railing along a path on a level.</summary>
+    public partial class Railing : Element
+    {
+        public CurveLoop Path { get; private set; }
+
+        public static Railing Create(Document document, CurveLoop curveLoop, ElementId railingTypeId, ElementId baseLevelId)
+        {
+            var railing = new Railing { Path = CurveLoop.CreateViaCopy(curveLoop), TypeId = railingTypeId, LevelId = baseLevelId };
+            railing.GiveBuiltIn(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String);
+            railing.GiveBuiltIn(BuiltInParameter.ALL_MODEL_MARK, StorageType.String);
+            railing.GiveBuiltIn(BuiltInParameter.STAIRS_RAILING_BASE_LEVEL_PARAM, StorageType.ElementId);
+            railing.GiveBuiltIn(BuiltInParameter.STAIRS_RAILING_HEIGHT_OFFSET, StorageType.Double);
+            document.Add(railing);
+            railing.get_Parameter(BuiltInParameter.STAIRS_RAILING_BASE_LEVEL_PARAM).Set(baseLevelId);
+            return railing;
+        }
+    }
+
+    public partial class RailingType : ElementType { }
+
+    /// <summary>A fascia or gutter: a profile swept along roof edges.</summary>
+    public partial class HostedSweep : Element
+    {
+        internal readonly List<Reference> Segments = new List<Reference>();
+        public IList<Reference> GetSegments() => Segments.ToList();
+
+        public void AddSegment(Reference targetRef)
+        {
+            Document?.RequireTransaction();
+            if (targetRef == null || Segments.Any(r => r.ElementId == targetRef.ElementId && ReferenceEquals(r.Target, targetRef.Target)))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The edge is already part of the sweep.");
+            Segments.Add(targetRef);
+        }
+    }
+
+    public partial class Fascia : HostedSweep { }
+    public partial class Gutter : HostedSweep { }
+    public partial class HostedSweepType : ElementType { }
+    public partial class FasciaType : HostedSweepType { }
+    public partial class GutterType : HostedSweepType { }
+}
