@@ -339,6 +339,45 @@ internal static class RoofTileEngine
 
     // ---------------------------------------------------------------- generation
 
+    /// <summary>
+    /// Tile centres in the face's (U, V) frame, row by row from the eave (less the overhang) up,
+    /// columns at the given pitches; each row starts at or before uMin.
+    /// </summary>
+    internal static List<(double X, double Y, int Row, int Col)> LayoutTileRows(RoofTileExecuteOptions options, double tileW, double tileL,
+        double tilesUsedWidth, double usedHt, double uMin, double uMax, double vMin, double vMax)
+    {
+        double eaveOverhang = Math.Max(0.0, options.EaveOverhangFeet);
+        double startV = vMin - eaveOverhang;
+
+        var cells = new List<(double X, double Y, int Row, int Col)>();
+        int currentRow = 0;
+        while (true)
+        {
+            double rowCenterY = startV + tileL / 2.0 + currentRow * usedHt;
+            // Rows stop once a row's lower edge would start above the face top.
+            if (rowCenterY - tileL / 2.0 > vMax) break;
+
+            double rowOffsetVal = 0.0;
+            // Odd rows are offset by a percentage of the column pitch to stagger the joints.
+            if (currentRow % 2 == 1) rowOffsetVal = tilesUsedWidth * options.RowOffsetPercent / 100.0;
+            if (options.StartRowMode == "Half Tile") rowOffsetVal += tileW / 2.0;
+
+            double startX = uMin + tileW / 2.0 + rowOffsetVal;
+            while (startX - tileW / 2.0 > uMin) startX -= tilesUsedWidth;
+
+            int currentCol = 0;
+            for (double cX = startX; cX - tileW / 2.0 < uMax; cX += tilesUsedWidth)
+            {
+                cells.Add((cX, rowCenterY, currentRow, currentCol));
+                currentCol++;
+            }
+
+            currentRow++;
+        }
+
+        return cells;
+    }
+
     private static void GenerateRoofTiles(Document doc, Face face, RoofTileExecuteOptions options, RoofTileResult result, Action<double, string, int>? reportProgress)
     {
         // Non-planar faces take the curved path.
@@ -379,34 +418,7 @@ internal static class RoofTileEngine
             }
         }
 
-        double eaveOverhang = Math.Max(0.0, options.EaveOverhangFeet);
-        double startV = vMin - eaveOverhang;
-
-        var cells = new List<(double X, double Y, int Row, int Col)>();
-        int currentRow = 0;
-        while (true)
-        {
-            double rowCenterY = startV + tileL / 2.0 + currentRow * usedHt;
-            // Rows stop once a row's lower edge would start above the face top.
-            if (rowCenterY - tileL / 2.0 > vMax) break;
-
-            double rowOffsetVal = 0.0;
-            // Odd rows are offset by a percentage of the column pitch to stagger the joints.
-            if (currentRow % 2 == 1) rowOffsetVal = tilesUsedWidth * options.RowOffsetPercent / 100.0;
-            if (options.StartRowMode == "Half Tile") rowOffsetVal += tileW / 2.0;
-
-            double startX = uMin + tileW / 2.0 + rowOffsetVal;
-            while (startX - tileW / 2.0 > uMin) startX -= tilesUsedWidth;
-
-            int currentCol = 0;
-            for (double cX = startX; cX - tileW / 2.0 < uMax; cX += tilesUsedWidth)
-            {
-                cells.Add((cX, rowCenterY, currentRow, currentCol));
-                currentCol++;
-            }
-
-            currentRow++;
-        }
+        var cells = LayoutTileRows(options, tileW, tileL, tilesUsedWidth, usedHt, uMin, uMax, vMin, vMax);
 
         int estimatedCount = cells.Count;
         // The full cell list is checked against the limit before any element is made, so an

@@ -972,7 +972,7 @@ namespace FenbeVel
             return built;
         }
 
-        private static UV ResolveAnchorPoint(double minU, double maxU, double minV, double maxV, SlabEdgeProfileAnchor anchor)
+        internal static UV ResolveAnchorPoint(double minU, double maxU, double minV, double maxV, SlabEdgeProfileAnchor anchor)
         {
             double midU = (minU + maxU) * 0.5;
             double midV = (minV + maxV) * 0.5;
@@ -1160,7 +1160,7 @@ namespace FenbeVel
         /// Every remaining curve must end up in some closed loop; a single dangling curve fails the
         /// whole set. The input is cloned, so callers' curves are left untouched.
         /// </summary>
-        private static bool TryBuildClosedCurveLoops(IReadOnlyList<Curve> curves, out List<CurveLoop> loops, out string reason)
+        internal static bool TryBuildClosedCurveLoops(IReadOnlyList<Curve> curves, out List<CurveLoop> loops, out string reason)
         {
             loops = new List<CurveLoop>();
             reason = null;

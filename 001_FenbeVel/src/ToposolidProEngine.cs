@@ -446,7 +446,7 @@ namespace FenbeVel
         /// Fits a minimum-area rectangle around the largest upward face and returns its four
         /// corners, plus points sampled along its two long sides when asked.
         /// </summary>
-        private static List<XYZ> CollectTrenchEndPoints(IEnumerable<Solid> solids, ToposolidProRequest request)
+        internal static List<XYZ> CollectTrenchEndPoints(IEnumerable<Solid> solids, ToposolidProRequest request)
         {
             var points = new List<XYZ>();
             if (solids == null)
@@ -570,7 +570,7 @@ namespace FenbeVel
         /// the centroid, so uMin is usually negative. For example, a 10 x 2 rectangle gives a U
         /// extent of -5..5 and a V extent of -1..1.
         /// </summary>
-        private static void ComputeOBB2D(IReadOnlyList<XYZ> pts, out XYZ centroid, out XYZ uDir, out XYZ vDir, out double uMin, out double uMax, out double vMin, out double vMax)
+        internal static void ComputeOBB2D(IReadOnlyList<XYZ> pts, out XYZ centroid, out XYZ uDir, out XYZ vDir, out double uMin, out double uMax, out double vMin, out double vMax)
         {
             double cx = 0, cy = 0;
             foreach (var p in pts)
@@ -1085,7 +1085,7 @@ namespace FenbeVel
             };
         }
 
-        private static List<XYZ> DistinctPlanPoints(IEnumerable<XYZ> points, double tolerance)
+        internal static List<XYZ> DistinctPlanPoints(IEnumerable<XYZ> points, double tolerance)
         {
             var result = new List<XYZ>();
             foreach (XYZ point in points ?? Enumerable.Empty<XYZ>())

@@ -955,7 +955,7 @@ namespace FenbeVel
         //  WAVE MATH ENGINE
         // ==================================================================
 
-        private static double ComputeWaveFactor(
+        internal static double ComputeWaveFactor(
             XYZ origin, double currentU, double currentV, List<XYZ> attractors, List<Curve> splines,
             List<(Curve Spline, Line ProfileLine, double MaxDeviation)> splineProfiles,
             WaveLouverExecuteOptions options, double waveFreq, double noiseFactor, double phaseOffset,
@@ -1108,7 +1108,7 @@ namespace FenbeVel
         /// report the same boundary twice, and treating that double-count as
         /// an extra hit corrupts which segments count as "inside".
         /// </summary>
-        private static List<double> MergeCloseValues(IEnumerable<double> values, double tolerance)
+        internal static List<double> MergeCloseValues(IEnumerable<double> values, double tolerance)
         {
             var sorted = values.OrderBy(v => v).ToList();
             var merged = new List<double>();
@@ -1146,7 +1146,7 @@ namespace FenbeVel
         ///   u = distance / radius, shape = 1 - u*u*(3 - 2u)
         ///   - 1.0 at d=0, zero at d>=radius
         /// </summary>
-        private static double ComputeCleanFalloff(double distance, double wavelengthFeet, double falloffWaves)
+        internal static double ComputeCleanFalloff(double distance, double wavelengthFeet, double falloffWaves)
         {
             // Worked example: wavelength 2 with falloffWaves 3 gives radius 2 * 2.5 = 5. At
             // distance 2.5, u = 0.5 and the shape is 1 - 0.25 * 2 = 0.5. falloffWaves below 1
@@ -1167,7 +1167,7 @@ namespace FenbeVel
         ///   - zero at distance = ±wavelength/2.
         /// Negative values are clamped to zero — parable without fade.
         /// </summary>
-        private static double ComputeParabolaArch(double distance, double wavelengthFeet)
+        internal static double ComputeParabolaArch(double distance, double wavelengthFeet)
         {
             double cycles = distance / Math.Max(0.0001, wavelengthFeet);
             // Worked example: distance 2.6 with wavelength 1 gives cycles 2.6, which rounds to 3,
@@ -1389,7 +1389,7 @@ namespace FenbeVel
         /// <summary>
         /// Bilinear Value Noise based on (u,v) with smooth interpolation
         /// </summary>
-        private static double GetValueNoise(double u, double v, int seed, double spatialFreq)
+        internal static double GetValueNoise(double u, double v, int seed, double spatialFreq)
         {
             double coordX = u * spatialFreq;
             double coordY = v * spatialFreq;
@@ -1420,7 +1420,7 @@ namespace FenbeVel
         /// <summary>
         /// Fast deterministic integer hash map to range [0.0 - 1.0]
         /// </summary>
-        private static double Hash2D(int x, int y, int seed)
+        internal static double Hash2D(int x, int y, int seed)
         {
             // The multiplies can wrap around in 32-bit arithmetic, and that wrapping is part of
             // the mixing. The same (x, y, seed) always gives the same value, so patterns repeat
