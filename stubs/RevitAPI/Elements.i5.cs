@@ -55,9 +55,8 @@ namespace Autodesk.Revit.DB
             return new BoundingBoxXYZ { Min = _boundingBox.Min, Max = _boundingBox.Max, Transform = _boundingBox.Transform, Enabled = _boundingBox.Enabled };
         }
 
-        /// <summary>The geometry given with SetGeometry; computing it is Revit's kernel work.</summary>
-        public GeometryElement get_Geometry(Options options) =>
-            _geometry ?? throw new NotSupportedException("Element.get_Geometry");
+        /// <summary>The geometry given with SetGeometry; null when it was given none.</summary>
+        public GeometryElement get_Geometry(Options options) => _geometry;
 
         /// <summary>The face or edge a reference names, when the reference carries it.</summary>
         public GeometryObject GetGeometryObjectFromReference(Reference reference) =>

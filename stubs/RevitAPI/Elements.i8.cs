@@ -47,7 +47,7 @@ namespace Autodesk.Revit.DB
         /// <summary>A reference to a face or edge of the element (the stand-in's way of picking one).</summary>
         public Reference(Element element, GeometryObject geometryObject) : this(element) { GeometryObject = geometryObject; }
 
-        internal GeometryObject GeometryObject { get; private set; }
+        internal GeometryObject GeometryObject { get; set; }
 
         /// <summary>"uniqueId:index"; the index says which of the element's references it is.</summary>
         public string ConvertToStableRepresentation(Document document) =>

@@ -15,6 +15,8 @@ namespace Autodesk.Revit.DB
         FAMILY_LEVEL_PARAM = -1001352,
         FLOOR_PARAM_IS_STRUCTURAL = -1001218,
         FAMILY_BASE_LEVEL_OFFSET_PARAM = -1001108,
+        DOOR_WIDTH = -1001305,
+        FLOOR_HEIGHTABOVELEVEL_PARAM = -1001006,
         FUNCTION_PARAM = -1001007,
         HOST_VOLUME_COMPUTED = -1012806,
         SHEET_SCHEDULED = -1007326,
@@ -42,6 +44,9 @@ namespace Autodesk.Revit.DB
         INSTANCE_SILL_HEIGHT_PARAM = -1001364,
         STAIRS_RAILING_BASE_LEVEL_PARAM = -1013302,
         STAIRS_RAILING_HEIGHT_OFFSET = -1013303,
+        REFERENCE_POINT_DIMENSION_ROTATION = -1154606,
+        ROOF_BASE_LEVEL_PARAM = -1001707,
+        ROOF_LEVEL_OFFSET_PARAM = -1001708,
     }
 
     public enum BuiltInCategory : long
@@ -110,6 +115,7 @@ namespace Autodesk.Revit.DB
         OST_Windows = -2000014,
         OST_DetailComponents = -2002000,
         OST_Doors = -2000023,
+        OST_Fascia = -2001390,
         OST_Floors = -2000032,
         OST_Roofs = -2000035,
         OST_Ceilings = -2000038,
@@ -122,6 +128,7 @@ namespace Autodesk.Revit.DB
         OST_GenericAnnotation = -2000150,
         OST_GenericModel = -2000151,
         OST_LegendComponents = -2000575,
+        OST_Gutter = -2001391,
         OST_ProfileFamilies = -2003000,
         OST_StructuralColumns = -2001330,
         OST_StructuralFraming = -2001320,

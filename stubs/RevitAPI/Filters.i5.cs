@@ -88,12 +88,14 @@ namespace Autodesk.Revit.DB
 
         public string RuleString { get; }
         public FilterStringRuleEvaluator GetEvaluator() => _evaluator;
+        /// <summary>The rule passes when the comparison fails (a "not equals" rule).</summary>
+        internal bool Negate { get; set; }
 
         /// <summary>An element without the parameter, or with a non-text value, does not pass.</summary>
         public override bool ElementPasses(Element element)
         {
             Autodesk.Revit.DB.Parameter p = _provider.Find(element);
-            return p != null && p.StorageType == StorageType.String && _evaluator.Evaluate(p.AsString() ?? string.Empty, RuleString);
+            return p != null && p.StorageType == StorageType.String && _evaluator.Evaluate(p.AsString() ?? string.Empty, RuleString) != Negate;
         }
     }
 

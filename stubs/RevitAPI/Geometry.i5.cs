@@ -120,14 +120,9 @@ namespace Autodesk.Revit.DB
 
     public partial class EdgeArrayArray : IEnumerable<EdgeArray>
     {
-        private readonly List<EdgeArray> _items = new List<EdgeArray>();
-        public int Size => _items.Count;
-        public IEnumerator<EdgeArray> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public abstract partial class Face
     {
-        public EdgeArrayArray EdgeLoops { get; } = new EdgeArrayArray();
     }
 }

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
     /// <summary>The geometry objects of an element or of an instance.</summary>
     public partial class GeometryElement : IEnumerable<GeometryObject>, IDisposable
     {
-        public GeometryElement(IEnumerable<GeometryObject> objects) { _items.AddRange(objects); }
     }
 
     public partial class GeometryInstance
@@ -22,29 +21,18 @@ namespace Autodesk.Revit.DB
 
     public partial class Solid
     {
-        public Solid(IEnumerable<Face> faces) { Faces = new FaceArray(faces); }
-
-        /// <summary>The faces given to the solid (a test's model); computing them is Revit's kernel work.</summary>
-        public FaceArray Faces { get; } = new FaceArray(Array.Empty<Face>());
     }
 
     public partial class FaceArray
     {
+        public FaceArray() { }
         internal FaceArray(IEnumerable<Face> faces) { _items.AddRange(faces); }
-        public bool IsEmpty => _items.Count == 0;
     }
 
     public abstract partial class Face
     {
-        /// <summary>The element whose geometry holds this face (set when the element is given its geometry).</summary>
-        internal Element Owner { get; set; }
-
         /// <summary>The material of the face itself (not paint).</summary>
         public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
-
-        /// <summary>Split Face regions are a model edit the stand-in does not make: a face has none.</summary>
-        public bool HasRegions => false;
-        public IList<Face> GetRegions() => new List<Face>();
     }
 
     public partial class Element
@@ -59,10 +47,7 @@ namespace Autodesk.Revit.DB
         {
             _geometry = new GeometryElement(objects);
             foreach (Face face in FacesOf(_geometry))
-            {
                 face.Owner = this;
-                face.Reference ??= new Reference(this, face);
-            }
         }
 
         /// <summary>

@@ -162,19 +162,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum BooleanOperationsType { Union = 0, Difference = 1, Intersect = 2 }
-
     /// <summary>Solid booleans are the geometry kernel's work.</summary>
     public static partial class BooleanOperationsUtils
     {
-        public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType) =>
-            throw new NotSupportedException("BooleanOperationsUtils.ExecuteBooleanOperation (Revit's geometry kernel)");
     }
 
     public static partial class SolidUtils
     {
-        public static Solid CreateTransformed(Solid solid, Transform transform) =>
-            throw new NotSupportedException("SolidUtils.CreateTransformed (Revit's geometry kernel)");
     }
 
     public partial class ExtrusionAnalyzer
@@ -186,17 +180,10 @@ namespace Autodesk.Revit.DB
 
     public partial class Edge
     {
-        public IList<XYZ> Tessellate() => AsCurve().Tessellate();
     }
 
     public partial class CurveArray : IEnumerable
     {
-        private readonly List<Curve> _items = new List<Curve>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Append(Curve curve) => _items.Add(curve);
-        public Curve get_Item(int index) => _items[index];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
     public partial class CurveArrArray : IEnumerable
