@@ -52,6 +52,8 @@ namespace FenbeVel
         // --- transform stack ------------------------------------------------
 
         private readonly Stack<Transform> _transforms = new Stack<Transform>();
+        /// <summary>Document of the current frame: the host, or the linked document inside a link.</summary>
+        private readonly Stack<Document> _documents = new Stack<Document>();
 
         /// <summary>
         /// Start pushes Identity before any callback, so Peek never runs on an empty stack during a
@@ -75,6 +77,7 @@ namespace FenbeVel
             // Base of the transform stack; every Begin/End pair above it pushes and pops one
             // entry, so this stays at the bottom.
             _transforms.Push(Transform.Identity);
+            _documents.Push(_doc);
             return true;
         }
 
@@ -106,9 +109,9 @@ namespace FenbeVel
             _g = DefaultGrey;
             _b = DefaultGrey;
             _transparency = 0.0;
-            // GetElement can return null for some ids; IsSkippedDatum returns false on null, so
-            // such elements are exported.
-            if (IsSkippedDatum(_doc.GetElement(elementId)))
+            // Ids are resolved in the current frame's document. GetElement can return null for
+            // some ids; IsSkippedDatum returns false on null, so such elements are exported.
+            if (IsSkippedDatum(_documents.Peek().GetElement(elementId)))
             {
                 SkippedDatumCount++;
                 return RenderNodeAction.Skip;
@@ -153,12 +156,14 @@ namespace FenbeVel
             // Linked models carry their own placement transform; without pushing it, link geometry
             // would land at the link's internal origin.
             _transforms.Push(Current.Multiply(node.GetTransform()));
+            _documents.Push(node.GetDocument());
             return RenderNodeAction.Proceed;
         }
 
         public void OnLinkEnd(LinkNode node)
         {
             _transforms.Pop();
+            _documents.Pop();
         }
 
         public RenderNodeAction OnFaceBegin(FaceNode node)

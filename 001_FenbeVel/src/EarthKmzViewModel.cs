@@ -294,7 +294,7 @@ namespace FenbeVel
         {
             get
             {
-                string direction = _geo.DatumDirection == AQGeoVN2000.DatumDirection.ToVn2000
+                string direction = _geo.DatumDirection == AQGeoVN2000.DatumDirection.Forward
                     ? "chiều thuận"
                     : "chiều nghịch";
                 if (AnchorFromLatLon)
@@ -968,10 +968,10 @@ namespace FenbeVel
 
             double k0 = _writeZone3 ? 0.9999 : 0.9996;
             // When the file defines no grid there is no convention to copy, so the forward
-            // direction ToVn2000 is assumed.
+            // direction Forward is assumed.
             AQGeoVN2000.DatumDirection direction = _geo.GridIsDefined
                 ? _geo.DatumDirection
-                : AQGeoVN2000.DatumDirection.ToVn2000;
+                : AQGeoVN2000.DatumDirection.Forward;
             // The datum shift comes first and the projection second. The shifted lat/lon is then
             // projected on the Wgs84 ellipsoid argument.
             AQGeoVN2000.LatLon shifted = AQGeoVN2000.Wgs84ToVn2000(ll, direction);

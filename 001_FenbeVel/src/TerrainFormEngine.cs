@@ -41,9 +41,9 @@ namespace FenbeVel
                 return 0.0;
             }
             // The additive Top Plane path is taken only when every feature uses Top Plane and the
-            // blend mode is PiecewiseMax. A single FromLevel feature switches the whole evaluation
+            // blend mode is Sum. A single FromLevel feature switches the whole evaluation
             // to the max-magnitude rule below.
-            bool allTopPlane = request.BlendMode == TerrainBlendMode.PiecewiseMax
+            bool allTopPlane = request.BlendMode == TerrainBlendMode.Sum
                 && peaks.All(p => p.HeightReference == TerrainHeightReference.TopPlane);
             double delta = 0.0;
             foreach (var peak in peaks)
@@ -509,12 +509,12 @@ namespace FenbeVel
             // to a Level in create mode.
             var level = (Level)doc.GetElement(request.LevelId);
             double baseElevation = level.ProjectElevation;
-            // Feature theo Ref Level lấy datum = cao độ level đang chọn.
+            // Feature theo Top Plane lấy datum = cao độ level đang chọn; feature From Level giữ Ref Level của dòng.
             foreach (var peak in request.Peaks)
             {
                 // The datum must be set before SampleShapePoints runs, because EvaluateDelta reads
                 // DatumElevationFeet for every non-additive feature.
-                if (peak.HeightReference == TerrainHeightReference.FromLevel)
+                if (peak.HeightReference == TerrainHeightReference.TopPlane)
                 {
                     peak.DatumElevationFeet = baseElevation;
                 }
@@ -664,7 +664,7 @@ namespace FenbeVel
             List<List<UV>> fieldLoops = PrepareFeatures(request, footprintLoops);
             foreach (var peak in request.Peaks)
             {
-                if (peak.HeightReference == TerrainHeightReference.FromLevel)
+                if (peak.HeightReference == TerrainHeightReference.TopPlane)
                 {
                     // The datum comes from the target's level plus its offset. It must be assigned
                     // before any EvaluateDelta call below.
@@ -1715,7 +1715,7 @@ namespace FenbeVel
                 }
             }
 
-            if (request.OutputMode == TerrainOutputMode.CreateToposolid)
+            if (request.OutputMode == TerrainOutputMode.CreateNew)
             {
                 // In create mode only the level and the type are needed; TargetId is not checked.
                 if (!(doc.GetElement(request.LevelId) is Level))

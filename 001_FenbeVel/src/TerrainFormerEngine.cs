@@ -5,67 +5,6 @@ using Autodesk.Revit.DB.Architecture;
 namespace FenbeVel
 {
     /// <summary>
-    /// Cách tạo cấu kiện địa hình/phân khu.
-    /// </summary>
-    public enum TerrainOutputMode
-    {
-        TerrainBase,
-
-        RaiseLower,
-
-        Zone,
-
-        BoundaryOnly,
-    }
-
-    /// <summary>
-    /// How overlapping peaks combine: Max keeps the higher surface, Min the lower.
-    /// </summary>
-    public enum TerrainBlendMode
-    {
-        Max,
-        Min,
-    }
-
-    public enum TerrainCrestKind
-    {
-        Point,
-        FullCircle,
-    }
-
-    public enum TerrainAdjustMode
-    {
-        AdjustTopWithVertical,
-
-        BoundaryFlat,
-    }
-
-    public enum TerrainFootKind
-    {
-        None,
-
-        Circle,
-
-        Ring,
-    }
-
-    public enum TerrainHeightReference
-    {
-        Ground,
-
-        Base,
-    }
-
-    public enum PeakFalloffProfile
-    {
-        Linear,
-        Cosine,
-        Exponential,
-        Plateau,
-        Bell,
-    }
-
-    /// <summary>
     /// 1 đỉnh nhập từ WPF.
     /// </summary>
     public sealed class TerrainPeak

@@ -66,7 +66,7 @@ namespace FenbeVel
             // Plane-local U basis — irrelevant on a wall curve (the wall direction
             // already is the source of truth):
             XYZ uLocalBasis = o.UAxisIsX ? XYZ.BasisX : XYZ.BasisY;
-            bool onWall = o.FrameKind == WCPFrameKind.WallGraph
+            bool onWall = o.FrameKind == WCPFrameKind.WallCurve
                           && o.WallCurve is not null;
             double wallZMin = onWall ? CurveMinZ(o.WallCurve) : 0;
 

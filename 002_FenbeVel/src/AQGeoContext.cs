@@ -36,7 +36,7 @@ namespace FenbeVel
 
         // ---- Kết quả giải -----------------------------------------------------------
         public double Lon0Deg { get; set; } = double.NaN;
-        public double K0      { get; set; } = AQGeoVN2000.K0Standard3;
+        public double K0      { get; set; } = AQGeoVN2000.K0Zone3;
         public AQGeoVN2000.DatumDirection DatumDirection { get; set; }
             = AQGeoVN2000.DatumDirection.Inverted;
 
@@ -290,7 +290,7 @@ namespace FenbeVel
             GridResidualM  = sol.ResidualM;
             MeridianIsStandard = sol.IsStandardMeridian;
             MeridianProvinces  = sol.Provinces;
-            GridSource     = AQGeoSource.Solved;
+            GridSource     = AQGeoSource.SiteLocation;
 
             // Số giải ra không trùng giá trị chuẩn nhưng gần một giá trị chuẩn đến mức không
             // thể lẫn thì chốt về giá trị chuẩn đó.
@@ -312,7 +312,7 @@ namespace FenbeVel
                 Findings.Add(string.Format(CultureInfo.InvariantCulture,
                     "Giải ra kinh tuyến trục {0} — {1}. Đây là giá trị chuẩn của: {2}.",
                     AQGeoVN2000.FormatMeridian(Lon0Deg),
-                    Math.Abs(K0 - AQGeoVN2000.K0Standard3) < 1e-9 ? "múi 3° (k0 = 0,9999)" : "múi 6° (k0 = 0,9996)",
+                    Math.Abs(K0 - AQGeoVN2000.K0Zone3) < 1e-9 ? "múi 3° (k0 = 0,9999)" : "múi 6° (k0 = 0,9996)",
                     MeridianProvinces));
             }
             else
@@ -320,7 +320,7 @@ namespace FenbeVel
                 Findings.Add(string.Format(CultureInfo.InvariantCulture,
                     "Giải ra kinh tuyến trục {0:F4}° — {1}. KHÔNG trùng giá trị nào trong Thông tư 24/2025, và cũng không đủ gần một giá trị chuẩn nào để chốt: gần nhất là {2} cách {3:N0} m, kề bên cách {4:N0} m. Phải khai tay.",
                     Lon0Deg,
-                    Math.Abs(K0 - AQGeoVN2000.K0Standard3) < 1e-9 ? "múi 3° (k0 = 0,9999)" : "múi 6° (k0 = 0,9996)",
+                    Math.Abs(K0 - AQGeoVN2000.K0Zone3) < 1e-9 ? "múi 3° (k0 = 0,9999)" : "múi 6° (k0 = 0,9996)",
                     AQGeoVN2000.FormatMeridian(sol.NearestStandardLon0Deg),
                     sol.NearestStandardGapDeg * 111320.0 * Math.Cos(SiteLatDeg * AQGeoVN2000.DegToRad),
                     sol.RunnerUpGapDeg        * 111320.0 * Math.Cos(SiteLatDeg * AQGeoVN2000.DegToRad)));

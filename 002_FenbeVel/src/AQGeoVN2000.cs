@@ -15,6 +15,8 @@ namespace FenbeVel
         public const double K0Zone3 = 0.9999;   // 3° zones
         public const double K0Zone6 = 0.9996;   // 6° zones
         private const double Deg = Math.PI / 180.0;
+        public const double DegToRad = Math.PI / 180.0;
+        public const double RadToDeg = 180.0 / Math.PI;
 
         // VN-2000 Bursa-Wolf 7-parameter transform.
         private const double Dx = -191.90441429, Dy = -39.30318279, Dz = -111.45032835;

@@ -10,7 +10,9 @@ public static class AQSettingsManager
         WriteIndented = true,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
         ReadCommentHandling = JsonCommentHandling.Skip,
-        AllowTrailingCommas = true
+        AllowTrailingCommas = true,
+        // Settings may hold NaN (an unset number), which JSON has no literal for.
+        NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals
     };
 
     private const string RevitVersion = "2027";
@@ -113,7 +115,16 @@ public static class AQSettingsManager
     {
         if (string.IsNullOrWhiteSpace(toolName) || settings is null) return;
 
-        var json = JsonSerializer.Serialize(settings, settings.GetType(), _options);
+        string json;
+        try
+        {
+            json = JsonSerializer.Serialize(settings, settings.GetType(), _options);
+        }
+        catch (Exception ex)
+        {
+            AQLogger.ErrorSilent($"AQSettingsManager.Save: Không thể ghi settings '{toolName}' ra JSON.", ex);
+            return;
+        }
 
         // Primary write path first.
         try

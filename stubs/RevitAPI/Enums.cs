@@ -9,6 +9,7 @@ namespace Autodesk.Revit.DB
         WINDOW_TYPE_ID = ALL_MODEL_TYPE_MARK,
         ALL_MODEL_MARK = -1001203,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
+        FLOOR_HEIGHTABOVELEVEL_PARAM = -1001504,
         FUNCTION_PARAM = -1001007,
         ALL_MODEL_TYPE_FUNCTION = FUNCTION_PARAM,
     }
@@ -22,6 +23,7 @@ namespace Autodesk.Revit.DB
         OST_Floors = -2000032,
         OST_Roofs = -2000035,
         OST_Ceilings = -2000038,
+        OST_CurtainWallPanels = -2000170,
         OST_Materials = -2000700,
         OST_FloorOpening = -2000898,
         OST_ShaftOpening = -2000996,

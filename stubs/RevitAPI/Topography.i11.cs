@@ -1,0 +1,110 @@
+// Stand-in for the Revit API (Autodesk.Revit.DB toposolids and slab shape editing), written for FenbeVel from its call sites; not Autodesk's code.
+// A shape editor keeps its vertices as points. Heights given to ModifySubElement are measured
+// from the host's base (level elevation plus FLOOR_HEIGHTABOVELEVEL_PARAM); AddPoint takes an
+// absolute height on a toposolid and a height above the base on a floor.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public partial class ToposolidType : HostObjAttributes { }
+
+    public partial class Toposolid : HostObject
+    {
+        private List<CurveLoop> _profiles = new List<CurveLoop>();
+        private SlabShapeEditor _slabShapeEditor;
+
+        /// <summary>The boundary loops the toposolid was created with.</summary>
+        public IList<CurveLoop> GetProfiles() => _profiles.Select(CurveLoop.CreateViaCopy).ToList();
+
+        public static Toposolid Create(Document document, IList<CurveLoop> profiles, ElementId topoTypeId, ElementId levelId)
+        {
+            if (!(document.GetElement(topoTypeId) is ToposolidType))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("topoTypeId is not a toposolid type.");
+            if (!(document.GetElement(levelId) is Level))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("levelId is not a level.");
+            if (profiles == null || profiles.Count == 0 || profiles.Any(l => l.IsOpen()))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The profiles must be closed loops.");
+            var topo = new Toposolid { TypeId = topoTypeId, LevelId = levelId };
+            topo._profiles = profiles.Select(CurveLoop.CreateViaCopy).ToList();
+            return document.Add(topo);
+        }
+
+        public SlabShapeEditor GetSlabShapeEditor() => _slabShapeEditor ??= new SlabShapeEditor(this);
+    }
+
+    public partial class Floor
+    {
+        private SlabShapeEditor _slabShapeEditor;
+        public SlabShapeEditor GetSlabShapeEditor() => _slabShapeEditor ??= new SlabShapeEditor(this);
+    }
+
+    public partial class SlabShapeVertex
+    {
+        internal SlabShapeVertex(XYZ position) { Position = position; }
+        public XYZ Position { get; internal set; }
+    }
+
+    public partial class SlabShapeVertexArray : IEnumerable<SlabShapeVertex>
+    {
+        private readonly List<SlabShapeVertex> _vertices;
+        internal SlabShapeVertexArray(IEnumerable<SlabShapeVertex> vertices) { _vertices = vertices.ToList(); }
+        public int Size => _vertices.Count;
+        public IEnumerator<SlabShapeVertex> GetEnumerator() => _vertices.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public partial class SlabShapeEditor
+    {
+        private readonly HostObject _host;
+        private readonly List<SlabShapeVertex> _vertices = new List<SlabShapeVertex>();
+
+        internal SlabShapeEditor(HostObject host) { _host = host; }
+
+        public bool IsEnabled { get; private set; }
+
+        public SlabShapeVertexArray SlabShapeVertices => new SlabShapeVertexArray(_vertices);
+
+        /// <summary>Turns shape editing on; the corners of the boundary become vertices at the base.</summary>
+        public void Enable()
+        {
+            _host.Document.RequireTransaction();
+            if (IsEnabled) return;
+            IsEnabled = true;
+            double z = BaseElevation();
+            if (_host is Toposolid topo)
+                foreach (CurveLoop loop in topo.GetProfiles())
+                    foreach (Curve c in loop)
+                        _vertices.Add(new SlabShapeVertex(new XYZ(c.GetEndPoint(0).X, c.GetEndPoint(0).Y, z)));
+        }
+
+        public SlabShapeVertex AddPoint(XYZ location)
+        {
+            _host.Document.RequireTransaction();
+            if (!IsEnabled) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Shape editing is not enabled.");
+            var vertex = new SlabShapeVertex(_host is Toposolid ? location : new XYZ(location.X, location.Y, BaseElevation() + location.Z));
+            _vertices.Add(vertex);
+            return vertex;
+        }
+
+        public void AddPoints(IList<XYZ> locations)
+        {
+            foreach (XYZ p in locations) AddPoint(p);
+        }
+
+        public void ModifySubElement(SlabShapeVertex vertex, double offset)
+        {
+            _host.Document.RequireTransaction();
+            if (!_vertices.Contains(vertex)) throw new Autodesk.Revit.Exceptions.ArgumentException("The vertex is not on this slab.");
+            vertex.Position = new XYZ(vertex.Position.X, vertex.Position.Y, BaseElevation() + offset);
+        }
+
+        private double BaseElevation()
+        {
+            double level = (_host.Document.GetElement(_host.LevelId) as Level)?.Elevation ?? 0;
+            return level + (_host.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0);
+        }
+    }
+}
