@@ -70,8 +70,8 @@ namespace FenbeVel
             else
             {
                 var context = new EarthKmzExportContext(ctx, mesh, request.LevelOfDetail, doc);
-                var exporter = new CustomExporter(doc, context) { IncludeGeometricObjects = false };
-                exporter.Export(view);
+                using (var exporter = new CustomExporter(doc, context) { IncludeGeometricObjects = false })
+                    exporter.Export(view);
                 skippedDatums = context.SkippedDatumCount;
             }
             if (mesh.IsEmpty)

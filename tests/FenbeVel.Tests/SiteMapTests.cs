@@ -60,6 +60,37 @@ public class SiteMapTests
     }
 
     [Fact]
+    public void TheImageIsPlacedOnTheBoxCentreTurnedToTrueNorthWithItsProvenance()
+    {
+        Document doc = GeoModel.Build(trueNorthDeg: 30);
+        ViewPlan plan;
+        using (var t = new Transaction(doc, "Model")) { t.Start(); plan = doc.Add(new ViewPlan { ViewType = ViewType.FloorPlan }); t.Commit(); }
+        AQGeoContext ctx = AQGeoContext.Read(doc);
+        SiteMapViewModel.TryGetSiteBox(ctx, -100, -100, 100, 100, 50, out var nw, out var se);
+        SiteMapPlan tiles = SiteMapPlan.Build(nw, se, 17);
+        string png = Path.Combine(Path.GetTempPath(), "sitemap-" + Guid.NewGuid().ToString("N") + ".png");
+        File.WriteAllBytes(png, GeneratedTileServer.Tile(17, tiles.TileX0, tiles.TileY0));
+
+        SiteMapPlacer.PlacementResult placed;
+        using (var t = new Transaction(doc, "FenbeVel - Site Map"))
+        {
+            t.Start();
+            placed = SiteMapPlacer.Place(doc, SiteMapPlacer.FindPlanView(doc, new View3D()), ctx, tiles, png, 0, "test tiles");
+            t.Commit();
+        }
+
+        var image = (ImageInstance)doc.GetElement(placed.ImageInstanceId);
+        Assert.Equal(plan.Id, image.OwnerViewId);
+        Assert.StartsWith("AQ SiteMap z17 ", doc.GetElement(image.GetTypeId()).Name);
+        Assert.Equal("test tiles", image.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString());
+        // Model +Y bears 30° east of north, so north lies 30° anticlockwise of +Y (plus a little meridian convergence).
+        Assert.InRange(placed.RotationDeg, 29.5, 30.5);
+        Assert.Equal(placed.RotationDeg * Math.PI / 180, ((LocationPoint)image.Location).Rotation, 9);
+        Assert.Equal(tiles.PixelWidth * tiles.MetresPerPixel, placed.GroundWidthM, tiles.PixelWidth * tiles.MetresPerPixel * 0.01);
+        File.Delete(png);
+    }
+
+    [Fact]
     public void ATilePlanCoversTheBoxInWholeTilesAndRefusesAnImagePastTheCeiling()
     {
         SiteMapPlan plan = SiteMapPlan.Build(new AQGeoVN2000.LatLon(10.78, 106.69), new AQGeoVN2000.LatLon(10.77, 106.70), 17);
