@@ -130,7 +130,7 @@ namespace Autodesk.Revit.DB
         internal SlabShapeEditor(Element host) { _host = host; }
 
         public bool IsEnabled { get; private set; }
-        public IEnumerable SlabShapeVertices => _vertices;
+        public SlabShapeVertexArray SlabShapeVertices => new SlabShapeVertexArray(_vertices);
 
         public void Enable()
         {
@@ -144,13 +144,20 @@ namespace Autodesk.Revit.DB
                     foreach (Curve c in loop)
                         Add(c.GetEndPoint(0));
             }
+            // A toposolid given no geometry: the corners of its profile, at its base.
+            if (_vertices.Count == 0 && _host is Toposolid topo)
+                foreach (CurveLoop loop in topo.GetProfiles())
+                    foreach (Curve c in loop)
+                        Add(new XYZ(c.GetEndPoint(0).X, c.GetEndPoint(0).Y, BaseElevation()));
         }
 
         public SlabShapeVertex AddPoint(XYZ location)
         {
             _host.Document?.RequireTransaction();
             if (!IsEnabled) Enable();
-            return Add(location);
+            var vertex = new SlabShapeVertex(location) { BaseZ = location.Z };
+            _vertices.Add(vertex);
+            return vertex;
         }
 
         public void AddPoints(IList<XYZ> locations)
@@ -169,7 +176,7 @@ namespace Autodesk.Revit.DB
         private SlabShapeVertex Add(XYZ p)
         {
             SlabShapeVertex v = _vertices.FirstOrDefault(x => x.Position.IsAlmostEqualTo(p, 1e-9));
-            if (v == null) _vertices.Add(v = new SlabShapeVertex { Position = p, BaseZ = p.Z });
+            if (v == null) _vertices.Add(v = new SlabShapeVertex(p) { BaseZ = p.Z });
             return v;
         }
     }

@@ -83,23 +83,10 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class ProjectPosition
-    {
-        public ProjectPosition(double eastWest, double northSouth, double elevation, double angle)
-        {
-            EastWest = eastWest; NorthSouth = northSouth; Elevation = elevation; Angle = angle;
-        }
-        public double EastWest { get; }
-        public double NorthSouth { get; }
-        public double Elevation { get; }
-        /// <summary>Angle from project north to true north, radians.</summary>
-        public double Angle { get; }
-    }
-
     public partial class ProjectLocation
     {
-        public ProjectPosition Position { get; set; } = new ProjectPosition(0, 0, 0, 0);
-        public ProjectPosition GetProjectPosition(XYZ point) => Position;
+        /// <summary>Shared position of the internal origin.</summary>
+        public ProjectPosition Position { get => _origin; set => _origin = value; }
     }
 
     public partial class Level

@@ -63,7 +63,7 @@ namespace Autodesk.Revit.DB
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
         public void Append(IntersectionResult item) => _items.Add(item);
-        public IntersectionResult get_Item(int index) => _items[index];
+        public IntersectionResult this[int index] => _items[index];
         public IEnumerator<IntersectionResult> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

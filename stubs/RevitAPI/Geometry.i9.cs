@@ -71,7 +71,9 @@ namespace Autodesk.Revit.DB
             if (geometry == null) yield break;
             foreach (GeometryObject obj in geometry)
             {
-                if (obj is Solid solid)
+                if (obj is Face bare)
+                    yield return bare;
+                else if (obj is Solid solid)
                     foreach (Face face in solid.Faces) yield return face;
                 else if (obj is GeometryInstance instance)
                     foreach (Face face in FacesOf(instance.GetInstanceGeometry())) yield return face;

@@ -13,9 +13,6 @@ namespace Autodesk.Revit.DB
     /// <summary>The project base point (IsShared false) or the survey point (IsShared true).</summary>
     public partial class BasePoint
     {
-        public bool IsShared { get; set; }
-        /// <summary>In internal coordinates (feet).</summary>
-        public XYZ Position { get; set; } = XYZ.Zero;
     }
 
     public partial class ProjectLocation
@@ -27,11 +24,5 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        private ProjectLocation _activeProjectLocation;
-        public ProjectLocation ActiveProjectLocation
-        {
-            get => _activeProjectLocation ??= new ProjectLocation();
-            set => _activeProjectLocation = value;
-        }
     }
 }
