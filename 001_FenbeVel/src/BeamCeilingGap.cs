@@ -12,6 +12,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using FenbeVel.WPF;
+using Color = System.Windows.Media.Color;
+using GapFilterRuleDef = FenbeVel.ElevationRangeRuleDef;
 
 namespace FenbeVel
 {
@@ -124,7 +126,7 @@ namespace FenbeVel
 
             var options = new BeamGapOptions
             {
-                Scope = ScopeSelection ? GapScope.Selection : ScopeModel ? GapScope.WholeProject : GapScope.ActiveView,
+                Scope = ScopeSelection ? GapScope.Selection : ScopeModel ? GapScope.EntireModel : GapScope.ActiveView,
                 Mode = ModeRoom ? GapReferenceMode.Room : GapReferenceMode.Ceiling,
                 IncludeLinks = IncludeLinks && ModeCeiling,
                 MaxSearchMm = NoSearchLimit ? null : Math.Max(1, MaxSearchMm),
@@ -421,7 +423,7 @@ namespace FenbeVel
                 // three false.
                 ScopeActiveView = s.Scope == (int)GapScope.ActiveView;
                 ScopeSelection = s.Scope == (int)GapScope.Selection;
-                ScopeModel = s.Scope == (int)GapScope.WholeProject;
+                ScopeModel = s.Scope == (int)GapScope.EntireModel;
                 ModeCeiling = s.ModeCeiling;
                 // Room mode is always the inverse of ModeCeiling, so exactly one mode is set after
                 // loading.
@@ -454,7 +456,7 @@ namespace FenbeVel
             {
                 AQSettingsManager.Save(SettingsKey, new BeamCeilingGapSettings
                 {
-                    Scope = ScopeSelection ? (int)GapScope.Selection : ScopeModel ? (int)GapScope.WholeProject : (int)GapScope.ActiveView,
+                    Scope = ScopeSelection ? (int)GapScope.Selection : ScopeModel ? (int)GapScope.EntireModel : (int)GapScope.ActiveView,
                     ModeCeiling = ModeCeiling,
                     IncludeLinks = IncludeLinks,
                     NoValueFilter = IncludeNoValueFilter,

@@ -1,10 +1,10 @@
-using AQLib2027;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using GapFilterRuleDef = FenbeVel.ElevationRangeRuleDef;
 
 namespace FenbeVel
 {
@@ -70,7 +70,7 @@ namespace FenbeVel
 
                 ReferenceIntersector? intersector = null;
                 List<CeilingSolidItem>? ceilings = null;
-                if (options.Mode == GapMeasureMode.Ceiling)
+                if (options.Mode == GapReferenceMode.Ceiling)
                 {
                     var view = GetOrCreateGapView(doc);
                     if (view == null)
@@ -127,7 +127,7 @@ namespace FenbeVel
                         double beamTopZ = bb?.Max.Z ?? bottoms[0].Z; // đáy dầm + chiều cao dầm
 
                         double? gap;
-                        if (options.Mode == GapMeasureMode.Ceiling)
+                        if (options.Mode == GapReferenceMode.Ceiling)
                         {
                             // The clash test runs first and only when a bounding box exists; if it
                             // finds nothing or there is no box, the ray search supplies the value.
@@ -162,7 +162,7 @@ namespace FenbeVel
 
             result.Success = true;
             result.Message = $"Đã xử lý {result.BeamCount} dầm: ghi {result.WrittenCount}, " +
-                             $"không thấy {(options.Mode == GapMeasureMode.Ceiling ? "trần" : "room")} {result.NoTargetCount}, lỗi {result.ErrorCount}.";
+                             $"không thấy {(options.Mode == GapReferenceMode.Ceiling ? "trần" : "room")} {result.NoTargetCount}, lỗi {result.ErrorCount}.";
             return result;
         }
 
@@ -195,7 +195,7 @@ namespace FenbeVel
                         .Select(doc.GetElement)
                         .Where(e => IsBeam(e))
                         .ToList();
-                case GapScope.WholeModel:
+                case GapScope.EntireModel:
                 default:
                     return new FilteredElementCollector(doc)
                         .OfCategory(BuiltInCategory.OST_StructuralFraming)

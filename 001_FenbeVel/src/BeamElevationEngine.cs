@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using AQLib2027;
 using Autodesk.Revit.Attributes;
 
 namespace FenbeVel
@@ -78,11 +77,11 @@ namespace FenbeVel
                 return result;
             }
 
-            // Level cụ thể (nếu chế độ FixedLevel)
+            // Level cụ thể (nếu chế độ SpecificLevel)
             Level targetFixedLevel = null;
-            // With FixedLevel but no level chosen, targetFixedLevel stays null and every beam then
+            // With SpecificLevel but no level chosen, targetFixedLevel stays null and every beam then
             // fails the refLevel check below.
-            if (options.LevelMode == BeamLevelMode.FixedLevel && options.SelectedLevelId != ElementId.InvalidElementId)
+            if (options.LevelMode == BeamLevelMode.SpecificLevel && options.SelectedLevelId != ElementId.InvalidElementId)
             {
                 targetFixedLevel = doc.GetElement(options.SelectedLevelId) as Level;
                 if (targetFixedLevel == null)
@@ -138,7 +137,7 @@ namespace FenbeVel
 
                         // Xác định level tham chiếu
                         Level refLevel = null;
-                        if (options.LevelMode == BeamLevelMode.FixedLevel)
+                        if (options.LevelMode == BeamLevelMode.SpecificLevel)
                         {
                             refLevel = targetFixedLevel;
                         }

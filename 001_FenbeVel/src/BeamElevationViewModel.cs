@@ -164,14 +164,14 @@ namespace FenbeVel
         LevelMode = LevelModeAssociated ? BeamLevelMode.AssociatedLevel
                    : LevelModeNearestBelow ? BeamLevelMode.NearestLevelBelow
                    : LevelModeStoryBelow ? BeamLevelMode.StoryLevelBelow
-                   : BeamLevelMode.CustomSelectedLevel,
+                   : BeamLevelMode.SpecificLevel,
         SelectedLevelId = SelectedLevel?.Id ?? Autodesk.Revit.DB.ElementId.InvalidElementId,
         RoundStepMm = Math.Max(1, RoundStepMm)
       };
 
       // A custom level mode needs a real level. This check stops before IsLoading is set, so the
       // UI never gets stuck in the loading state.
-      if (opt.LevelMode == BeamLevelMode.CustomSelectedLevel && opt.SelectedLevelId == Autodesk.Revit.DB.ElementId.InvalidElementId)
+      if (opt.LevelMode == BeamLevelMode.SpecificLevel && opt.SelectedLevelId == Autodesk.Revit.DB.ElementId.InvalidElementId)
       {
         StatusText = "Vui lòng chọn Level cụ thể làm tham chiếu.";
         return;

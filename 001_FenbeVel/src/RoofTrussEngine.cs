@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Structure.StructuralSections;
 
 namespace FenbeVel
 {
@@ -131,12 +128,12 @@ namespace FenbeVel
                 groupName: SpGroupName,
                 parameterName: SpParamName,
                 categories: cats,
-                parameterType: SpecTypeId.String.Text,
+                dataTypeId: SpecTypeId.String.Text,
                 isInstance: true,
-                bindingGroup: GroupTypeId.Data,
+                parameterGroupId: GroupTypeId.Data,
                 description: "FenbeVel: Roof truss source face reference. Used for project filtering and management.",
-                visibleOnAllSupportedViews: true,
-                addedOnly: false);
+                visible: true,
+                userModifiable: false);
         }
         // ───────────────────────────────────────────────────────────────
         // 3) Main execute — parametric member placement.
@@ -1479,10 +1476,12 @@ namespace FenbeVel
 
             if (pts.Count > 0)
             {
-                uMin = pts.Min(p => (p - origin).DotProduct(axisU));
-                uMax = pts.Max(p => (p - origin).DotProduct(axisU));
-                vMin = pts.Min(p => (p - origin).DotProduct(axisV));
-                vMax = pts.Max(p => (p - origin).DotProduct(axisV));
+                // Out parameters cannot be used inside lambdas, so the frame is copied first.
+                XYZ o = origin, u = axisU, v = axisV;
+                uMin = pts.Min(p => (p - o).DotProduct(u));
+                uMax = pts.Max(p => (p - o).DotProduct(u));
+                vMin = pts.Min(p => (p - o).DotProduct(v));
+                vMax = pts.Max(p => (p - o).DotProduct(v));
             }
             else
             {

@@ -1,4 +1,11 @@
+using System.Collections.ObjectModel;
+using System.Windows;
+using System.Windows.Input;
 using System.Windows.Threading;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Selection;
+using FenbeVel.WPF;
 
 namespace FenbeVel;
 
@@ -1037,6 +1044,9 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
     private void OnPickEntireRoof()
     {
         _window.Hide();
+        // Picks and selection changes need Revit's API context.
+        RaiseRevit(_ =>
+        {
         try
         {
             var reference = _uidoc.Selection.PickObject(ObjectType.Element, new RoofSelectionFilter(), "Select a roof to generate truss members on all bottom faces...");
@@ -1079,10 +1089,14 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
         {
             _window.Show();
         }
+        });
     }
 
     private void OnSelectExistingOnRoof()
     {
+        // Picks and selection changes need Revit's API context.
+        RaiseRevit(_ =>
+        {
         if (_targetRoof == null)
         {
             StatusText = "NO ROOF SELECTED.";
@@ -1104,6 +1118,7 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
 
         _uidoc.Selection.SetElementIds(ids);
         StatusText = $"SELECTED {ids.Count} TRUSS(ES) ON ROOF.";
+        });
     }
 
     private void ExecuteEntireRoofEngine(bool is2Way)
@@ -1168,19 +1183,18 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
                 totalGenerated += result.SuccessCount;
             }
 
+            // Recounted after generation, in the API context, so the sync status reflects what
+            // now exists on the roof.
+            int count = 0;
+            foreach (var f in bottomFaces)
+            {
+                count += RoofTrussEngine.CountExistingTrusses(doc, f.stableRef);
+            }
             _window.Dispatcher.BeginInvoke(() => {
                 IsLoading = false;
                 ProgressValue = 100;
                 StatusText = $"GENERATED {totalGenerated} trusses on {faceIndex} bottom face(s).";
                 ItemCount = totalGenerated;
-
-                // Recounted after generation so the sync status reflects what now exists on the
-                // roof.
-                int count = 0;
-                foreach (var f in bottomFaces)
-                {
-                    count += RoofTrussEngine.CountExistingTrusses(_doc, f.stableRef);
-                }
                 ExistingCount = count;
                 SyncStatusText = ExistingCount > 0 ? $"FOUND: {ExistingCount} TRUSSES ON ROOF - Click Generate to update" : "NO EXISTING TRUSSES ON THIS ROOF";
             }, DispatcherPriority.Background);
@@ -1376,6 +1390,9 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
     private void OnPickFace()
     {
         _window.Hide();
+        // Picks and selection changes need Revit's API context.
+        RaiseRevit(_ =>
+        {
         try
         {
             var reference = _uidoc.Selection.PickObject(ObjectType.Face, "Select any planar face to generate truss members...");
@@ -1407,10 +1424,14 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
         {
             _window.Show();
         }
+        });
     }
 
     private void OnPickOrigin()
     {
+        // Picks and selection changes need Revit's API context.
+        RaiseRevit(_ =>
+        {
         try
         {
             // A cancelled pick leaves the previous origin unchanged.
@@ -1427,6 +1448,7 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
         {
             AQLogger.ErrorSilent("RoofTruss.OnPickOrigin", ex);
         }
+        });
     }
 
     private void FindExistingTrusses()
@@ -1440,14 +1462,21 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
 
     private void OnSelectExisting()
     {
+        // Picks and selection changes need Revit's API context.
+        RaiseRevit(_ =>
+        {
         var ids = RoofTrussEngine.GetExistingIds(_doc, _faceStableRef);
         if (!ids.Any()) { StatusText = "NO EXISTING TRUSSES."; return; }
         _uidoc.Selection.SetElementIds(ids);
         StatusText = $"SELECTED {ids.Count} EXISTING TRUSS(ES).";
+        });
     }
 
     private void OnSelectAllTrusses()
     {
+        // Picks and selection changes need Revit's API context.
+        RaiseRevit(_ =>
+        {
         var ids = RoofTrussEngine.GetAllTrussIds(_doc);
         if (!ids.Any()) { StatusText = "NO TRUSSES IN PROJECT."; return; }
         _uidoc.Selection.SetElementIds(ids);
@@ -1461,6 +1490,7 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
         FaceSelectionStatus = $"ALL PROJECT: {ids.Count} TRUSSES";
         SyncStatusText = $"FOUND: {ids.Count} TRUSSES IN PROJECT - Generate will re-sync all";
         StatusText = $"SELECTED {ids.Count} TOTAL TRUSS(ES).";
+        });
     }
 
     private void OnCreateOffFilter()
@@ -1670,6 +1700,8 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
                     ItemCount = count;
                 }, DispatcherPriority.Background);
             });
+            // The recount reads the document, so it runs here, in the API context.
+            if (executeResult != null) FindExistingTrusses();
             _window.Dispatcher.BeginInvoke(() => {
                 IsLoading = false;
                 ProgressValue = 100;
@@ -1677,7 +1709,6 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
                 {
                     StatusText = executeResult.Summary;
                     ItemCount = executeResult.SuccessCount;
-                    FindExistingTrusses();
                 }
             }, DispatcherPriority.Background);
 
@@ -1839,6 +1870,9 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
     private void OnPickValleyRoof()
     {
         _window.Hide();
+        // Picks and selection changes need Revit's API context.
+        RaiseRevit(_ =>
+        {
         try
         {
             var reference = _uidoc.Selection.PickObject(ObjectType.Element, new RoofSelectionFilter(), "Select a roof to automatically generate valley beams at all valley/hip edges...");
@@ -1874,6 +1908,7 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
         {
             _window.Show();
         }
+        });
     }
 
     private void ExecuteValleyRoofEngine(Element roof)
@@ -1944,14 +1979,13 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
                 edgeIndex++;
             }
 
+            // Update synchronization count (in the API context)
+            var existingIds = GetExistingValleyIdsOnRoof(doc, roof);
             _window.Dispatcher.BeginInvoke(() => {
                 IsLoading = false;
                 ProgressValue = 100;
                 StatusText = $"GENERATED {totalGenerated} valley beam(s) on {edgeIndex} edge(s).";
                 ItemCount = totalGenerated;
-
-                // Update synchronization count
-                var existingIds = GetExistingValleyIdsOnRoof(doc, roof);
                 ExistingValleyCount = existingIds.Count;
                 ValleySyncStatusText = ExistingValleyCount > 0 ? $"FOUND: {ExistingValleyCount} VALLEY BEAMS - Click Generate to update" : "NO EXISTING VALLEY BEAMS ON THIS ROOF";
             }, DispatcherPriority.Background);
@@ -2201,6 +2235,9 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
 
     private void OnSelectExistingValleyOnRoof()
     {
+        // Picks and selection changes need Revit's API context.
+        RaiseRevit(_ =>
+        {
         if (_valleyRoof == null)
         {
             StatusText = "NO ROOF SELECTED FOR VALLEYS.";
@@ -2216,6 +2253,7 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
 
         _uidoc.Selection.SetElementIds(ids);
         StatusText = $"SELECTED {ids.Count} VALLEY BEAMS ON ROOF.";
+        });
     }
 
     private List<ElementId> GetExistingValleyIdsOnRoof(Document doc, Element roof)

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using AQGridGraph;
+using static FenbeVel.AQGridGraph;
 
 namespace FenbeVel
 {

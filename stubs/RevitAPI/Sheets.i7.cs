@@ -64,8 +64,8 @@ namespace Autodesk.Revit.DB
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public Location Location { get; set; }
 
-        /// <summary>Elements of the stand-in carry no geometry, so they have no bounding box.</summary>
-        public BoundingBoxXYZ get_BoundingBox(View view) => null;
+        /// <summary>The box around the element's geometry; null for an element that has none.</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view) => GeometryBox();
     }
 
     public partial class Document
