@@ -617,7 +617,7 @@ namespace FenbeVel
         // 4) Core generation
         // ───────────────────────────────────────────────────────────────
 
-        private static void GenerateTrusses(
+        internal static void GenerateTrusses(
             Document doc,
             RoofTrussExecuteOptions options,
             RoofTrussResult result,
@@ -727,10 +727,11 @@ namespace FenbeVel
             double customOriginVal = 0.0;
             if (options.HasCustomOrigin && options.CustomOriginPoint != null)
             {
-                // The custom origin is projected onto the face and measured along axisU, so it
-                // becomes a U coordinate on the same scale as the grid. When projection fails the
-                // origin stays at 0.
-                var proj = options.Face.Project(options.CustomOriginPoint);
+                // The custom origin (picked in model coordinates) is taken into the face's own
+                // coordinates, projected onto the face and measured along axisU, so it becomes a
+                // U coordinate on the same scale as the grid. When projection fails the origin
+                // stays at 0.
+                var proj = options.Face.Project(options.FaceTransform.Inverse.OfPoint(options.CustomOriginPoint));
                 if (proj != null)
                 {
                     var pLocalWorld = options.Face.Evaluate(proj.UVPoint);
@@ -754,7 +755,7 @@ namespace FenbeVel
                 double customOriginVal2 = 0.0;
                 if (options.HasCustomOrigin && options.CustomOriginPoint != null)
                 {
-                    var proj2 = options.Face.Project(options.CustomOriginPoint);
+                    var proj2 = options.Face.Project(options.FaceTransform.Inverse.OfPoint(options.CustomOriginPoint));
                     if (proj2 != null)
                     {
                         var pLocalWorld2 = options.Face.Evaluate(proj2.UVPoint);
@@ -1150,7 +1151,7 @@ namespace FenbeVel
         // 5) Geometry helpers
         // ───────────────────────────────────────────────────────────────
 
-        private static List<double> GenerateGridLines(double min, double max, string alignment, string distributionMode, double spacing, int count, bool hasCustomOrigin, double customOriginVal)
+        internal static List<double> GenerateGridLines(double min, double max, string alignment, string distributionMode, double spacing, int count, bool hasCustomOrigin, double customOriginVal)
         {
             // Returns grid positions between min and max. Each mode has its own rules, and the
             // result is in ascending order.

@@ -257,14 +257,17 @@ namespace FenbeVel
             {
                 while (a < 0) a += TwoPi;
                 while (a >= TwoPi) a -= TwoPi;
+                // Off the arc, the nearer end wins: a hair before StartAngle stays just below 0.
+                if (a > sweep && TwoPi - a < a - sweep) a -= TwoPi;
             }
             else
             {
                 while (a > 0) a -= TwoPi;
                 while (a <= -TwoPi) a += TwoPi;
+                if (a < sweep && TwoPi + a < sweep - a) a += TwoPi;
             }
-            // Angles past the end of the sweep give t > 1. InRange then rejects them unless they
-            // fall within tolerance.
+            // Angles past the end of the sweep give t > 1 and angles before its start t < 0.
+            // InRange then rejects them unless they fall within tolerance.
             return a / sweep;
         }
 
