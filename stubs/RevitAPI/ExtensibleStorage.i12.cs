@@ -21,14 +21,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         }
 
         public Guid GUID { get; }
-        public string SchemaName { get; }
-        public AccessLevel ReadAccessLevel { get; }
-        public AccessLevel WriteAccessLevel { get; }
+        internal string SchemaName { get; }
+        internal AccessLevel ReadAccessLevel { get; }
+        internal AccessLevel WriteAccessLevel { get; }
 
         public static Schema Lookup(Guid guid) { lock (_registry) return _registry.TryGetValue(guid, out Schema s) ? s : null; }
 
         public Field GetField(string name) => _fields.FirstOrDefault(f => f.FieldName == name);
-        public IList<Field> ListFields() => _fields.ToList();
 
         internal static Schema Register(Schema schema)
         {
@@ -54,7 +53,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         internal FieldBuilder(Field field) { Field = field; }
         internal Field Field { get; }
-        public FieldBuilder SetDocumentation(string documentation) => this;
     }
 
     public partial class SchemaBuilder

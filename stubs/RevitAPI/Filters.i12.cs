@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
     /// <summary>A test an element passes or fails.</summary>
     public abstract partial class ElementFilter
     {
-        public bool PassesFilter(Element element) => Passes(element);
         internal abstract bool Passes(Element element);
     }
 
@@ -39,7 +38,6 @@ namespace Autodesk.Revit.DB
         private readonly List<FilterRule> _rules;
         public ElementParameterFilter(FilterRule rule) : this(new List<FilterRule> { rule }) { }
         public ElementParameterFilter(IList<FilterRule> rules) { _rules = rules.ToList(); }
-        public IList<FilterRule> GetRules() => _rules.ToList();
         internal override bool Passes(Element element) => _rules.All(r => r.Matches(element));
     }
 
@@ -48,7 +46,6 @@ namespace Autodesk.Revit.DB
     {
         internal FilterRule(ElementId parameterId) { ParameterId = parameterId; }
         internal ElementId ParameterId { get; }
-        public ElementId GetRuleParameter() => ParameterId;
         internal Parameter Find(Element e) => e.Parameters.FirstOrDefault(p => p.Id == ParameterId);
         internal abstract bool Matches(Element element);
     }
@@ -99,8 +96,6 @@ namespace Autodesk.Revit.DB
             return document.Add(filter);
         }
 
-        public ICollection<ElementId> GetCategories() => _categories.ToList();
-        public ElementFilter GetElementFilter() => _filter;
         public void SetCategories(ICollection<ElementId> categories) { Document?.RequireTransaction(); _categories = categories.ToList(); }
         public void SetElementFilter(ElementFilter elementFilter) { Document?.RequireTransaction(); _filter = elementFilter; }
 
@@ -112,11 +107,11 @@ namespace Autodesk.Revit.DB
     /// <summary>Graphic overrides for elements in a view.</summary>
     public partial class OverrideGraphicSettings
     {
-        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public Color SurfaceForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
-        public Color CutForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
-        public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
+        internal ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        internal ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+        internal Color SurfaceForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
+        internal Color CutForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
+        internal Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
 
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
@@ -160,17 +155,11 @@ namespace Autodesk.Revit.DB
             _filterOverrides[filterElementId] = settings;
         }
 
-        public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) =>
-            _filterOverrides.TryGetValue(filterElementId, out OverrideGraphicSettings s) ? s : new OverrideGraphicSettings();
-
         public void SetFilterVisibility(ElementId filterElementId, bool visibility)
         {
             RequireFilter(filterElementId);
             _filterVisibility[filterElementId] = visibility;
         }
-
-        public bool GetFilterVisibility(ElementId filterElementId) =>
-            !_filterVisibility.TryGetValue(filterElementId, out bool v) || v;
 
         private void RequireFilter(ElementId filterElementId)
         {

@@ -20,11 +20,9 @@ namespace Autodesk.Revit.DB
         public ReferenceIntersector(ElementFilter filter, FindReferenceTarget targetType, View3D view3d)
         {
             _filter = filter;
-            TargetType = targetType;
             _view = view3d ?? throw new ArgumentNullException(nameof(view3d));
         }
 
-        public FindReferenceTarget TargetType { get; set; }
         public bool FindReferencesInRevitLinks { get; set; }
 
         public IList<ReferenceWithContext> Find(XYZ origin, XYZ direction)

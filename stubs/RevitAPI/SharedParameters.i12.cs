@@ -74,9 +74,7 @@ namespace Autodesk.Revit.DB
         public string Description { get; set; } = string.Empty;
         public bool Visible { get; set; } = true;
         public bool UserModifiable { get; set; } = true;
-        public DefinitionGroup OwnerGroup { get; internal set; }
         internal ForgeTypeId DataType { get; set; } = new ForgeTypeId();
-        public ForgeTypeId GetDataType() => DataType;
     }
 
     public partial class ExternalDefinitionCreationOptions
@@ -96,7 +94,7 @@ namespace Autodesk.Revit.DB
     {
         private DefinitionFile(string filename) { Filename = filename; Groups = new DefinitionGroups(this); }
 
-        public string Filename { get; }
+        internal string Filename { get; }
         public DefinitionGroups Groups { get; }
 
         internal static DefinitionFile Read(string filename)
@@ -140,7 +138,6 @@ namespace Autodesk.Revit.DB
         private readonly List<DefinitionGroup> _items = new List<DefinitionGroup>();
         internal DefinitionGroups(DefinitionFile file) { _file = file; }
 
-        public int Size => _items.Count;
         public DefinitionGroup get_Item(string name) => _items.FirstOrDefault(g => g.Name == name);
 
         public DefinitionGroup Create(string name)
@@ -164,7 +161,7 @@ namespace Autodesk.Revit.DB
 
     public partial class DefinitionGroup
     {
-        internal DefinitionGroup(DefinitionFile file, string name) { Name = name; Definitions = new Definitions(file, this); }
+        internal DefinitionGroup(DefinitionFile file, string name) { Name = name; Definitions = new Definitions(file); }
         public string Name { get; }
         public Definitions Definitions { get; }
     }
@@ -172,11 +169,9 @@ namespace Autodesk.Revit.DB
     public partial class Definitions : IEnumerable<Definition>
     {
         private readonly DefinitionFile _file;
-        private readonly DefinitionGroup _group;
         private readonly List<Definition> _items = new List<Definition>();
-        internal Definitions(DefinitionFile file, DefinitionGroup group) { _file = file; _group = group; }
+        internal Definitions(DefinitionFile file) { _file = file; }
 
-        public int Size => _items.Count;
         public Definition get_Item(string name) => _items.FirstOrDefault(d => d.Name == name);
 
         public Definition Create(ExternalDefinitionCreationOptions options)
@@ -197,11 +192,7 @@ namespace Autodesk.Revit.DB
             return definition;
         }
 
-        internal void Add(ExternalDefinition definition)
-        {
-            definition.OwnerGroup = _group;
-            _items.Add(definition);
-        }
+        internal void Add(ExternalDefinition definition) => _items.Add(definition);
 
         public IEnumerator<Definition> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -260,8 +251,6 @@ namespace Autodesk.Revit.DB
             foreach (Element e in doc.Elements.ToList()) Apply(e, bound, binding);
             return true;
         }
-
-        public bool Contains(Definition key) => Find(key) != null;
 
         internal void Attach(Document document) => _document ??= document;
 

@@ -17,8 +17,6 @@ namespace Autodesk.Revit.DB
     {
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Undefined;
         public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
-        public View View { get; set; }
         public void Dispose() { }
     }
 
@@ -32,7 +30,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        public GeometryElement GetTransformed(Transform transform) =>
+        internal GeometryElement GetTransformed(Transform transform) =>
             new GeometryElement(_objects.Select(o => GeometryMath.Transformed(o, transform)));
     }
 
@@ -57,8 +55,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Face> _items;
         internal FaceArray(IEnumerable<Face> items) { _items = items.ToList(); }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Face get_Item(int index) => _items[index];
         public IEnumerator<Face> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -67,9 +63,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Edge> _items;
         internal EdgeArray(IEnumerable<Edge> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Edge get_Item(int index) => _items[index];
         public IEnumerator<Edge> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -89,7 +82,6 @@ namespace Autodesk.Revit.DB
 
         public FaceArray Faces => new FaceArray(_faces);
         public EdgeArray Edges => new EdgeArray(_edges);
-        public double SurfaceArea => _faces.Sum(f => f.Area);
 
         /// <summary>Divergence theorem over the planar faces (outward normals).</summary>
         public double Volume => Math.Abs(_faces.Sum(f => f.Origin.DotProduct(f.FaceNormal) * f.Area) / 3.0);
@@ -135,7 +127,7 @@ namespace Autodesk.Revit.DB
     {
         public virtual double Area => throw new NotSupportedException("Face.Area for " + GetType().Name + " needs Revit's geometry kernel.");
         public virtual Reference Reference => null;
-        public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
+        internal ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
         public virtual XYZ Evaluate(UV params_) => throw new NotSupportedException("Face.Evaluate for " + GetType().Name + " needs Revit's geometry kernel.");
         public virtual XYZ ComputeNormal(UV point) => throw new NotSupportedException("Face.ComputeNormal for " + GetType().Name + " needs Revit's geometry kernel.");
         public virtual BoundingBoxUV GetBoundingBox() => throw new NotSupportedException("Face.GetBoundingBox for " + GetType().Name + " needs Revit's geometry kernel.");
@@ -235,7 +227,6 @@ namespace Autodesk.Revit.DB
         internal Edge(Curve curve, Face face0, Face face1) { _curve = curve; _face0 = face0; _face1 = face1; }
 
         public Curve AsCurve() => _curve;
-        public double ApproximateLength => _curve.Length;
         public Face GetFace(int index) => index == 0 ? _face0 : index == 1 ? _face1 : throw new ArgumentOutOfRangeException(nameof(index));
     }
 

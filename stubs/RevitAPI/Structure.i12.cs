@@ -17,8 +17,6 @@ namespace Autodesk.Revit.DB.Structure
             familyInstance.Document?.RequireTransaction();
             familyInstance.JoinDisallowed[end] = true;
         }
-
-        public static bool IsJoinAllowedAtEnd(FamilyInstance familyInstance, int end) => !familyInstance.JoinDisallowed[end];
     }
 }
 
@@ -31,7 +29,6 @@ namespace Autodesk.Revit.DB
     public partial class ElementId
     {
         public ElementId(BuiltInCategory id) : this((long)id) { }
-        public ElementId(BuiltInParameter id) : this((long)id) { }
     }
 
     public partial class Element
@@ -117,9 +114,6 @@ namespace Autodesk.Revit.DB
     public partial class Floor
     {
         private List<CurveLoop> _profile = new List<CurveLoop>();
-
-        /// <summary>The sketch the floor was made from.</summary>
-        public IList<CurveLoop> GetProfile() => _profile.ToList();
 
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
         {

@@ -95,8 +95,6 @@ namespace Autodesk.Revit.DB
     {
         private List<CurveLoop> _boundaries = new List<CurveLoop>();
 
-        public IList<CurveLoop> GetBoundaries() => _boundaries.ToList();
-
         public static FilledRegion Create(Document document, ElementId typeId, ElementId viewId, IList<CurveLoop> boundaries)
         {
             if (!(document.GetElement(typeId) is FilledRegionType))

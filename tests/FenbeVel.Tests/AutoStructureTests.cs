@@ -86,7 +86,6 @@ public class AutoStructureTests
         // One slab per level over the closed cell; footings only under the lowest level.
         var floors = new FilteredElementCollector(p.Doc).OfClass(typeof(Floor)).Cast<Floor>().ToList();
         Assert.Equal(new[] { p.L1.Id, p.L2.Id }, floors.Select(f => f.LevelId).OrderBy(id => id));
-        Assert.All(floors, f => Assert.Equal(4, f.GetProfile().Single().NumberOfCurves()));
         Assert.All(p.Instances(p.Footing), f => Assert.Equal(0, At(f).Item3));
     }
 

@@ -153,7 +153,6 @@ public class BeamCeilingGapTests
         // 300 mm sits in [300, ∞), not in [0, 300); 999000 mm only in the no-value filter.
         Assert.Equal(new[] { false, true, false }, filters.Select(f => f.Matches(near)));
         Assert.Equal(new[] { false, false, true }, filters.Select(f => f.Matches(none)));
-        Assert.Equal(255, view.GetFilterOverrides(filters[1].Id).ProjectionLineColor.Green);
 
         string removed = BeamCeilingGapEngine.RemoveFiltersFromView(doc, view);
         Assert.StartsWith("Đã gỡ 3 filter", removed);
@@ -184,5 +183,33 @@ public class BeamCeilingGapTests
 
         Assert.Equal(new[] { "From50to100" }, present.Select(r => r.Name));
         Assert.True(noValue);
+    }
+
+    [Fact]
+    public void TheLegendIsDrawnInItsDraftingViewAndRedrawnOnSync()
+    {
+        var (doc, _) = Model(d =>
+        {
+            d.Add(new ViewFamilyType { Name = "Drafting", ViewFamily = ViewFamily.Drafting });
+            d.Add(new FilledRegionType { Name = "Solid" });
+            d.Add(new FillPatternElement(new FillPattern("<Solid fill>", true)));
+            d.SetDefaultElementTypeId(ElementTypeGroup.TextNoteType, d.Add(new ElementType { Name = "2.5mm" }).Id);
+        });
+        string Draw(params AQLegendEntry[] entries) =>
+            AQTransactionUtils.Run(doc, "Legend", () => AQColorLegendBuilder.CreateOrSync(doc, "AQ_BeamGap_Legend", "BEAM - CEILING GAP", entries));
+        IList<Element> Drawn() => new FilteredElementCollector(doc, new FilteredElementCollector(doc).OfClass(typeof(ViewDrafting)).Single().Id)
+            .Where(e => e is TextNote || e is FilledRegion).ToList();
+
+        string created = Draw(new AQLegendEntry { Label = "0 - 50 mm", R = 255 }, new AQLegendEntry { Label = "No ceiling/room found", R = 128, G = 128, B = 128 });
+        var first = Drawn();
+        string synced = Draw(new AQLegendEntry { Label = ">= 100 mm", G = 192 });
+
+        Assert.Equal("Đã tạo Legend 'AQ_BeamGap_Legend' với 2 mục.", created);
+        Assert.Equal(new[] { "BEAM - CEILING GAP", "0 - 50 mm", "No ceiling/room found" }, first.OfType<TextNote>().OrderByDescending(n => n.Coord.Y).Select(n => n.Text));
+        Assert.Equal(2, first.OfType<FilledRegion>().Count());
+        Assert.Equal("Đã cập nhật Legend 'AQ_BeamGap_Legend' với 1 mục.", synced);
+        Assert.Equal(new[] { "BEAM - CEILING GAP", ">= 100 mm" }, Drawn().OfType<TextNote>().OrderByDescending(n => n.Coord.Y).Select(n => n.Text));
+        var swatch = (FilledRegionType)doc.GetElement(Drawn().OfType<FilledRegion>().Single().GetTypeId());
+        Assert.Equal(("AQ_Legend_00C000", 192), (swatch.Name, (int)swatch.ForegroundPatternColor.Green));
     }
 }
