@@ -8,8 +8,9 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType
     {
-        Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, DrawingSheet = 6,
-        Legend = 11, EngineeringPlan = 115, AreaPlan = 116, Section = 117, Detail = 118,
+        Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6,
+        ProjectBrowser = 7, DraftingView = 10, Legend = 11, SystemBrowser = 12, EngineeringPlan = 115, AreaPlan = 116,
+        Section = 117, Detail = 118, Internal = 214,
     }
 
     public partial class View
@@ -49,66 +50,14 @@ namespace Autodesk.Revit.DB
         public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
     }
 
-    public abstract partial class Location { }
-
-    public partial class LocationPoint : Location
-    {
-        public LocationPoint(XYZ point) { Point = point; }
-        public XYZ Point { get; set; }
-    }
-
     public partial class Element
     {
-        /// <summary>The view that owns a view-specific element; InvalidElementId for model elements.</summary>
-        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
-        public Location Location { get; set; }
-
-        /// <summary>The box around the element's geometry; null for an element that has none.</summary>
-        public BoundingBoxXYZ get_BoundingBox(View view) => GeometryBox();
     }
 
     public partial class Document
     {
-        public bool IsValidObject => true;
         public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().FirstOrDefault();
-        public BindingMap ParameterBindings { get; } = new BindingMap();
-    }
-
-    public partial class CategorySet : IEnumerable<Category>
-    {
-        private readonly List<Category> _items = new List<Category>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Category category) { if (_items.Contains(category)) return false; _items.Add(category); return true; }
-        public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public abstract partial class Binding { }
-
-    public abstract partial class ElementBinding : Binding
-    {
-        public CategorySet Categories { get; set; } = new CategorySet();
-    }
-
-    /// <summary>The project's parameter bindings, in the order they were made.</summary>
-    public partial class BindingMap
-    {
-        private readonly List<KeyValuePair<Definition, Binding>> _items = new List<KeyValuePair<Definition, Binding>>();
-        public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_items.ToList());
-    }
-
-    public partial class DefinitionBindingMapIterator
-    {
-        private readonly List<KeyValuePair<Definition, Binding>> _items;
-        private int _index = -1;
-
-        internal DefinitionBindingMapIterator(List<KeyValuePair<Definition, Binding>> items) { _items = items; }
-
-        public bool MoveNext() => ++_index < _items.Count;
-        public void Reset() => _index = -1;
-        public Definition Key => _items[_index].Key;
-        public Binding Current => _items[_index].Value;
     }
 }
+

@@ -1,111 +1,57 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB solids, faces and edges), written for FenbeVel from its call sites; not Autodesk's code.
+// Stand-in for the Revit API (Autodesk.Revit.DB solids of straight-edged extrusions, element shapes), written for FenbeVel from its call sites; not Autodesk's code.
 // A solid here is a polyhedron of planar faces with straight edges: what an extrusion of straight-edged
-// loops gives. Curved faces and boolean operations need Revit's geometry kernel.
+// loops gives. Curved profiles and boolean operations need Revit's geometry kernel.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
-
-    public enum BooleanOperationsType { Union = 0, Difference = 1, Intersect = 2 }
-
-    /// <summary>What get_Geometry should return.</summary>
-    public partial class Options : IDisposable
+    public partial class GeometryElement
     {
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Undefined;
-        public bool ComputeReferences { get; set; }
-        public void Dispose() { }
+        public GeometryElement(IEnumerable<GeometryObject> objects) { _items.AddRange(objects); }
     }
 
-    /// <summary>The geometry objects of an element.</summary>
-    public partial class GeometryElement : IEnumerable<GeometryObject>
+    public partial class FaceArray
     {
-        private readonly List<GeometryObject> _objects;
-
-        public GeometryElement(IEnumerable<GeometryObject> objects) { _objects = objects.ToList(); }
-
-        public IEnumerator<GeometryObject> GetEnumerator() => _objects.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        internal GeometryElement GetTransformed(Transform transform) =>
-            new GeometryElement(_objects.Select(o => GeometryMath.Transformed(o, transform)));
+        internal FaceArray(IEnumerable<Face> items) { _items.AddRange(items); }
     }
 
-    /// <summary>A family's geometry placed by a transform.</summary>
-    public partial class GeometryInstance
+    public partial class EdgeArray
     {
-        private readonly GeometryElement _symbolGeometry;
-
-        public GeometryInstance(GeometryElement symbolGeometry, Transform transform)
-        {
-            _symbolGeometry = symbolGeometry;
-            Transform = transform;
-        }
-
-        public Transform Transform { get; }
-        public GeometryElement GetSymbolGeometry() => _symbolGeometry;
-        public GeometryElement GetInstanceGeometry() => _symbolGeometry.GetTransformed(Transform);
-    }
-
-    public partial class FaceArray : IEnumerable<Face>
-    {
-        private readonly List<Face> _items;
-        internal FaceArray(IEnumerable<Face> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public IEnumerator<Face> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class EdgeArray : IEnumerable<Edge>
-    {
-        private readonly List<Edge> _items;
-        internal EdgeArray(IEnumerable<Edge> items) { _items = items.ToList(); }
-        public IEnumerator<Edge> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal EdgeArray(IEnumerable<Edge> items) { _items.AddRange(items); }
     }
 
     /// <summary>A closed polyhedron bounded by planar faces.</summary>
     public partial class Solid
     {
-        private readonly List<PlanarFace> _faces;
+        private readonly List<PolygonalFace> _faces;
         private readonly List<Edge> _edges = new List<Edge>();
 
-        internal Solid(IEnumerable<PlanarFace> faces)
+        internal Solid(IEnumerable<PolygonalFace> faces)
         {
             _faces = faces.ToList();
-            foreach (PlanarFace f in _faces) f.Solid = this;
             BuildEdges();
         }
 
+        internal IReadOnlyList<PolygonalFace> PlanarFaces => _faces;
+
         public FaceArray Faces => new FaceArray(_faces);
         public EdgeArray Edges => new EdgeArray(_edges);
+        public double SurfaceArea => _faces.Sum(f => f.Area);
 
         /// <summary>Divergence theorem over the planar faces (outward normals).</summary>
         public double Volume => Math.Abs(_faces.Sum(f => f.Origin.DotProduct(f.FaceNormal) * f.Area) / 3.0);
 
-        public BoundingBoxXYZ GetBoundingBox()
-        {
-            List<XYZ> points = _faces.SelectMany(f => f.Loops.SelectMany(l => l)).ToList();
-            if (points.Count == 0) return new BoundingBoxXYZ();
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
-                Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)),
-            };
-        }
-
-        internal IReadOnlyList<PlanarFace> PlanarFaces => _faces;
+        public BoundingBoxXYZ GetBoundingBox() => GeometryMath.Box(_faces.SelectMany(f => f.Loops.SelectMany(l => l)));
 
         internal Solid Transformed(Transform t) => new Solid(_faces.Select(f => f.Transformed(t)));
 
         /// <summary>An edge for each polygon side, shared by the two faces that hold it.</summary>
         private void BuildEdges()
         {
-            var open = new List<(XYZ A, XYZ B, PlanarFace Face)>();
-            foreach (PlanarFace face in _faces)
+            var open = new List<(XYZ A, XYZ B, Face Face)>();
+            foreach (PolygonalFace face in _faces)
                 foreach (List<XYZ> loop in face.Loops)
                     for (int i = 0; i < loop.Count; i++)
                     {
@@ -125,62 +71,41 @@ namespace Autodesk.Revit.DB
 
     public abstract partial class Face
     {
-        public virtual double Area => throw new NotSupportedException("Face.Area for " + GetType().Name + " needs Revit's geometry kernel.");
-        public virtual Reference Reference => null;
-        internal ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
-        public virtual XYZ Evaluate(UV params_) => throw new NotSupportedException("Face.Evaluate for " + GetType().Name + " needs Revit's geometry kernel.");
-        public virtual XYZ ComputeNormal(UV point) => throw new NotSupportedException("Face.ComputeNormal for " + GetType().Name + " needs Revit's geometry kernel.");
-        public virtual BoundingBoxUV GetBoundingBox() => throw new NotSupportedException("Face.GetBoundingBox for " + GetType().Name + " needs Revit's geometry kernel.");
-        public virtual bool IsInside(UV point) => throw new NotSupportedException("Face.IsInside for " + GetType().Name + " needs Revit's geometry kernel.");
-        public virtual IntersectionResult Project(XYZ point) => throw new NotSupportedException("Face.Project for " + GetType().Name + " needs Revit's geometry kernel.");
-        public virtual IList<CurveLoop> GetEdgesAsCurveLoops() => throw new NotSupportedException("Face.GetEdgesAsCurveLoops for " + GetType().Name + " needs Revit's geometry kernel.");
+        public virtual XYZ ComputeNormal(UV point) => throw new NotSupportedException("Face.ComputeNormal (Revit's geometry kernel)");
+    }
+
+    public partial class PlanarFace
+    {
+        public override XYZ ComputeNormal(UV point) => FaceNormal;
+
+        /// <summary>A plane (X × Y = normal) bounded by the given UV box; no element owns it yet.</summary>
+        internal PlanarFace(XYZ origin, XYZ xVector, XYZ normal, BoundingBoxUV box)
+        {
+            Origin = origin;
+            XVector = xVector.Normalize();
+            YVector = normal.Normalize().CrossProduct(XVector).Normalize();
+            _box = box;
+        }
     }
 
     /// <summary>
-    /// A flat face: a plane (Origin, XVector, YVector, FaceNormal) and its boundary polygons, the
-    /// outer one first, holes after it. UV coordinates are distances along XVector and YVector.
+    /// A flat face bounded by polygons, the outer one first and holes after it. UV coordinates are
+    /// distances along XVector and YVector from Origin.
     /// </summary>
-    public partial class PlanarFace
+    internal sealed class PolygonalFace : PlanarFace
     {
-        internal PlanarFace(XYZ origin, XYZ xVector, XYZ normal, IEnumerable<List<XYZ>> loops)
-        {
-            Origin = origin;
-            FaceNormal = normal.Normalize();
-            XVector = xVector.Normalize();
-            YVector = FaceNormal.CrossProduct(XVector).Normalize();
-            Loops = loops.Select(l => l.ToList()).ToList();
-        }
+        public PolygonalFace(XYZ origin, XYZ xVector, XYZ normal, IEnumerable<List<XYZ>> loops)
+            : this(origin, xVector, normal, loops.Select(l => l.ToList()).ToList()) { }
 
-        public XYZ Origin { get; }
-        public XYZ XVector { get; }
-        public XYZ YVector { get; }
-        public XYZ FaceNormal { get; }
+        private PolygonalFace(XYZ origin, XYZ xVector, XYZ normal, List<List<XYZ>> loops)
+            : base(origin, xVector, normal, UVBox(origin, xVector, normal, loops[0]))
+        {
+            Loops = loops;
+        }
 
         internal List<List<XYZ>> Loops { get; }
-        internal Solid Solid { get; set; }
-        /// <summary>The element and index that a reference to this face names; set when an element gets the geometry.</summary>
-        internal Element Owner { get; set; }
-        internal int Index { get; set; } = -1;
 
-        public override Reference Reference => Owner == null ? null : new Reference(Owner) { GeometryIndex = Index };
-
-        public override double Area
-        {
-            get
-            {
-                double outer = Math.Abs(PolygonArea(Loops[0]));
-                return outer - Loops.Skip(1).Sum(l => Math.Abs(PolygonArea(l)));
-            }
-        }
-
-        public override XYZ Evaluate(UV params_) => Origin + XVector * params_.U + YVector * params_.V;
-        public override XYZ ComputeNormal(UV point) => FaceNormal;
-
-        public override BoundingBoxUV GetBoundingBox()
-        {
-            List<UV> outer = Loops[0].Select(ToUV).ToList();
-            return new BoundingBoxUV(outer.Min(p => p.U), outer.Min(p => p.V), outer.Max(p => p.U), outer.Max(p => p.V));
-        }
+        public override double Area => Math.Abs(SignedArea(Loops[0])) - Loops.Skip(1).Sum(l => Math.Abs(SignedArea(l)));
 
         /// <summary>Inside the outer polygon and outside every hole (even-odd rule).</summary>
         public override bool IsInside(UV point)
@@ -191,51 +116,32 @@ namespace Autodesk.Revit.DB
             return inside;
         }
 
-        /// <summary>The foot of the perpendicular on the plane; null when it falls outside the face.</summary>
-        public override IntersectionResult Project(XYZ point)
-        {
-            UV uv = ToUV(point);
-            if (!IsInside(uv)) return null;
-            XYZ p = Evaluate(uv);
-            return new IntersectionResult { XYZPoint = p, UVPoint = uv, Distance = p.DistanceTo(point) };
-        }
-
         public override IList<CurveLoop> GetEdgesAsCurveLoops() =>
             Loops.Select(l => CurveLoop.Create(l.Select((p, i) => (Curve)Line.CreateBound(p, l[(i + 1) % l.Count])).ToList())).ToList();
 
         internal UV ToUV(XYZ p) => new UV((p - Origin).DotProduct(XVector), (p - Origin).DotProduct(YVector));
 
-        internal PlanarFace Transformed(Transform t) =>
-            new PlanarFace(t.OfPoint(Origin), t.OfVector(XVector), t.OfVector(FaceNormal),
-                Loops.Select(l => l.Select(t.OfPoint).ToList())) { MaterialElementId = MaterialElementId };
+        internal PolygonalFace Transformed(Transform t) =>
+            new PolygonalFace(t.OfPoint(Origin), t.OfVector(XVector), t.OfVector(FaceNormal), Loops.Select(l => l.Select(t.OfPoint).ToList()));
 
-        /// <summary>Signed area of a polygon seen along this face's normal.</summary>
-        private double PolygonArea(List<XYZ> loop)
+        private double SignedArea(List<XYZ> loop) => GeometryMath.SignedArea(loop, FaceNormal);
+
+        private static BoundingBoxUV UVBox(XYZ origin, XYZ xVector, XYZ normal, List<XYZ> outer)
         {
-            XYZ sum = XYZ.Zero;
-            for (int i = 0; i < loop.Count; i++) sum += loop[i].CrossProduct(loop[(i + 1) % loop.Count]);
-            return sum.DotProduct(FaceNormal) / 2.0;
+            XYZ x = xVector.Normalize(), y = normal.Normalize().CrossProduct(x).Normalize();
+            var uv = outer.Select(p => new UV((p - origin).DotProduct(x), (p - origin).DotProduct(y))).ToList();
+            return new BoundingBoxUV(uv.Min(p => p.U), uv.Min(p => p.V), uv.Max(p => p.U), uv.Max(p => p.V));
         }
     }
 
-    /// <summary>A straight edge between two faces of a solid.</summary>
     public partial class Edge
     {
-        private readonly Curve _curve;
         private readonly Face _face0, _face1;
 
+        /// <summary>An edge of a solid, between its two faces.</summary>
         internal Edge(Curve curve, Face face0, Face face1) { _curve = curve; _face0 = face0; _face1 = face1; }
 
-        public Curve AsCurve() => _curve;
         public Face GetFace(int index) => index == 0 ? _face0 : index == 1 ? _face1 : throw new ArgumentOutOfRangeException(nameof(index));
-    }
-
-    /// <summary>Material and graphics style given to a created solid.</summary>
-    public partial class SolidOptions
-    {
-        public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { MaterialId = materialId; GraphicsStyleId = graphicsStyleId; }
-        public ElementId MaterialId { get; set; }
-        public ElementId GraphicsStyleId { get; set; }
     }
 
     public static partial class GeometryCreationUtilities
@@ -247,12 +153,12 @@ namespace Autodesk.Revit.DB
         /// A prism: the planar profile (straight edges only; nested loops are holes) swept along
         /// extrusionDir by extrusionDist.
         /// </summary>
-        public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist, SolidOptions options)
+        public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist, SolidOptions solidOptions)
         {
             if (profileLoops == null || profileLoops.Count == 0)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The profile has no loops.");
             if (profileLoops.SelectMany(l => l).Any(c => !(c is Line)))
-                throw new NotSupportedException("GeometryCreationUtilities.CreateExtrusionGeometry with curved profile edges needs Revit's geometry kernel.");
+                throw new NotSupportedException("GeometryCreationUtilities.CreateExtrusionGeometry of curved profile edges (Revit's geometry kernel)");
             if (extrusionDist <= 1e-9)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The extrusion distance must be positive.");
 
@@ -263,10 +169,9 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The profile is not planar, or the extrusion direction lies in its plane.");
             if (n.DotProduct(dir) < 0) n = -n;
             XYZ d = dir * extrusionDist;
-            ElementId material = options?.MaterialId ?? ElementId.InvalidElementId;
 
             // Each loop is a hole when it lies inside an odd number of other loops.
-            var faces = new List<PlanarFace>();
+            var faces = new List<PolygonalFace>();
             var outer = new List<int>();
             var holeOf = new Dictionary<int, int>();
             for (int i = 0; i < loops.Count; i++)
@@ -281,8 +186,8 @@ namespace Autodesk.Revit.DB
                 var group = new List<List<XYZ>> { loops[o] };
                 group.AddRange(holeOf.Where(h => h.Value == o).Select(h => loops[h.Key]));
                 XYZ x = loops[o][1] - loops[o][0];
-                faces.Add(new PlanarFace(loops[o][0], x, -n, group) { MaterialElementId = material });
-                faces.Add(new PlanarFace(loops[o][0] + d, x, n, group.Select(l => l.Select(p => p + d).ToList())) { MaterialElementId = material });
+                faces.Add(new PolygonalFace(loops[o][0], x, -n, group));
+                faces.Add(new PolygonalFace(loops[o][0] + d, x, n, group.Select(l => l.Select(p => p + d).ToList())));
             }
 
             for (int i = 0; i < loops.Count; i++)
@@ -298,7 +203,7 @@ namespace Autodesk.Revit.DB
                     XYZ outward = isHole ? left : -left;
                     XYZ m = (b - a).CrossProduct(d).Normalize();
                     if (m.DotProduct(outward) < 0) m = -m;
-                    faces.Add(new PlanarFace(a, b - a, m, new[] { new List<XYZ> { a, b, b + d, a + d } }) { MaterialElementId = material });
+                    faces.Add(new PolygonalFace(a, b - a, m, new[] { new List<XYZ> { a, b, b + d, a + d } }));
                 }
             }
             return new Solid(faces);
@@ -310,98 +215,46 @@ namespace Autodesk.Revit.DB
         public static Solid CreateTransformed(Solid solid, Transform transform) => solid.Transformed(transform);
     }
 
-    public static partial class BooleanOperationsUtils
-    {
-        public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType) =>
-            throw new NotSupportedException("BooleanOperationsUtils.ExecuteBooleanOperation needs Revit's geometry kernel.");
-    }
-
-    public static partial class JoinGeometryUtils
-    {
-        /// <summary>The stand-in has no way to join geometry, so no two elements are ever joined.</summary>
-        public static bool AreElementsJoined(Document document, Element firstElement, Element secondElement) => false;
-    }
-
     public partial class Element
     {
         private List<GeometryObject> _geometry;
 
-        /// <summary>Gives the element its geometry (the stand-in's way of modelling a shape).</summary>
+        /// <summary>The shape given to the element; null for an element that has none.</summary>
+        internal IReadOnlyList<GeometryObject> Shape => _geometry;
+
+        /// <summary>
+        /// Gives the element its shape (the stand-in's way of modelling geometry): get_Geometry
+        /// returns it, its faces get references and the element's box becomes the shape's box.
+        /// </summary>
         public void SetGeometry(IEnumerable<GeometryObject> objects)
         {
-            _geometry = objects?.ToList();
-            int index = 0;
-            foreach (PlanarFace face in GeometryMath.Solids(_geometry ?? new List<GeometryObject>()).SelectMany(s => s.PlanarFaces))
-            {
-                face.Owner = this;
-                face.Index = index++;
-            }
-        }
-
-        /// <summary>The geometry given to the element; null for an element that has none.</summary>
-        public GeometryElement get_Geometry(Options options) => _geometry == null ? null : new GeometryElement(_geometry);
-
-        /// <summary>The box around the element's solids; null for an element without geometry.</summary>
-        internal BoundingBoxXYZ GeometryBox()
-        {
-            List<Solid> solids = GeometryMath.Solids(_geometry ?? new List<GeometryObject>()).ToList();
-            if (solids.Count == 0) return null;
-            List<BoundingBoxXYZ> boxes = solids.Select(s => s.GetBoundingBox()).ToList();
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)),
-                Max = new XYZ(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)),
-            };
-        }
-
-        public GeometryObject GetGeometryObjectFromReference(Reference reference)
-        {
-            if (reference == null || reference.GeometryIndex < 0) return null;
-            return GeometryMath.Solids(_geometry ?? new List<GeometryObject>()).SelectMany(s => s.PlanarFaces)
-                .FirstOrDefault(f => f.Index == reference.GeometryIndex);
+            _geometry = objects.ToList();
+            foreach (Face face in GeometryMath.Solids(_geometry).SelectMany(s => s.PlanarFaces)) face.Reference = new Reference(this, face);
+            SetBoundingBox(GeometryMath.Box(GeometryMath.Solids(_geometry).SelectMany(s => s.PlanarFaces).SelectMany(f => f.Loops.SelectMany(l => l))));
         }
     }
 
-    public partial class Reference
+    public partial class DirectShape
     {
-        /// <summary>Index of the face in the element's geometry; -1 for a reference to the element itself.</summary>
-        internal int GeometryIndex { get; set; } = -1;
-
-        /// <summary>"&lt;element UniqueId&gt;" or "&lt;element UniqueId&gt;:&lt;face index&gt;:SURFACE".</summary>
-        public string ConvertToStableRepresentation(Document document)
-        {
-            Element e = document.GetElement(ElementId) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The reference's element is not in the document.");
-            return GeometryIndex < 0 ? e.UniqueId : e.UniqueId + ":" + GeometryIndex + ":SURFACE";
-        }
-
-        public static Reference ParseFromStableRepresentation(Document document, string representation)
-        {
-            string[] parts = (representation ?? string.Empty).Split(':');
-            Element e = document.GetElement(parts[0]) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No element has the unique id in the representation.");
-            var reference = new Reference(e);
-            if (parts.Length == 3 && parts[2] == "SURFACE" && int.TryParse(parts[1], out int index)) reference.GeometryIndex = index;
-            else if (parts.Length != 1) throw new Autodesk.Revit.Exceptions.ArgumentException("Not a stable representation: " + representation);
-            return reference;
-        }
+        /// <summary>The box around the shape's solids.</summary>
+        internal override BoundingBoxXYZ ComputeBoundingBox() =>
+            GeometryMath.Box(GeometryMath.Solids(_shape).SelectMany(s => s.PlanarFaces).SelectMany(f => f.Loops.SelectMany(l => l)));
     }
 
     internal static partial class GeometryMath
     {
-        public static IEnumerable<Solid> Solids(IEnumerable<GeometryObject> objects)
-        {
-            foreach (GeometryObject o in objects)
-            {
-                if (o is Solid s) yield return s;
-                else if (o is GeometryInstance gi)
-                    foreach (Solid inner in Solids(gi.GetInstanceGeometry())) yield return inner;
-            }
-        }
+        public static IEnumerable<Solid> Solids(IEnumerable<GeometryObject> objects) => objects.OfType<Solid>();
 
-        public static GeometryObject Transformed(GeometryObject o, Transform t) =>
-            o is Solid s ? s.Transformed(t)
-            : o is GeometryInstance gi ? new GeometryInstance(gi.GetSymbolGeometry(), t.Multiply(gi.Transform))
-            : o is Curve c ? c.CreateTransformed(t)
-            : throw new NotSupportedException("Transforming a " + o.GetType().Name + " needs Revit's geometry kernel.");
+        public static BoundingBoxXYZ Box(IEnumerable<XYZ> points)
+        {
+            List<XYZ> p = points.ToList();
+            if (p.Count == 0) return null;
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(p.Min(q => q.X), p.Min(q => q.Y), p.Min(q => q.Z)),
+                Max = new XYZ(p.Max(q => q.X), p.Max(q => q.Y), p.Max(q => q.Z)),
+            };
+        }
 
         public static XYZ NewellNormal(List<XYZ> loop)
         {

@@ -192,7 +192,7 @@ public class BeamCeilingGapTests
         {
             d.Add(new ViewFamilyType { Name = "Drafting", ViewFamily = ViewFamily.Drafting });
             d.Add(new FilledRegionType { Name = "Solid" });
-            d.Add(new FillPatternElement(new FillPattern("<Solid fill>", true)));
+            d.Add(new FillPatternElement(new FillPattern { Name = "<Solid fill>" }));
             d.SetDefaultElementTypeId(ElementTypeGroup.TextNoteType, d.Add(new ElementType { Name = "2.5mm" }).Id);
         });
         string Draw(params AQLegendEntry[] entries) =>

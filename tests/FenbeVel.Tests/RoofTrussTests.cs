@@ -17,7 +17,7 @@ public class RoofTrussTests
         var corners = mm.Select(p => new XYZ(Ft(p[0]), Ft(p[1]), Ft(3000))).ToList();
         var loop = CurveLoop.Create(corners.Select((p, i) => (Curve)Line.CreateBound(p, corners[(i + 1) % corners.Count])).ToList());
         Solid slab = GeometryCreationUtilities.CreateExtrusionGeometry(new List<CurveLoop> { loop }, XYZ.BasisZ, Ft(200));
-        return (PlanarFace)slab.Faces.First(f => ((PlanarFace)f).FaceNormal.Z > 0.9);
+        return slab.Faces.Cast<PlanarFace>().First(f => f.FaceNormal.Z > 0.9);
     }
 
     private static (List<DirectShape> members, RoofTrussResult result) Generate(Document doc, RoofTrussExecuteOptions options)
