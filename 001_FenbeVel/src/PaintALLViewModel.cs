@@ -1041,8 +1041,8 @@ public class PaintALLViewModel : RevitViewModelBase, IDisposable
         var overwrite = _overwriteExisting;
         var reporter = new AQProgressReporter(
             total:                 previews.Count,
-            updateIntervalPercent: 1,
-            progressCallback:      value => ProgressValue = value);
+            throttle:              1,
+            report:                value => ProgressValue = value);
 
         RaiseRevit(app =>
         {
@@ -1073,12 +1073,7 @@ public class PaintALLViewModel : RevitViewModelBase, IDisposable
                 LoadMaterials();
 
                 // Auto-add successful materials to palette
-                Palette.Clear();
-                foreach (var preview in previews.Where(p => p.IsSuccess))
-                {
-                    var mat = _doc.GetElement(preview.MaterialId) as Material;
-                    if (mat != null) Palette.Add(new PaintMaterialEntry { Material = mat });
-                }
+                ReplacePalette(previews.Where(p => p.IsSuccess).Select(p => p.MaterialId).ToList());
 
                 reporter.Complete();
                 IsLoading  = false;
@@ -1095,6 +1090,21 @@ public class PaintALLViewModel : RevitViewModelBase, IDisposable
             StatusText = "Error: " + ex.Message;
             AQLogger.Error("PaintALL.GenerateMaterials failed", ex);
         });
+    }
+
+    /// <summary>
+    /// The palette becomes the given materials; with none (no variant created) it is kept as it
+    /// was.
+    /// </summary>
+    private void ReplacePalette(List<ElementId> materialIds)
+    {
+        if (materialIds.Count == 0) return;
+        Palette.Clear();
+        foreach (var id in materialIds)
+        {
+            var mat = _doc.GetElement(id) as Material;
+            if (mat != null) Palette.Add(new PaintMaterialEntry { Material = mat });
+        }
     }
 
     private void ExecutePaint()
@@ -1140,8 +1150,8 @@ public class PaintALLViewModel : RevitViewModelBase, IDisposable
 
             var reporter = new AQProgressReporter(
                 total:                 assignment.Count,
-                updateIntervalPercent: 25,
-                progressCallback:      value => ProgressValue = value);
+                throttle:              25,
+                report:                value => ProgressValue = value);
 
             // Writes are grouped in transactions of 100 items. An element that throws counts as a
             // failed item instead of aborting the batch.
@@ -1198,8 +1208,8 @@ public class PaintALLViewModel : RevitViewModelBase, IDisposable
 
         var reporter = new AQProgressReporter(
             total:                 elements.Count,
-            updateIntervalPercent: 25,
-            progressCallback:      value => ProgressValue = value);
+            throttle:              25,
+            report:                value => ProgressValue = value);
 
         RaiseRevit(app =>
         {

@@ -13,12 +13,12 @@ namespace Autodesk.Revit.DB
         END_EXTENSION = -1001377,
         FILL_REGION_BOUNDARY_LINE_WEIGHT = -1150010,
         FAMILY_BASE_LEVEL_PARAM = -1001360,
-        FAMILY_BASE_LEVEL_OFFSET_PARAM = -1001362,
         FAMILY_LEVEL_PARAM = -1001352,
         FAMILY_TOP_LEVEL_OFFSET_PARAM = -1001363,
         FAMILY_TOP_LEVEL_PARAM = -1001361,
         FLOOR_HEIGHTABOVELEVEL_PARAM = -1001101,
         FLOOR_PARAM_IS_STRUCTURAL = -1001218,
+        FAMILY_BASE_LEVEL_OFFSET_PARAM = -1001108,
         FUNCTION_PARAM = -1001007,
         HOST_VOLUME_COMPUTED = -1012806,
         INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM = -1001380,
@@ -55,6 +55,9 @@ namespace Autodesk.Revit.DB
         YZ_JUSTIFICATION = -1001370,
         Z_JUSTIFICATION = -1001373,
         Z_OFFSET_VALUE = -1001375,
+        INSTANCE_SILL_HEIGHT_PARAM = -1001364,
+        STAIRS_RAILING_BASE_LEVEL_PARAM = -1013302,
+        STAIRS_RAILING_HEIGHT_OFFSET = -1013303,
     }
 
     public enum BuiltInCategory : long
@@ -135,6 +138,7 @@ namespace Autodesk.Revit.DB
         OST_GenericAnnotation = -2000150,
         OST_GenericModel = -2000151,
         OST_LegendComponents = -2000575,
+        OST_ProfileFamilies = -2003000,
         OST_StructuralColumns = -2001330,
         OST_StructuralFraming = -2001320,
     }

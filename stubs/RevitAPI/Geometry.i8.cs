@@ -126,7 +126,7 @@ namespace Autodesk.Revit.DB
 
     public partial class GeometryInstance : IDisposable
     {
-        public GeometryElement GetInstanceGeometry() => throw new NotSupportedException("GeometryInstance.GetInstanceGeometry (Revit's geometry kernel)");
+        public GeometryElement GetInstanceGeometry() => _geometry ?? throw new NotSupportedException("GeometryInstance.GetInstanceGeometry (Revit's geometry kernel)");
         public GeometryElement GetSymbolGeometry() => throw new NotSupportedException("GeometryInstance.GetSymbolGeometry (Revit's geometry kernel)");
         public Transform Transform => throw new NotSupportedException("GeometryInstance.Transform (Revit's geometry kernel)");
         public void Dispose() { }

@@ -8,7 +8,7 @@ namespace Autodesk.Revit.DB.Architecture
     {
         public Level Level { get; set; }
         /// <summary>The room's volume: the shape given to it; null for a room without one.</summary>
-        public GeometryElement ClosedShell => Shape == null ? null : new GeometryElement(Shape);
+        public GeometryElement ClosedShell => Shape;
     }
 }
 

@@ -7,51 +7,45 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class GeometryElement
-    {
-        public GeometryElement(IEnumerable<GeometryObject> objects) { _items.AddRange(objects); }
-    }
-
-    public partial class FaceArray
-    {
-        internal FaceArray(IEnumerable<Face> items) { _items.AddRange(items); }
-    }
-
     public partial class EdgeArray
     {
         internal EdgeArray(IEnumerable<Edge> items) { _items.AddRange(items); }
     }
 
-    /// <summary>A closed polyhedron bounded by planar faces.</summary>
+    /// <summary>
+    /// A closed polyhedron bounded by polygonal faces (an extrusion made here) computes its
+    /// measures; a solid of other faces needs Revit's geometry kernel.
+    /// </summary>
     public partial class Solid
     {
-        private readonly List<PolygonalFace> _faces;
-        private readonly List<Edge> _edges = new List<Edge>();
+        private List<Edge> _edges;
 
-        internal Solid(IEnumerable<PolygonalFace> faces)
-        {
-            _faces = faces.ToList();
-            BuildEdges();
-        }
+        internal IEnumerable<PolygonalFace> PlanarFaces => Faces.OfType<PolygonalFace>();
 
-        internal IReadOnlyList<PolygonalFace> PlanarFaces => _faces;
-
-        public FaceArray Faces => new FaceArray(_faces);
-        public EdgeArray Edges => new EdgeArray(_edges);
-        public double SurfaceArea => _faces.Sum(f => f.Area);
+        public EdgeArray Edges => new EdgeArray(_edges ??= BuildEdges(Polygonal("Solid.Edges")));
+        public double SurfaceArea => Polygonal("Solid.SurfaceArea").Sum(f => f.Area);
 
         /// <summary>Divergence theorem over the planar faces (outward normals).</summary>
-        public double Volume => Math.Abs(_faces.Sum(f => f.Origin.DotProduct(f.FaceNormal) * f.Area) / 3.0);
+        public double Volume => Math.Abs(Polygonal("Solid.Volume").Sum(f => f.Origin.DotProduct(f.FaceNormal) * f.Area) / 3.0);
 
-        public BoundingBoxXYZ GetBoundingBox() => GeometryMath.Box(_faces.SelectMany(f => f.Loops.SelectMany(l => l)));
+        public BoundingBoxXYZ GetBoundingBox() => GeometryMath.Box(Polygonal("Solid.GetBoundingBox").SelectMany(f => f.Loops.SelectMany(l => l)));
 
-        internal Solid Transformed(Transform t) => new Solid(_faces.Select(f => f.Transformed(t)));
+        internal Solid Transformed(Transform t) => new Solid(Polygonal("SolidUtils.CreateTransformed").Select(f => f.Transformed(t)).ToList());
+
+        private List<PolygonalFace> Polygonal(string member)
+        {
+            List<Face> faces = Faces.Cast<Face>().ToList();
+            if (faces.Any(f => !(f is PolygonalFace)))
+                throw new NotSupportedException(member + " (Revit's geometry kernel)");
+            return faces.Cast<PolygonalFace>().ToList();
+        }
 
         /// <summary>An edge for each polygon side, shared by the two faces that hold it.</summary>
-        private void BuildEdges()
+        private static List<Edge> BuildEdges(List<PolygonalFace> faces)
         {
+            var edges = new List<Edge>();
             var open = new List<(XYZ A, XYZ B, Face Face)>();
-            foreach (PolygonalFace face in _faces)
+            foreach (PolygonalFace face in faces)
                 foreach (List<XYZ> loop in face.Loops)
                     for (int i = 0; i < loop.Count; i++)
                     {
@@ -60,12 +54,13 @@ namespace Autodesk.Revit.DB
                             ((o.A.IsAlmostEqualTo(b, 1e-9) && o.B.IsAlmostEqualTo(a, 1e-9)) || (o.A.IsAlmostEqualTo(a, 1e-9) && o.B.IsAlmostEqualTo(b, 1e-9))));
                         if (match >= 0)
                         {
-                            _edges.Add(new Edge(Line.CreateBound(open[match].A, open[match].B), open[match].Face, face));
+                            edges.Add(new Edge(Line.CreateBound(open[match].A, open[match].B), open[match].Face, face));
                             open.RemoveAt(match);
                         }
                         else open.Add((a, b, face));
                     }
-            foreach (var o in open) _edges.Add(new Edge(Line.CreateBound(o.A, o.B), o.Face, null));
+            foreach (var o in open) edges.Add(new Edge(Line.CreateBound(o.A, o.B), o.Face, null));
+            return edges;
         }
     }
 
@@ -217,28 +212,24 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        private List<GeometryObject> _geometry;
+        /// <summary>The geometry given with SetGeometry; null for an element that has none.</summary>
+        internal GeometryElement Shape => _geometry;
 
-        /// <summary>The shape given to the element; null for an element that has none.</summary>
-        internal IReadOnlyList<GeometryObject> Shape => _geometry;
+        /// <summary>The box around the polygonal solids of a geometry; null when there are none.</summary>
+        internal static BoundingBoxXYZ BoxOf(IEnumerable<GeometryObject> geometry) =>
+            geometry == null ? null : GeometryMath.Box(GeometryMath.Solids(geometry).SelectMany(s => s.PlanarFaces).SelectMany(f => f.Loops.SelectMany(l => l)));
+    }
 
-        /// <summary>
-        /// Gives the element its shape (the stand-in's way of modelling geometry): get_Geometry
-        /// returns it, its faces get references and the element's box becomes the shape's box.
-        /// </summary>
-        public void SetGeometry(IEnumerable<GeometryObject> objects)
-        {
-            _geometry = objects.ToList();
-            foreach (Face face in GeometryMath.Solids(_geometry).SelectMany(s => s.PlanarFaces)) face.Reference = new Reference(this, face);
-            SetBoundingBox(GeometryMath.Box(GeometryMath.Solids(_geometry).SelectMany(s => s.PlanarFaces).SelectMany(f => f.Loops.SelectMany(l => l))));
-        }
+    public partial class FamilyInstance
+    {
+        /// <summary>The box around the instance's geometry.</summary>
+        internal override BoundingBoxXYZ ComputeBoundingBox() => BoxOf(Shape);
     }
 
     public partial class DirectShape
     {
         /// <summary>The box around the shape's solids.</summary>
-        internal override BoundingBoxXYZ ComputeBoundingBox() =>
-            GeometryMath.Box(GeometryMath.Solids(_shape).SelectMany(s => s.PlanarFaces).SelectMany(f => f.Loops.SelectMany(l => l)));
+        internal override BoundingBoxXYZ ComputeBoundingBox() => BoxOf(_shape);
     }
 
     internal static partial class GeometryMath
