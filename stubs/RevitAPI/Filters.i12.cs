@@ -7,16 +7,13 @@ namespace Autodesk.Revit.DB
     /// <summary>A test on the value of one parameter, named by its id.</summary>
     internal sealed class ValueRule : FilterRule
     {
-        private readonly ElementId _parameterId;
         private readonly Func<Parameter, bool> _test;
 
-        public ValueRule(ElementId parameterId, Func<Parameter, bool> test) { _parameterId = parameterId; _test = test; }
-
-        internal override bool Passes(Element element) => ElementPasses(element);
+        public ValueRule(ElementId parameterId, Func<Parameter, bool> test) { ParameterId = parameterId; _test = test; }
 
         public override bool ElementPasses(Element element)
         {
-            Parameter p = new ParameterValueProvider(_parameterId).Find(element);
+            Parameter p = Find(element);
             return p != null && _test(p);
         }
     }
@@ -36,11 +33,6 @@ namespace Autodesk.Revit.DB
         public static FilterRule CreateEqualsRule(ElementId parameter, string value) =>
             new ValueRule(parameter, p => p.HasValue && p.StorageType == StorageType.String && p.AsString() == value);
 
-        public static FilterRule CreateNotEqualsRule(ElementId parameter, string value) =>
-            new ValueRule(parameter, p => p.StorageType == StorageType.String && (p.AsString() ?? string.Empty) != value);
-
-        public static FilterRule CreateHasValueParameterRule(ElementId parameter) => new ValueRule(parameter, p => p.HasValue);
-
         public static FilterRule CreateHasNoValueParameterRule(ElementId parameter) => new ValueRule(parameter, p => !p.HasValue);
     }
 
@@ -49,11 +41,5 @@ namespace Autodesk.Revit.DB
         /// <summary>True for an element of one of the filter's categories that passes its test.</summary>
         public bool Matches(Element element) =>
             element.Category != null && GetCategories().Contains(element.Category.Id) && (GetElementFilter()?.PassesFilter(element) ?? true);
-    }
-
-    public partial class View
-    {
-        /// <summary>Graphic overrides work in graphical views; schedules, sheets and templates have none.</summary>
-        public bool AreGraphicsOverridesAllowed() => !(this is TableView) && !(this is ViewSheet) && !IsTemplate;
     }
 }

@@ -10,37 +10,15 @@ namespace Autodesk.Revit.DB
     {
     }
 
-    /// <summary>A test on one parameter of an element.</summary>
-    public abstract partial class FilterRule
-    {
-        internal abstract bool Passes(Element element);
-    }
-
-    /// <summary>Passes when the parameter's text contains the value, ignoring case.</summary>
     public partial class FilterStringRule : FilterRule
     {
-        private readonly ElementId _parameterId;
-
-        internal FilterStringRule(ElementId parameterId, string ruleString)
-        {
-            _parameterId = parameterId;
-            RuleString = ruleString;
-        }
-
-        public ElementId GetRuleParameter() => _parameterId;
-
-        internal override bool Passes(Element element)
-        {
-            Parameter p = element.Parameters.FirstOrDefault(x => x.Id == _parameterId);
-            string text = p?.StorageType == StorageType.String ? p.AsString() : p?.AsValueString();
-            return text != null && text.IndexOf(RuleString, StringComparison.OrdinalIgnoreCase) >= 0;
-        }
+        public ElementId GetRuleParameter() => _provider.Parameter;
     }
 
     public static partial class ParameterFilterRuleFactory
     {
         public static FilterRule CreateContainsRule(ElementId parameter, string value) =>
-            new FilterStringRule(parameter, value ?? throw new ArgumentNullException(nameof(value)));
+            new FilterStringRule(new ParameterValueProvider(parameter), new FilterStringContains(), value ?? throw new ArgumentNullException(nameof(value)));
     }
 
     public partial class ElementParameterFilter : ElementFilter
@@ -76,6 +54,7 @@ namespace Autodesk.Revit.DB
     /// <summary>A view filter: categories, and an optional test on their elements.</summary>
     public partial class ParameterFilterElement
     {
+
         public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories) =>
             Create(document, name, categories, null);
 

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
 
     public abstract partial class Curve
     {
-        public Curve Clone() => CreateTransformed(Transform.Identity);
     }
 
     public partial class Solid
@@ -34,8 +33,6 @@ namespace Autodesk.Revit.DB
     /// <summary>Making solids is the geometry kernel's work.</summary>
     public static partial class GeometryCreationUtilities
     {
-        public static Solid CreateLoftGeometry(IList<CurveLoop> profileLoops, SolidOptions solidOptions) =>
-            throw new NotSupportedException("GeometryCreationUtilities.CreateLoftGeometry");
     }
 
     public static partial class BooleanOperationsUtils
@@ -63,12 +60,5 @@ namespace Autodesk.Revit.DB.Architecture
     public partial class Railing : Autodesk.Revit.DB.Element
     {
         public Autodesk.Revit.DB.CurveLoop Path { get; private set; }
-
-        public static Railing Create(Autodesk.Revit.DB.Document document, Autodesk.Revit.DB.CurveLoop curveLoop, Autodesk.Revit.DB.ElementId railingTypeId, Autodesk.Revit.DB.ElementId baseLevelId)
-        {
-            if (!(document.GetElement(railingTypeId) is RailingType))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a railing type.");
-            return document.Add(new Railing { Path = curveLoop, TypeId = railingTypeId, LevelId = baseLevelId });
-        }
     }
 }

@@ -54,10 +54,9 @@ namespace Autodesk.Revit.DB
         private static IEnumerable<double> Crossings(Element e, Transform t, XYZ origin, XYZ dir)
         {
             if (e.Shape == null) yield break;
-            foreach (Solid s in GeometryMath.Solids(e.Shape))
-                foreach (PolygonalFace f in s.PlanarFaces)
+            foreach (Solid solid in e.Shape.OfType<Solid>())
+                foreach (PlanarFace face in (t == null ? solid : SolidUtils.CreateTransformed(solid, t)).Faces.OfType<PlanarFace>())
                 {
-                    PolygonalFace face = t == null ? f : f.Transformed(t);
                     double along = dir.DotProduct(face.FaceNormal);
                     if (Math.Abs(along) < 1e-12) continue;
                     double d = (face.Origin - origin).DotProduct(face.FaceNormal) / along;

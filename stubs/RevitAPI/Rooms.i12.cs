@@ -20,14 +20,14 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>The room whose closed shell holds the point; null when none does.</summary>
         public Room GetRoomAtPoint(XYZ point) =>
-            Elements.OfType<Room>().FirstOrDefault(r => r.Shape != null && GeometryMath.Solids(r.Shape).Any(s => Inside(s, point)));
+            Elements.OfType<Room>().FirstOrDefault(r => r.Shape != null && r.Shape.OfType<Solid>().Any(s => Inside(s, point)));
 
         /// <summary>A ray from the point crosses a closed solid's faces an odd number of times when the point is inside.</summary>
         private static bool Inside(Solid solid, XYZ point)
         {
             XYZ dir = new XYZ(0.5773, 0.5774, 0.5775).Normalize();
             int crossings = 0;
-            foreach (PolygonalFace f in solid.PlanarFaces)
+            foreach (PlanarFace f in solid.Faces.OfType<PlanarFace>())
             {
                 double along = dir.DotProduct(f.FaceNormal);
                 if (Math.Abs(along) < 1e-12) continue;

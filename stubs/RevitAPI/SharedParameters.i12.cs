@@ -9,12 +9,6 @@ namespace Autodesk.Revit.DB
         internal void BindTo(ElementId parameterElementId) => Id = parameterElementId;
     }
 
-    public partial class Document
-    {
-        /// <summary>Gives an element created through the API the parameters bound to its category.</summary>
-        internal void ApplyBindings(Element element) => ParameterBindings.ApplyTo(element);
-    }
-
     public partial class BindingMap
     {
         /// <summary>Gives a newly created element the parameters bound to its category.</summary>

@@ -73,7 +73,6 @@ namespace Autodesk.Revit.DB
     /// <summary>The project's parameter bindings.</summary>
     public partial class BindingMap
     {
-
         public int Size => _items.Count;
         public bool Contains(Definition definition) => _items.Any(i => i.Key.Name == definition?.Name);
         public Binding get_Item(Definition definition) => _items.FirstOrDefault(i => i.Key.Name == definition?.Name).Binding;

@@ -19,21 +19,7 @@ namespace Autodesk.Revit.DB.Structure
 
 namespace Autodesk.Revit.DB
 {
-    public enum FamilyPlacementType { Invalid = 0, OneLevelBased, CurveDrivenStructural }
-
     public enum ShellLayerType { Interior = 0, Exterior = 1 }
-
-    public partial class Element
-    {
-        /// <summary>Gives the element a built-in parameter (as Revit gives elements of its kind).</summary>
-        internal Parameter AddBuiltIn(BuiltInParameter bip, StorageType storageType) =>
-            AddParameter(new InternalDefinition { Name = bip.ToString(), BuiltInParameter = bip }, storageType);
-    }
-
-    public partial class Family
-    {
-        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
-    }
 
     public partial class FamilyInstance
     {
@@ -85,10 +71,14 @@ namespace Autodesk.Revit.Creation
             fi.Location = new LocationPoint(location);
             if (structuralType == StructuralType.Column)
             {
-                fi.AddBuiltIn(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM, StorageType.ElementId).Set(level.Id);
-                fi.AddBuiltIn(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, StorageType.ElementId).Set(level.Id);
-                fi.AddBuiltIn(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM, StorageType.Double).Set(0.0);
-                fi.AddBuiltIn(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM, StorageType.Double).Set(0.0);
+                fi.GiveBuiltIn(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM, StorageType.ElementId);
+                fi.GiveBuiltIn(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM, StorageType.ElementId);
+                fi.GiveBuiltIn(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM, StorageType.Double);
+                fi.GiveBuiltIn(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM, StorageType.Double);
+                fi.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_PARAM).Set(level.Id);
+                fi.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM).Set(level.Id);
+                fi.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM).Set(0.0);
+                fi.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM).Set(0.0);
             }
             return fi;
         }

@@ -25,12 +25,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class ViewPlan
-    {
-        /// <summary>The level the plan is associated with.</summary>
-        public Level GenLevel { get; set; }
-    }
-
     public partial class TextNote
     {
         public string Text { get; set; } = string.Empty;
