@@ -91,7 +91,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        private BindingMap _bindings;
         private long _nextParameterElementId = 900000;
         internal long NextParameterElementId() => _nextParameterElementId++;
     }

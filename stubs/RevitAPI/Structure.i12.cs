@@ -29,8 +29,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Floor
     {
-        private List<CurveLoop> _profile = new List<CurveLoop>();
-
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId)
         {
             if (!(document.GetElement(floorTypeId) is FloorType))
@@ -44,7 +42,6 @@ namespace Autodesk.Revit.DB
                 TypeId = floorTypeId,
                 LevelId = levelId,
                 Category = Category.GetCategory(document, BuiltInCategory.OST_Floors),
-                _profile = profile.ToList(),
             });
             document.ApplyBindings(floor);
             return floor;
