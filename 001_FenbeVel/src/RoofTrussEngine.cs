@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Structure.StructuralSections;
 
 namespace FenbeVel
 {
@@ -131,12 +128,12 @@ namespace FenbeVel
                 groupName: SpGroupName,
                 parameterName: SpParamName,
                 categories: cats,
-                parameterType: SpecTypeId.String.Text,
+                dataTypeId: SpecTypeId.String.Text,
                 isInstance: true,
-                bindingGroup: GroupTypeId.Data,
+                parameterGroupId: GroupTypeId.Data,
                 description: "FenbeVel: Roof truss source face reference. Used for project filtering and management.",
-                visibleOnAllSupportedViews: true,
-                addedOnly: false);
+                visible: true,
+                userModifiable: false);
         }
         // ───────────────────────────────────────────────────────────────
         // 3) Main execute — parametric member placement.
@@ -620,7 +617,7 @@ namespace FenbeVel
         // 4) Core generation
         // ───────────────────────────────────────────────────────────────
 
-        private static void GenerateTrusses(
+        internal static void GenerateTrusses(
             Document doc,
             RoofTrussExecuteOptions options,
             RoofTrussResult result,
@@ -730,10 +727,11 @@ namespace FenbeVel
             double customOriginVal = 0.0;
             if (options.HasCustomOrigin && options.CustomOriginPoint != null)
             {
-                // The custom origin is projected onto the face and measured along axisU, so it
-                // becomes a U coordinate on the same scale as the grid. When projection fails the
-                // origin stays at 0.
-                var proj = options.Face.Project(options.CustomOriginPoint);
+                // The custom origin (picked in model coordinates) is taken into the face's own
+                // coordinates, projected onto the face and measured along axisU, so it becomes a
+                // U coordinate on the same scale as the grid. When projection fails the origin
+                // stays at 0.
+                var proj = options.Face.Project(options.FaceTransform.Inverse.OfPoint(options.CustomOriginPoint));
                 if (proj != null)
                 {
                     var pLocalWorld = options.Face.Evaluate(proj.UVPoint);
@@ -757,7 +755,7 @@ namespace FenbeVel
                 double customOriginVal2 = 0.0;
                 if (options.HasCustomOrigin && options.CustomOriginPoint != null)
                 {
-                    var proj2 = options.Face.Project(options.CustomOriginPoint);
+                    var proj2 = options.Face.Project(options.FaceTransform.Inverse.OfPoint(options.CustomOriginPoint));
                     if (proj2 != null)
                     {
                         var pLocalWorld2 = options.Face.Evaluate(proj2.UVPoint);
@@ -1153,7 +1151,7 @@ namespace FenbeVel
         // 5) Geometry helpers
         // ───────────────────────────────────────────────────────────────
 
-        private static List<double> GenerateGridLines(double min, double max, string alignment, string distributionMode, double spacing, int count, bool hasCustomOrigin, double customOriginVal)
+        internal static List<double> GenerateGridLines(double min, double max, string alignment, string distributionMode, double spacing, int count, bool hasCustomOrigin, double customOriginVal)
         {
             // Returns grid positions between min and max. Each mode has its own rules, and the
             // result is in ascending order.
@@ -1479,10 +1477,12 @@ namespace FenbeVel
 
             if (pts.Count > 0)
             {
-                uMin = pts.Min(p => (p - origin).DotProduct(axisU));
-                uMax = pts.Max(p => (p - origin).DotProduct(axisU));
-                vMin = pts.Min(p => (p - origin).DotProduct(axisV));
-                vMax = pts.Max(p => (p - origin).DotProduct(axisV));
+                // Out parameters cannot be used inside lambdas, so the frame is copied first.
+                XYZ o = origin, u = axisU, v = axisV;
+                uMin = pts.Min(p => (p - o).DotProduct(u));
+                uMax = pts.Max(p => (p - o).DotProduct(u));
+                vMin = pts.Min(p => (p - o).DotProduct(v));
+                vMax = pts.Max(p => (p - o).DotProduct(v));
             }
             else
             {

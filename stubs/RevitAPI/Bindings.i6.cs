@@ -165,11 +165,14 @@ namespace Autodesk.Revit.DB
         {
             var categories = new HashSet<ElementId>(binding.Categories.Select(c => c.Id));
             bool types = binding is TypeBinding;
+            // The elements' parameter carries the id of the project's parameter element, as in Revit.
+            ElementId id = (_items[IndexOf(key)].Key as InternalDefinition)?.Id ?? ElementId.InvalidElementId;
             foreach (Element e in _doc.Elements.ToList())
             {
                 if (e.Category == null || !categories.Contains(e.Category.Id) || (e is ElementType) != types) continue;
                 if (e.Parameters.Any(p => p.Definition?.Name == key.Name)) continue;
-                e.AddParameter(key, SpecTypeId.StorageOf(key.GetDataType()));
+                Parameter p = e.AddParameter(key, SpecTypeId.StorageOf(key.GetDataType()));
+                if (id != ElementId.InvalidElementId) p.BindTo(id);
             }
         }
     }

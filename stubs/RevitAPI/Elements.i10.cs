@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum FamilyPlacementType { Invalid = -1, Adaptive = 8 }
+    public enum FamilyPlacementType { Invalid = -1, OneLevelBased = 0, CurveDrivenStructural = 7, Adaptive = 8 }
     public enum PointOnCurveMeasurementType { NormalizedCurveParameter = 1 }
     public enum PointOnCurveMeasureFrom { Beginning = 0, End = 1 }
 

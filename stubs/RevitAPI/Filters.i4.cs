@@ -54,8 +54,6 @@ namespace Autodesk.Revit.DB
     /// <summary>A view filter: categories, and an optional test on their elements.</summary>
     public partial class ParameterFilterElement
     {
-        private ElementFilter _elementFilter;
-
         public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories) =>
             Create(document, name, categories, null);
 
@@ -70,7 +68,7 @@ namespace Autodesk.Revit.DB
         public bool SetElementFilter(ElementFilter elementFilter)
         {
             Document?.RequireTransaction();
-            _elementFilter = elementFilter;
+            _filter = elementFilter;
             return true;
         }
     }

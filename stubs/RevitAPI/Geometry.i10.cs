@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB geometry), written for FenbeVel from its call sites; not Autodesk's code.
 // Solids here are what a model or a test gives an element: planar faces bounded by curve loops. Building
-// solids (extrusion, loft, sweep) and booleans are the geometry kernel's work and throw.
+// solids (loft, sweep, curved extrusions) and booleans are the geometry kernel's work and throw; straight-edged
+// extrusions are built in Solids.i12.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,10 +31,6 @@ namespace Autodesk.Revit.DB
 
     public static partial class GeometryCreationUtilities
     {
-        public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist) =>
-            throw new NotSupportedException("GeometryCreationUtilities.CreateExtrusionGeometry needs Revit's geometry kernel.");
-        public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist, SolidOptions options) =>
-            throw new NotSupportedException("GeometryCreationUtilities.CreateExtrusionGeometry needs Revit's geometry kernel.");
         public static Solid CreateLoftGeometry(IList<CurveLoop> profileLoops, SolidOptions options) =>
             throw new NotSupportedException("GeometryCreationUtilities.CreateLoftGeometry needs Revit's geometry kernel.");
         public static Solid CreateSweptGeometry(CurveLoop sweepPath, int pathAttachmentCrvIdx, double pathAttachmentParam, IList<CurveLoop> profileLoops) =>

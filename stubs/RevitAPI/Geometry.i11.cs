@@ -50,31 +50,22 @@ namespace Autodesk.Revit.DB
         internal Reference(Element element, int geometryIndex) : this(element) { GeometryIndex = geometryIndex; }
     }
 
-    public enum FindReferenceTarget { Element = 0, Mesh = 1, Edge = 2, Curve = 3, Face = 4, All = 5 }
-
     public partial class ReferenceWithContext
     {
-        private readonly Reference _reference;
-        public ReferenceWithContext(Reference reference, double proximity) { _reference = reference; Proximity = proximity; }
-        public double Proximity { get; }
-        public Reference GetReference() => _reference;
     }
 
     /// <summary>Casts rays at the geometry a 3D view shows.</summary>
     public partial class ReferenceIntersector
     {
+        /// <summary>Casts rays through the elements given.</summary>
         public ReferenceIntersector(ICollection<ElementId> elementIds, FindReferenceTarget targetType, View3D view3d)
+            : this(new IdFilter(elementIds), targetType, view3d) { }
+
+        private sealed class IdFilter : ElementFilter
         {
-            ElementIds = new List<ElementId>(elementIds);
-            TargetType = targetType;
-            View = view3d ?? throw new ArgumentNullException(nameof(view3d));
+            private readonly HashSet<ElementId> _ids;
+            public IdFilter(ICollection<ElementId> ids) { _ids = new HashSet<ElementId>(ids); }
+            public override bool PassesFilter(Element element) => _ids.Contains(element.Id);
         }
-
-        public ICollection<ElementId> ElementIds { get; }
-        public FindReferenceTarget TargetType { get; }
-        public View3D View { get; }
-        public bool FindReferencesInRevitLinks { get; set; } = true;
-
-        public IList<ReferenceWithContext> Find(XYZ origin, XYZ direction) => throw new NotSupportedException("ReferenceIntersector.Find");
     }
 }

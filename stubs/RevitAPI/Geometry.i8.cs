@@ -45,7 +45,6 @@ namespace Autodesk.Revit.DB
     {
         public double SurfaceArea => throw new NotSupportedException("Solid.SurfaceArea (Revit's geometry kernel)");
         public XYZ ComputeCentroid() => throw new NotSupportedException("Solid.ComputeCentroid (Revit's geometry kernel)");
-        public BoundingBoxXYZ GetBoundingBox() => throw new NotSupportedException("Solid.GetBoundingBox (Revit's geometry kernel)");
     }
 
     public partial class FaceArray : IEnumerable

@@ -97,17 +97,7 @@ namespace Autodesk.Revit.DB
     public partial class Document
     {
         /// <summary>Gives an element the bound parameters of its category that it lacks.</summary>
-        internal void ApplyBindings(Element element)
-        {
-            if (_bindings == null || element.Category == null) return;
-            foreach (var entry in _bindings.Entries)
-            {
-                if (!(entry.Value is ElementBinding binding) || !binding.Categories.Contains(element.Category)) continue;
-                if ((binding is TypeBinding) != (element is ElementType)) continue;
-                if (element.LookupParameter(entry.Key.Name) == null)
-                    element.AddParameter(entry.Key, StorageType.String);
-            }
-        }
+        internal void ApplyBindings(Element element) => ParameterBindings.ApplyTo(element);
     }
 
     public static partial class GroupTypeId
