@@ -99,6 +99,7 @@ namespace Autodesk.Revit.DB
             // No failures arise in the stand-in; the preprocessor still sees the (empty) list.
             _options.Preprocessor?.PreprocessFailures(new FailuresAccessor(Array.Empty<FailureMessageAccessor>()));
             _doc.OpenTransaction = null;
+            _doc.IsModified = true;
             return _status = TransactionStatus.Committed;
         }
 
