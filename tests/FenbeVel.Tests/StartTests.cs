@@ -23,7 +23,7 @@ public class StartTests
     }
 
     [Fact]
-    public void EveryGatedCommandInTheBuildHasItsRibbonButtonInTheCatalog()
+    public void EveryRibbonButtonRunsAGatedCommandOfTheBuildAndNoOtherCommandIsGated()
     {
         Type[] types;
         // Windows and controls derive from WPF types, which do not load here.
@@ -32,7 +32,7 @@ public class StartTests
         var commands = types
             .Where(t => typeof(AQCommandBase).IsAssignableFrom(t) && !t.IsAbstract && t != typeof(AQSelfTestCmd)).ToList();
 
-        Assert.NotEmpty(commands);
-        Assert.All(commands, t => Assert.Equal(t.FullName, AQToolCatalog.ByCommandClass(t.FullName)?.CommandClass));
+        var catalog = (AQToolInfo[])typeof(AQToolCatalog).GetField("_tools", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Assert.Equal(catalog.Select(t => t.CommandClass).OrderBy(n => n), commands.Select(t => t.FullName).OrderBy(n => n));
     }
 }
