@@ -196,11 +196,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class ModelCurve
-    {
-        public SketchPlane SketchPlane { get; internal set; }
-    }
-
     public partial class SketchPlane
     {
         private Plane _plane;

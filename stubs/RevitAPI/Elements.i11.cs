@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
 {
     public partial class Element
     {
-        private Location _location;
     }
 
     public partial class Location

@@ -79,14 +79,12 @@ namespace Autodesk.Revit.DB
     /// <summary>The document's categories: every built-in category the stand-in knows.</summary>
     public partial class Categories : IEnumerable<Category>
     {
-        private readonly Document _document;
-
         public int Size => All().Count();
 
         private IEnumerable<Category> All() =>
             Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Distinct()
                 .Where(c => c != BuiltInCategory.INVALID)
-                .Select(c => Category.GetCategory(_document, c));
+                .Select(c => Category.GetCategory(_doc, c));
     }
 
     public partial class Settings

@@ -245,7 +245,6 @@ namespace Autodesk.Revit.DB
     public partial class Wall
     {
         public ElementId SketchId { get; private set; } = ElementId.InvalidElementId;
-        public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
         public bool IsStackedWallMember { get; set; }
 
         /// <summary>Horizontal normal of the wall's exterior side.</summary>

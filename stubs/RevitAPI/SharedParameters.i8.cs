@@ -81,8 +81,6 @@ namespace Autodesk.Revit.DB
     /// <summary>A shared parameter bound in the project.</summary>
     public partial class SharedParameterElement
     {
-        internal InternalDefinition Definition { get; set; }
-        public InternalDefinition GetDefinition() => Definition;
     }
 
     public partial class Category

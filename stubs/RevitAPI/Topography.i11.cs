@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
     public partial class Toposolid : HostObject
     {
         private List<CurveLoop> _profiles = new List<CurveLoop>();
-        private SlabShapeEditor _slabShapeEditor;
 
         /// <summary>The boundary loops the toposolid was created with.</summary>
         public IList<CurveLoop> GetProfiles() => _profiles.Select(CurveLoop.CreateViaCopy).ToList();
@@ -35,7 +34,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Floor
     {
-        private SlabShapeEditor _slabShapeEditor;
     }
 
     public partial class SlabShapeVertex

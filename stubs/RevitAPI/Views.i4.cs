@@ -24,7 +24,6 @@ namespace Autodesk.Revit.DB
         private HashSet<ElementId> _nonControlledTemplateParameters = new HashSet<ElementId>();
         private BoundingBoxXYZ _cropBox = new BoundingBoxXYZ();
         private ElementId _viewTemplateId = ElementId.InvalidElementId;
-        private int _scale = 100;
         private bool _cropBoxActive, _cropBoxVisible, _importHidden, _annotationHidden;
         private ViewDetailLevel _detailLevel = ViewDetailLevel.Medium;
         private string _name = string.Empty;
