@@ -188,15 +188,7 @@ namespace Autodesk.Revit.DB
             _loops = loops.ToList();
             List<XYZ> outer = Polygon(_loops[0]);
             // Newell's method gives the normal of the outer loop's winding.
-            double nx = 0, ny = 0, nz = 0;
-            for (int i = 0; i < outer.Count; i++)
-            {
-                XYZ a = outer[i], b = outer[(i + 1) % outer.Count];
-                nx += (a.Y - b.Y) * (a.Z + b.Z);
-                ny += (a.Z - b.Z) * (a.X + b.X);
-                nz += (a.X - b.X) * (a.Y + b.Y);
-            }
-            FaceNormal = new XYZ(nx, ny, nz).Normalize();
+            FaceNormal = CurveLoop.NewellNormal(outer).Normalize();
             Origin = _loops[0].First().GetEndPoint(0);
             XYZ x = _loops[0].First().GetEndPoint(1) - Origin;
             XVector = (x - FaceNormal * x.DotProduct(FaceNormal)).Normalize();
