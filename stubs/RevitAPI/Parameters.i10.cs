@@ -172,9 +172,8 @@ namespace Autodesk.Revit.DB
 
     public partial class View
     {
-        private readonly Dictionary<ElementId, bool> _filterVisibility = new Dictionary<ElementId, bool>();
-
-        public bool AreGraphicsOverridesAllowed() => true;
+        /// <summary>Sheets and schedules take no graphic overrides or filters.</summary>
+        public bool AreGraphicsOverridesAllowed() => !(this is ViewSheet || this is TableView);
     }
 }
 

@@ -22,6 +22,8 @@ namespace Autodesk.Revit.DB
         public void AddFilter(ElementId filterElementId)
         {
             Document?.RequireTransaction();
+            if (!AreGraphicsOverridesAllowed())
+                throw new System.InvalidOperationException("The view does not allow graphic overrides.");
             if (!(Document?.GetElement(filterElementId) is FilterElement))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a filter element.");
             if (_filters.Contains(filterElementId))
