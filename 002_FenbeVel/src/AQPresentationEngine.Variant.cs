@@ -57,6 +57,9 @@ namespace FenbeVel
                 try { template.SetCategoryHidden(new ElementId(bic), true); } catch { }
             }
 
+            // Template chép cả bộ lọc của view nguồn: bỏ mọi bộ lọc không mang Prefix.
+            foreach (ElementId fid in template.GetFilters())
+                if (!doc.GetElement(fid).Name.StartsWith(Prefix)) template.RemoveFilter(fid);
             // Bộ lọc: tên bắt đầu bằng Prefix để SaveUserFilters nhận ra bộ lọc của công cụ.
             foreach (AQPresFilterDef f in variant.Filters)
             {

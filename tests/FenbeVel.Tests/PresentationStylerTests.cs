@@ -46,6 +46,8 @@ public class PresentationStylerTests
         using (var t = new Transaction(doc, "AQ Presentation Styler"))
         {
             t.Start();
+            // The plan's own filter is the user's: it stays off the template made from the plan.
+            plan.AddFilter(ParameterFilterElement.Create(doc, "Demolished", new[] { new ElementId(BuiltInCategory.OST_Walls) }).Id);
             result = AQPresentationEngine.CreateTemplates(doc, hydro, new[] { AQPresViewKind.FloorPlan, AQPresViewKind.Section }, out ids);
             t.Commit();
         }
@@ -83,7 +85,7 @@ public class PresentationStylerTests
             t.Commit();
         }
         Assert.Equal((0, 1), (result.TemplatesCreated, result.TemplatesUpdated));
-        Assert.Equal(filters.Count, new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).GetElementCount());
+        Assert.Equal(filters.Count + 1, new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).GetElementCount());
     }
 
     [Fact]
@@ -98,6 +100,7 @@ public class PresentationStylerTests
             mine = ParameterFilterElement.Create(doc, "Demolished", new[] { new ElementId(BuiltInCategory.OST_Walls) });
             plan.AddFilter(mine.Id);
             plan.SetFilterVisibility(mine.Id, false);
+            plan.SetIsFilterEnabled(mine.Id, true);   // the stand-in's AddFilter leaves it unset
             AQPresentationEngine.CreateTemplates(doc, Style("RD Pink"), new[] { AQPresViewKind.FloorPlan }, out var ids);
             doc.Add(new ViewPlan { Name = "PRES_Level 1", ViewType = ViewType.FloorPlan });
             copy = AQPresentationEngine.DuplicateWithTemplate(doc, plan, ids[AQPresViewKind.FloorPlan], new List<string>());
