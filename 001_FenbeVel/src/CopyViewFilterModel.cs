@@ -171,7 +171,7 @@ public class CopyViewFilterModel: RevitViewModelBase ,IDisposable
 
             // The active view is the source of the overrides, so it is left out of the targets.
             var viewList = doc.AllViews()
-                .Where(x => x.ViewType != ViewType.DraftingView && x.ViewType != ViewType.Legend)
+                .Where(x => x.ViewType != ViewType.DraftingView && x.ViewType != ViewType.Legend && x.AreGraphicsOverridesAllowed())
                 .Where(x => x.Id != activeView.Id)
                 .OrderBy(x => x.Name)
                 .ToList();
@@ -220,7 +220,7 @@ public class CopyViewFilterModel: RevitViewModelBase ,IDisposable
         var activeView = this.Doc.ActiveView;
 
         var viewList = Doc.AllViews()
-            .Where(x => x.ViewType != ViewType.DraftingView && x.ViewType != ViewType.Legend)
+            .Where(x => x.ViewType != ViewType.DraftingView && x.ViewType != ViewType.Legend && x.AreGraphicsOverridesAllowed())
             .Where(x => x.Id != activeView.Id)
             .OrderBy(x => x.Name)
             .ToList();

@@ -184,6 +184,8 @@ public class ViewToolsTests
             withFilter.AddFilter(walls.Id);
             withFilter.SetFilterOverrides(walls.Id, new OverrideGraphicSettings().SetProjectionLineWeight(9));
             d.Add(new ViewDrafting { Name = "Detail", ViewType = ViewType.DraftingView });
+            d.Add(new ViewSheet { Name = "Plans", SheetNumber = "A101", ViewType = ViewType.DrawingSheet });
+            d.Add(new ViewSchedule { Name = "Door Schedule", ViewType = ViewType.Schedule });
         });
 
         var model = new CopyViewFilterModel(app.ActiveUIDocument);
