@@ -57,6 +57,27 @@ public class SharedParameterTests
     }
 
     [Fact]
+    public void RemoveSelectedUnbindsOnlyTheTickedProjectParameters()
+    {
+        var doc = new Document();
+        doc.Application.SharedParametersFilename = SpSample.Write();
+        DefinitionGroup data = doc.Application.OpenSharedParameterFile().Groups["Data"];
+        using var t = new Transaction(doc, "Bind");
+        t.Start();
+        foreach (string name in new[] { "Mark_A", "Depth_B" })
+            AQSharedParameterUtils.BindToProject(doc, (ExternalDefinition)data.Definitions[name], new[] { BuiltInCategory.OST_Walls }, true);
+        List<ProjectParameterRow> rows = AQSharedParameterUtils.GetProjectParameters(doc).Select(i => ProjectParameterRow.From(i)).ToList();
+        rows.Single(r => r.Name == "Mark_A").IsSelected = true;
+
+        // What Remove Selected does in Revit's context, for the ticked rows.
+        foreach (ProjectParameterRow row in rows.Where(r => r.IsSelected))
+            Assert.True(AQSharedParameterUtils.RemoveFromProject(doc, row.Definition));
+        t.Commit();
+
+        Assert.Equal("Depth_B", Assert.Single(AQSharedParameterUtils.GetProjectParameters(doc)).Name);
+    }
+
+    [Fact]
     public void BindingAgainWidensTheCategoriesSwitchesTheModeAndNeverDuplicates()
     {
         var doc = new Document();
