@@ -300,8 +300,9 @@ namespace FenbeVel
                 InstanceIds = instanceIds;
                 foreach (AQPropertiesParameterSnapshot p in result.Parameters)
                 {
-                    // Type Name đổi qua Rename; tham số ElementId không sửa bằng chữ được.
-                    bool readOnly = p.IsReadOnly || p.Name == "Type Name" || p.StorageType == nameof(StorageType.ElementId);
+                    // Type Name đổi qua Rename; tham số ElementId, hay số nguyên hiện bằng nhãn, không sửa bằng chữ được.
+                    bool readOnly = p.IsReadOnly || p.Name == "Type Name" || p.StorageType == nameof(StorageType.ElementId)
+                        || (p.StorageType == nameof(StorageType.Integer) && !int.TryParse(p.Value, out _));
                     var item = new ParameterItem(p.Name, p.Value, readOnly) { IsTypeParameter = p.IsTypeParameter };
                     if (p.Name == "Type Mark") item.CodeOptions = AQNamingCodes.GetSubtypes(result.CategoryName);
                     Parameters.Add(item);

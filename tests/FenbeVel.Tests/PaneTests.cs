@@ -98,6 +98,8 @@ public class AQPropertiesTests
 
         AQPropertiesModel.Analysis analysis = AQPropertiesModel.Analyze(doc, new List<long> { exterior.Id.Value, interior.Id.Value }, rules);
         Assert.Equal(2, analysis.Types.Count);
+        // Function shows its label ("Exterior"), so it is not offered as free text.
+        Assert.True(analysis.Types[0].Parameters.Single(p => p.Name == "Function").IsReadOnly);
         foreach (AQPropertiesModel.TypeRow row in analysis.Types)
             row.TypeMark.Value = "W";
         string status = AQPropertiesModel.RunApply(doc, AQPropertiesModel.BuildApplyRequest(analysis.DocumentGuid, analysis.Types, rules));
