@@ -108,16 +108,11 @@ namespace FenbeVel
         }
 
         /// <summary>
-        /// 1 at the attractor, easing to 0 at falloffWaves wavelengths (at least one); falloffWaves
-        /// of 0 or less turns the falloff off.
+        /// WaveLouverEngine's falloff: 1 at the attractor, easing to 0 at
+        /// (max(1, falloffWaves) - 0.5) wavelengths.
         /// </summary>
         public static double ComputeFalloffFactor(double distance, double wavelengthFeet, double falloffWaves)
-        {
-            if (falloffWaves <= 0.0) return 1.0;
-            double normalized = Clamp01(distance / Math.Max(0.0001, wavelengthFeet * Math.Max(1.0, falloffWaves)));
-            double r = 1.0 - normalized;
-            return r * r * (3.0 - 2.0 * r);
-        }
+            => WaveLouverEngine.ComputeCleanFalloff(distance, wavelengthFeet, falloffWaves);
 
         /// <summary>
         /// How much of the wave's reach a point is in (0..1): with falloff on, the strongest

@@ -53,10 +53,11 @@ public class WavePatternTests
     [Fact]
     public void TheFalloffEasesFromOneToZeroOverItsWaves()
     {
+        // Wave Louver's falloff: the radius is 2.5 wavelengths for 3 waves.
         Assert.Equal(1, AQWavePatternUtils.ComputeFalloffFactor(0, 10, 3), 9);
-        Assert.Equal(0.5, AQWavePatternUtils.ComputeFalloffFactor(15, 10, 3), 9);
-        Assert.Equal(0, AQWavePatternUtils.ComputeFalloffFactor(30, 10, 3), 9);
-        Assert.Equal(1, AQWavePatternUtils.ComputeFalloffFactor(1000, 10, 0), 9);
+        Assert.Equal(0.5, AQWavePatternUtils.ComputeFalloffFactor(12.5, 10, 3), 9);
+        Assert.Equal(0.648, AQWavePatternUtils.ComputeFalloffFactor(2, 2, 3), 9);
+        Assert.Equal(0, AQWavePatternUtils.ComputeFalloffFactor(25, 10, 3), 9);
     }
 
     [Fact]
@@ -65,8 +66,8 @@ public class WavePatternTests
         var on = new AQWaveOptions { Mode = "Attractor (Sin)", FrequencyFeet = 10, FalloffWaves = 3, UseFalloff = true, Attractors = { XYZ.Zero } };
         var off = new AQWaveOptions { Mode = "Attractor (Sin)", FrequencyFeet = 10, FalloffWaves = 3, Attractors = { XYZ.Zero } };
 
-        Assert.Equal(0.5, AQWavePatternUtils.ComputeRangeEnvelope(new XYZ(15, 0, 0), on), 9);
-        Assert.Equal(1, AQWavePatternUtils.ComputeRangeEnvelope(new XYZ(15, 0, 0), off), 9);
+        Assert.Equal(0.5, AQWavePatternUtils.ComputeRangeEnvelope(new XYZ(12.5, 0, 0), on), 9);
+        Assert.Equal(1, AQWavePatternUtils.ComputeRangeEnvelope(new XYZ(12.5, 0, 0), off), 9);
     }
 
     [Fact]
