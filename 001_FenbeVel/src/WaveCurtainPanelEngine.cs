@@ -197,10 +197,11 @@ namespace FenbeVel
                         }
                         catch (Exception ex) { res.ErrorCount++; if (res.Errors.Count == 0) res.Errors.Add(ex.Message); AQLogger.ErrorSilent("WaveCurtainPanel: set param failed", ex); }
                     }
-                    tg.Commit();
-                    // Regenerate runs after Commit; if anything throws before Commit, the
-                    // transaction is disposed uncommitted and the outer catch records the message.
+                    // Regenerate runs before Commit, while the transaction is open; if anything
+                    // throws, the transaction is disposed uncommitted and the outer catch records
+                    // the message.
                     doc.Regenerate();
+                    tg.Commit();
                 }
             }
             catch (Exception ex)

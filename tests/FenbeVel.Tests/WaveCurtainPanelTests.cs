@@ -36,6 +36,7 @@ public class WaveCurtainPanelTests
         });
 
         Assert.Equal(4, result.SuccessCount);
+        Assert.Empty(result.Errors);
         // One wave per 4 ft: level, crest, level, trough.
         Assert.Equal(new[] { 0, max, 0, -max }, panels.Select(Angle), new Tolerance(1e-9));
     }
