@@ -6,8 +6,7 @@ namespace FenbeVel
     public partial class MaterialChangeWindow : BaseAQWindow   // ← Kế thừa BaseAQWindow
     {
         /// <summary>
-        /// The window has no markup content of its own, so whatever it shows comes from
-        /// BaseAQWindow.
+        /// Builds the XAML-defined content; the view model comes from whoever creates the window.
         /// </summary>
         public MaterialChangeWindow()
         {

@@ -53,6 +53,7 @@ namespace FenbeVel
         /// </summary>
         public static void ClearAll()
         {
+            if (!Directory.Exists(Folder)) return;
             foreach (string path in new[] { ManifestPath, SessionPath })
             {
                 try { File.Delete(path); }
