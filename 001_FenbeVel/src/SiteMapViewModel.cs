@@ -21,7 +21,6 @@ namespace FenbeVel
     {
         /// <summary>Mức zoom thấp nhất được liệt kê; thấp hơn thì ảnh quá thô cho một khu đất.</summary>
         internal const int MinZoom = 14;
-        private const double FeetToM = 0.3048;
 
         private readonly UIDocument _uidoc;
         private readonly Window _window;
