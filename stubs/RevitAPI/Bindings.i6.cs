@@ -171,7 +171,7 @@ namespace Autodesk.Revit.DB
             {
                 if (e.Category == null || !categories.Contains(e.Category.Id) || (e is ElementType) != types) continue;
                 if (e.Parameters.Any(p => p.Definition?.Name == key.Name)) continue;
-                Parameter p = e.AddParameter(key, SpecTypeId.StorageOf(key.GetDataType()));
+                Parameter p = e.AddParameter(key, SpecTypeId.StorageOf(key.GetDataType()), SpecTypeId.UnitOf(key.GetDataType()));
                 if (id != ElementId.InvalidElementId) p.BindTo(id);
             }
         }

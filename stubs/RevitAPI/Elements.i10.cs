@@ -120,7 +120,7 @@ namespace Autodesk.Revit.DB
 
     /// <summary>
     /// The shape points of a floor or toposolid. Enabling it takes the corners of the host's
-    /// upward faces; an offset given to a vertex is measured from the height it had then.
+    /// upward faces; an offset given to a vertex is measured from the host's unmodified top.
     /// </summary>
     public partial class SlabShapeEditor
     {
@@ -144,18 +144,18 @@ namespace Autodesk.Revit.DB
                     foreach (Curve c in loop)
                         Add(c.GetEndPoint(0));
             }
-            // A toposolid given no geometry: the corners of its profile, at its base.
+            // A toposolid given no geometry: the corners of its profile, at its top.
             if (_vertices.Count == 0 && _host is Toposolid topo)
                 foreach (CurveLoop loop in topo.GetProfiles())
                     foreach (Curve c in loop)
-                        Add(new XYZ(c.GetEndPoint(0).X, c.GetEndPoint(0).Y, BaseElevation()));
+                        Add(new XYZ(c.GetEndPoint(0).X, c.GetEndPoint(0).Y, TopElevation()));
         }
 
         public SlabShapeVertex AddPoint(XYZ location)
         {
             _host.Document?.RequireTransaction();
             if (!IsEnabled) Enable();
-            var vertex = new SlabShapeVertex(location) { BaseZ = location.Z };
+            var vertex = new SlabShapeVertex(location);
             _vertices.Add(vertex);
             return vertex;
         }
@@ -170,13 +170,13 @@ namespace Autodesk.Revit.DB
             _host.Document?.RequireTransaction();
             if (!_vertices.Contains(vertex))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The vertex does not belong to this slab.");
-            vertex.Position = new XYZ(vertex.Position.X, vertex.Position.Y, vertex.BaseZ + offset);
+            vertex.Position = new XYZ(vertex.Position.X, vertex.Position.Y, TopElevation() + offset);
         }
 
         private SlabShapeVertex Add(XYZ p)
         {
             SlabShapeVertex v = _vertices.FirstOrDefault(x => x.Position.IsAlmostEqualTo(p, 1e-9));
-            if (v == null) _vertices.Add(v = new SlabShapeVertex(p) { BaseZ = p.Z });
+            if (v == null) _vertices.Add(v = new SlabShapeVertex(p));
             return v;
         }
     }
@@ -184,7 +184,6 @@ namespace Autodesk.Revit.DB
     public partial class SlabShapeVertex
     {
         public XYZ Position { get; internal set; }
-        internal double BaseZ { get; set; }
     }
 
     /// <summary>A point element; adaptive instances place theirs on edges and planes.</summary>

@@ -261,16 +261,13 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        /// <summary>The nearest point of the face: the foot on the plane when it falls inside, else the nearest boundary point.</summary>
+        /// <summary>The foot of the point on the plane when it falls inside the face; null otherwise, as in Revit.</summary>
         public override IntersectionResult Project(XYZ point)
         {
             UV uv = ToUV(point);
-            XYZ onFace;
-            if (IsInside(uv))
-                onFace = Evaluate(uv);
-            else
-                onFace = _loops.SelectMany(l => l).Select(c => c.Project(point).XYZPoint).OrderBy(p => p.DistanceTo(point)).First();
-            return new IntersectionResult { XYZPoint = onFace, UVPoint = ToUV(onFace), Distance = onFace.DistanceTo(point) };
+            if (!IsInside(uv)) return null;
+            XYZ onFace = Evaluate(uv);
+            return new IntersectionResult { XYZPoint = onFace, UVPoint = uv, Distance = onFace.DistanceTo(point) };
         }
 
         /// <summary>Where a line crosses the face (a line lying in the plane is not handled).</summary>

@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
                     shared.SetDataType(item.Key.GetDataType());
                     definition = shared;
                 }
-                Parameter p = element.AddParameter(definition, SpecTypeId.StorageOf(item.Key.GetDataType()));
+                Parameter p = element.AddParameter(definition, SpecTypeId.StorageOf(item.Key.GetDataType()), SpecTypeId.UnitOf(item.Key.GetDataType()));
                 if (id != ElementId.InvalidElementId) p.BindTo(id);
             }
         }

@@ -69,6 +69,13 @@ namespace Autodesk.Revit.DB
             return i >= 0 ? Known[i].Storage : StorageType.Double;
         }
 
+        /// <summary>The display unit of a spec's values; null for specs without one.</summary>
+        internal static ForgeTypeId UnitOf(ForgeTypeId spec)
+        {
+            int i = IndexOf(spec);
+            return i >= 0 ? Known[i].Unit : null;
+        }
+
         /// <summary>A shared parameter file's DATATYPE token: TEXT, LENGTH…; other specs write their id.</summary>
         internal static string ToFileToken(ForgeTypeId spec)
         {

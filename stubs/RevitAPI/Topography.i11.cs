@@ -1,7 +1,7 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB toposolids and slab shape editing), written for FenbeVel from its call sites; not Autodesk's code.
-// A shape editor keeps its vertices as points. Heights given to ModifySubElement are measured
-// from the host's base (level elevation plus FLOOR_HEIGHTABOVELEVEL_PARAM); AddPoint takes an
-// absolute height on a toposolid and a height above the base on a floor.
+// A shape editor keeps its vertices as points. AddPoint takes an absolute point; an offset given to
+// ModifySubElement is measured from the host's unmodified top (level elevation plus
+// FLOOR_HEIGHTABOVELEVEL_PARAM, where Revit puts a slab's top).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,9 +52,7 @@ namespace Autodesk.Revit.DB
 
     public partial class SlabShapeEditor
     {
-        internal SlabShapeEditor(HostObject host) { _host = host; }
-
-        private double BaseElevation()
+        private double TopElevation()
         {
             double level = (_host.Document.GetElement(_host.LevelId) as Level)?.Elevation ?? 0;
             return level + (_host.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.AsDouble() ?? 0);

@@ -30,6 +30,8 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is already applied to the view.");
             _filters.Add(filterElementId);
             _filterOverrides[filterElementId] = new OverrideGraphicSettings();
+            _filterVisible[filterElementId] = true;
+            _filterEnabled[filterElementId] = true;
         }
 
         public void RemoveFilter(ElementId filterElementId)

@@ -22,9 +22,11 @@ namespace Autodesk.Revit.UI
     public partial class UIApplication
     {
         public UIApplication() : this(new Autodesk.Revit.ApplicationServices.Application()) { }
-        public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
+        public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { _application = application; }
 
-        public Autodesk.Revit.ApplicationServices.Application Application { get; }
+        private readonly Autodesk.Revit.ApplicationServices.Application _application;
+        /// <summary>One application for the session and its documents: the active document's, else the session's own.</summary>
+        public Autodesk.Revit.ApplicationServices.Application Application => ActiveUIDocument?.Document.Application ?? _application;
         public UIDocument ActiveUIDocument { get; set; }
         /// <summary>Handle of Revit's main window; zero when there is none.</summary>
         public IntPtr MainWindowHandle { get; set; }
