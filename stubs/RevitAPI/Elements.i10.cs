@@ -16,21 +16,12 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        /// <summary>Gives the element its geometry (the stand-in's way of what regeneration computes).</summary>
+        /// <summary>Gives the element its geometry (the stand-in's way of what regeneration computes); its faces and edges become this element's.</summary>
         public void SetGeometry(GeometryElement geometry)
         {
             _geometry = geometry;
+            foreach (Face face in FacesOf(geometry)) face.Owner = this;
             foreach (Solid s in geometry?.OfType<Solid>() ?? Enumerable.Empty<Solid>()) s.SetOwner(this);
-        }
-
-        private static void Collect(GeometryElement geometry, List<XYZ> points)
-        {
-            foreach (GeometryObject o in geometry)
-            {
-                if (o is Solid s) points.AddRange(s.Points());
-                else if (o is Mesh m) points.AddRange(m.Vertices);
-                else if (o is GeometryInstance gi) Collect(gi.GetInstanceGeometry(), points);
-            }
         }
 
         /// <summary>Adds the built-in parameters an element of a kind carries.</summary>

@@ -325,8 +325,9 @@ namespace Autodesk.Revit.DB
 
         public static CurveIntersectResult LineLine(Line a, Line b)
         {
-            XYZ p = a.GetEndPoint(0), r = a.GetEndPoint(1) - p;
-            XYZ q = b.GetEndPoint(0), s = b.GetEndPoint(1) - q;
+            // An unbound line runs along its unit direction from its origin, with no end.
+            XYZ p = a.Origin, r = a.IsBound ? a.GetEndPoint(1) - p : a.Direction;
+            XYZ q = b.Origin, s = b.IsBound ? b.GetEndPoint(1) - q : b.Direction;
             XYZ rxs = r.CrossProduct(s);
             if (rxs.GetLength() < Tol * r.GetLength() * s.GetLength())
             {
@@ -334,12 +335,12 @@ namespace Autodesk.Revit.DB
                 if ((q - p).CrossProduct(r).GetLength() > Tol * r.GetLength())
                     return Disjoint();
                 double rr = r.DotProduct(r);
-                double t0 = (q - p).DotProduct(r) / rr, t1 = (q + s - p).DotProduct(r) / rr;
-                double lo = Math.Max(0, Math.Min(t0, t1)), hi = Math.Min(1, Math.Max(t0, t1));
+                double t0 = b.IsBound ? (q - p).DotProduct(r) / rr : double.NegativeInfinity, t1 = b.IsBound ? (q + s - p).DotProduct(r) / rr : double.PositiveInfinity;
+                double lo = Math.Max(a.IsBound ? 0 : double.NegativeInfinity, Math.Min(t0, t1)), hi = Math.Min(a.IsBound ? 1 : double.PositiveInfinity, Math.Max(t0, t1));
                 if (hi < lo - Tol) return Disjoint();
                 if (hi - lo <= Tol)
-                    return Single(p + r * lo, lo * a.Length, b.GetEndPoint(0).DistanceTo(p + r * lo));
-                bool equal = Math.Abs(lo) < Tol && Math.Abs(hi - 1) < Tol && Math.Abs(Math.Min(t0, t1)) < Tol && Math.Abs(Math.Max(t0, t1) - 1) < Tol;
+                    return Single(p + r * lo, lo * r.GetLength(), q.DistanceTo(p + r * lo));
+                bool equal = !a.IsBound && !b.IsBound || Math.Abs(lo) < Tol && Math.Abs(hi - 1) < Tol && Math.Abs(Math.Min(t0, t1)) < Tol && Math.Abs(Math.Max(t0, t1) - 1) < Tol;
                 if (equal) return new CurveIntersectResult(SetComparisonResult.Equal, null);
                 var overlaps = new List<CurveOverlapPoint>
                 {
@@ -355,15 +356,15 @@ namespace Autodesk.Revit.DB
             double den = aa * cc - bb * bb;
             double t = (bb * ee - cc * dd) / den, u = (aa * ee - bb * dd) / den;
             XYZ pa = p + r * t, pb = q + s * u;
-            if (pa.DistanceTo(pb) > 1e-6 || t < -Tol || t > 1 + Tol || u < -Tol || u > 1 + Tol)
+            if (pa.DistanceTo(pb) > 1e-6 || a.IsBound && (t < -Tol || t > 1 + Tol) || b.IsBound && (u < -Tol || u > 1 + Tol))
                 return Disjoint();
-            return Single(pa, t * a.Length, u * b.Length);
+            return Single(pa, t * r.GetLength(), u * s.GetLength());
         }
 
         public static CurveIntersectResult LineArc(Line line, Arc arc, bool arcFirst)
         {
             XYZ n = arc.Normal;
-            XYZ p = line.GetEndPoint(0), d = line.GetEndPoint(1) - p;
+            XYZ p = line.Origin, d = line.IsBound ? line.GetEndPoint(1) - p : line.Direction;
             var candidates = new List<double>();
             double dn = d.DotProduct(n);
             if (Math.Abs(dn) > Tol * d.GetLength())
@@ -388,12 +389,12 @@ namespace Autodesk.Revit.DB
             var overlaps = new List<CurveOverlapPoint>();
             foreach (double t in candidates)
             {
-                if (t < -Tol || t > 1 + Tol) continue;
+                if (line.IsBound && (t < -Tol || t > 1 + Tol)) continue;
                 XYZ point = p + d * t;
                 if (Math.Abs(point.DistanceTo(arc.Center) - arc.Radius) > 1e-6) continue;
                 double angle = arc.AngleOf(point);
                 if (angle > arc.EndAngle + Tol && 2 * Math.PI - angle > Tol) continue;
-                double lineParam = t * line.Length;
+                double lineParam = t * d.GetLength();
                 overlaps.Add(arcFirst
                     ? new CurveOverlapPoint(point, CurveOverlapPointType.Intersection, angle, lineParam)
                     : new CurveOverlapPoint(point, CurveOverlapPointType.Intersection, lineParam, angle));

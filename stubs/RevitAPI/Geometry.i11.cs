@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB faces, solids, references, ray casts), written for FenbeVel from its call sites; not Autodesk's code.
-// A PlanarFace is a rectangle of its plane (a UV box) and computes for real; solids, instance
-// geometry and ray casts need Revit's geometry kernel and throw.
+// Faces, solids, references and ray casts compute for real over planar faces; a line crossing
+// a solid is found the way ray casts are (ReferenceIntersector.i12.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -31,23 +31,35 @@ namespace Autodesk.Revit.DB
 
     public partial class SolidCurveIntersection
     {
-        private readonly List<Curve> _segments = new List<Curve>();
-        public int SegmentCount => _segments.Count;
-        public Curve GetCurveSegment(int index) => _segments[index];
+        internal readonly List<Curve> Segments = new List<Curve>();
+        public int SegmentCount => Segments.Count;
+        public Curve GetCurveSegment(int index) => Segments[index];
     }
 
     public partial class Solid
     {
-        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options) =>
-            throw new NotSupportedException("Solid.IntersectWithCurve");
-    }
-
-    public partial class Reference
-    {
-        /// <summary>Index of the referenced object in its element's geometry; -1 for the element itself.</summary>
-        internal int GeometryIndex { get; } = -1;
-
-        internal Reference(Element element, int geometryIndex) : this(element) { GeometryIndex = geometryIndex; }
+        /// <summary>The stretches of a bound line inside the solid, between the planar faces it crosses.</summary>
+        public SolidCurveIntersection IntersectWithCurve(Curve curve, SolidCurveIntersectionOptions options)
+        {
+            if (!(curve is Line line) || !line.IsBound || _faces.Any(f => !(f is PlanarFace)))
+                throw new NotSupportedException("Solid.IntersectWithCurve of a curve or curved face needs Revit's geometry kernel.");
+            // Where the line's unbound extension crosses each face; an edge shared by two faces counts once.
+            var ts = new List<double>();
+            foreach (PlanarFace f in _faces)
+                if (f.Intersect(Line.CreateUnbound(line.Origin, line.Direction), out IntersectionResultArray r) == SetComparisonResult.Overlap
+                    && ts.All(t => Math.Abs(t - r[0].Parameter) > 1e-9)) ts.Add(r[0].Parameter);
+            // Inside at the start when an odd number of faces lie behind it; each crossing flips it.
+            bool inside = ts.Count(t => t <= 1e-9) % 2 == 1;
+            double from = 0;
+            var result = new SolidCurveIntersection();
+            foreach (double t in ts.Where(t => t > 1e-9 && t < line.Length).OrderBy(t => t).Append(line.Length))
+            {
+                if (inside && t - from > 1e-6) result.Segments.Add(Line.CreateBound(line.Evaluate(from, false), line.Evaluate(t, false)));
+                inside = !inside;
+                from = t;
+            }
+            return result;
+        }
     }
 
     public partial class ReferenceWithContext

@@ -39,16 +39,8 @@ namespace Autodesk.Revit.DB
     {
         private GeometryElement _geometry;
 
-        /// <summary>
-        /// Gives the element its geometry (the stand-in's way of modelling it); the faces become
-        /// faces of this element.
-        /// </summary>
-        public void SetGeometry(params GeometryObject[] objects)
-        {
-            _geometry = new GeometryElement(objects);
-            foreach (Face face in FacesOf(_geometry))
-                face.Owner = this;
-        }
+        /// <summary>Gives the element its geometry, as SetGeometry(GeometryElement) does.</summary>
+        public void SetGeometry(params GeometryObject[] objects) => SetGeometry(new GeometryElement(objects));
 
         /// <summary>
         /// The materials of the element: painted ones, or else those of its type's layers and of

@@ -9,8 +9,8 @@ namespace Autodesk.Revit.DB
 
     /// <summary>
     /// Casts rays through the faces of the elements' shapes (Element.SetGeometry) as a 3D view
-    /// shows them (hidden categories are left out). Each face a ray crosses gives one hit, so a ray
-    /// through a slab hits it twice: where it enters and where it leaves.
+    /// shows them (hidden categories are left out). Each face a ray crosses gives one hit, naming
+    /// that face, so a ray through a slab hits it twice: where it enters and where it leaves.
     /// </summary>
     public partial class ReferenceIntersector
     {
@@ -37,12 +37,12 @@ namespace Autodesk.Revit.DB
                     if (!FindReferencesInRevitLinks || linked == null) continue;
                     Transform t = link.GetTotalTransform();
                     foreach (Element le in linked.Elements.Where(x => !(x is ElementType) && _filter.PassesFilter(x)))
-                        foreach (double d in Crossings(le, t, origin, dir))
-                            hits.Add(new ReferenceWithContext(new Reference(link) { LinkedElementId = le.Id, GlobalPoint = origin + dir * d }, d));
+                        foreach ((double d, Face f) in Crossings(le, t, origin, dir))
+                            hits.Add(new ReferenceWithContext(new Reference(link, f) { LinkedElementId = le.Id, GlobalPoint = origin + dir * d }, d));
                     continue;
                 }
-                foreach (double d in Crossings(e, null, origin, dir))
-                    hits.Add(new ReferenceWithContext(new Reference(e) { GlobalPoint = origin + dir * d }, d));
+                foreach ((double d, Face f) in Crossings(e, null, origin, dir))
+                    hits.Add(new ReferenceWithContext(new Reference(e, f) { GlobalPoint = origin + dir * d }, d));
             }
             return hits.OrderBy(h => h.Proximity).ToList();
         }
@@ -51,16 +51,18 @@ namespace Autodesk.Revit.DB
             !(e is ElementType) && !(e is View) && _filter.PassesFilter(e)
             && (e.Category == null || !_view.GetCategoryHidden(e.Category.Id));
 
-        private static IEnumerable<double> Crossings(Element e, Transform t, XYZ origin, XYZ dir)
+        /// <summary>Crossings in the element's own coordinates (a link's transform is rigid, so distances hold).</summary>
+        private static IEnumerable<(double, Face)> Crossings(Element e, Transform t, XYZ origin, XYZ dir)
         {
             if (e.Shape == null) yield break;
+            if (t != null) { origin = t.Inverse.OfPoint(origin); dir = t.Inverse.OfVector(dir); }
             foreach (Solid solid in e.Shape.OfType<Solid>())
-                foreach (PlanarFace face in (t == null ? solid : SolidUtils.CreateTransformed(solid, t)).Faces.OfType<PlanarFace>())
+                foreach (PlanarFace face in solid.Faces.OfType<PlanarFace>())
                 {
                     double along = dir.DotProduct(face.FaceNormal);
                     if (Math.Abs(along) < 1e-12) continue;
                     double d = (face.Origin - origin).DotProduct(face.FaceNormal) / along;
-                    if (d >= 0 && face.IsInside(face.ToUV(origin + dir * d))) yield return d;
+                    if (d >= 0 && face.IsInside(face.ToUV(origin + dir * d))) yield return (d, face);
                 }
         }
     }
