@@ -117,13 +117,15 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view.");
             if (boundaries == null || boundaries.Count == 0 || boundaries.Any(loop => loop.IsOpen()))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The boundaries must be closed curve loops.");
-            return document.Add(new FilledRegion
+            var region = document.Add(new FilledRegion
             {
                 TypeId = typeId,
                 OwnerViewId = viewId,
                 Category = Category.GetCategory(document, BuiltInCategory.OST_DetailComponents),
                 _boundaries = boundaries.Select(CurveLoop.CreateViaCopy).ToList(),
             });
+            document.ApplyBindings(region);
+            return region;
         }
     }
 

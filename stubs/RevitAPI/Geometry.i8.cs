@@ -82,7 +82,9 @@ namespace Autodesk.Revit.DB
         public static DirectShape CreateElement(Document document, ElementId categoryId)
         {
             document.RequireTransaction();
-            return document.Add(new DirectShape { Category = Category.GetCategory(document, categoryId) });
+            var shape = document.Add(new DirectShape { Category = Category.GetCategory(document, categoryId) });
+            document.ApplyBindings(shape);
+            return shape;
         }
 
         public string ApplicationId { get; set; } = string.Empty;

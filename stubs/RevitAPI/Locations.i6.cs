@@ -10,19 +10,13 @@ namespace Autodesk.Revit.DB
             guid == Guid.Empty ? null : Parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
     }
 
-    /// <summary>The project base point (IsShared false) or the survey point (IsShared true).</summary>
-    public partial class BasePoint
-    {
-    }
-
     public partial class ProjectLocation
     {
-        /// <summary>Shared (survey) coordinates → internal coordinates.</summary>
-        public Transform TotalTransform { get; set; } = Transform.Identity;
-        public Transform GetTotalTransform() => new Transform(TotalTransform);
-    }
-
-    public partial class Document
-    {
+        /// <summary>Shared (survey) coordinates → internal coordinates, from the shared position of the internal origin.</summary>
+        public Transform GetTotalTransform()
+        {
+            ProjectPosition o = GetProjectPosition(XYZ.Zero);
+            return (Transform.CreateTranslation(new XYZ(o.EastWest, o.NorthSouth, o.Elevation)) * Transform.CreateRotation(XYZ.BasisZ, -o.Angle)).Inverse;
+        }
     }
 }

@@ -14,10 +14,10 @@ public class CoordinateToolsTests
     private static (Document doc, FamilyInstance column, Wall wall) Site()
     {
         var doc = new Document();
-        doc.ActiveProjectLocation.TotalTransform =
-            Transform.CreateTranslation(new XYZ(Ft(10000), Ft(20000), Ft(3000))) * Transform.CreateRotation(XYZ.BasisZ, Math.PI / 2);
         using var t = new Transaction(doc, "Site");
         t.Start();
+        // The internal origin's shared position: the shift (10, 20, 3) m taken back and turned -90°.
+        doc.ActiveProjectLocation.SetProjectPosition(XYZ.Zero, new ProjectPosition(Ft(-20000), Ft(10000), Ft(-3000), Math.PI / 2));
         doc.Add(new BasePoint { IsShared = false, Position = new XYZ(Ft(1000), Ft(2000), 0) });
         doc.Add(new BasePoint { IsShared = true, Position = new XYZ(Ft(10000), Ft(20000), Ft(3000)) });
         FamilyInstance column = doc.Add(new FamilyInstance { Name = "C1", Category = Category.GetCategory(null, BuiltInCategory.OST_StructuralColumns), Location = new LocationPoint(new XYZ(Ft(500), 0, 0)) });
