@@ -55,8 +55,6 @@ namespace Autodesk.Revit.DB
         public Categories Categories { get; }
     }
 
-    public abstract partial class Binding { }
-
     public abstract partial class ElementBinding : Binding
     {
         protected ElementBinding(CategorySet categories) { Categories = categories ?? new CategorySet(); }

@@ -10,10 +10,6 @@ namespace Autodesk.Revit.DB
     public enum PointOnCurveMeasurementType { NormalizedCurveParameter = 1 }
     public enum PointOnCurveMeasureFrom { Beginning = 0, End = 1 }
 
-    public partial class ElementId
-    {
-    }
-
     public partial class Element
     {
         /// <summary>Gives the element its geometry (the stand-in's way of what regeneration computes); its faces and edges become this element's.</summary>
@@ -30,18 +26,6 @@ namespace Autodesk.Revit.DB
             if (get_Parameter(parameter) == null)
                 AddParameter(new InternalDefinition { Name = parameter.ToString(), BuiltInParameter = parameter }, storageType);
         }
-    }
-
-    public partial class Reference
-    {
-    }
-
-    public partial class Document
-    {
-    }
-
-    public partial class Level
-    {
     }
 
     public partial class View
@@ -62,10 +46,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class CurveElement
-    {
-    }
-
     public partial class Family
     {
         public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.Invalid;
@@ -80,21 +60,6 @@ namespace Autodesk.Revit.DB
     {
         public XYZ HandOrientation { get; set; } = XYZ.BasisX;
         public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
-    }
-
-    public abstract partial class Location { }
-
-    public partial class LocationPoint : Location
-    {
-    }
-
-    public partial class Category
-    {
-    }
-
-    /// <summary>A shape of generic geometry, tagged by the application that made it.</summary>
-    public partial class DirectShape
-    {
     }
 
     public partial class Floor
@@ -259,10 +224,6 @@ namespace Autodesk.Revit.DB
         public double get_SlopeAngle(ModelCurve profileCurve) => _slopeAngle.TryGetValue(profileCurve.Id, out double s) ? s : 0;
         public void set_SlopeAngle(ModelCurve profileCurve, double value) { Document?.RequireTransaction(); _slopeAngle[profileCurve.Id] = value; }
     }
-
-    public partial class SharedParameterElement
-    {
-    }
 }
 
 namespace Autodesk.Revit.DB.Architecture
@@ -286,8 +247,6 @@ namespace Autodesk.Revit.DB.Architecture
             return railing;
         }
     }
-
-    public partial class RailingType : ElementType { }
 
     /// <summary>A fascia or gutter: a profile swept along roof edges.</summary>
     public partial class HostedSweep : Element

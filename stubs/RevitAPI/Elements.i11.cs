@@ -6,10 +6,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class Element
-    {
-    }
-
     public partial class Location
     {
         /// <summary>Turns the location about an axis; false when it cannot be turned.</summary>
@@ -40,30 +36,10 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class Instance
-    {
-    }
-
-    public partial class Level
-    {
-    }
-
-    public partial class View
-    {
-    }
-
-    public partial class CurveElement
-    {
-    }
-
     public partial class Sketch
     {
         /// <summary>The element whose boundary this sketch is.</summary>
         public ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
-    }
-
-    public partial class ImportInstance
-    {
     }
 
     public partial class CurtainGrid
@@ -88,21 +64,5 @@ namespace Autodesk.Revit.DB
         private readonly ElementId _symbolId;
         public FamilyInstanceFilter(Document document, ElementId familySymbolId) { _symbolId = familySymbolId; }
         public override bool PassesFilter(Element element) => element is FamilyInstance && element.GetTypeId() == _symbolId;
-    }
-
-    public partial class FilteredElementCollector
-    {
-    }
-
-    public partial class Document
-    {
-    }
-
-    public static partial class SpecTypeId
-    {
-    }
-
-    public abstract partial class Definition
-    {
     }
 }

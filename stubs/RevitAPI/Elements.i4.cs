@@ -6,10 +6,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class ElementId
-    {
-    }
-
     public partial class Element
     {
         private bool _pinned;
@@ -29,10 +25,6 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>The stand-in's elements are always up to date; regenerating only needs an open transaction.</summary>
         public void Regenerate() => RequireTransaction();
-    }
-
-    public partial class FilteredElementCollector
-    {
     }
 
     public partial class Category
@@ -85,10 +77,6 @@ namespace Autodesk.Revit.DB
             Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Distinct()
                 .Where(c => c != BuiltInCategory.INVALID)
                 .Select(c => Category.GetCategory(_doc, c));
-    }
-
-    public partial class Settings
-    {
     }
 
     public partial class Revision

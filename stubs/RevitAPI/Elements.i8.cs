@@ -176,10 +176,3 @@ namespace Autodesk.Revit.DB
             end == 0 || end == 1 ? end : throw new Autodesk.Revit.Exceptions.ArgumentException("The end index must be 0 or 1.");
     }
 }
-
-namespace Autodesk.Revit.DB
-{
-    public partial class ElementId
-    {
-    }
-}

@@ -14,16 +14,6 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ BoundingBox { get => get_BoundingBox(null); set => SetBoundingBox(value); }
     }
 
-    public partial class Location { }
-
-    public partial class LocationPoint : Location
-    {
-    }
-
-    public partial class Level
-    {
-    }
-
     public partial class View
     {
         public XYZ Origin { get; set; } = XYZ.Zero;
@@ -34,19 +24,6 @@ namespace Autodesk.Revit.DB
         /// <summary>The category's default material.</summary>
         public Material Material { get; set; }
         public bool CanAddSubcategory => CategoryType == CategoryType.Model;
-    }
-
-    /// <summary>The categories of a document: every built-in category.</summary>
-    public partial class Categories : IEnumerable<Category>
-    {
-    }
-
-    public partial class Settings
-    {
-    }
-
-    public partial class Document
-    {
     }
 
     public partial class Material
@@ -82,10 +59,6 @@ namespace Autodesk.Revit.DB
     }
 
     public partial class GenericForm : Element { }
-
-    public partial class CurveElement
-    {
-    }
 
     public partial class Dimension
     {

@@ -5,11 +5,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A test on elements.</summary>
-    public abstract partial class ElementFilter
-    {
-    }
-
     public partial class FilterStringRule : FilterRule
     {
         public ElementId GetRuleParameter() => _provider.Parameter;

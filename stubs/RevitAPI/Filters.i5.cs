@@ -5,6 +5,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
+    /// <summary>A test on elements.</summary>
     public abstract partial class ElementFilter
     {
         public abstract bool PassesFilter(Element element);

@@ -39,6 +39,7 @@ namespace Autodesk.Revit.DB
             throw new NotSupportedException("GeometryCreationUtilities.CreateSweptGeometry needs Revit's geometry kernel.");
     }
 
+    /// <summary>Solid booleans are the geometry kernel's work.</summary>
     public static partial class BooleanOperationsUtils
     {
         public static Solid ExecuteBooleanOperation(Solid solid0, Solid solid1, BooleanOperationsType booleanType) =>

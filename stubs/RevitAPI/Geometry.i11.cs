@@ -8,18 +8,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class Options
-    {
-    }
-
-    public partial class GeometryElement : IEnumerable<GeometryObject>
-    {
-    }
-
-    public partial class GeometryInstance
-    {
-    }
-
     public partial class PlanarFace
     {
         /// <summary>The part of the plane through origin (axes xVector, yVector) inside a UV box.</summary>
@@ -60,10 +48,6 @@ namespace Autodesk.Revit.DB
             }
             return result;
         }
-    }
-
-    public partial class ReferenceWithContext
-    {
     }
 
     /// <summary>Casts rays at the geometry a 3D view shows.</summary>

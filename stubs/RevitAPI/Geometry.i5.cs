@@ -117,12 +117,4 @@ namespace Autodesk.Revit.DB
 
     /// <summary>A NURBS curve; the stand-in makes none.</summary>
     public abstract partial class NurbSpline : Curve { }
-
-    public partial class EdgeArrayArray : IEnumerable<EdgeArray>
-    {
-    }
-
-    public abstract partial class Face
-    {
-    }
 }

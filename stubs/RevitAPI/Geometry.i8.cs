@@ -47,14 +47,6 @@ namespace Autodesk.Revit.DB
         public XYZ ComputeCentroid() => throw new NotSupportedException("Solid.ComputeCentroid (Revit's geometry kernel)");
     }
 
-    public partial class FaceArray : IEnumerable
-    {
-    }
-
-    public partial class EdgeArray : IEnumerable
-    {
-    }
-
     public partial class GeometryElement : IEnumerable<GeometryObject>, IDisposable
     {
         private readonly List<GeometryObject> _items = new List<GeometryObject>();
@@ -66,15 +58,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public partial class SolidOptions
-    {
-    }
-
-    /// <summary>Solid creation is the geometry kernel's work.</summary>
-    public static partial class GeometryCreationUtilities
-    {
-    }
-
+    /// <summary>A shape of generic geometry, tagged by the application that made it.</summary>
     public partial class DirectShape
     {
         private List<GeometryObject> _shape = new List<GeometryObject>();

@@ -6,21 +6,12 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>The geometry objects of an element or of an instance.</summary>
-    public partial class GeometryElement : IEnumerable<GeometryObject>, IDisposable
-    {
-    }
-
     public partial class GeometryInstance
     {
         private readonly GeometryElement _geometry;
 
         /// <summary>An instance whose geometry is already placed in model coordinates.</summary>
         public GeometryInstance(GeometryElement geometry) { _geometry = geometry; }
-    }
-
-    public partial class Solid
-    {
     }
 
     public partial class FaceArray

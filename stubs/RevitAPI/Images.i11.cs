@@ -57,8 +57,4 @@ namespace Autodesk.Revit.DB
             return document.Add(image);
         }
     }
-
-    public static partial class ElementTransformUtils
-    {
-    }
 }

@@ -162,28 +162,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>Solid booleans are the geometry kernel's work.</summary>
-    public static partial class BooleanOperationsUtils
-    {
-    }
-
-    public static partial class SolidUtils
-    {
-    }
-
     public partial class ExtrusionAnalyzer
     {
         public static ExtrusionAnalyzer Create(Solid solid, Plane plane, XYZ direction) =>
             throw new NotSupportedException("ExtrusionAnalyzer.Create (Revit's geometry kernel)");
         public Face GetExtrusionBase() => throw new NotSupportedException("ExtrusionAnalyzer.GetExtrusionBase");
-    }
-
-    public partial class Edge
-    {
-    }
-
-    public partial class CurveArray : IEnumerable
-    {
     }
 
     public partial class CurveArrArray : IEnumerable
@@ -274,14 +257,5 @@ namespace Autodesk.Revit.DB
             SketchId = sketch.Id;
             return sketch;
         }
-    }
-}
-
-namespace Autodesk.Revit.Creation
-{
-    using Autodesk.Revit.DB;
-
-    public partial class Document
-    {
     }
 }

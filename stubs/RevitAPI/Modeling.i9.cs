@@ -6,43 +6,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class ElementId
-    {
-    }
-
-    public abstract partial class Curve
-    {
-    }
-
-    public partial class Solid
-    {
-    }
-
-    public partial class Edge
-    {
-    }
-
-    public partial class PlanarFace
-    {
-    }
-
-    public partial class SolidOptions
-    {
-    }
-
-    /// <summary>Making solids is the geometry kernel's work.</summary>
-    public static partial class GeometryCreationUtilities
-    {
-    }
-
-    public static partial class BooleanOperationsUtils
-    {
-    }
-
-    public partial class DirectShape
-    {
-    }
-
     public partial class Document
     {
         /// <summary>Opening a family for editing needs Revit.</summary>

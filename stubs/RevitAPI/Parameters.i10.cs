@@ -7,39 +7,9 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class CategorySet : IEnumerable<Category>
-    {
-    }
-
-    public abstract partial class Binding { }
-
-    public abstract partial class ElementBinding : Binding
-    {
-    }
-
-    public partial class InstanceBinding : ElementBinding
-    {
-    }
-
-    public partial class TypeBinding : ElementBinding
-    {
-    }
-
     public abstract partial class Definition
     {
         internal ForgeTypeId DataType { get; set; } = new ForgeTypeId();
-    }
-
-    public partial class InternalDefinition
-    {
-    }
-
-    public partial class ExternalDefinition
-    {
-    }
-
-    public partial class ExternalDefinitionCreationOptions
-    {
     }
 
     /// <summary>An opened shared parameter file. Its groups live for the session, keyed by the file's path.</summary>
@@ -57,18 +27,6 @@ namespace Autodesk.Revit.DB
                 return file;
             }
         }
-    }
-
-    public partial class DefinitionGroups : IEnumerable<DefinitionGroup>
-    {
-    }
-
-    public partial class DefinitionGroup
-    {
-    }
-
-    public partial class Definitions : IEnumerable<Definition>
-    {
     }
 
     /// <summary>
@@ -98,10 +56,6 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Gives an element the bound parameters of its category that it lacks.</summary>
         internal void ApplyBindings(Element element) => ParameterBindings.ApplyTo(element);
-    }
-
-    public static partial class GroupTypeId
-    {
     }
 
     public static partial class SpecTypeId
@@ -174,13 +128,6 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Sheets and schedules take no graphic overrides or filters.</summary>
         public bool AreGraphicsOverridesAllowed() => !(this is ViewSheet || this is TableView);
-    }
-}
-
-namespace Autodesk.Revit.ApplicationServices
-{
-    public partial class Application
-    {
     }
 }
 

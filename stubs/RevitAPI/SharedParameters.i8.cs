@@ -14,18 +14,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public static partial class GroupTypeId
-    {
-    }
-
-    public partial class Definition
-    {
-    }
-
-    public partial class InternalDefinition
-    {
-    }
-
     public partial class ExternalDefinitionCreationOptions
     {
         public ForgeTypeId DataType { get; }
@@ -47,28 +35,7 @@ namespace Autodesk.Revit.DB
         public int Size => _items.Count;
     }
 
-    /// <summary>The groups and definitions of a shared parameter file, kept in memory per file name.</summary>
-    public partial class DefinitionFile
-    {
-    }
-
-    public partial class CategorySet : IEnumerable
-    {
-    }
-
     public abstract partial class Binding { }
-
-    public abstract partial class ElementBinding : Binding
-    {
-    }
-
-    public partial class InstanceBinding : ElementBinding
-    {
-    }
-
-    public partial class TypeBinding : ElementBinding
-    {
-    }
 
     /// <summary>The project's parameter bindings.</summary>
     public partial class BindingMap
@@ -78,26 +45,10 @@ namespace Autodesk.Revit.DB
         public Binding get_Item(Definition definition) => _items.FirstOrDefault(i => i.Key.Name == definition?.Name).Binding;
     }
 
-    /// <summary>A shared parameter bound in the project.</summary>
-    public partial class SharedParameterElement
-    {
-    }
-
-    public partial class Category
-    {
-    }
-
     public partial class Document
     {
         private long _nextParameterElementId = 900000;
         internal long NextParameterElementId() => _nextParameterElementId++;
-    }
-}
-
-namespace Autodesk.Revit.Creation
-{
-    public partial class Application
-    {
     }
 }
 

@@ -32,10 +32,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class Floor
-    {
-    }
-
     public partial class SlabShapeVertex
     {
         internal SlabShapeVertex(XYZ position) { Position = position; }

@@ -55,10 +55,6 @@ namespace Autodesk.Revit.DB
         public ViewFamily ViewFamily { get; set; } = ViewFamily.Invalid;
     }
 
-    public partial class SketchPlane
-    {
-    }
-
     public partial class RevitLinkInstance
     {
         /// <summary>The linked model; null when the link is not loaded (set by a test).</summary>

@@ -9,8 +9,4 @@ namespace Autodesk.Revit.UI
     {
         public void OnSelectionChanged(SelectionChangedEventArgs args) => SelectionChanged?.Invoke(this, args);
     }
-
-    public partial class UIDocument
-    {
-    }
 }
