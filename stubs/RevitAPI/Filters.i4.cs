@@ -5,11 +5,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class FilterStringRule : FilterRule
-    {
-        public ElementId GetRuleParameter() => _provider.Parameter;
-    }
-
     public static partial class ParameterFilterRuleFactory
     {
         public static FilterRule CreateContainsRule(ElementId parameter, string value) =>

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB raster images and element transforms), written for FenbeVel from its call sites; not Autodesk's code.
+// Stand-in for the Revit API (Autodesk.Revit.DB raster images), written for FenbeVel from its call sites; not Autodesk's code.
 using System;
 using System.IO;
 

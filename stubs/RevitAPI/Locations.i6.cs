@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB locations, base points, project location, moving), written for FenbeVel from its call sites; not Autodesk's code.
+// Stand-in for the Revit API (Autodesk.Revit.DB shared parameters by GUID, project location transform), written for FenbeVel from its call sites; not Autodesk's code.
 using System;
 using System.Linq;
 

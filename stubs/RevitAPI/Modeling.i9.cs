@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB solids, direct shapes and railings), written for FenbeVel from its call sites; not Autodesk's code.
+// Stand-in for the Revit API (Autodesk.Revit.DB railings), written for FenbeVel from its call sites; not Autodesk's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB views, sheets, revisions, locations, project information, bindings), written for FenbeVel from its call sites; not Autodesk's code.
+// Stand-in for the Revit API (Autodesk.Revit.DB view kinds, sheets, revisions, viewports, project information), written for FenbeVel from its call sites; not Autodesk's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -26,7 +26,7 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The extrusion distance must be positive.");
 
             List<List<XYZ>> loops = profileLoops.Select(l => l.Select(c => c.GetEndPoint(0)).ToList()).ToList();
-            XYZ n = ExtrusionMath.NewellNormal(loops[0]);
+            XYZ n = CurveLoop.NewellNormal(loops[0]).Normalize();
             XYZ dir = extrusionDir.Normalize();
             if (n.IsZeroLength() || Math.Abs(n.DotProduct(dir)) < 1e-9)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The profile is not planar, or the extrusion direction lies in its plane.");
@@ -125,13 +125,6 @@ namespace Autodesk.Revit.DB
         {
             bool ccw = SignedArea(polygon, normal) > 0;
             return ccw == counterClockwise ? polygon : Enumerable.Reverse(polygon).ToList();
-        }
-
-        public static XYZ NewellNormal(List<XYZ> loop)
-        {
-            XYZ sum = XYZ.Zero;
-            for (int i = 0; i < loop.Count; i++) sum += loop[i].CrossProduct(loop[(i + 1) % loop.Count]);
-            return sum.Normalize();
         }
 
         public static double SignedArea(List<XYZ> loop, XYZ normal)

@@ -185,8 +185,6 @@ namespace Autodesk.Revit.DB
             return Parameters.Select(p => p.Id).ToList();
         }
 
-        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => _nonControlledTemplateParameters.ToList();
-
         public void SetNonControlledTemplateParameterIds(ICollection<ElementId> newSet)
         {
             Document?.RequireTransaction();

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB views, sketch planes, links), written for FenbeVel from its call sites; not Autodesk's code.
+// Stand-in for the Revit API (Autodesk.Revit.DB views, view family types, links), written for FenbeVel from its call sites; not Autodesk's code.
 using System;
 using System.Collections.Generic;
 
