@@ -54,6 +54,31 @@ public class TerrainFormTests
     }
 
     [Fact]
+    public void EditRaisesAHillOnAFloorFromTheFloorsTop()
+    {
+        var doc = new Document();
+        Floor floor = null;
+        SurfaceShapes.InTransaction(doc, () =>
+        {
+            Level level = doc.Add(new Level { Name = "L1", Elevation = 0 });
+            floor = SurfaceShapes.Give(doc.Add(new Floor { LevelId = level.Id }), SurfaceShapes.Slab(SurfaceShapes.Rect(-10, -10, 10, 10, 0), 1));
+            floor.SetBoundingBox(new BoundingBoxXYZ { Min = new XYZ(-10, -10, -1), Max = new XYZ(10, 10, 0) });
+        });
+        var request = new TerrainFormRequest
+        {
+            Peaks = new List<TerrainPeak> { Hill(0, 3, TerrainHeightReference.TopPlane, 0) },
+            GridSpacingFeet = 1, OutputMode = TerrainOutputMode.EditExisting, BlendMode = TerrainBlendMode.Max, TargetId = floor.Id,
+        };
+
+        TerrainFormResult result = TerrainFormEngine.Execute(doc, request);
+
+        Assert.True(result.Success, string.Join("\n", result.Messages));
+        List<XYZ> crest = floor.GetSlabShapeEditor().SlabShapeVertices.Select(v => v.Position).Where(p => Math.Sqrt(p.X * p.X + p.Y * p.Y) < 1.9).ToList();
+        Assert.NotEmpty(crest);
+        Assert.All(crest, p => Assert.Equal(3, p.Z, 9));
+    }
+
+    [Fact]
     public void SumAddsOverlappingTopPlaneHillsWhileMaxKeepsTheBiggestChangeAndFillOnlyDropsCuts()
     {
         TerrainPeak a = Hill(0, 3, TerrainHeightReference.TopPlane, 0), b = Hill(0, 4, TerrainHeightReference.TopPlane, 0);
