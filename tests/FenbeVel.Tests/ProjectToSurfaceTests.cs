@@ -51,6 +51,28 @@ public class ProjectToSurfaceTests
     }
 
     [Fact]
+    public void SnapTopAndBottomTakeTheRayHitWhoseFaceLooksThatWay()
+    {
+        var doc = new Document();
+        Floor slab = null;
+        View3D view = null;
+        SurfaceShapes.InTransaction(doc, () =>
+        {
+            view = doc.Add(new View3D { Name = "{3D}" });
+            slab = SurfaceShapes.Give(doc.Add(new Floor()), SurfaceShapes.Slab(SurfaceShapes.Rect(-10, -10, 10, 10, 5), 5));
+        });
+        // As ExecuteProject casts: through the surfaces picked, both ways along the axis.
+        var ri = new ReferenceIntersector(new List<ElementId> { slab.Id }, FindReferenceTarget.Face, view);
+        ProjectToSurfaceViewModel top = Projector("Z", "Top"), bottom = Projector("Z", "Bottom");
+        foreach (ProjectToSurfaceViewModel vm in new[] { top, bottom })
+            typeof(ProjectToSurfaceViewModel).GetField("_uidoc", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(vm, new Autodesk.Revit.UI.UIDocument(doc));
+
+        // Below the slab the nearest hit is its bottom (z 0), above it its top (z 5).
+        Assert.Equal(5, Call<XYZ>(top, "IntersectRay", ri, new XYZ(1, 2, -3), XYZ.BasisZ).Z, 9);
+        Assert.Equal(0, Call<XYZ>(bottom, "IntersectRay", ri, new XYZ(1, 2, 10), XYZ.BasisZ).Z, 9);
+    }
+
+    [Fact]
     public void AFaceOfAnInstanceIsHitWhereTheInstanceStandsAndOnlyTheChosenAxisMoves()
     {
         var doc = new Document();
