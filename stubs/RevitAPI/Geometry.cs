@@ -344,8 +344,8 @@ namespace Autodesk.Revit.DB
                 if (equal) return new CurveIntersectResult(SetComparisonResult.Equal, null);
                 var overlaps = new List<CurveOverlapPoint>
                 {
-                    new CurveOverlapPoint(p + r * lo, CurveOverlapPointType.OverlapStart, lo * a.Length, (p + r * lo - q).GetLength()),
-                    new CurveOverlapPoint(p + r * hi, CurveOverlapPointType.OverlapEnd, hi * a.Length, (p + r * hi - q).GetLength())
+                    new CurveOverlapPoint(p + r * lo, CurveOverlapPointType.OverlapStart, lo * r.GetLength(), (p + r * lo - q).GetLength()),
+                    new CurveOverlapPoint(p + r * hi, CurveOverlapPointType.OverlapEnd, hi * r.GetLength(), (p + r * hi - q).GetLength())
                 };
                 return new CurveIntersectResult(SetComparisonResult.Overlap, overlaps);
             }
