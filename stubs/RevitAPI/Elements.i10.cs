@@ -10,27 +10,14 @@ namespace Autodesk.Revit.DB
     public enum PointOnCurveMeasurementType { NormalizedCurveParameter = 1 }
     public enum PointOnCurveMeasureFrom { Beginning = 0, End = 1 }
 
-    public partial class ElementId
-    {
-    }
-
     public partial class Element
     {
-        /// <summary>Gives the element its geometry (the stand-in's way of what regeneration computes).</summary>
+        /// <summary>Gives the element its geometry (the stand-in's way of what regeneration computes); its faces and edges become this element's.</summary>
         public void SetGeometry(GeometryElement geometry)
         {
             _geometry = geometry;
+            foreach (Face face in FacesOf(geometry)) face.Owner = this;
             foreach (Solid s in geometry?.OfType<Solid>() ?? Enumerable.Empty<Solid>()) s.SetOwner(this);
-        }
-
-        private static void Collect(GeometryElement geometry, List<XYZ> points)
-        {
-            foreach (GeometryObject o in geometry)
-            {
-                if (o is Solid s) points.AddRange(s.Points());
-                else if (o is Mesh m) points.AddRange(m.Vertices);
-                else if (o is GeometryInstance gi) Collect(gi.GetInstanceGeometry(), points);
-            }
         }
 
         /// <summary>Adds the built-in parameters an element of a kind carries.</summary>
@@ -39,18 +26,6 @@ namespace Autodesk.Revit.DB
             if (get_Parameter(parameter) == null)
                 AddParameter(new InternalDefinition { Name = parameter.ToString(), BuiltInParameter = parameter }, storageType);
         }
-    }
-
-    public partial class Reference
-    {
-    }
-
-    public partial class Document
-    {
-    }
-
-    public partial class Level
-    {
     }
 
     public partial class View
@@ -71,10 +46,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class CurveElement
-    {
-    }
-
     public partial class Family
     {
         public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.Invalid;
@@ -91,21 +62,6 @@ namespace Autodesk.Revit.DB
         public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
     }
 
-    public abstract partial class Location { }
-
-    public partial class LocationPoint : Location
-    {
-    }
-
-    public partial class Category
-    {
-    }
-
-    /// <summary>A shape of generic geometry, tagged by the application that made it.</summary>
-    public partial class DirectShape
-    {
-    }
-
     public partial class Floor
     {
         private SlabShapeEditor _editor;
@@ -120,7 +76,7 @@ namespace Autodesk.Revit.DB
 
     /// <summary>
     /// The shape points of a floor or toposolid. Enabling it takes the corners of the host's
-    /// upward faces; an offset given to a vertex is measured from the height it had then.
+    /// upward faces; an offset given to a vertex is measured from the host's unmodified top.
     /// </summary>
     public partial class SlabShapeEditor
     {
@@ -144,18 +100,18 @@ namespace Autodesk.Revit.DB
                     foreach (Curve c in loop)
                         Add(c.GetEndPoint(0));
             }
-            // A toposolid given no geometry: the corners of its profile, at its base.
+            // A toposolid given no geometry: the corners of its profile, at its top.
             if (_vertices.Count == 0 && _host is Toposolid topo)
                 foreach (CurveLoop loop in topo.GetProfiles())
                     foreach (Curve c in loop)
-                        Add(new XYZ(c.GetEndPoint(0).X, c.GetEndPoint(0).Y, BaseElevation()));
+                        Add(new XYZ(c.GetEndPoint(0).X, c.GetEndPoint(0).Y, TopElevation()));
         }
 
         public SlabShapeVertex AddPoint(XYZ location)
         {
             _host.Document?.RequireTransaction();
             if (!IsEnabled) Enable();
-            var vertex = new SlabShapeVertex(location) { BaseZ = location.Z };
+            var vertex = new SlabShapeVertex(location);
             _vertices.Add(vertex);
             return vertex;
         }
@@ -170,13 +126,13 @@ namespace Autodesk.Revit.DB
             _host.Document?.RequireTransaction();
             if (!_vertices.Contains(vertex))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The vertex does not belong to this slab.");
-            vertex.Position = new XYZ(vertex.Position.X, vertex.Position.Y, vertex.BaseZ + offset);
+            vertex.Position = new XYZ(vertex.Position.X, vertex.Position.Y, TopElevation() + offset);
         }
 
         private SlabShapeVertex Add(XYZ p)
         {
             SlabShapeVertex v = _vertices.FirstOrDefault(x => x.Position.IsAlmostEqualTo(p, 1e-9));
-            if (v == null) _vertices.Add(v = new SlabShapeVertex(p) { BaseZ = p.Z });
+            if (v == null) _vertices.Add(v = new SlabShapeVertex(p));
             return v;
         }
     }
@@ -184,7 +140,6 @@ namespace Autodesk.Revit.DB
     public partial class SlabShapeVertex
     {
         public XYZ Position { get; internal set; }
-        internal double BaseZ { get; set; }
     }
 
     /// <summary>A point element; adaptive instances place theirs on edges and planes.</summary>
@@ -269,10 +224,6 @@ namespace Autodesk.Revit.DB
         public double get_SlopeAngle(ModelCurve profileCurve) => _slopeAngle.TryGetValue(profileCurve.Id, out double s) ? s : 0;
         public void set_SlopeAngle(ModelCurve profileCurve, double value) { Document?.RequireTransaction(); _slopeAngle[profileCurve.Id] = value; }
     }
-
-    public partial class SharedParameterElement
-    {
-    }
 }
 
 namespace Autodesk.Revit.DB.Architecture
@@ -296,8 +247,6 @@ namespace Autodesk.Revit.DB.Architecture
             return railing;
         }
     }
-
-    public partial class RailingType : ElementType { }
 
     /// <summary>A fascia or gutter: a profile swept along roof edges.</summary>
     public partial class HostedSweep : Element

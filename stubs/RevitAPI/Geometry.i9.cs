@@ -6,21 +6,12 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>The geometry objects of an element or of an instance.</summary>
-    public partial class GeometryElement : IEnumerable<GeometryObject>, IDisposable
-    {
-    }
-
     public partial class GeometryInstance
     {
         private readonly GeometryElement _geometry;
 
         /// <summary>An instance whose geometry is already placed in model coordinates.</summary>
         public GeometryInstance(GeometryElement geometry) { _geometry = geometry; }
-    }
-
-    public partial class Solid
-    {
     }
 
     public partial class FaceArray
@@ -39,16 +30,8 @@ namespace Autodesk.Revit.DB
     {
         private GeometryElement _geometry;
 
-        /// <summary>
-        /// Gives the element its geometry (the stand-in's way of modelling it); the faces become
-        /// faces of this element.
-        /// </summary>
-        public void SetGeometry(params GeometryObject[] objects)
-        {
-            _geometry = new GeometryElement(objects);
-            foreach (Face face in FacesOf(_geometry))
-                face.Owner = this;
-        }
+        /// <summary>Gives the element its geometry, as SetGeometry(GeometryElement) does.</summary>
+        public void SetGeometry(params GeometryObject[] objects) => SetGeometry(new GeometryElement(objects));
 
         /// <summary>
         /// The materials of the element: painted ones, or else those of its type's layers and of

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB raster images and element transforms), written for FenbeVel from its call sites; not Autodesk's code.
+// Stand-in for the Revit API (Autodesk.Revit.DB raster images), written for FenbeVel from its call sites; not Autodesk's code.
 using System;
 using System.IO;
 
@@ -56,9 +56,5 @@ namespace Autodesk.Revit.DB
             image.AddParameter(new InternalDefinition { Name = "Comments", BuiltInParameter = BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS }, StorageType.String);
             return document.Add(image);
         }
-    }
-
-    public static partial class ElementTransformUtils
-    {
     }
 }

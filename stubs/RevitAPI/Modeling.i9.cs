@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB solids, direct shapes and railings), written for FenbeVel from its call sites; not Autodesk's code.
+// Stand-in for the Revit API (Autodesk.Revit.DB railings), written for FenbeVel from its call sites; not Autodesk's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -6,43 +6,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class ElementId
-    {
-    }
-
-    public abstract partial class Curve
-    {
-    }
-
-    public partial class Solid
-    {
-    }
-
-    public partial class Edge
-    {
-    }
-
-    public partial class PlanarFace
-    {
-    }
-
-    public partial class SolidOptions
-    {
-    }
-
-    /// <summary>Making solids is the geometry kernel's work.</summary>
-    public static partial class GeometryCreationUtilities
-    {
-    }
-
-    public static partial class BooleanOperationsUtils
-    {
-    }
-
-    public partial class DirectShape
-    {
-    }
-
     public partial class Document
     {
         /// <summary>Opening a family for editing needs Revit.</summary>

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (Autodesk.Revit.DB views, sketch planes, links), written for FenbeVel from its call sites; not Autodesk's code.
+// Stand-in for the Revit API (Autodesk.Revit.DB views, view family types, links), written for FenbeVel from its call sites; not Autodesk's code.
 using System;
 using System.Collections.Generic;
 
@@ -53,10 +53,6 @@ namespace Autodesk.Revit.DB
     public partial class ViewFamilyType
     {
         public ViewFamily ViewFamily { get; set; } = ViewFamily.Invalid;
-    }
-
-    public partial class SketchPlane
-    {
     }
 
     public partial class RevitLinkInstance
