@@ -100,7 +100,6 @@ public class PresentationStylerTests
             mine = ParameterFilterElement.Create(doc, "Demolished", new[] { new ElementId(BuiltInCategory.OST_Walls) });
             plan.AddFilter(mine.Id);
             plan.SetFilterVisibility(mine.Id, false);
-            plan.SetIsFilterEnabled(mine.Id, true);   // the stand-in's AddFilter leaves it unset
             AQPresentationEngine.CreateTemplates(doc, Style("RD Pink"), new[] { AQPresViewKind.FloorPlan }, out var ids);
             doc.Add(new ViewPlan { Name = "PRES_Level 1", ViewType = ViewType.FloorPlan });
             copy = AQPresentationEngine.DuplicateWithTemplate(doc, plan, ids[AQPresViewKind.FloorPlan], new List<string>());
