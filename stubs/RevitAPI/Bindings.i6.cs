@@ -119,7 +119,7 @@ namespace Autodesk.Revit.DB
             }
             mapKey.SetGroupTypeId(parameterGroup);
             _items.Add((mapKey, binding));
-            GiveParameter(key, binding);
+            GiveParameters();
             return true;
         }
 
@@ -131,7 +131,7 @@ namespace Autodesk.Revit.DB
             if (i < 0 || !(item is ElementBinding binding)) return false;
             _items[i].Key.SetGroupTypeId(parameterGroup);
             _items[i] = (_items[i].Key, binding);
-            GiveParameter(key, binding);
+            GiveParameters();
             return true;
         }
 
@@ -159,19 +159,10 @@ namespace Autodesk.Revit.DB
             return -1;
         }
 
-        private void GiveParameter(Definition key, ElementBinding binding)
+        /// <summary>Gives the elements of the bound categories the parameters they lack, as new elements get them.</summary>
+        private void GiveParameters()
         {
-            var categories = new HashSet<ElementId>(binding.Categories.Select(c => c.Id));
-            bool types = binding is TypeBinding;
-            // The elements' parameter carries the id of the project's parameter element, as in Revit.
-            ElementId id = (_items[IndexOf(key)].Key as InternalDefinition)?.Id ?? ElementId.InvalidElementId;
-            foreach (Element e in _doc.Elements.ToList())
-            {
-                if (e.Category == null || !categories.Contains(e.Category.Id) || (e is ElementType) != types) continue;
-                if (e.Parameters.Any(p => p.Definition?.Name == key.Name)) continue;
-                Parameter p = e.AddParameter(key, SpecTypeId.StorageOf(key.GetDataType()), SpecTypeId.UnitOf(key.GetDataType()));
-                if (id != ElementId.InvalidElementId) p.BindTo(id);
-            }
+            foreach (Element e in _doc.Elements.ToList()) ApplyTo(e);
         }
     }
 
