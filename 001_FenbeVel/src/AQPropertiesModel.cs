@@ -170,10 +170,10 @@ namespace FenbeVel
             private set => SetProperty(ref _isToolLicensed, value);
         }
 
-        // Mã nguồn không có mật khẩu nào cho Rule Settings, nên tab không khoá.
-        public bool IsRuleTabLocked => false;
+        // Tab Rule Settings luôn khoá: mã nguồn không kèm mật khẩu, nên không mục nhập nào mở được.
+        public bool IsRuleTabLocked => true;
 
-        public bool TryUnlockRuleTab(string password) => !IsRuleTabLocked;
+        public bool TryUnlockRuleTab(string password) => false;
 
         private bool CanRun() => IsToolLicensed && _types.Count > 0;
 
