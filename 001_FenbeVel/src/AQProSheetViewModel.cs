@@ -568,14 +568,13 @@ namespace FenbeVel
                     {
                         var cnb = b.LookupParameter("Current Revision");
                         if (cnb != null)
-                            revMap[b.GetCurrentRevision()] = cnb.AsString();
+                            revMap[b.Id] = cnb.AsString();
                     }
 
                     var sheetItems = viewSheets.Select(s =>
                     {
                         sizeMap.TryGetValue(s.Id, out var sz);
-                        var revId = s.GetCurrentRevision();
-                        revMap.TryGetValue(revId, out var rev);
+                        revMap.TryGetValue(s.Id, out var rev);
                         return new ExportItemModel(s, sz ?? "", rev ?? "", GetSheetCollectionName(s), GetAppearsInSheetList(s));
                     }).ToList();
 
@@ -1646,7 +1645,8 @@ namespace FenbeVel
                         }
                     }
 
-                    FormatSettings.PdfSettings.CombinedFileName = ResolveCombinedName(now);
+                    if (FormatSettings.PdfSettings.CombinedNamingTokens.Count > 0)
+                        FormatSettings.PdfSettings.CombinedFileName = ResolveCombinedName(now);
 
                     engine.ExportItems(itemsToProcess, FormatSettings, TargetFolder,
                         (item, status) =>
