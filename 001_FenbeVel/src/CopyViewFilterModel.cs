@@ -27,6 +27,7 @@ public class CopyViewFilterModel: RevitViewModelBase ,IDisposable
 {
     public Document Doc;
     public UIDocument UiDoc;
+    private ElementId _sourceViewId;
 
     public CopyViewFilterModel(UIDocument modelUiDocument)
     {
@@ -189,6 +190,7 @@ public class CopyViewFilterModel: RevitViewModelBase ,IDisposable
                 // after a refresh.
                 listViewBasic.Clear();
                 listFilterAll.Clear();
+                _sourceViewId = activeView.Id;
 
                 foreach (var item in viewList)
                 {
@@ -218,6 +220,7 @@ public class CopyViewFilterModel: RevitViewModelBase ,IDisposable
     private void LoadData()
     {
         var activeView = this.Doc.ActiveView;
+        _sourceViewId = activeView.Id;
 
         var viewList = Doc.AllViews()
             .Where(x => x.ViewType != ViewType.DraftingView && x.ViewType != ViewType.Legend && x.AreGraphicsOverridesAllowed())
@@ -253,6 +256,7 @@ public class CopyViewFilterModel: RevitViewModelBase ,IDisposable
         // clicking Apply have no effect on this run.
         var listFilterSelected = listFilterAll.Where(x => x.IsSelected).ToList();
         var listViewSelected = listViewBasic.Where(x => x.IsSelected).ToList();
+        var sourceViewId = _sourceViewId;
 
         // At least one view and one filter must be ticked; otherwise only a warning is shown.
         if (!listFilterSelected.Any() || !listViewSelected.Any())
@@ -264,9 +268,8 @@ public class CopyViewFilterModel: RevitViewModelBase ,IDisposable
         RaiseRevit(app =>
         {
             var doc = UiDoc.Document;
-            // Overrides are read from the view active when the call runs, which may differ from
-            // the view the lists were loaded from.
-            var activeView = UiDoc.ActiveView;
+            // Overrides are read from the view the lists were loaded from.
+            var activeView = doc.GetElement(sourceViewId) as View;
 
             CopyFilters(doc, activeView, listViewSelected, listFilterSelected);
 
