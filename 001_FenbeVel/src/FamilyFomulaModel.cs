@@ -316,11 +316,21 @@ namespace FenbeVel
             if (dlg.ShowDialog() == true)
             {
                 IsLoading = true;
-                var options = new JsonSerializerOptions { WriteIndented = true };
-                string jsonStr = JsonSerializer.Serialize(selectedItems, options);
-                File.WriteAllText(dlg.FileName, jsonStr);
-                StatusText = $"Xong: đã xuất {selectedItems.Count} công thức ra JSON.";
-                IsLoading = false;
+                try
+                {
+                    var options = new JsonSerializerOptions { WriteIndented = true };
+                    string jsonStr = JsonSerializer.Serialize(selectedItems, options);
+                    File.WriteAllText(dlg.FileName, jsonStr);
+                    StatusText = $"Xong: đã xuất {selectedItems.Count} công thức ra JSON.";
+                }
+                catch (System.Exception ex)
+                {
+                    AQMessageBox.ShowError($"Không ghi được JSON:\n{ex.Message}");
+                }
+                finally
+                {
+                    IsLoading = false;
+                }
             }
         }
 
@@ -348,11 +358,21 @@ namespace FenbeVel
             if (dlg.ShowDialog() == true)
             {
                 IsLoading = true;
-                var options = new JsonSerializerOptions { WriteIndented = true };
-                string jsonStr = JsonSerializer.Serialize(selectedItems, options);
-                File.WriteAllText(dlg.FileName, jsonStr);
-                StatusText = $"Xong: đã lưu {selectedItems.Count} công thức đã nạp ra JSON.";
-                IsLoading = false;
+                try
+                {
+                    var options = new JsonSerializerOptions { WriteIndented = true };
+                    string jsonStr = JsonSerializer.Serialize(selectedItems, options);
+                    File.WriteAllText(dlg.FileName, jsonStr);
+                    StatusText = $"Xong: đã lưu {selectedItems.Count} công thức đã nạp ra JSON.";
+                }
+                catch (System.Exception ex)
+                {
+                    AQMessageBox.ShowError($"Không ghi được JSON:\n{ex.Message}");
+                }
+                finally
+                {
+                    IsLoading = false;
+                }
             }
         }
 
@@ -498,10 +518,17 @@ namespace FenbeVel
 
             if (dlg.ShowDialog() == true)
             {
-                var options = new JsonSerializerOptions { WriteIndented = true };
-                string jsonStr = JsonSerializer.Serialize(selectedItems, options);
-                File.WriteAllText(dlg.FileName, jsonStr);
-                AQMessageBox.ShowSuccess($"Đã xuất {selectedItems.Count} cấu hình Shared Parameter.");
+                try
+                {
+                    var options = new JsonSerializerOptions { WriteIndented = true };
+                    string jsonStr = JsonSerializer.Serialize(selectedItems, options);
+                    File.WriteAllText(dlg.FileName, jsonStr);
+                    AQMessageBox.ShowSuccess($"Đã xuất {selectedItems.Count} cấu hình Shared Parameter.");
+                }
+                catch (System.Exception ex)
+                {
+                    AQMessageBox.ShowError($"Không ghi được JSON:\n{ex.Message}");
+                }
             }
         }
 
