@@ -167,10 +167,10 @@ namespace FenbeVel
         public string GroupName { get => _groupName; set { _groupName = value; OnPropertyChanged(nameof(GroupName)); } }
 
         /// <summary>
-        /// IsNew is derived from Status, so both notify together.
+        /// IsNew and the status columns are derived from Status, so they all notify together.
         /// </summary>
         [JsonIgnore]
-        public string Status { get => _status; set { if (_status != value) { _status = value; OnPropertyChanged(nameof(Status)); OnPropertyChanged(nameof(IsNew)); } } }
+        public string Status { get => _status; set { if (_status != value) { _status = value; OnPropertyChanged(nameof(Status)); OnPropertyChanged(nameof(IsNew)); OnPropertyChanged(nameof(StatusText)); OnPropertyChanged(nameof(StatusBucket)); OnPropertyChanged(nameof(StatusGlyph)); OnPropertyChanged(nameof(StatusDetail)); } } }
         [JsonIgnore]
         public bool IsNew => _status == "New";
         [JsonIgnore]
