@@ -341,6 +341,17 @@ namespace FenbeVel
             ReloadParameterCollection(WindowParameters, BuiltInCategory.OST_Windows, true,
                 selectionIds, ref _selectedWindowParameter);
 
+            OnPropertyChanged(nameof(SelectedWallParameter));
+            OnPropertyChanged(nameof(WallParameterScopeLabel));
+            OnPropertyChanged(nameof(WallParamLabel));
+            OnPropertyChanged(nameof(SelectedDoorParameter));
+            OnPropertyChanged(nameof(DoorParameterScopeLabel));
+            OnPropertyChanged(nameof(DoorParamLabel));
+            OnPropertyChanged(nameof(SelectedWindowParameter));
+            OnPropertyChanged(nameof(WindowParameterScopeLabel));
+            OnPropertyChanged(nameof(WindowParamLabel));
+            CommandManager.InvalidateRequerySuggested();
+
             RefreshScopeInfo();
             StatusText = "Context refreshed.";
             SaveSettings();
@@ -517,7 +528,7 @@ namespace FenbeVel
             }
 
             // The field behind the property is set through ref and does not go through the setter,
-            // so no change notification or label update is raised here for the new selection.
+            // so RefreshContext raises the change notifications for the new selection.
             target.Clear();
             foreach (var o in options) target.Add(o);
 
