@@ -78,9 +78,10 @@ namespace FenbeVel
             }
 
             // Every instance in the document counts as usage, across all categories and views,
-            // including the legend components themselves.
+            // except the legend components themselves.
             var usedTypeIds = new FilteredElementCollector(doc)
                 .WhereElementIsNotElementType()
+                .WherePasses(new ExclusionFilter(allLegends.Select(x => x.Id).ToList()))
                 .Select(e => e.GetTypeId())
                 .Where(id => id != null && id != ElementId.InvalidElementId)
                 .ToHashSet();

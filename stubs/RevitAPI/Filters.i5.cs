@@ -18,6 +18,13 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => element?.Category?.Id == _categoryId;
     }
 
+    public partial class ExclusionFilter : ElementFilter
+    {
+        private readonly HashSet<ElementId> _ids;
+        public ExclusionFilter(ICollection<ElementId> ids) { _ids = new HashSet<ElementId>(ids); }
+        public override bool PassesFilter(Element element) => element != null && !_ids.Contains(element.Id);
+    }
+
     public partial class ElementMulticategoryFilter : ElementFilter
     {
         private readonly HashSet<long> _categories;
