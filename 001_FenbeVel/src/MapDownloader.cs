@@ -286,7 +286,8 @@ public static class SiteMapDownloader
                 // HttpRequestException fall through to a delay and another try.
                 if (response.StatusCode == System.Net.HttpStatusCode.NotFound) return null;  // tile không có, khỏi thử lại
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (cancel.IsCancellationRequested) { throw; }
+            catch (OperationCanceledException) { /* hết thời gian chờ, thử lại bên dưới */ }
             catch (HttpRequestException) { /* thử lại bên dưới */ }
             // The backoff grows linearly, 300, 600 and then 900 ms, and is also paid after the
             // third attempt before null is returned.
