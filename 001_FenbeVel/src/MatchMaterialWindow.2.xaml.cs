@@ -454,7 +454,7 @@ namespace FenbeVel
                 // target [X,Y] maps A to X and B to Y.
                 int count = MatchMaterialEngine.ApplyMatch(_sourceElement, selectedSourceNames, _targetElements, selectedTargetNames);
 
-                Application.Current.Dispatcher.Invoke(() =>
+                _window.Dispatcher.Invoke(() =>
                 {
                     StatusText = $"Completed: updated {count} elements.";
                     IsLoading = false;
