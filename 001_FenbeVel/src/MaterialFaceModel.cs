@@ -459,7 +459,7 @@ namespace FenbeVel
                 }
 
                 // The loop repeats picks until ESC throws OperationCanceledException. Every other
-                // exception is reported, and picking continues.
+                // exception is reported, and picking stops.
                 while (true)
                 {
                     try
@@ -582,6 +582,7 @@ namespace FenbeVel
                     catch (Exception ex)
                     {
                         Dispatch(() => StatusText = $"Error: {ex.Message}");
+                        break;
                     }
                 }
             });
