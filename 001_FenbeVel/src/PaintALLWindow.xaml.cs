@@ -34,7 +34,10 @@ namespace FenbeVel
                 return;
             }
 
-            _draggedItem = listBox.SelectedItem as PaintMaterialEntry;
+            var container = e.OriginalSource is DependencyObject source
+                ? ItemsControl.ContainerFromElement(listBox, source) as ListBoxItem
+                : null;
+            _draggedItem = container?.DataContext as PaintMaterialEntry;
         }
 
         private void ListBox_PreviewMouseMove(object sender, MouseEventArgs e)
@@ -58,9 +61,11 @@ namespace FenbeVel
                 return;
             }
 
-            // The drop target is read from the current selection, not from the element under the
-            // cursor, so a drop lands wherever the list selection sits.
-            var target = listBox.SelectedItem as PaintMaterialEntry;
+            // The drop target is the list entry under the cursor when the drop occurs.
+            var targetContainer = e.OriginalSource is DependencyObject source
+                ? ItemsControl.ContainerFromElement(listBox, source) as ListBoxItem
+                : null;
+            var target = targetContainer?.DataContext as PaintMaterialEntry;
             if (target == null || ReferenceEquals(_draggedItem, target))
             {
                 return;
