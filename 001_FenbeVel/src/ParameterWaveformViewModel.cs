@@ -359,6 +359,8 @@ namespace FenbeVel
                         ? "Length"
                         : paramNames.First();
                     OnPropertyChanged(nameof(SelectedParameter));
+                    // Rows were read with the previous parameter, so they are collected again.
+                    RefreshData();
                 }
 
                 ElementData = new ObservableCollection<ElementRow>(rows);
