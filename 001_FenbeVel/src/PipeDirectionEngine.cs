@@ -113,7 +113,7 @@ public static class PipeDirectionEngine
                 if (connectors.Length != 3) throw new InvalidOperationException("Family không phải chạc ba.");
                 // Size one run end first and read the connectors back, because resizing can
                 // regenerate the family and replace the connector objects.
-                connectors[0].Radius = source.Diameter/2; doc.Regenerate();
+                connectors.SelectMany(x => connectors.Select(y => new {x,y})).Where(du => du.x.Id != du.y.Id && du.x.CoordinateSystem.BasisZ.DotProduct(du.y.CoordinateSystem.BasisZ) < -.999).Select(dv => dv.x).First().Radius = source.Diameter/2; doc.Regenerate();
                 connectors = fitting.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Where(x => x.ConnectorType == ConnectorType.End).ToArray();
                 var pair = connectors.SelectMany(x => connectors.Select(y => new {x,y})).Where(du => du.x.Id != du.y.Id && du.x.CoordinateSystem.BasisZ.DotProduct(du.y.CoordinateSystem.BasisZ) < -.999).Select(dv => new[]{dv.x,dv.y}).First();
                 var side = connectors.First(x => x.Id != pair[0].Id && x.Id != pair[1].Id); side.Radius = branch.Diameter/2; doc.Regenerate();
