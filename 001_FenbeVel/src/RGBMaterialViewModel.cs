@@ -390,7 +390,7 @@ namespace FenbeVel
                     // BeginInvoke does not block the Revit side for each progress tick. The final
                     // results block below uses Invoke, so the cache is replaced before the
                     // callback returns.
-                    Application.Current.Dispatcher.BeginInvoke(new System.Action(() => { ProgressValue = progress; }));
+                    Application.Current.Dispatcher.BeginInvoke(new System.Action(() => { if (IsLoading) ProgressValue = progress; }));
                 });
 
                 Application.Current.Dispatcher.Invoke(new System.Action(() =>
@@ -574,6 +574,7 @@ namespace FenbeVel
             double progress = current * 100d / total;
             Application.Current.Dispatcher.BeginInvoke(new System.Action(() =>
             {
+                if (!IsLoading) return;
                 ProgressValue = progress;
                 // TargetModeText is read when the queued update runs on the UI thread, not when
                 // progress was reported.
