@@ -331,7 +331,15 @@ internal static class RoofTileEngine
 
         GenerateRoofTiles(doc, options.Face, options, result, reportProgress);
 
-        trans.Commit();
+        if (result.Errors.Any(e => e.StartsWith("TOO_MANY_TILES:", StringComparison.Ordinal)))
+        {
+            trans.RollBack();
+            result.ExistingRemovedCount = 0;
+        }
+        else
+        {
+            trans.Commit();
+        }
         sw.Stop();
         result.Elapsed = sw.Elapsed;
         return result;
@@ -422,7 +430,7 @@ internal static class RoofTileEngine
 
         int estimatedCount = cells.Count;
         // The full cell list is checked against the limit before any element is made, so an
-        // oversized job leaves the face unchanged apart from the Smart Sync delete.
+        // oversized job makes no tile and the caller rolls back the Smart Sync delete.
         if (estimatedCount > MaxTiles)
         {
             result.Errors.Add($"TOO_MANY_TILES: {estimatedCount} > {MaxTiles}. Increase tile size or decrease overlap.");
