@@ -374,10 +374,10 @@ namespace FenbeVel
                 {
                     try
                     {
-                        // The document is taken from the app passed to the callback rather than
-                        // from _uidoc, so it matches the context the callback runs in.
+                        // The document is taken from _uidoc, the document whose floors, types and
+                        // levels were collected, not from whichever document is active now.
                         var result = SlabEdgeEngine.ExecuteBatch(
-                            app.ActiveUIDocument.Document,
+                            _uidoc.Document,
                             _floorIds,
                             request);
 
