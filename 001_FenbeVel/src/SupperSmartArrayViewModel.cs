@@ -752,7 +752,9 @@ namespace FenbeVel
                                         // the Element Origin mode later in this loop has a
                                         // baseline to rotate from.
                                         if (!_baselineRotations.ContainsKey(elFound.Id))
-                                            _baselineRotations[elFound.Id] = lpCopy.Rotation;
+                                            _baselineRotations[elFound.Id] = _baselineRotations.TryGetValue(elements.First().Id, out var srcBaseline)
+                                                ? srcBaseline
+                                                : lpCopy.Rotation;
                                     }
                                     else
                                     {
