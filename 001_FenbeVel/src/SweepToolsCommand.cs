@@ -258,7 +258,7 @@ namespace FenbeVel
 
             // Parsed with the invariant culture, so the decimal separator is a dot whatever the
             // system locale.
-            if (!double.TryParse(input.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out double offsetMm))
+            if (!double.TryParse(input.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double offsetMm))
             {
                 TaskDialog.Show("FenbeVel", "Giá trị không hợp lệ. Vui lòng nhập một số (mm).");
                 return false;
