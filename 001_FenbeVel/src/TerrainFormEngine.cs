@@ -1198,11 +1198,11 @@ namespace FenbeVel
                     {
                         case SculptMode.ToTopPlane:
                             // Top Plane and Level modes blend toward a fixed absolute height.
-                            // Weight 1 reaches the plane plus value, and weight 0 gives the plane
-                            // itself, not the current surface.
-                            return planeZ + w * op.TopPlaneValueFeet;
+                            // Weight 1 reaches the plane plus value, and weight 0 keeps the
+                            // current surface.
+                            return curZ + w * (planeZ + op.TopPlaneValueFeet - curZ);
                         case SculptMode.ToLevel:
-                            return op.LevelDatumZFeet + w * op.LevelValueFeet;
+                            return curZ + w * (op.LevelDatumZFeet + op.LevelValueFeet - curZ);
                         default:
                             // Add mode moves each point relative to its own current height, so
                             // repeated clicks accumulate.
