@@ -348,13 +348,11 @@ namespace FenbeVel
             }
 
             Solid envelopeSolid = CreateEnvelopeSolid(targetInfo);
-            if (envelopeSolid == null)
-                return points;
 
             // The slab box is padded by 1000 mm so the box solid fully contains the slab's
             // thickness and edges before intersecting with the target envelope.
             BoundingBoxXYZ bbox = ExpandBoundingBox(doc.GetElement(request.SlabId)?.get_BoundingBox(null), DCQUnitUtils.MmToFeet(1000));
-            Solid slabFull = bbox != null ? CreateSolidFromBBox(bbox) : null;
+            Solid slabFull = bbox != null && envelopeSolid != null ? CreateSolidFromBBox(bbox) : null;
 
             if (slabFull != null)
             {
@@ -474,7 +472,7 @@ namespace FenbeVel
                                 // Edges that fail to append, for example because they break loop
                                 // continuity, are dropped; the area is then computed from the
                                 // edges that remain.
-                                try { curveLoop.Append(e.AsCurve()); } catch { }
+                                try { curveLoop.Append(e.AsCurveFollowingFace(face)); } catch { }
                             }
                             // A face's area is taken from its largest loop, which for a face with
                             // holes is the outer boundary.
@@ -500,7 +498,7 @@ namespace FenbeVel
                 var curveLoop = new CurveLoop();
                 foreach (Edge e in loop)
                 {
-                    try { curveLoop.Append(e.AsCurve()); } catch { }
+                    try { curveLoop.Append(e.AsCurveFollowingFace(bestPlanarFace)); } catch { }
                 }
                 // Picks the loop whose area matches the winning area to within 1e-6 sq ft, that
                 // is, the outer loop of the best face.

@@ -145,6 +145,8 @@ namespace Autodesk.Revit.DB
 
         internal Element Owner { get; set; }
         public Curve AsCurve() => _curve;
+        /// <summary>The curve runs along the first face's loop, so it is reversed for the second face.</summary>
+        public Curve AsCurveFollowingFace(Face face) => Faces.IndexOf(face) > 0 ? _curve.CreateReversed() : _curve;
         public double ApproximateLength => _curve.Length;
         public Face GetFace(int index) => index < Faces.Count ? Faces[index] : null;
         public Reference Reference => Owner == null ? null : new Reference(Owner) { GeometryObject = this };

@@ -31,6 +31,22 @@ public class ToposolidProTests
     }
 
     [Fact]
+    public void TrenchEndsReadATopFaceWhoseEdgesRunTheOtherWay()
+    {
+        // The model lists one long side before the top, so the top edge it shares is stored the
+        // side face's way round, against the top face's loop.
+        Face[] faces = Trench(30).Faces.ToArray(); // top, bottom, then the four sides
+        var sideFirst = new Solid(faces.Skip(2).Take(1).Concat(faces.Take(2)).Concat(faces.Skip(3)));
+        var request = new ToposolidProRequest { BoundaryMode = BoundaryMode.TrenchEnds, AddCornerPoints = true };
+
+        List<XYZ> points = ToposolidProEngine.CollectTrenchEndPoints(new[] { sideFirst }, request);
+
+        var expected = new[] { Turn(0, 0, 30, 0), Turn(10, 0, 30, 0), Turn(10, 2, 30, 0), Turn(0, 2, 30, 0) };
+        Assert.Equal(expected.Length, points.Count);
+        Assert.All(expected, e => Assert.Contains(points, p => Math.Abs(p.X - e.X) < 1e-6 && Math.Abs(p.Y - e.Y) < 1e-6));
+    }
+
+    [Fact]
     public void TrenchEndsWithoutCornersOrSpacingGiveNoPoints()
     {
         var request = new ToposolidProRequest { BoundaryMode = BoundaryMode.TrenchEnds, AddIntermediatePoints = true, IntermediateSpacingFeet = 0.001 };
