@@ -296,8 +296,9 @@ namespace FenbeVel
                 // This runs only after every move, because the temporary hiding must stay in force
                 // while any center is measured. It also runs before the pins are restored and
                 // before the annotation crop is written.
-                foreach (var state in viewStates)
+                for (int i = viewStates.Count - 1; i >= 0; i--)
                 {
+                    var state = viewStates[i];
                     if (!RestoreCenterView(state))
                     {
                         result.RestoreFailures++;
