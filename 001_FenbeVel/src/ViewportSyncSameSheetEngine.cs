@@ -340,7 +340,7 @@ namespace FenbeVel;
             // Both views are stripped of template, annotation crop and annotations first so box
             // centers are measured on model content only, not labels or dimensions.
             var refState = PrepareViewForCenter(refView);
-            var targetState = PrepareViewForCenter(targetView);
+            var targetState = targetView.Id.Equals(refView.Id) ? default(ViewRestoreState) : PrepareViewForCenter(targetView);
 
             try
             {

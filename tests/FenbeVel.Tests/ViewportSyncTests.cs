@@ -28,6 +28,23 @@ public class ViewportSyncTests
         return vp;
     }
 
+    /// <summary>Gives the view a template and an active annotation crop; returns the template id.</summary>
+    private static ElementId Styled(Document doc, View view)
+    {
+        view.AddParameter(new InternalDefinition { Name = "Annotation Crop", BuiltInParameter = BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE }, StorageType.Integer).Set(1);
+        view.ViewTemplateId = doc.Add(new View { Name = view.Name + " style", ViewType = view.ViewType, IsTemplate = true }).Id;
+        return view.ViewTemplateId;
+    }
+
+    /// <summary>The display the engine strips for measuring is back as it was before the run.</summary>
+    private static void AssertDisplayKept(View view, ElementId template, BuiltInCategory hiddenForMeasuring)
+    {
+        Assert.Equal(template, view.ViewTemplateId);
+        Assert.Equal(1, view.get_Parameter(BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE).AsInteger());
+        Assert.False(view.AreAnnotationCategoriesHidden);
+        Assert.False(view.GetCategoryHidden(new ElementId(hiddenForMeasuring)));
+    }
+
     [Fact]
     public void CaptureFrameReadsTheGridOverhangsOnEachSideOfTheCrop()
     {
@@ -137,6 +154,37 @@ public class ViewportSyncTests
     }
 
     [Fact]
+    public void CrossSheetSyncOfALegendOnTwoSheetsGivesTheLegendBackItsTemplateAndAnnotations()
+    {
+        var doc = new Document();
+        Viewport reference, target;
+        View legend;
+        ElementId style;
+        using (var t = new Transaction(doc, "Sheets"))
+        {
+            t.Start();
+            // The stand-in measures a viewport box only from an active crop.
+            legend = doc.Add(new View { Name = "Wall types", ViewType = ViewType.Legend });
+            legend.CropBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, -1), Max = new XYZ(10, 10, 1) };
+            legend.CropBoxActive = true;
+            style = Styled(doc, legend);
+            reference = Place(doc, legend, doc.Add(new ViewSheet { Name = "Plan 1", SheetNumber = "A101", ViewType = ViewType.DrawingSheet }), new XYZ(1, 1, 0), "1");
+            target = Place(doc, legend, doc.Add(new ViewSheet { Name = "Plan 2", SheetNumber = "A102", ViewType = ViewType.DrawingSheet }), new XYZ(2, 3, 0), "1");
+            t.Commit();
+        }
+
+        var result = ViewportSyncCrossSheetEngine.Execute(doc, new ViewportSyncCrossSheetRequest
+        {
+            ReferenceViewportIdValue = reference.Id.Value,
+            TargetViewportIdValues = new List<long> { target.Id.Value },
+        });
+
+        Assert.Equal("Committed", result.TransactionOutcome);
+        Assert.True(target.GetBoxCenter().IsAlmostEqualTo(new XYZ(1, 1, 0)));
+        AssertDisplayKept(legend, style, BuiltInCategory.OST_Grids);
+    }
+
+    [Fact]
     public void SameSheetSyncAlignsOnlyTheChosenAxisAndSkipsViewportsOnOtherSheets()
     {
         var doc = new Document();
@@ -169,6 +217,43 @@ public class ViewportSyncTests
         Assert.Equal((1, 1, 0), (result.SucceededCount, result.SkippedCount, result.FailedCount));
         Assert.True(target.GetBoxCenter().IsAlmostEqualTo(new XYZ(1, 1, 0)));
         Assert.True(elsewhere.GetBoxCenter().IsAlmostEqualTo(new XYZ(5, 5, 0)));
+    }
+
+    [Fact]
+    public void SameSheetSyncWithTheReferenceAmongTheTargetsGivesItsViewBackItsTemplateAndAnnotations()
+    {
+        var doc = new Document();
+        Viewport reference, target;
+        View refView;
+        ElementId style;
+        using (var t = new Transaction(doc, "Sheet"))
+        {
+            t.Start();
+            var sheet = doc.Add(new ViewSheet { Name = "Sections", SheetNumber = "A301", ViewType = ViewType.DrawingSheet });
+            refView = doc.Add(new ViewSection { Name = "S1", ViewType = ViewType.Section });
+            var other = doc.Add(new ViewSection { Name = "S2", ViewType = ViewType.Section });
+            foreach (View v in new[] { refView, other })
+            {
+                v.CropBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, -1), Max = new XYZ(10, 10, 1) };
+                v.CropBoxActive = true;
+            }
+            style = Styled(doc, refView);
+            reference = Place(doc, refView, sheet, new XYZ(1, 2, 0), "1");
+            target = Place(doc, other, sheet, new XYZ(3, 1, 0), "2");
+            t.Commit();
+        }
+
+        // Every viewport on the sheet is selected, the reference included.
+        var result = ViewportSyncSameSheetEngine.Execute(doc, new ViewportSyncSameSheetRequest
+        {
+            ReferenceViewportIdValue = reference.Id.Value,
+            TargetViewportIdValues = new List<long> { reference.Id.Value, target.Id.Value },
+            AlignY = true,
+        });
+
+        Assert.Equal(("Committed", 2), (result.TransactionOutcome, result.SucceededCount));
+        Assert.True(target.GetBoxCenter().IsAlmostEqualTo(new XYZ(3, 2, 0)));
+        AssertDisplayKept(refView, style, BuiltInCategory.OST_Dimensions);
     }
 
     [Fact]
