@@ -921,7 +921,8 @@ namespace FenbeVel
             // Saved settings are keyed only by family name, while on-screen rows use family and
             // type, so all types of one family share one saved weight and active flag.
             Dictionary<string, VoidToolsFamilySetting> savedFamilies = settings.Families
-                ?.ToDictionary(f => f.FamilyName, System.StringComparer.OrdinalIgnoreCase) ?? new Dictionary<string, VoidToolsFamilySetting>(System.StringComparer.OrdinalIgnoreCase);
+                ?.GroupBy(f => f.FamilyName, System.StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), System.StringComparer.OrdinalIgnoreCase) ?? new Dictionary<string, VoidToolsFamilySetting>(System.StringComparer.OrdinalIgnoreCase);
 
             Dictionary<string, VoidToolsFamilyRow> previous = Families.ToDictionary(
                 f => f.FamilyName + "|" + f.TypeName,

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Autodesk.Revit.DB;
 using static FenbeVel.Tests.ModelingTestModel;
 
@@ -92,6 +93,26 @@ public class VoidToolsTests
         Assert.Equal(1, VoidToolsEngine.Execute(doc, sync, null).Errors);
         Assert.StartsWith("Valid. 12 openings fit", VoidToolsEngine.ValidateRequest(doc, Request(wall.Id, face, symbol.Id)).Summary);
         Assert.Empty(new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)));
+    }
+
+    [Fact]
+    public void VoidFamilyWithTwoTypesStillListsBothAfterItsSettingsAreSaved()
+    {
+        var (doc, _, _, standard) = FaceModel();
+        FamilySymbol large = InTransaction(doc, () => doc.Add(new FamilySymbol { Name = "Large", Family = standard.Family, FamilyName = standard.FamilyName, Category = standard.Category }));
+        var symbols = new List<FamilySymbol> { standard, large };
+        AQSettingsManager.Reset("VoidTools");
+        try
+        {
+            var closed = Bare<VoidToolsViewModel>(("<Families>k__BackingField", new ObservableCollection<VoidToolsFamilyRow>()));
+            Call(closed, "MergeFamilyRows", symbols);
+            closed.Dispose();
+
+            var reopened = Bare<VoidToolsViewModel>(("<Families>k__BackingField", new ObservableCollection<VoidToolsFamilyRow>()));
+            Call(reopened, "MergeFamilyRows", symbols);
+            Assert.Equal(new[] { "Standard", "Large" }, reopened.Families.Select(f => f.TypeName));
+        }
+        finally { AQSettingsManager.Reset("VoidTools"); }
     }
 
     [Fact]
