@@ -424,6 +424,7 @@ namespace FenbeVel
                                 IncludeStructFloors = options.IncludeStructFloors,
                                 IncludeStructWalls = options.IncludeStructWalls
                             });
+                            captured.Sources = clashes.Select(i => i.LinkInstanceUniqueId + ":" + i.LinkUniqueId).Distinct().ToList();
                             if (clashes.Count > 0)
                             {
                                 // ApplyCuts opens its own TransactionGroup, which nests inside
