@@ -120,7 +120,7 @@ public static class AQPropertiesTypeMarkEngine
                 }
                 item.Row.ReadBackTypeMark = mark.AsString() ?? "";
                 item.Row.DuplicateFixed = duplicateMark;
-                if (item.Source.Category?.Name == "Doors" || item.Source.Category?.Name == "Windows")
+                if (item.Source.Category?.Id.Value == (long)BuiltInCategory.OST_Doors || item.Source.Category?.Id.Value == (long)BuiltInCategory.OST_Windows)
                 {
                     // Door and window kind is the prefix without trailing hyphens, for example
                     // "D-" becomes "D". The type parameter is used first, then the instance
