@@ -433,8 +433,8 @@ namespace FenbeVel
             XYZ p1 = center - axisU * radius;
             XYZ p2 = center + axisU * radius;
             // This in-plane perpendicular to axisU supplies the arc midpoints. It assumes that
-            // normal and axisU are not parallel.
-            XYZ tangent = normal.CrossProduct(axisU).Normalize();
+            // normal is perpendicular to axisU, as in the other profile shapes.
+            XYZ tangent = normal.Normalize();
 
             if (reverse)
             {
