@@ -48,19 +48,20 @@ public static class AQFamilyParameterUtils
                 }
                 break;
 
-            // Unlike the double case, element ids always replace the formatted text with the raw
-            // id, even when a formatted value was already read.
+            // Like the double case, element ids fall back to the raw id only when no formatted
+            // text came back.
             case StorageType.ElementId:
                 try
                 {
                     var id = t.AsElementId(fp);
-                    valueString = id?.ToString() ?? string.Empty;
+                    if (string.IsNullOrEmpty(valueString))
+                        valueString = id?.ToString() ?? string.Empty;
                 }
                 catch { }
                 break;
 
-            // Integers and strings also overwrite the formatted text when their read succeeds, so
-            // the formatted value survives only for doubles and for any other storage type.
+            // Integers and strings overwrite the formatted text when their read succeeds, so the
+            // formatted value survives only for doubles, element ids and any other storage type.
             case StorageType.Integer:
                 try
                 {
