@@ -196,11 +196,11 @@ namespace FenbeVel
                     double d = centroids[i].DistanceTo(pt);
                     double v = (System.Math.Cos(d * wf * 2 * System.Math.PI) + 1) * 0.5;
                     if (o.UseFalloff) v *= ComputeFalloffFactor(d, o.WavelengthFeet, o.FalloffWaves);
-                    // Contributions are averaged over attractors here, whereas the spline version
-                    // keeps the strongest.
-                    maxV += v;
+                    // The strongest contribution over attractors is kept, as in the spline
+                    // version.
+                    if (v > maxV) maxV = v;
                 }
-                factors[i] = Clamp01(maxV / o.Attractors.Count);
+                factors[i] = Clamp01(maxV);
             }
             return factors;
         }

@@ -73,6 +73,9 @@ public class PaintALLTests
         // A quarter wave is the crest and three quarters the trough of the sine.
         Assert.Equal(new[] { 1, 1, 0 }, AQPaintPatternEngine.AssignMaterials(AlongZ(0, 1, 3),
             new PaintPatternOptions { Mode = PaintPatternMode.Wavelength, WavelengthFeet = 4 }, 2));
+        // An element on one attractor takes the top band, whatever a second attractor half a wave away gives.
+        Assert.Equal(new[] { 3 }, AQPaintPatternEngine.AssignMaterials(AlongZ(0),
+            new PaintPatternOptions { Mode = PaintPatternMode.Attractor, WavelengthFeet = 8, UseFalloff = false, Attractors = { new XYZ(0, 0, 0), new XYZ(0, 0, 4) } }, 4));
         Assert.Empty(AQPaintPatternEngine.AssignMaterials(four, new PaintPatternOptions(), 0));
     }
 
