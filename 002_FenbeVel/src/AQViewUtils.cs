@@ -261,12 +261,25 @@ namespace FenbeVel
                 if (!view.CropBoxActive) view.CropBoxActive = true;
                 if (!view.CropBoxVisible) view.CropBoxVisible = true;
 
-                // Padding widens X and Y only, and Z is kept. Min (10, 20, 0) with 0.5 padding
-                // becomes (9.5, 19.5, 0). Only Min and Max are taken from bbox, not its Transform.
+                // The box corners are mapped into the view's crop coordinates first. Padding then
+                // widens X and Y only, and Z is kept. Min (10, 20, 0) with 0.5 padding becomes
+                // (9.5, 19.5, 0) in those coordinates.
+                Transform viewTf = view.CropBox.Transform;
+                Transform toView = viewTf.Inverse.Multiply(bbox.Transform);
+                XYZ lo = null, hi = null;
+                foreach (double x in new[] { bbox.Min.X, bbox.Max.X })
+                    foreach (double y in new[] { bbox.Min.Y, bbox.Max.Y })
+                        foreach (double z in new[] { bbox.Min.Z, bbox.Max.Z })
+                        {
+                            XYZ p = toView.OfPoint(new XYZ(x, y, z));
+                            lo = lo is null ? p : new XYZ(System.Math.Min(lo.X, p.X), System.Math.Min(lo.Y, p.Y), System.Math.Min(lo.Z, p.Z));
+                            hi = hi is null ? p : new XYZ(System.Math.Max(hi.X, p.X), System.Math.Max(hi.Y, p.Y), System.Math.Max(hi.Z, p.Z));
+                        }
                 BoundingBoxXYZ crop = new()
                 {
-                    Min = new XYZ(bbox.Min.X - paddingFeet, bbox.Min.Y - paddingFeet, bbox.Min.Z),
-                    Max = new XYZ(bbox.Max.X + paddingFeet, bbox.Max.Y + paddingFeet, bbox.Max.Z)
+                    Transform = viewTf,
+                    Min = new XYZ(lo.X - paddingFeet, lo.Y - paddingFeet, lo.Z),
+                    Max = new XYZ(hi.X + paddingFeet, hi.Y + paddingFeet, hi.Z)
                 };
                 view.CropBox = crop;
                 return true;
