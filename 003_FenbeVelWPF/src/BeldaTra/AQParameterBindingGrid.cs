@@ -54,11 +54,12 @@ public class AQParamItem : INotifyPropertyChanged
         IsReadOnly = param.IsReadOnly;
         StorageType = param.StorageType;
         GroupName   = GetGroupLabel(param);
-        // A definition from an external file with a non-empty GUID counts as Shared, with an empty
-        // GUID as Project; any other definition kind is treated as BuiltIn.
-        Source      = param.Definition is ExternalDefinition ed
-                      ? (ed.GUID != System.Guid.Empty ? AQParamSource.Shared : AQParamSource.Project)
-                      : AQParamSource.BuiltIn;
+        // A shared parameter counts as Shared; a non-shared internal definition that is not tied to a
+        // built-in parameter counts as Project; anything else is treated as BuiltIn.
+        Source      = param.IsShared
+                      ? AQParamSource.Shared
+                      : (param.Definition is InternalDefinition idef && idef.BuiltInParameter == BuiltInParameter.INVALID
+                         ? AQParamSource.Project : AQParamSource.BuiltIn);
         DisplayValue = GetDisplayValue(param);
         _editValue   = GetEditValue(param);
     }
