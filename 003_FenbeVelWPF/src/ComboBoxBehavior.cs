@@ -86,12 +86,14 @@ public static class ComboBoxBehavior
             cb.IsTextSearchEnabled = false;          // Tắt tìm kiếm built-in
             cb.IsSynchronizedWithCurrentItem = false;
             cb.Loaded += Cb_Loaded;
+            ItemsSourceDescriptor.AddValueChanged(cb, Cb_ItemsSourceChanged);
             cb.DropDownOpened += Cb_DropDownOpened;
             cb.DropDownClosed += Cb_DropDownClosed;   // KHỐI 2
         }
         else
         {
             cb.Loaded -= Cb_Loaded;
+            ItemsSourceDescriptor.RemoveValueChanged(cb, Cb_ItemsSourceChanged);
             cb.DropDownOpened -= Cb_DropDownOpened;
             cb.DropDownClosed -= Cb_DropDownClosed;
         }
@@ -105,16 +107,7 @@ public static class ComboBoxBehavior
         SetQuery(cb, "");
 
         // Hook vào CollectionView
-        if (cb.ItemsSource != null && !(cb.ItemsSource is ICollectionView))
-        {
-            var list = new List<object>();
-            foreach (var x in cb.ItemsSource) list.Add(x);
-            var view = new ListCollectionView(list);
-            view.Filter = o => FilterItem(cb, o);
-            // Starts with no current item so the copy does not preselect the first entry.
-            view.MoveCurrentToPosition(-1);
-            cb.ItemsSource = view;
-        }
+        WrapItemsSource(cb);
 
         // Edit de scan TextBox trong template (phải sau ApplyTemplate, đang sau Loaded nên OK)
         var tb = cb.Template?.FindName("PART_EditableTextBox", cb) as TextBox;
@@ -127,6 +120,31 @@ public static class ComboBoxBehavior
             tb.PreviewKeyUp -= Tb_KeyUp;
             tb.PreviewKeyUp += Tb_KeyUp;
         }
+    }
+
+    private static readonly DependencyPropertyDescriptor ItemsSourceDescriptor =
+        DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(ComboBox));
+
+    private static void Cb_ItemsSourceChanged(object sender, EventArgs e)
+    {
+        if (sender is ComboBox cb) WrapItemsSource(cb);
+    }
+
+    private static void WrapItemsSource(ComboBox cb)
+    {
+        if (cb.ItemsSource == null || cb.ItemsSource is ICollectionView) return;
+        var source = cb.ItemsSource as System.Collections.IList;
+        if (source == null)
+        {
+            var list = new List<object>();
+            foreach (var x in cb.ItemsSource) list.Add(x);
+            source = list;
+        }
+        var view = new ListCollectionView(source);
+        view.Filter = o => FilterItem(cb, o);
+        // Starts with no current item so the view does not preselect the first entry.
+        view.MoveCurrentToPosition(-1);
+        cb.SetCurrentValue(ItemsControl.ItemsSourceProperty, view);
     }
 
     // ============================================================
