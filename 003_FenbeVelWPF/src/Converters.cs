@@ -35,7 +35,7 @@ public class DoubleToStringConverter : IValueConverter
             string fmt = parameter as string;
             // Without a format, up to two decimals are shown with trailing zeros cut: 2.5 shows as
             // "2.5", 3.14159 as "3.14".
-            return string.IsNullOrEmpty(fmt) ? d.ToString("0.##") : d.ToString(fmt);
+            return string.IsNullOrEmpty(fmt) ? d.ToString("0.##", CultureInfo.InvariantCulture) : d.ToString(fmt, CultureInfo.InvariantCulture);
         }
         return value?.ToString() ?? string.Empty;
     }
