@@ -87,6 +87,8 @@ namespace FenbeVel.WPF.CustomControls
 
                 // Initial direction: a non-empty collection overwrites the selection, while an
                 // empty one is filled from the current selection.
+                selector.SelectionChanged -= OnSelectorSelectionChanged;
+                SetIsSubscribedToSelectionChanged(selector, false);
                 PushCollectionDataToSelectedItems(newCollection, selector);
 
                 if (!GetIsSubscribedToSelectionChanged(selector))
@@ -193,6 +195,9 @@ namespace FenbeVel.WPF.CustomControls
 
         private static void OnSelectorSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // Only selection changes of this selector itself, not ones bubbling from child controls.
+            if (!ReferenceEquals(e.OriginalSource, sender)) return;
+
             var target = GetSelectedItems((DependencyObject)sender);
             if (target == null) return;
 
