@@ -917,7 +917,16 @@ public static class WaveTileEngine
             else
                 GenerateTiles(doc, face, options, worldWave, result, reportProgress);
 
-            t.Commit();
+            // An estimate over the limit places no tile, so the Smart Sync delete is rolled back.
+            if (result.Errors.Any(e => e.StartsWith("TOO_MANY_TILES: estimated", StringComparison.Ordinal)))
+            {
+                t.RollBack();
+                result.ExistingRemovedCount = 0;
+            }
+            else
+            {
+                t.Commit();
+            }
 
             sw.Stop();
             result.Elapsed = sw.Elapsed;
