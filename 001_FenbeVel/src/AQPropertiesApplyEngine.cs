@@ -347,7 +347,7 @@ public static class AQPropertiesApplyEngine
                 // Door and window types also carry the kind and number as separate parameters. The
                 // kind is the prefix without trailing hyphens, so "D-" becomes "D"; the number
                 // uses the same two-digit form as the mark.
-                if (element.Category?.Name == "Doors" || element.Category?.Name == "Windows")
+                if (element.Category?.Id.Value == (long)BuiltInCategory.OST_Doors || element.Category?.Id.Value == (long)BuiltInCategory.OST_Windows)
                 {
                     // The type parameter is preferred and the instance parameter is the fallback.
                     // A missing or non-writable parameter is skipped silently by WriteSymbol.

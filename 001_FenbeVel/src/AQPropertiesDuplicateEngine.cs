@@ -130,9 +130,9 @@ namespace FenbeVel
                             new_mark = prefix + freeNumber.ToString("00");
                             var markParam = newType.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK); if (markParam == null || markParam.IsReadOnly || !markParam.Set(new_mark) || !string.Equals(markParam.AsString(), new_mark, StringComparison.Ordinal)) throw new InvalidOperationException("New Type Mark read-back mismatch.");
                             var host = pair.Value[0].Element;
-                            // The Doors and Windows category names are compared as literal English
-                            // strings.
-                            if (host.Category?.Name == "Doors" || host.Category?.Name == "Windows")
+                            // Doors and Windows are matched by built-in category, so a localized
+                            // session gives the same result.
+                            if (host.Category?.Id.Value == (long)BuiltInCategory.OST_Doors || host.Category?.Id.Value == (long)BuiltInCategory.OST_Windows)
                             {
                                 // The type-level parameter is preferred and the instance parameter
                                 // is the fallback. The symbol part is the prefix with trailing
