@@ -1,6 +1,6 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB faces, solids, references, ray casts), written for FenbeVel from its call sites; not Autodesk's code.
 // A PlanarFace can be a rectangle of its plane (a UV box); a line crossing a solid of planar faces
-// is found the way ray casts are (ReferenceIntersector.i12.cs).
+// is found the way ray casts are (ReferenceIntersector.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 // Stand-in for the Revit API (Autodesk.Revit.DB geometry), written for FenbeVel from its call sites; not Autodesk's code.
 // Solids here are what a model or a test gives an element: planar faces bounded by curve loops. Building
 // solids (loft, sweep, curved extrusions) and booleans are the geometry kernel's work and throw; straight-edged
-// extrusions are built in Solids.i12.cs.
+// extrusions are built in ExtrusionsAndBoxes.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
