@@ -7,18 +7,18 @@ public class KeepLevelTests
 {
     private static FamilyInstance Opening(Document doc, BuiltInCategory category, Level level, double sillMm)
     {
-        var opening = doc.Add(new FamilyInstance { Category = Issue9Model.Cat(category), LevelId = level.Id });
+        var opening = doc.Add(new FamilyInstance { Category = MaterialDoorModel.Cat(category), LevelId = level.Id });
         opening.AddParameter(new InternalDefinition { Name = "Level", BuiltInParameter = BuiltInParameter.FAMILY_LEVEL_PARAM }, StorageType.ElementId).Set(level.Id);
         if (sillMm >= 0)
-            Issue9Model.LengthMm(opening, "Sill Height", sillMm, BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
+            MaterialDoorModel.LengthMm(opening, "Sill Height", sillMm, BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM);
         return opening;
     }
 
     private static KeepLevelViewModel Run(Document doc, Level target, params ElementId[] selection)
     {
-        var vm = Issue9Vm.Create<KeepLevelViewModel>(("<SelectedElementIds>k__BackingField", selection.ToList()));
+        var vm = BareViewModel.Create<KeepLevelViewModel>(("<SelectedElementIds>k__BackingField", selection.ToList()));
         vm.SelectedLevel = target;
-        Issue9Vm.Call(vm, "Execute");
+        BareViewModel.Call(vm, "Execute");
         ExternalEvent.RunPending(new UIApplication { ActiveUIDocument = new UIDocument(doc) });
         return vm;
     }
@@ -59,7 +59,7 @@ public class KeepLevelTests
             ground = doc.Add(new Level { Name = "Ground", Elevation = 0 });
             first = doc.Add(new Level { Name = "First", Elevation = 10 });
             noSill = Opening(doc, BuiltInCategory.OST_Doors, ground, -1);
-            noLevel = doc.Add(new FamilyInstance { Category = Issue9Model.Cat(BuiltInCategory.OST_Doors) });
+            noLevel = doc.Add(new FamilyInstance { Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Doors) });
             t.Commit();
         }
 

@@ -24,10 +24,10 @@ public class LoBanAdvisorTests
         var doc = new Document();
         using var t = new Transaction(doc, "Model");
         t.Start();
-        FamilySymbol type = doc.Add(new FamilySymbol { Name = "D900", Category = Issue9Model.Cat(BuiltInCategory.OST_Doors) });
-        Issue9Model.LengthMm(type, "Width", widthMm);
-        FamilyInstance door = doc.Add(new FamilyInstance { Name = "Door", Category = Issue9Model.Cat(BuiltInCategory.OST_Doors), TypeId = type.Id });
-        FamilyInstance other = doc.Add(new FamilyInstance { Name = "Door", Category = Issue9Model.Cat(BuiltInCategory.OST_Doors), TypeId = type.Id });
+        FamilySymbol type = doc.Add(new FamilySymbol { Name = "D900", Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Doors) });
+        MaterialDoorModel.LengthMm(type, "Width", widthMm);
+        FamilyInstance door = doc.Add(new FamilyInstance { Name = "Door", Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Doors), TypeId = type.Id });
+        FamilyInstance other = doc.Add(new FamilyInstance { Name = "Door", Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Doors), TypeId = type.Id });
         t.Commit();
         return (doc, type, door, other);
     }
@@ -147,17 +147,17 @@ public class LoBanAdvisorTests
         var values = new List<double>();
         var labels = new List<string>();
         foreach (string text in new[] { "2,5", "0", "abc" })
-            Issue9Vm.CallStatic(typeof(LoBanAdvisorViewModel), "TryAddMm", text, values, labels, "Width");
+            BareViewModel.CallStatic(typeof(LoBanAdvisorViewModel), "TryAddMm", text, values, labels, "Width");
         Assert.Equal(new[] { 2.5 }, values);
 
-        Assert.Equal(" '=A1", Issue9Vm.CallStatic(typeof(LoBanAdvisorViewModel), "NeutralizeSpreadsheetFormula", " =A1"));
-        Assert.Equal("Door", Issue9Vm.CallStatic(typeof(LoBanAdvisorViewModel), "NeutralizeSpreadsheetFormula", "Door"));
+        Assert.Equal(" '=A1", BareViewModel.CallStatic(typeof(LoBanAdvisorViewModel), "NeutralizeSpreadsheetFormula", " =A1"));
+        Assert.Equal("Door", BareViewModel.CallStatic(typeof(LoBanAdvisorViewModel), "NeutralizeSpreadsheetFormula", "Door"));
 
         var a = new LoBanAdvisorApplyRow { ElementIdValue = 1, Measurement = "Width", TargetMm = 2023 };
         var b = new LoBanAdvisorApplyRow { ElementIdValue = 2, Measurement = "Width", TargetMm = 2023 };
         string Fingerprint(params LoBanAdvisorApplyRow[] rows) =>
-            (string)Issue9Vm.CallStatic(typeof(LoBanAdvisorViewModel), "BuildApplyFingerprint", rows.ToList(), true, 0);
+            (string)BareViewModel.CallStatic(typeof(LoBanAdvisorViewModel), "BuildApplyFingerprint", rows.ToList(), true, 0);
         Assert.Equal(Fingerprint(a, b), Fingerprint(b, a));
-        Assert.NotEqual(Fingerprint(a, b), (string)Issue9Vm.CallStatic(typeof(LoBanAdvisorViewModel), "BuildApplyFingerprint", new List<LoBanAdvisorApplyRow> { a, b }, false, 0));
+        Assert.NotEqual(Fingerprint(a, b), (string)BareViewModel.CallStatic(typeof(LoBanAdvisorViewModel), "BuildApplyFingerprint", new List<LoBanAdvisorApplyRow> { a, b }, false, 0));
     }
 }

@@ -10,14 +10,14 @@ public class MatchMaterialTests
         var doc = new Document();
         using var t = new Transaction(doc, "Model");
         t.Start();
-        Material oak = Issue9Model.Mat(doc, "Oak"), steel = Issue9Model.Mat(doc, "Steel");
-        FamilySymbol targetType = doc.Add(new FamilySymbol { Name = "D2", Category = Issue9Model.Cat(BuiltInCategory.OST_Doors) });
-        Issue9Model.MaterialParam(targetType, "Door Panel", ElementId.InvalidElementId);
-        FamilyInstance source = doc.Add(new FamilyInstance { Category = Issue9Model.Cat(BuiltInCategory.OST_Doors) });
-        Issue9Model.MaterialParam(source, "Frame Material", oak.Id);
-        Issue9Model.MaterialParam(source, "Panel Material", steel.Id);
-        FamilyInstance target = doc.Add(new FamilyInstance { Category = Issue9Model.Cat(BuiltInCategory.OST_Doors), TypeId = targetType.Id });
-        Issue9Model.MaterialParam(target, "Door Frame", ElementId.InvalidElementId);
+        Material oak = MaterialDoorModel.Mat(doc, "Oak"), steel = MaterialDoorModel.Mat(doc, "Steel");
+        FamilySymbol targetType = doc.Add(new FamilySymbol { Name = "D2", Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Doors) });
+        MaterialDoorModel.MaterialParam(targetType, "Door Panel", ElementId.InvalidElementId);
+        FamilyInstance source = doc.Add(new FamilyInstance { Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Doors) });
+        MaterialDoorModel.MaterialParam(source, "Frame Material", oak.Id);
+        MaterialDoorModel.MaterialParam(source, "Panel Material", steel.Id);
+        FamilyInstance target = doc.Add(new FamilyInstance { Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Doors), TypeId = targetType.Id });
+        MaterialDoorModel.MaterialParam(target, "Door Frame", ElementId.InvalidElementId);
         t.Commit();
         return (doc, source, target, oak, steel);
     }
@@ -43,7 +43,7 @@ public class MatchMaterialTests
         using (var t = new Transaction(doc, "Model"))
         {
             t.Start();
-            Issue9Model.MaterialParam(source, "Glass Material", ElementId.InvalidElementId);
+            MaterialDoorModel.MaterialParam(source, "Glass Material", ElementId.InvalidElementId);
             target.LookupParameter("Door Frame").IsReadOnly = true;
             t.Commit();
         }
@@ -61,7 +61,7 @@ public class MatchMaterialTests
         var (_, source, target, oak, _) = Doors();
         MaterialParamItem sourceRow = MatchMaterialEngine.GetMaterialParameters(source).First();
         MaterialParamItem targetRow = MatchMaterialEngine.GetMaterialParameters(target).First(p => p.Name == "Door Frame");
-        var vm = Issue9Vm.Create<MatchMaterialViewModel>(
+        var vm = BareViewModel.Create<MatchMaterialViewModel>(
             ("_sourceParams", new ObservableCollection<MaterialParamItem> { sourceRow }),
             ("_targetParams", new ObservableCollection<MaterialParamItem> { targetRow }));
         var changed = new List<string>();
@@ -69,7 +69,7 @@ public class MatchMaterialTests
         Assert.Equal("<None>", targetRow.MaterialName);
 
         MatchMaterialEngine.ApplyMatch(source, new List<string> { "Frame Material" }, new List<Element> { target }, new List<string> { "Door Frame" });
-        Issue9Vm.Call(vm, "RefreshUIValues");
+        BareViewModel.Call(vm, "RefreshUIValues");
 
         Assert.Equal(oak.Name, targetRow.MaterialName);
         Assert.Contains(nameof(MaterialParamItem.MaterialName), changed);

@@ -6,7 +6,7 @@ namespace FenbeVel.Tests;
 public class MaterialFaceTests
 {
     private static ElementId FaceMaterial(Document doc, ElementId host, Face face, Element elem) =>
-        (ElementId)Issue9Vm.CallStatic(typeof(MaterialFaceModel), "FaceMaterialId", doc, host, face, elem);
+        (ElementId)BareViewModel.CallStatic(typeof(MaterialFaceModel), "FaceMaterialId", doc, host, face, elem);
 
     [Fact]
     public void APickedFaceShowsItsMaterialAndThenThePaintedOne()
@@ -14,11 +14,11 @@ public class MaterialFaceTests
         var doc = new Document();
         using var t = new Transaction(doc, "Model");
         t.Start();
-        Material concrete = Issue9Model.Mat(doc, "Concrete"), paint = Issue9Model.Mat(doc, "Red Paint");
-        Wall wall = doc.Add(new Wall { Category = Issue9Model.Cat(BuiltInCategory.OST_Walls) });
-        PlanarFace face = Issue9Model.OneFace(wall, concrete.Id);
+        Material concrete = MaterialDoorModel.Mat(doc, "Concrete"), paint = MaterialDoorModel.Mat(doc, "Red Paint");
+        Wall wall = doc.Add(new Wall { Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Walls) });
+        PlanarFace face = MaterialDoorModel.OneFace(wall, concrete.Id);
 
-        var (hostId, picked) = ((ElementId, Face))Issue9Vm.CallStatic(typeof(MaterialFaceModel), "ResolveFace", doc, wall, face.Reference, null);
+        var (hostId, picked) = ((ElementId, Face))BareViewModel.CallStatic(typeof(MaterialFaceModel), "ResolveFace", doc, wall, face.Reference, null);
         Assert.Equal(wall.Id, hostId);
         Assert.Same(face, picked);
         Assert.Equal(concrete.Id, FaceMaterial(doc, hostId, picked, wall));
@@ -34,14 +34,14 @@ public class MaterialFaceTests
         var doc = new Document();
         using var t = new Transaction(doc, "Model");
         t.Start();
-        Material byCategory = Issue9Model.Mat(doc, "Default Wall");
+        Material byCategory = MaterialDoorModel.Mat(doc, "Default Wall");
         var category = new Category(new ElementId(-2000011), "Walls") { Material = byCategory };
         Wall wall = doc.Add(new Wall { Category = category });
-        PlanarFace face = Issue9Model.OneFace(wall);
+        PlanarFace face = MaterialDoorModel.OneFace(wall);
         t.Commit();
 
         Assert.Equal(byCategory.Id, FaceMaterial(doc, wall.Id, face, wall));
-        var (hostId, picked) = ((ElementId, Face))Issue9Vm.CallStatic(typeof(MaterialFaceModel), "ResolveFace", doc, wall, new Reference(wall), null);
+        var (hostId, picked) = ((ElementId, Face))BareViewModel.CallStatic(typeof(MaterialFaceModel), "ResolveFace", doc, wall, new Reference(wall), null);
         Assert.Equal(ElementId.InvalidElementId, hostId);
         Assert.Null(picked);
     }
@@ -56,15 +56,15 @@ public class MaterialFaceTests
             var doc = new Document();
             using var t = new Transaction(doc, "Model");
             t.Start();
-            Material glass = Issue9Model.Mat(doc, "Glass");
-            Parameter thickness = Issue9Model.LengthMm(glass, "Thickness", 2.5);
-            var vm = Issue9Vm.Create<MaterialFaceModel>();
+            Material glass = MaterialDoorModel.Mat(doc, "Glass");
+            Parameter thickness = MaterialDoorModel.LengthMm(glass, "Thickness", 2.5);
+            var vm = BareViewModel.Create<MaterialFaceModel>();
 
-            string shown = (string)Issue9Vm.Call(vm, "GetParameterValueString", thickness);
+            string shown = (string)BareViewModel.Call(vm, "GetParameterValueString", thickness);
             Assert.Equal("2.5", shown);
-            Issue9Vm.Call(vm, "SetParameterValue", thickness, "4.25");
+            BareViewModel.Call(vm, "SetParameterValue", thickness, "4.25");
             Assert.Equal(4.25, thickness.AsDouble() * 304.8, 6);
-            Issue9Vm.Call(vm, "SetParameterValue", thickness, shown);
+            BareViewModel.Call(vm, "SetParameterValue", thickness, shown);
             Assert.Equal(2.5, thickness.AsDouble() * 304.8, 6);
             t.Commit();
         }
@@ -80,8 +80,8 @@ public class MaterialFaceTests
         var doc = new Document();
         using var t = new Transaction(doc, "Model");
         t.Start();
-        Issue9Model.Mat(doc, "Steel");
-        Issue9Model.Mat(doc, "steel 2");
+        MaterialDoorModel.Mat(doc, "Steel");
+        MaterialDoorModel.Mat(doc, "steel 2");
         t.Commit();
 
         Assert.Equal("Steel 3", MaterialFaceEngine.GetUniqueName(doc, "Steel"));

@@ -36,14 +36,14 @@ public class PaintALLTests
         var doc = new Document();
         using var t = new Transaction(doc, "Model");
         t.Start();
-        Material red = Issue9Model.Mat(doc, "Red"), blue = Issue9Model.Mat(doc, "Blue");
+        Material red = MaterialDoorModel.Mat(doc, "Red"), blue = MaterialDoorModel.Mat(doc, "Blue");
         var walls = new List<Wall>();
         var faces = new List<PlanarFace>();
         for (int i = 3; i >= 0; i--)
         {
-            Wall wall = doc.Add(new Wall { Category = Issue9Model.Cat(BuiltInCategory.OST_Walls), BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, i), Max = new XYZ(1, 1, i + 1) } });
+            Wall wall = doc.Add(new Wall { Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Walls), BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, i), Max = new XYZ(1, 1, i + 1) } });
             walls.Add(wall);
-            faces.Add(Issue9Model.OneFace(wall));
+            faces.Add(MaterialDoorModel.OneFace(wall));
         }
         var palette = new List<ElementId> { red.Id, blue.Id };
 
@@ -131,7 +131,7 @@ public class PaintALLTests
         var doc = new Document();
         using var t = new Transaction(doc, "Model");
         t.Start();
-        Material red = Issue9Model.Mat(doc, "Red"), blue = Issue9Model.Mat(doc, "Blue");
+        Material red = MaterialDoorModel.Mat(doc, "Red"), blue = MaterialDoorModel.Mat(doc, "Blue");
         t.Commit();
         var palette = new ObservableCollection<PaintMaterialEntry> { new PaintMaterialEntry { Material = red } };
         PaintALLViewModel vm = ViewModel(doc, palette);

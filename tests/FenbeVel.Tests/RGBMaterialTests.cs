@@ -14,7 +14,7 @@ public class RGBMaterialTests
             t.Start();
             foreach (string name in new[] { "C", "A", "B" })
             {
-                Material m = Issue9Model.Mat(doc, name);
+                Material m = MaterialDoorModel.Mat(doc, name);
                 m.UseRenderAppearanceForShading = true;
                 ids.Add(m.Id);
             }
@@ -40,7 +40,7 @@ public class RGBMaterialTests
         using (var t = new Transaction(doc, "Model"))
         {
             t.Start();
-            m = Issue9Model.Mat(doc, "Tile");
+            m = MaterialDoorModel.Mat(doc, "Tile");
             t.Commit();
         }
 
@@ -61,18 +61,18 @@ public class RGBMaterialTests
         using (var t = new Transaction(doc, "Model"))
         {
             t.Start();
-            brick = Issue9Model.Mat(doc, "Brick"); paint = Issue9Model.Mat(doc, "Paint"); oak = Issue9Model.Mat(doc, "Oak");
+            brick = MaterialDoorModel.Mat(doc, "Brick"); paint = MaterialDoorModel.Mat(doc, "Paint"); oak = MaterialDoorModel.Mat(doc, "Oak");
             for (int i = 0; i < 2; i++)
             {
-                Wall wall = doc.Add(new Wall { Category = Issue9Model.Cat(BuiltInCategory.OST_Walls) });
-                PlanarFace face = Issue9Model.OneFace(wall, brick.Id);
+                Wall wall = doc.Add(new Wall { Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Walls) });
+                PlanarFace face = MaterialDoorModel.OneFace(wall, brick.Id);
                 if (i == 0) doc.Paint(wall.Id, face, paint.Id);
             }
-            Issue9Model.OneFace(doc.Add(new Floor { Category = Issue9Model.Cat(BuiltInCategory.OST_Floors) }), oak.Id);
+            MaterialDoorModel.OneFace(doc.Add(new Floor { Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Floors) }), oak.Id);
             t.Commit();
         }
 
-        IList<RGBMaterialInfo> used = RGBMaterialEngine.CollectUsedMaterials(doc, new HashSet<ElementId> { Issue9Model.Cat(BuiltInCategory.OST_Walls).Id }, true, false, false);
+        IList<RGBMaterialInfo> used = RGBMaterialEngine.CollectUsedMaterials(doc, new HashSet<ElementId> { MaterialDoorModel.Cat(BuiltInCategory.OST_Walls).Id }, true, false, false);
 
         Assert.Equal(new[] { ("Brick", 2), ("Paint", 1) }, used.Select(u => (u.Name, u.ElementCount)));
         Assert.Equal("Sh: RGB(127, 127, 127)", used[0].CurrentRgb);

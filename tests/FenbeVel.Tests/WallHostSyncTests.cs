@@ -6,13 +6,13 @@ public class WallHostSyncTests
 {
     private static Wall WallWith(Document doc, string fireRating)
     {
-        Wall wall = doc.Add(new Wall { Category = Issue9Model.Cat(BuiltInCategory.OST_Walls) });
-        Issue9Model.Text(wall, "Fire Rating", fireRating);
+        Wall wall = doc.Add(new Wall { Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Walls) });
+        MaterialDoorModel.Text(wall, "Fire Rating", fireRating);
         return wall;
     }
 
     private static FamilyInstance Hosted(Document doc, Wall wall, BuiltInCategory category, ElementId typeId = null) =>
-        doc.Add(new FamilyInstance { Category = Issue9Model.Cat(category), Host = wall, TypeId = typeId ?? ElementId.InvalidElementId });
+        doc.Add(new FamilyInstance { Category = MaterialDoorModel.Cat(category), Host = wall, TypeId = typeId ?? ElementId.InvalidElementId });
 
     private static WallHostSyncRequest Request(ScanScope scope, WallHostParameterOption door, WallHostParameterOption window, params WallHostSyncCondition[] conditions) => new()
     {
@@ -36,8 +36,8 @@ public class WallHostSyncTests
             t.Start();
             onRated = Hosted(doc, WallWith(doc, "EI60"), BuiltInCategory.OST_Windows);
             onOther = Hosted(doc, WallWith(doc, "EI30"), BuiltInCategory.OST_Windows);
-            Issue9Model.Text(onRated, "Glazing", "Clear");
-            Issue9Model.Text(onOther, "Glazing", "Clear");
+            MaterialDoorModel.Text(onRated, "Glazing", "Clear");
+            MaterialDoorModel.Text(onOther, "Glazing", "Clear");
             t.Commit();
         }
         var request = Request(ScanScope.AllDocument, null, new WallHostParameterOption { Name = "Glazing", StorageType = StorageType.String },
@@ -64,7 +64,7 @@ public class WallHostSyncTests
         {
             t.Start();
             wall = WallWith(doc, "60");
-            doorType = doc.Add(new FamilySymbol { Name = "D1", Category = Issue9Model.Cat(BuiltInCategory.OST_Doors) });
+            doorType = doc.Add(new FamilySymbol { Name = "D1", Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Doors) });
             doorType.AddParameter(new InternalDefinition { Name = "Rating" }, StorageType.Integer).Set(0);
             Hosted(doc, wall, BuiltInCategory.OST_Doors, doorType.Id);
             Hosted(doc, wall, BuiltInCategory.OST_Doors, doorType.Id);
@@ -112,13 +112,13 @@ public class WallHostSyncTests
         {
             t.Start();
             wall = WallWith(doc, "EI60");
-            FamilySymbol type = doc.Add(new FamilySymbol { Name = "W1", Category = Issue9Model.Cat(BuiltInCategory.OST_Windows) });
-            Issue9Model.Text(type, "Glazing", "Clear");
+            FamilySymbol type = doc.Add(new FamilySymbol { Name = "W1", Category = MaterialDoorModel.Cat(BuiltInCategory.OST_Windows) });
+            MaterialDoorModel.Text(type, "Glazing", "Clear");
             FamilyInstance window = Hosted(doc, wall, BuiltInCategory.OST_Windows, type.Id);
-            Issue9Model.Text(window, "Mark", "W-1");
-            Issue9Model.Text(window, "Tag", "x").IsReadOnly = true;
-            Issue9Model.MaterialParam(window, "Frame", ElementId.InvalidElementId);
-            Issue9Model.Text(Hosted(doc, WallWith(doc, "EI30"), BuiltInCategory.OST_Windows), "Other", "y");
+            MaterialDoorModel.Text(window, "Mark", "W-1");
+            MaterialDoorModel.Text(window, "Tag", "x").IsReadOnly = true;
+            MaterialDoorModel.MaterialParam(window, "Frame", ElementId.InvalidElementId);
+            MaterialDoorModel.Text(Hosted(doc, WallWith(doc, "EI30"), BuiltInCategory.OST_Windows), "Other", "y");
             t.Commit();
         }
 
