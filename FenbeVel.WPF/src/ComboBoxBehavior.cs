@@ -88,7 +88,7 @@ public static class ComboBoxBehavior
             cb.Loaded += Cb_Loaded;
             ItemsSourceDescriptor.AddValueChanged(cb, Cb_ItemsSourceChanged);
             cb.DropDownOpened += Cb_DropDownOpened;
-            cb.DropDownClosed += Cb_DropDownClosed;   // KHỐI 2
+            cb.DropDownClosed += Cb_DropDownClosed;
         }
         else
         {

@@ -320,7 +320,7 @@ namespace FenbeVel
             LoadData();
         }
 
-        // T7 Phase 12.1: persist export settings across sessions. Document-dependent
+        // Persist export settings across sessions. Document-dependent
         // state (sheets, collections, saved sets) re-reads from the doc.
         private void LoadSettings()
         {
@@ -370,7 +370,7 @@ namespace FenbeVel
                 im.NonShadedViewsFormat    = s.ImgNonShadedViewsFormat;
                 im.RasterImageQuality      = s.ImgRasterImageQuality;
 
-                // T7 Phase 12.2: rebuild the shared Custom File Name rule.
+                // Rebuild the shared Custom File Name rule.
                 NamingTokens.Clear();
                 if (s.NamingTokens is { Count: > 0 })
                 {
@@ -448,7 +448,7 @@ namespace FenbeVel
                     ImgRasterImageQuality    = im.RasterImageQuality,
                 };
 
-                // T7 Phase 12.2: persist Custom File Name rule.
+                // Persist Custom File Name rule.
                 s.NamingUseSameNameSuffix = FormatSettings.UseSameNameSuffix;
 
                 s.PdfCombinedUseSameNameSuffix = p.CombinedUseSameNameSuffix;
@@ -1266,7 +1266,7 @@ namespace FenbeVel
                 TargetFolder = dialog.SelectedPath;
         }
 
-        // ─── T7 Phase 12.4 — per-set print order ───────────────────────────────
+        // ─── Per-set print order ───────────────────────────────────────────────
         /// <summary>Drag-to-reorder dialog for the selected set, saved as the set's
         /// page order via SheetOrderEngine.</summary>
         private void OpenPrintOrderDialog()

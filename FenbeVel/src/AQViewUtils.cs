@@ -146,7 +146,7 @@ namespace FenbeVel
 
         public static bool DetachTemplate(View view) => ApplyTemplate(view, ElementId.InvalidElementId);
 
-        /// <summary>Tính năng #10 - chép template từ source sang target.</summary>
+        /// <summary>Chép template từ source sang target.</summary>
         public static bool CopyTemplate(View source, View target)
         {
             if (source is null || target is null) return false;
@@ -227,7 +227,7 @@ namespace FenbeVel
         {
             if (view is null) return false;
 
-            // Tính năng #18: chỉ thao tác khi thực sự cần
+            // Chỉ thao tác khi thực sự cần
             if (active && view.CropBoxActive && view.CropBoxVisible) return false;
             // A false return here also means nothing needed changing, as with the
             // enabled-and-visible check above.

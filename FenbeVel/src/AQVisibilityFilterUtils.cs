@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 namespace FenbeVel
 {
     /// <summary>
-    /// Tính năng #15: Quản lý Visibility Filter (parameter filter cảnh báo).
+    /// Quản lý Visibility Filter (parameter filter cảnh báo).
     /// Tối ưu BL: 1 filter "OFF_<paramName>" duy nhất trên project, áp dụng/unset ở view.
     /// </summary>
     public static class AQVisibilityFilterUtils
