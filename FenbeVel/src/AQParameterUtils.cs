@@ -375,7 +375,7 @@ namespace FenbeVel
                 try
                 {
                     Binding binding = isInstance
-                        ? (Binding)doc.Application.Create.NewInstanceBinding(catSet)
+                        ? doc.Application.Create.NewInstanceBinding(catSet)
                         : doc.Application.Create.NewTypeBinding(catSet);
                     // Insert returns false if the definition is already bound; that result is
                     // discarded.

@@ -281,7 +281,7 @@ namespace FenbeVel
 			Override = new AQPresCategoryOverride {
 				ProjLineWeight = 1, ProjLineColor = Hex(p.GlazingLine), SurfaceFillColor = Hex(p.GlazingFill),
 				// Fill kính mờ nhẹ (bỏ qua nếu palette không định nghĩa màu fill)
-				SurfaceTransparency = p.GlazingFill != null ? 30 : (int?)null
+				SurfaceTransparency = p.GlazingFill != null ? 30 : null
 			}
 		};
 		var planting = new AQPresFilterDef {

@@ -176,7 +176,7 @@ namespace FenbeVel
                 if (rules.Count > 0)
                     elementFilter = rules.Count == 1
                         ? rules[0]
-                        : (ElementFilter)new LogicalOrFilter(rules);
+                        : new LogicalOrFilter(rules);
             }
 
             var existing = new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement))

@@ -429,8 +429,8 @@ namespace FenbeVel
                         LayerIndex = i,
                         ExpectedMaterialIdValue = layer.OriginalMaterialId?.Value ?? ElementId.InvalidElementId.Value,
                         ExpectedThicknessMm = layer.OriginalThickness,
-                        MaterialIdValue = material ? layer.SelectedMaterialId.Value : (long?)null,
-                        ThicknessMm = thickness ? layer.Thickness : (double?)null,
+                        MaterialIdValue = material ? layer.SelectedMaterialId.Value : null,
+                        ThicknessMm = thickness ? layer.Thickness : null,
                     });
                 }
             }

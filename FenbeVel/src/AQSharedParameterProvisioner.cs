@@ -247,8 +247,8 @@ namespace FenbeVel
                 var mergedCategories = MergeCategories(doc, existingBinding.Categories, newCategories);
 
                 ElementBinding updatedBinding = !isInstance
-                    ? (ElementBinding)doc.Application.Create.NewTypeBinding(mergedCategories)
-                    : (ElementBinding)doc.Application.Create.NewInstanceBinding(mergedCategories);
+                    ? doc.Application.Create.NewTypeBinding(mergedCategories)
+                    : doc.Application.Create.NewInstanceBinding(mergedCategories);
 
                 // ReInsert receives the definition found in the document rather than the external
                 // one passed in, so the existing bound parameter is updated instead of a second
@@ -269,8 +269,8 @@ namespace FenbeVel
             }
 
             ElementBinding binding = !isInstance
-                ? (ElementBinding)doc.Application.Create.NewTypeBinding(newCategories)
-                : (ElementBinding)doc.Application.Create.NewInstanceBinding(newCategories);
+                ? doc.Application.Create.NewTypeBinding(newCategories)
+                : doc.Application.Create.NewInstanceBinding(newCategories);
 
             var inserted = doc.ParameterBindings.Insert(
                 definition,

@@ -155,8 +155,7 @@ namespace FenbeVel
                 var forgeType = DataTypeToForgeTypeId(dataTypeLabel);
 
                 var opts = new ExternalDefinitionCreationOptions(paramName, forgeType);
-                var def = group.Definitions.Create(opts) as ExternalDefinition;
-                return def;
+                return group.Definitions.Create(opts) as ExternalDefinition;
             }
             catch { return null; }
         }

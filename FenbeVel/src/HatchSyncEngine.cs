@@ -609,7 +609,7 @@ namespace FenbeVel
             int value = param.AsInteger();
             // Zero or negative weights are treated as unset, so no line weight is pushed to
             // filters.
-            return value <= 0 ? (int?)null : value;
+            return value <= 0 ? null : value;
         }
 
         private static int ApplyLegendStyleToFilterInViews(

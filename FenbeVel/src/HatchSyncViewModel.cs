@@ -494,7 +494,7 @@ namespace FenbeVel
         {
             if (string.IsNullOrEmpty(value) || value == "Sync from Legend")
                 return null;
-            return int.TryParse(value, out var v) ? v : (int?)null;
+            return int.TryParse(value, out var v) ? v : null;
         }
 
         private bool _scopeActiveView = true;
@@ -1294,7 +1294,7 @@ namespace FenbeVel
                         }
                         createResult = HatchSyncEngine.CreateTypeMarkFilters(doc, selectedRows,
                             TypeFilterRuleParameter, TypeFilterOperator,
-                            AddCreatedFiltersToActiveView ? (View)app.ActiveUIDocument.ActiveView : null);
+                            AddCreatedFiltersToActiveView ? app.ActiveUIDocument.ActiveView : null);
                     });
 
                     Application.Current.Dispatcher.Invoke(() =>
@@ -1449,7 +1449,7 @@ namespace FenbeVel
                 {
                     var uidoc = app.ActiveUIDocument;
                     var doc = uidoc.Document;
-                    var view = uidoc.ActiveView as View;
+                    var view = uidoc.ActiveView;
 
                     if (view?.ViewType != ViewType.Legend)
                     {
@@ -1698,7 +1698,7 @@ namespace FenbeVel
                 try
                 {
                     var doc = app.ActiveUIDocument.Document;
-                    var view = (View)app.ActiveUIDocument.ActiveView;
+                    var view = app.ActiveUIDocument.ActiveView;
                     // Under active-view scope, SyncAll scans only the active legend's regions. A
                     // non-legend view would find nothing, so the command stops before opening a
                     // transaction.
@@ -1794,7 +1794,7 @@ namespace FenbeVel
                 try
                 {
                     var doc = app.ActiveUIDocument.Document;
-                    var view = (View)app.ActiveUIDocument.ActiveView;
+                    var view = app.ActiveUIDocument.ActiveView;
                     int ok = 0, fail = 0;
 
                     AQTransactionUtils.Run(doc, "HatchSync — Sync Selected", () =>
@@ -1859,7 +1859,7 @@ namespace FenbeVel
                 try
                 {
                     var doc = app.ActiveUIDocument.Document;
-                    var view = (View)app.ActiveUIDocument.ActiveView;
+                    var view = app.ActiveUIDocument.ActiveView;
                     var filterIds = selected.Select(r => r.FilterId).ToList();
 
                     int added = 0;
@@ -2050,7 +2050,7 @@ namespace FenbeVel
                 try
                 {
                     var doc = app.ActiveUIDocument.Document;
-                    var view = (View)app.ActiveUIDocument.ActiveView;
+                    var view = app.ActiveUIDocument.ActiveView;
                     var filterIds = selected.Select(r => r.FilterId).ToList();
 
                     int removed = 0;

@@ -2147,7 +2147,7 @@ public class RoofTrussViewModel : RevitViewModelBase, IDisposable
                     {
                         string ref1 = f1.Reference != null ? f1.Reference.ConvertToStableRepresentation(doc) : $"AQB_FALLBACK_{elem.Id.Value}_{Math.Round(f1.Origin.X, 3)}_{Math.Round(f1.Origin.Y, 3)}";
                         string ref2 = f2.Reference != null ? f2.Reference.ConvertToStableRepresentation(doc) : $"AQB_FALLBACK_{elem.Id.Value}_{Math.Round(f2.Origin.X, 3)}_{Math.Round(f2.Origin.Y, 3)}";
-                        result.Add((f1 as Face, transform, ref1, f2 as Face, transform, ref2));
+                        result.Add((f1, transform, ref1, f2, transform, ref2));
                     }
                 }
             }

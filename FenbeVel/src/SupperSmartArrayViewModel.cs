@@ -550,10 +550,10 @@ namespace FenbeVel
 
             if (tab.IsFlipped) normal = -normal;
 
-            double minOffRaw = tab.MinOffset / 304.8;
-            double maxOffRaw = tab.MaxOffset / 304.8;
+            double minOffRaw = tab.MinOffset / FtToMm;
+            double maxOffRaw = tab.MaxOffset / FtToMm;
             double waveOff = AQWaveformCalculator.Evaluate(tab.SelectedWaveform, distRatio, tab.FactorValue, minOffRaw, maxOffRaw);
-            return basePt + normal * (waveOff + tab.BaseOffset / 304.8);
+            return basePt + normal * (waveOff + tab.BaseOffset / FtToMm);
         }
 
         private void ApplyRotation(ElementId id, double tParam, double distRatio, WaveformTabVM tab)
@@ -957,7 +957,7 @@ namespace FenbeVel
                                 // Subtracting the host level turns it into a value relative to
                                 // that level. For example, with a datum of 0, an offset of 600 mm
                                 // and a host at 3000 mm, the result is -2.4 mm/304.8 ft relative.
-                                double newElev = datumFt + offsetMm / 304.8; // ft
+                                double newElev = datumFt + offsetMm / FtToMm; // ft
 
                                 double baseElev = ResolveLevelElevation(el, datumFt);
                                 double targetVal = newElev - baseElev;

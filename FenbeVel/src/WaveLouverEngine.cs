@@ -1157,8 +1157,7 @@ namespace FenbeVel
             double u = Math.Max(0.0, Math.Min(1.0, distance / radius));
             // This is one minus smoothstep. Its slope is zero at both ends, so the dome meets the
             // flat area outside the radius without a crease.
-            double smooth = 1.0 - (u * u * (3.0 - 2.0 * u));
-            return smooth;
+            return 1.0 - (u * u * (3.0 - 2.0 * u));
         }
 
         /// <summary>

@@ -40,8 +40,8 @@ namespace Autodesk.Revit.DB
 
         public string Name { get; }
         public bool HasValue(FamilyParameter familyParameter) => Values.ContainsKey(familyParameter);
-        public double? AsDouble(FamilyParameter familyParameter) => Values.TryGetValue(familyParameter, out object v) && v is double d ? d : (double?)null;
-        public int? AsInteger(FamilyParameter familyParameter) => Values.TryGetValue(familyParameter, out object v) && v is int n ? n : (int?)null;
+        public double? AsDouble(FamilyParameter familyParameter) => Values.TryGetValue(familyParameter, out object v) && v is double d ? d : null;
+        public int? AsInteger(FamilyParameter familyParameter) => Values.TryGetValue(familyParameter, out object v) && v is int n ? n : null;
         public string AsString(FamilyParameter familyParameter) => Values.TryGetValue(familyParameter, out object v) ? v as string : null;
     }
 
