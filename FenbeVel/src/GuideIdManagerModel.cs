@@ -432,7 +432,7 @@ namespace FenbeVel
                     linkedAnnos.Count == 0)
                 {
                     // Try to find an anno with a DIFFERENT GuideID whose position still matches — report as mismatch rather than plain unlinked.
-                    if (TryFindNearestGuideIdMismatch(doc, legend, scopedAnnos, selectedFamilyIds, out Element? mismatchAnno, out string currentGuideId))
+                    if (TryFindNearestGuideIdMismatch(doc, legend, scopedAnnos, allLegendById, selectedFamilyIds, out Element? mismatchAnno, out string currentGuideId))
                     {
                         ReadAnnotationLabel(mismatchAnno!, out string mf, out string mt);
                         rows.Add(new GuideIdPairItem
@@ -769,13 +769,15 @@ namespace FenbeVel
             return selectedFamilyIds.Contains(famId);
         }
 
-        // Searches for a nearby annotation whose GuideID points to something different
-        // (so it cannot be matched to this legend). Uses the same score as auto-attach to
-        // decide if an anno is plausibly intended for this legend.
+        // Searches for a nearby annotation whose GuideID points to no legend in the project
+        // (so it cannot be matched to this legend); one linked to another legend is reported
+        // under that legend. Uses the same score as auto-attach to decide if an anno is
+        // plausibly intended for this legend.
         private static bool TryFindNearestGuideIdMismatch(
             Document doc,
             Element legend,
             IReadOnlyList<Element> scopedAnnos,
+            IReadOnlyDictionary<string, Element> allLegendById,
             ISet<ElementId> selectedFamilyIds,
             out Element? mismatchAnno,
             out string currentGuideId)
@@ -801,7 +803,7 @@ namespace FenbeVel
                 }
 
                 string guideId = GuideIdRepository.GetGuideId(anno);
-                if (string.IsNullOrWhiteSpace(guideId))
+                if (string.IsNullOrWhiteSpace(guideId) || allLegendById.ContainsKey(guideId))
                 {
                     continue;
                 }

@@ -148,4 +148,20 @@ public class AttachedHostTests
         Assert.Equal("Error", new GuideIdPairItem { Status = "Unlinked" }.StatusBucket);
         Assert.Equal("Warning", new GuideIdPairItem { Status = "xyz" }.StatusBucket);
     }
+
+    [Fact]
+    public void ALegendWithNoTagStaysUnlinkedWhenTheNearestTagIsLinkedToAnotherLegend()
+    {
+        var m = new LegendModel();
+        m.Doc.ActiveView = m.LegendView;
+        Element unlinked = m.Legend(0, 0), other = m.Legend(10, 0);
+        var legends = new List<Element> { unlinked, other };
+        var tags = new List<Element> { m.Tag(10.5, -2, other.UniqueId) };
+
+        var rows = (List<GuideIdPairItem>)BareViewModel.CallStatic(typeof(GuideIdManagerModel), "BuildPairRows", m.Doc, legends, tags, legends, tags,
+            new HashSet<ElementId> { m.TagType.Family.Id }, LegendFilterService.BuildSelectedCategories(true, false, false, false));
+
+        Assert.Equal("Unlinked", rows.Single(r => r.LegendElementId == unlinked.Id).Status);
+        Assert.Equal("Linked", rows.Single(r => r.LegendElementId == other.Id).Status);
+    }
 }
