@@ -305,7 +305,7 @@ namespace FenbeVel
                 return null;
             }
 
-            return level.Elevation + request.LevelOffsetFeet;
+            return level.ProjectElevation + request.LevelOffsetFeet;
         }
 
         /// <summary>
@@ -400,7 +400,7 @@ namespace FenbeVel
 
             double startParam = startCurve.GetEndParameter(0);
             XYZ anchor = startCurve.GetEndPoint(0);
-            XYZ tangent = startCurve.ComputeDerivatives(startParam, normalized: true).BasisX;
+            XYZ tangent = startCurve.ComputeDerivatives(startParam, normalized: false).BasisX;
             if (tangent == null || tangent.GetLength() <= 1e-9)
             {
                 // When the derivative is degenerate, the chord of the first curve stands in for
