@@ -154,7 +154,7 @@ namespace FenbeVel
 
             // The path tangent at the start point orients the profile. If the derivative is
             // degenerate, the chord from start to end is used instead.
-            var tangent = firstCurve.ComputeDerivatives(pStart, true).BasisX;
+            var tangent = firstCurve.ComputeDerivatives(pStart, false).BasisX;
             if (tangent == null || tangent.GetLength() <= Tol)
                 tangent = firstCurve.GetEndPoint(1) - firstCurve.GetEndPoint(0);
             if (tangent == null || tangent.GetLength() <= Tol) return null;
